@@ -1,0 +1,32 @@
+namespace Dralelor.RevitPlugin.Revit;
+
+/// <summary>
+/// The per-command outcome classifiers. Pure and hermetically testable.
+/// ClassifyOutcome = commit × action class × replace fact; whether a prior element
+/// was replaced by an upsert is supplied by the caller.
+/// </summary>
+public static class BatchActionClassifier
+{
+    /// <summary>Whitelisted update actions.</summary>
+    public static bool IsUpdateAction(string action) =>
+        action == "update_wall" || action == "update_door"
+        || action == "update_window" || action == "update_column";
+
+    /// <summary>Whitelisted upsert actions.</summary>
+    public static bool IsUpsertAction(string action) =>
+        action == "create_footing" || action == "create_pile";
+
+    /// <summary>committed × action class × replace fact → outcome.</summary>
+    public static string ClassifyOutcome(string action, bool replacedAPriorElement, bool committed) =>
+        !committed ? "rolled_back"
+        : IsDeleteAction(action) ? "deleted"
+        : IsUpdateAction(action) ? "updated"
+        : action == "divide_wall_layer" ? "updated"
+        : action == "create_wall_parts" ? "updated"
+        : action == "offset_part_face" ? "updated"
+        : IsUpsertAction(action) && replacedAPriorElement ? "replaced"
+        : "created";
+
+    /// <summary>delete_element is a whitelisted action with its own write branch.</summary>
+    public static bool IsDeleteAction(string action) => action == "delete_element";
+}
