@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 using Dralelor.RevitPlugin.Revit;
-using Dralelor.RevitPlugin.Revit.WallCoreDatum;
+using static Dralelor.RevitPlugin.Revit.WallCoreDatum;
 
 namespace Dralelor.RevitPlugin.Models;
 

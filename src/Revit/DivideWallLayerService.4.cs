@@ -109,15 +109,6 @@ internal static partial class DivideWallLayerService
             layerPart.Id.Value, joints, makerId, makersBefore);
     }
 
-    /// <summary>The state DivideStart hands DivideFinish.</summary>
-    private readonly record struct PendingDivide(
-        DivideWallLayerRow Row,
-        Wall Wall,
-        long LeafId,
-        IReadOnlyList<DivideWallLayerPlan.Joint> Joints,
-        ElementId? MakerId,
-        HashSet<long> MakersBefore);
-
     /// <summary>
     /// The reconcile step: optionally regenerates, reacquires the new maker, maps
     /// each produced sketch curve to its joint, writes the joint map and, when

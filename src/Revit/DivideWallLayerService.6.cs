@@ -54,9 +54,10 @@ internal static partial class DivideWallLayerService
         internal Found? After { get; set; }
     }
 
+    /// <summary>The state DivideStart hands DivideFinish.</summary>
     private sealed record PendingDivide(
         DivideWallLayerRow Row, Wall Wall, long LeafId, IReadOnlyList<DivideWallLayerPlan.Joint> Joints,
-        ElementId MakerId, HashSet<long> MakersBefore);
+        ElementId? MakerId, HashSet<long> MakersBefore);
     private sealed record StampOutcome(
         int Stamped, List<DividePieceElement> Changed, List<DivideBoundaryExtent> Boundary,
         List<string> Kept);

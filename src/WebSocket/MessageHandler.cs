@@ -46,15 +46,6 @@ namespace Dralelor.RevitPlugin.WebSocket
         /// </summary>
         private FrameArrival? _arrival;
 
-        /// <param name="ReceivedUtc">Arrival instant in UTC for <c>dispatched_at</c>, taken on the host
-        /// clock before the message gate.</param>
-        /// <param name="ReceivedStamp">High-resolution <see cref="System.Diagnostics.Stopwatch"/> tick of
-        /// arrival; the origin of the host's step stamps.</param>
-        /// <param name="Raw">The raw envelope text of the frame.</param>
-        /// <param name="DequeueWaitMs">Receive-pump handoff → frame work start: async queue
-        /// dispatch + <see cref="_messageGate"/> wait.</param>
-        internal record struct FrameArrival(DateTime ReceivedUtc, long ReceivedStamp, string Raw, long DequeueWaitMs);
-
         /// <summary>
         /// Handle a single inbound JSON message from the desktop. Acquires the per-handler message gate so two
         /// near-simultaneous command frames (delivered through fan-out, when the relay forwards the same command
