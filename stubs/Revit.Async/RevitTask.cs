@@ -1,15 +1,25 @@
-// Stands in for the Revit.Async library so that the add-in builds and runs without Revit.
+// Stands in for the Revit.Async library so that the add-in builds and runs without it.
 
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.Plumbing;
-using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.DB.ExtensibleStorage;
-using Autodesk.Revit.DB.Events;
-using Autodesk.Revit.ApplicationServices;
+using System.Threading.Tasks;
 using Autodesk.Revit.UI;
+
+namespace Revit.Async
+{
+    /// <summary>Runs work on Revit's API thread and hands back its result as a task.</summary>
+    public static class RevitTask
+    {
+        private static UIControlledApplication _application;
+
+        public static void Initialize(UIControlledApplication application) => _application = application;
+
+        public static Task RunAsync(Action action) => RunAsync(_ => action());
+
+        public static Task RunAsync(Action<UIApplication> action) => RunAsync<object>(app => { action(app); return null; });
+
+        public static Task<TResult> RunAsync<TResult>(Func<TResult> function) => RunAsync(_ => function());
+
+        public static Task<TResult> RunAsync<TResult>(Func<UIApplication, TResult> function) =>
+            Task.Factory.StartNew(() => function(null), TaskCreationOptions.LongRunning);
+    }
+}
