@@ -65,11 +65,11 @@ public static class ClerkOAuth
         }
         catch (Exception ex) when (ex is HttpListenerException or InvalidOperationException)
         {
-            PluginLogger.LogEvent("loopback_listener_failed", ("exception_type", ex.GetType().Name));
+            PluginLogger.LogEvent("loopback_listener_failed", new[] { ("exception_type", ex.GetType().Name) });
             throw new InvalidOperationException("Could not open the local sign-in callback.", ex);
         }
 
-        PluginLogger.LogEvent("loopback_listener_bound", ("port", port.ToString()));
+        PluginLogger.LogEvent("loopback_listener_bound", new[] { ("port", port.ToString()) });
 
         try
         {
@@ -82,7 +82,7 @@ public static class ClerkOAuth
             }
             catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
             {
-                PluginLogger.LogEvent("browser_launch_failed", ("exception_type", ex.GetType().Name));
+                PluginLogger.LogEvent("browser_launch_failed", new[] { ("exception_type", ex.GetType().Name) });
                 throw new InvalidOperationException("Could not open the browser for sign-in.", ex);
             }
 
@@ -94,12 +94,12 @@ public static class ClerkOAuth
             // OperationCanceledException.
             if (await Task.WhenAny(contextTask, timeout) != contextTask)
             {
-                PluginLogger.LogEvent("callback_timeout", ("waited_ms", waited.ElapsedMilliseconds.ToString()));
+                PluginLogger.LogEvent("callback_timeout", new[] { ("waited_ms", waited.ElapsedMilliseconds.ToString()) });
                 throw new OperationCanceledException("Sign-in timed out or was cancelled.");
             }
 
             var context = await contextTask;
-            PluginLogger.LogEvent("callback_received", ("elapsed_ms", waited.ElapsedMilliseconds.ToString()));
+            PluginLogger.LogEvent("callback_received", new[] { ("elapsed_ms", waited.ElapsedMilliseconds.ToString()) });
             NameValueCollection query = context.Request.QueryString;
             var check = CheckCallback(state, query["state"], query["code"], query["error"], query["iss"]);
             // The browser gets a result page before a refusal is thrown, so the tab always
@@ -107,7 +107,7 @@ public static class ClerkOAuth
             await WriteCallbackPageAsync(context.Response, check.Ok, ct);
             if (!check.Ok)
             {
-                PluginLogger.LogEvent("oauth_callback_refused", ("reason", check.Refusal));
+                PluginLogger.LogEvent("oauth_callback_refused", new[] { ("reason", check.Refusal) });
                 throw new InvalidOperationException("Sign-in failed (" + check.Refusal + ").");
             }
 
@@ -155,12 +155,12 @@ public static class ClerkOAuth
             using var response = await Http.PostAsync("https://clerk.modelbridge.example/oauth/token/revoke", content, ct);
             // Only the status is logged. Network failure and cancellation both return false rather
             // than throwing.
-            PluginLogger.LogEvent("token_revoke", ("http_status", ((int)response.StatusCode).ToString()));
+            PluginLogger.LogEvent("token_revoke", new[] { ("http_status", ((int)response.StatusCode).ToString()) });
             return response.IsSuccessStatusCode;
         }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
         {
-            PluginLogger.LogEvent("token_revoke_failed", ("exception_type", ex.GetType().Name));
+            PluginLogger.LogEvent("token_revoke_failed", new[] { ("exception_type", ex.GetType().Name) });
             return false;
         }
     }
@@ -340,9 +340,9 @@ public static class ClerkOAuth
             var oauthError = OAuthErrorCode(body);
             PluginLogger.LogEvent(
                 $"{eventPrefix}_failed",
-                ("http_status", ((int)response.StatusCode).ToString()),
+                new[] { ("http_status", ((int)response.StatusCode).ToString()),
                 ("oauth_error", oauthError ?? "none"),
-                ("body_len", body.Length.ToString()));
+                ("body_len", body.Length.ToString()) });
 
             // invalid_grant on a refresh from a present session = the refresh
             // chain is genuinely dead (replay / theft / clock skew). Signal a
@@ -360,7 +360,7 @@ public static class ClerkOAuth
         var tokens = ParseTokenResponse(body, DateTime.UtcNow);
         PluginLogger.LogEvent(
             eventPrefix + "_succeeded",
-            ("expires_in_s", ((int)(tokens.AccessExpiresAtUtc - DateTime.UtcNow).TotalSeconds).ToString()));
+            new[] { ("expires_in_s", ((int)(tokens.AccessExpiresAtUtc - DateTime.UtcNow).TotalSeconds).ToString()) });
         return tokens;
     }
 

@@ -70,7 +70,7 @@ internal static class AnsweringDocument
     internal static AnsweredOperand Operand(Document familyDoc, string source)
         => new(
             Kind: "family",
-            DocumentId: familyDoc.CreationGUID.ToString(),
+            DocumentGuid: familyDoc.CreationGUID.ToString(),
             DocumentKey: DocumentKey.For(familyDoc.PathName),
             Source: source);
 
@@ -80,7 +80,7 @@ internal static class AnsweringDocument
     /// </remarks>
     internal static AnsweredFrom Identify(Document doc)
         => new(
-            DocumentId: doc.CreationGUID.ToString(),
+            DocumentGuid: doc.CreationGUID.ToString(),
             DocumentKey: DocumentKey.For(doc.PathName),
             LinkCount: LinkCount(doc),
             Operand: null);

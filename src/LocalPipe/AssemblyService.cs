@@ -65,7 +65,7 @@ internal static class AssemblyService
         {
             // Each member is tested alone first so the error can name the offending members. The
             // set test below can only blame the whole set.
-            if (!AssemblyInstance.AreElementsValidForAssembly(doc, new() { id }, ElementId.InvalidElementId))
+            if (!AssemblyInstance.AreElementsValidForAssembly(doc, new List<ElementId> { id }, ElementId.InvalidElementId))
             {
                 perMemberBad.Add((id.Value, "not_assemblable"));
             }

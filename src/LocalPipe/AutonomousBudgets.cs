@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Dralelor.RevitPlugin.Sharing;
 
 namespace Dralelor.RevitPlugin.LocalPipe;
 

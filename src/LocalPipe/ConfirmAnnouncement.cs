@@ -64,7 +64,7 @@ internal static class ConfirmAnnouncement
         var sink = _onApiThread;
         Announce(sink, confirmTimeout, SendBound);
         if (sink is not null)
-            PluginLogger.LogEvent("confirm_modal_shown", ("requestId", sink.RequestId));
+            PluginLogger.LogEvent("confirm_modal_shown", new[] { ("requestId", sink.RequestId) });
     }
 
     internal static Outcome Announce(ConfirmAnnouncementSink? sink, TimeSpan confirmTimeout, TimeSpan bound)
@@ -95,20 +95,20 @@ internal static class ConfirmAnnouncement
         }
         // completed is true only for Sent; a late send may still finish, which the continuation
         // below records.
-        PluginLogger.LogEvent("relay_progress",
+        PluginLogger.LogEvent("relay_progress", new[] {
             ("state", "awaiting_confirmation"),
             ("requestId", sink.RequestId),
             ("completed", outcome == Outcome.Sent ? "true" : "false"),
             ("outcome", outcome.ToString().ToLowerInvariant()),
-            ("send_ms", clock.ElapsedMilliseconds.ToString(CultureInfo.InvariantCulture)));
+            ("send_ms", clock.ElapsedMilliseconds.ToString(CultureInfo.InvariantCulture)) });
         if (outcome == Outcome.Late)
         {
             // The send keeps running after a Late outcome; this logs how it ends, on the default
             // scheduler so it does not inherit the caller's scheduler.
-            send.ContinueWith(t => PluginLogger.LogEvent("relay_progress_late",
+            send.ContinueWith(t => PluginLogger.LogEvent("relay_progress_late", new[] {
                     ("requestId", sink.RequestId),
                     ("outcome", t.IsFaulted ? "failed" : "sent"),
-                    ("send_ms", clock.ElapsedMilliseconds.ToString(CultureInfo.InvariantCulture))),
+                    ("send_ms", clock.ElapsedMilliseconds.ToString(CultureInfo.InvariantCulture)) }),
                 TaskScheduler.Default);
         }
         return outcome;

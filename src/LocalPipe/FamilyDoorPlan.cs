@@ -319,7 +319,7 @@ internal static partial class FamilyDoorPlan
     /// <summary>Local-path wrapping of the shared ParameterPlan.ExistsPayload; the family door answers no choice set.</summary>
     internal static Dictionary<string, object?> FamilyParameterExists(
         string? requestId, string name, string existingKind, long existingId, string guid) =>
-        ParameterPlan.ExistsPayload(requestId, name, existingKind, existingId, guid, choiceValues: null);
+        ParameterPlan.ExistsPayload(requestId, name, existingKind, existingId, guid, mismatch: null);
 
     /// <summary>
     /// Reads an args member as a bool: a raw JSON bool, or the strings "true"/"false". An absent

@@ -151,7 +151,7 @@ internal sealed class MeasuredDeletes : System.IDisposable
             element.Category?.Name ?? "none",
             element.GetType().Name,
             result.IsAgent ? RowProvenance.Agent
-                : result.Why == AgentProvenance.Why.Unreadable ? RowProvenance.Unreadable : RowProvenance.UserRow);
+                : result.Why == AgentProvenance.Why.Unreadable ? RowProvenance.Unreadable : RowProvenance.User);
     }
 
     // The sketches that depend on the part maker, their sketch planes and the model curves

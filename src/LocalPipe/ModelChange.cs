@@ -72,7 +72,7 @@ internal static class ModelChange
 
         // Logged whether or not it is emitted, so the measurement stays visible while the wire
         // flag is off.
-        Trace.TraceInformation($"[{AppConstant.AppName}.Pipe] evt=model_changed_measured action={action} " +
+        Trace.TraceInformation($"[{Brand.Name}.Pipe] evt=model_changed_measured action={action} " +
                                $"modelChanged={(m.Value ? "true" : "false")} commits={after - before} emitted={(emit ? "true" : "false")}");
         if (!emit) return reply;
 
@@ -93,7 +93,7 @@ internal static class ModelChange
 
         // Any commit between the two readings counts as a change.
         bool changed = after > before;
-        Trace.TraceInformation($"[{AppConstant.AppName}.Pipe] evt=model_changed_measured action=batch request={requestId} " +
+        Trace.TraceInformation($"[{Brand.Name}.Pipe] evt=model_changed_measured action=batch request={requestId} " +
                                $"modelChanged={(changed ? "true" : "false")} commits={after - before} emitted={(emit ? "true" : "false")}");
         return emit ? changed : null;
     }
@@ -106,7 +106,7 @@ internal static class ModelChange
     {
         // True when the counter moved past the snapshot before this call was made.
         bool fired = Commits > before;
-        Trace.TraceInformation($"[{AppConstant.AppName}.WriteGate] evt=document_changed_sync undo='{undoName}' " +
+        Trace.TraceInformation($"[{Brand.Name}.WriteGate] evt=document_changed_sync undo='{undoName}' " +
                                $"fired_before_commit_returned={(fired ? "true" : "false")}");
     }
 }

@@ -26,7 +26,7 @@ internal static class PairedClientStore {
     private static List<ClientPairing.PairedClient>? _cache;
 
     internal static string StorePath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ProjectIdentity.AppName, "paired-clients.json");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Brand.Name, "paired-clients.json");
 
     /// <summary>
     /// Hands out the cached list itself. Save swaps in a new list instead of changing it, so a list
@@ -44,7 +44,7 @@ internal static class PairedClientStore {
             } catch (Exception ex) {
                 // An unreadable store must not invent a paired client. Reading it as EMPTY is the
                 // safe direction — the failure is "asks a question", never "lets a stranger write".
-                Trace.TraceWarning($"[{ProjectIdentity.AppName}.Pairing] Could not read {StorePath} ({ex.Message}) — treating as NO " +
+                Trace.TraceWarning($"[{Brand.Name}.Pairing] Could not read {StorePath} ({ex.Message}) — treating as NO " +
                     "paired clients. Every client will confirm each write until this is resolved.");
                 // The failure is cached too, so the file is not re-read until a save replaces the
                 // cache.
@@ -63,11 +63,11 @@ internal static class PairedClientStore {
                 // The cache changes only after the write succeeds. It holds a copy, so later
                 // changes to the caller's collection do not reach it.
                 _cache = new List<ClientPairing.PairedClient>(clients);
-                Trace.TraceInformation($"[{ProjectIdentity.AppName}.Pairing] {clients.Count} paired client(s) saved to {StorePath}");
+                Trace.TraceInformation($"[{Brand.Name}.Pairing] {clients.Count} paired client(s) saved to {StorePath}");
                 return true;
             } catch (Exception ex) {
                 // Reported as a failure, so the caller does not claim a pairing that was not stored.
-                Trace.TraceError($"[{ProjectIdentity.AppName}.Pairing] Could not save {StorePath}: {ex.Message}");
+                Trace.TraceError($"[{Brand.Name}.Pairing] Could not save {StorePath}: {ex.Message}");
                 // The cache keeps its previous contents.
                 return false;
             }

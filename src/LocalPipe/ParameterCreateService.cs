@@ -136,11 +136,11 @@ static class ParameterCreateService
                 Id: d.Id.Value,
                 Guid: sharedElement?.GuidValue.ToString(),
                 Facts: new ParameterPlan.Facts(
-                    TypeId: d.GetDataType().TypeId,
+                    SpecTypeId: d.GetDataType().TypeId,
                     Group: d.GetGroupTypeId().TypeId,
                     Categories: cats,
-                    TypeParameter: binding is TypeBinding,
-                    GlobalValue: null,
+                    TypeParam: binding is TypeBinding,
+                    Value: null,
                     Formula: null));
         }
 
@@ -166,9 +166,9 @@ static class ParameterCreateService
         var gp = (GlobalParameter)doc.GetElement(id);
         var def = (Definition)gp.GetDefinition();
         return new ExistingParameter("global", gp.Id.Value, null, new ParameterPlan.Facts(
-            TypeId: def.GetDataType().TypeId,
-            Group: null, Categories: null, TypeParameter: false,
-            GlobalValue: ExistingGlobalValue(gp),
+            SpecTypeId: def.GetDataType().TypeId,
+            Group: null, Categories: null, TypeParam: false,
+            Value: ExistingGlobalValue(gp),
             Formula: gp.GetFormula()));
     }
 
@@ -188,8 +188,8 @@ static class ParameterCreateService
     /// <summary>What the caller's create_global_parameter request resolves to, normalised for facts comparison.</summary>
     internal static ParameterPlan.Facts WantedGlobalFacts(Document doc, string existingSpecTypeId, string type, string? formula,
         string? value, ForgeTypeId? unit = null) =>
-        new(TypeId: ResolveSpec(type).TypeId, Group: null, Categories: null, TypeParameter: false,
-            GlobalValue: value is null ? null : NormalisedGlobalValue(doc, new(existingSpecTypeId), value, unit),
+        new(SpecTypeId: ResolveSpec(type).TypeId, Group: null, Categories: null, TypeParam: false,
+            Value: value is null ? null : NormalisedGlobalValue(doc, new(existingSpecTypeId), value, unit),
             Formula: string.IsNullOrWhiteSpace(formula) ? null : formula);
 
     /// <summary>

@@ -55,10 +55,10 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 const string geometryTxName = "Dralelor: Create ceiling";
                 using var tx = SingleUndo.Begin(doc, geometryTxName);
                 return tx.Done(WithProvenance(
-                    WriteGate.CommitWrite(doc, requestId, "Create ceiling", plannedMessage, geometryTxName, elementCount: 1,
-                        work: () => GeometryWriteService.ApplyCreateCeiling(doc, ceilingType, level, profile, offsetFt,
+                    WriteGate.CommitWrite(doc, requestId, "Create ceiling", plannedMessage, geometryTxName, affectedCount: 1, kind: WriteKind.Benign,
+                        applyFn: () => GeometryWriteService.ApplyCreateCeiling(doc, ceilingType, level, profile, offsetFt,
                             offsetDefaulted),
-                        workDocLabel: bgDocLabel), doc, planHash, elementRef));
+                        targetDocLabel: bgDocLabel), doc, planHash, elementRef));
             });
         }
 
@@ -83,9 +83,9 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 const string geometryTxName = "Dralelor: Create room";
                 using var tx = SingleUndo.Begin(doc, geometryTxName);
                 return tx.Done(WithProvenance(
-                    WriteGate.CommitWrite(doc, requestId, "Create room", plannedMessage, geometryTxName, elementCount: 1,
-                        work: () => GeometryWriteService.ApplyCreateRoom(doc, level, at, name, number),
-                        workDocLabel: bgDocLabel), doc, planHash, elementRef));
+                    WriteGate.CommitWrite(doc, requestId, "Create room", plannedMessage, geometryTxName, affectedCount: 1, kind: WriteKind.Benign,
+                        applyFn: () => GeometryWriteService.ApplyCreateRoom(doc, level, at, name, number),
+                        targetDocLabel: bgDocLabel), doc, planHash, elementRef));
             });
         }
 
@@ -111,9 +111,9 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 string geometryTxName = "Dralelor: Create " + req.Kind;
                 using var tx = SingleUndo.Begin(doc, geometryTxName);
                 return tx.Done(WithProvenance(
-                    WriteGate.CommitWrite(doc, requestId, "Create " + req.Kind, plannedMessage, geometryTxName, elementCount: width,
-                        work: () => AreaSpaceService.Apply(doc, req, resolved),
-                        workDocLabel: bgDocLabel), doc, planHash, elementRef));
+                    WriteGate.CommitWrite(doc, requestId, "Create " + req.Kind, plannedMessage, geometryTxName, affectedCount: width, kind: WriteKind.Benign,
+                        applyFn: () => AreaSpaceService.Apply(doc, req, resolved),
+                        targetDocLabel: bgDocLabel), doc, planHash, elementRef));
             });
         }
 
@@ -138,8 +138,8 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 using var tx = SingleUndo.Begin(doc, geometryTxName);
                 return tx.Done(WithProvenance(
                     WriteGate.CommitWrite(doc, requestId, "Create " + kindPhrase, plannedMessage, geometryTxName,
-                        elementCount: 1, work: () => MepCurveService.Apply(doc, req, resolved),
-                        workDocLabel: bgDocLabel), doc, planHash, elementRef));
+                        affectedCount: 1, kind: WriteKind.Benign, applyFn: () => MepCurveService.Apply(doc, req, resolved),
+                        targetDocLabel: bgDocLabel), doc, planHash, elementRef));
             });
         }
 
@@ -159,8 +159,8 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 using var tx = SingleUndo.Begin(doc, geometryTxName);
                 return tx.Done(WithProvenance(
                     WriteGate.CommitWrite(doc, requestId, "Connect " + req.Fitting, plannedMessage, geometryTxName,
-                        elementCount: 1, work: () => FittingService.Apply(doc, req, resolved),
-                        workDocLabel: bgDocLabel), doc, planHash, elementRef));
+                        affectedCount: 1, kind: WriteKind.Benign, applyFn: () => FittingService.Apply(doc, req, resolved),
+                        targetDocLabel: bgDocLabel), doc, planHash, elementRef));
             });
         }
 
@@ -181,8 +181,8 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 using var tx = SingleUndo.Begin(doc, geometryTxName);
                 return tx.Done(WithProvenance(
                     WriteGate.CommitWrite(doc, requestId, "Create fabrication part", plannedMessage, geometryTxName,
-                        elementCount: 1, work: () => FabricationPartService.Apply(doc, req, resolved),
-                        workDocLabel: bgDocLabel), doc, planHash, elementRef));
+                        affectedCount: 1, kind: WriteKind.Benign, applyFn: () => FabricationPartService.Apply(doc, req, resolved),
+                        targetDocLabel: bgDocLabel), doc, planHash, elementRef));
             });
         }
 
@@ -217,9 +217,9 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 const string geometryTxName = "Dralelor: Create wire";
                 using var tx = SingleUndo.Begin(doc, geometryTxName);
                 return tx.Done(WithProvenance(
-                    WriteGate.CommitWrite(doc, requestId, "Create wire", plannedMessage, geometryTxName, elementCount: 1,
-                        work: () => WireService.Apply(doc, req, resolved),
-                        workDocLabel: bgDocLabel), doc, planHash, elementRef));
+                    WriteGate.CommitWrite(doc, requestId, "Create wire", plannedMessage, geometryTxName, affectedCount: 1, kind: WriteKind.Benign,
+                        applyFn: () => WireService.Apply(doc, req, resolved),
+                        targetDocLabel: bgDocLabel), doc, planHash, elementRef));
             });
         }
 
@@ -250,9 +250,9 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 // The element count equals the total segment count across all polylines, not the
                 // polyline count.
                 return WriteGate.CommitWrite(doc, requestId, "Create room separators", plannedMessage,
-                    "Dralelor: Create room separators", elementCount: segmentCount,
-                    work: () => GeometryWriteService.ApplyCreateRoomSeparators(doc, view, level, polylines, segmentCount),
-                    workDocLabel: bgDocLabel);
+                    "Dralelor: Create room separators", affectedCount: segmentCount, kind: WriteKind.Benign,
+                    applyFn: () => GeometryWriteService.ApplyCreateRoomSeparators(doc, view, level, polylines, segmentCount),
+                    targetDocLabel: bgDocLabel);
             });
         }
 
@@ -287,9 +287,9 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 using var tx = SingleUndo.Begin(doc, geometryTxName);
                 return tx.Done(WithProvenance(
                     WriteGate.CommitWrite(doc, requestId, "Create wall opening", plannedMessage, geometryTxName,
-                        elementCount: 1, work: () => GeometryWriteService.ApplyCreateWallOpening(
+                        affectedCount: 1, kind: WriteKind.Benign, applyFn: () => GeometryWriteService.ApplyCreateWallOpening(
                             doc, wall, xyz1, xyz2, alongWallWidthFt, heightFt, wallIsCurved),
-                        workDocLabel: bgDocLabel), doc, planHash, elementRef));
+                        targetDocLabel: bgDocLabel), doc, planHash, elementRef));
             });
         }
 
@@ -316,9 +316,9 @@ namespace Dralelor.RevitPlugin.LocalPipe
                     $"Cut a {areaM2} m² opening in {(host.Category?.Name ?? "host")} {host.Id.Value}" +
                     (perpendicular ? " (perpendicular to the face)." : " (vertical cut).");
                 return WriteGate.CommitWrite(doc, requestId, "Create host opening", plannedMessage,
-                    "Dralelor: Create host opening", elementCount: 1,
-                    work: () => GeometryWriteService.ApplyCreateHostOpening(doc, host, profile, perpendicular),
-                    workDocLabel: bgDocLabel);
+                    "Dralelor: Create host opening", affectedCount: 1, kind: WriteKind.Benign,
+                    applyFn: () => GeometryWriteService.ApplyCreateHostOpening(doc, host, profile, perpendicular),
+                    targetDocLabel: bgDocLabel);
             });
         }
 
@@ -347,10 +347,10 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 // The element count is the stack count plus one. For example, a preview stack
                 // count of 3 gives 4.
                 string reply = WriteGate.CommitWrite(doc, requestId, "Create shaft", plannedMessage,
-                    "Dralelor: Create shaft", elementCount: stackCount + 1,
-                    work: () => GeometryWriteService.ApplyCreateShaft(
+                    "Dralelor: Create shaft", affectedCount: stackCount + 1, kind: WriteKind.Benign,
+                    applyFn: () => GeometryWriteService.ApplyCreateShaft(
                         doc, bottomLevel, topLevel, profile, beforeAreas, crossedNames),
-                    workDocLabel: bgDocLabel);
+                    targetDocLabel: bgDocLabel);
                 // The floor areas were captured by PreviewShaft before the cut, so the reply is
                 // amended only after the commit, when the after-state exists to compare against.
                 return GeometryWriteService.AmendShaftReply(doc, reply, beforeAreas);
@@ -415,12 +415,12 @@ namespace Dralelor.RevitPlugin.LocalPipe
                     $"Split wall {wallId} at {Math.Round(splitU)} ft along its axis (plane through wall {throughId}'s facing).";
                 const string geometryTxName = "Dralelor: Split wall";
                 using var tx = SingleUndo.Begin(doc, geometryTxName);
-                // A split records no plan fingerprint (hashOrNull is null). The element count is
+                // A split records no plan fingerprint or element ref (both null). The element count is
                 // fixed at 3.
                 return tx.Done(WithProvenance(
-                    WriteGate.CommitWrite(doc, requestId, "Split wall", plannedMessage, geometryTxName, elementCount: 3,
-                        work: () => GeometryWriteService.ApplySplitWall(doc, wall, ws, through, throughId, planePoint, planeNormal, cut),
-                        workDocLabel: bgDocLabel), doc, hashOrNull: null));
+                    WriteGate.CommitWrite(doc, requestId, "Split wall", plannedMessage, geometryTxName, affectedCount: 3, kind: WriteKind.Destructive,
+                        applyFn: () => GeometryWriteService.ApplySplitWall(doc, wall, ws, through, throughId, planePoint, planeNormal, cut),
+                        targetDocLabel: bgDocLabel), doc, null, null));
             });
         }
 
@@ -459,9 +459,9 @@ namespace Dralelor.RevitPlugin.LocalPipe
                     $"in “{view.Name}”" +
                     (profile.Holes.Count > 0 ? $" with {profile.Holes.Count} hole(s)" : "") + ".";
                 return WriteGate.CommitWrite(doc, requestId, "Create filled region", plannedMessage,
-                    "Dralelor: Create filled region", elementCount: 1,
-                    work: () => GeometryWriteService.ApplyCreateFilledRegion(doc, view, frType, profile, typeDefaulted, "create_filled_region"),
-                    workDocLabel: bgDocLabel);
+                    "Dralelor: Create filled region", affectedCount: 1, kind: WriteKind.Benign,
+                    applyFn: () => GeometryWriteService.ApplyCreateFilledRegion(doc, view, frType, profile, typeDefaulted, "create_filled_region"),
+                    targetDocLabel: bgDocLabel);
             });
         }
 
@@ -487,9 +487,9 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 // array.
                 IReadOnlyList<long> copies = System.Array.Empty<long>();
                 string reply = WriteGate.CommitWrite(doc, requestId, "Copy elements", tsPreview, geometryTxName,
-                    elementCount: liveIds.Count,
-                    work: () => { var applied = TransformService.ApplyCopy(doc, liveIds, offset); copies = CopiedIds(applied); return applied; },
-                    workDocLabel: bgDocLabel);
+                    affectedCount: liveIds.Count, kind: WriteKind.Benign,
+                    applyFn: () => { var applied = TransformService.ApplyCopy(doc, liveIds, offset); copies = CopiedIds(applied); return applied; },
+                    targetDocLabel: bgDocLabel);
                 return tx.Done(WithCopyAuditEntry(reply, doc, copies));
             });
         }
@@ -517,14 +517,14 @@ namespace Dralelor.RevitPlugin.LocalPipe
 
                 IReadOnlyList<long> copies = System.Array.Empty<long>();
                 string reply = WriteGate.CommitWrite(doc, requestId, "Mirror elements", tsPreview, geometryTxName,
-                    elementCount: liveIds.Count,
-                    work: () => {
+                    affectedCount: liveIds.Count, kind: WriteKind.Benign,
+                    applyFn: () => {
                         var applied = TransformService.ApplyMirror(doc, liveIds, axStart, axEnd, copy);
                         // Copies are recorded only in copy mode; a plain mirror leaves the list
                         // empty.
                         if (copy) copies = CopiedIds(applied);
                         return applied; },
-                    workDocLabel: bgDocLabel, liveIdsForHash: copy ? null : liveIds);
+                    targetDocLabel: bgDocLabel, touchedIds: copy ? null : liveIds);
                 return tx.Done(WithCopyAuditEntry(reply, doc, copies));
             });
         }

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
-using Dralelor.RevitPlugin.Diagnostics;
 using Dralelor.RevitPlugin.Models;
 using Dralelor.RevitPlugin.Revit;
 using Revit.Async;
@@ -108,7 +107,7 @@ internal static partial class PipeDispatcher
                 "Dralelor: Create view filter", 1, WriteKind.Benign,
                 () => ViewFilterService.ApplyCreateFilter(doc, view, AgentArtifact.Decorate(baseName),
                     category!, parsed!.Value, color, hide, "create_view_filter"),
-                scope: label);
+                targetDocLabel: label);
         });
     }
 
@@ -155,7 +154,7 @@ internal static partial class PipeDispatcher
                 return WriteGate.CommitWrite(doc, requestId, "Delete view filter",
                     RemoveViewFilterPlan.DocumentSummary(filter.Name, applying.Select(v => v.Name).ToList()),
                     "Dralelor: Delete view filter", 1, WriteKind.Destructive,
-                    () => ViewFilterService.ApplyDeleteFilter(doc, filter.Id), scope: label);
+                    () => ViewFilterService.ApplyDeleteFilter(doc, filter.Id), targetDocLabel: label);
             }
             var view = ResolveTargetView(doc, node);
             if (view is null) return ViewNotFoundReply(requestId, "remove_view_filter", node);
@@ -174,7 +173,7 @@ internal static partial class PipeDispatcher
             return WriteGate.CommitWrite(doc, requestId, "Remove view filter",
                 RemoveViewFilterPlan.ViewSummary(filter.Name, view.Name),
                 "Dralelor: Remove view filter", 1, WriteKind.Benign,
-                () => ViewFilterService.ApplyRemoveFromView(doc, view, filter.Id), scope: label);
+                () => ViewFilterService.ApplyRemoveFromView(doc, view, filter.Id), targetDocLabel: label);
         });
     }
 
@@ -399,7 +398,7 @@ internal static partial class PipeDispatcher
                 {
                     var resp = LevelCreator.Create(doc, requestId, levels);
                     return DoorAAudit(resp, resp.Created?.Count ?? 0);
-                }, scope: label));
+                }, targetDocLabel: label));
         });
     }
 
@@ -449,7 +448,7 @@ internal static partial class PipeDispatcher
                     // LoadedFamilies is set only when the batch loaded at least one family.
                     if (loaded.Count > 0) resp = resp with { LoadedFamilies = loaded.ToList() };
                     return DoorAAudit(resp, 1 + (resp.CreatedRebarIds?.Count ?? 0));
-                }, scope: label);
+                }, targetDocLabel: label);
             // The audit entry is stamped after the write has committed, inside the same
             // undo group.
             return singleUndo.Done(PipePlacementProvenance.WithHostAuditEntry(

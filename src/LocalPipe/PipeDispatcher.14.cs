@@ -33,15 +33,15 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 if (target is ViewSchedule || target is ViewSheet || target.IsTemplate)
                     return PipeDispatcher.Declined(requestId, $"View “{target.Name}” can't host tags (it is a schedule, sheet, or template) — tag in a plan, section, or elevation view.", "view_unsupported");
                 var prev = TagService.PreviewTag(targets.Ids, targets.Label, target, tagType);
-                var ids = prev.Ids;
-                string summary = prev.Summary;
+                var ids = prev.matched;
+                string summary = prev.caveat;
                 // An empty preview is declined with the reason the target pick gave, not written
                 // as a no-op.
                 if (ids.Count == 0) return PipeDispatcher.Declined(requestId, summary + " (nothing matched)", WriteRejection.ForTargets(targets.EmptyPickReason));
                 return WriteGate.CommitWrite(doc, requestId, "Tag elements", summary, "Dralelor: Tag elements",
                     Math.Max(1, ids.Count), WriteKind.Benign,
                     () => TagService.ApplyTag(doc, target, ids, addLeader, tagType, skipTagged, vertical, placement, side, offsetFt),
-                    backgroundDoc: backgroundDocLabel);
+                    targetDocLabel: backgroundDocLabel);
             }
         }
         private sealed class PurgeViewsScope
@@ -52,7 +52,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 var doc = DocTargeting.ResolveDoc(app, node);
                 string backgroundDocLabel = DocTargeting.BackgroundDocLabel(app, doc);
                 var prev = DocumentService.PreviewPurge(doc);
-                var ids = prev.Ids; var views = prev.Views; string summary = prev.Summary;
+                var ids = prev.ids; var views = prev.items; string summary = prev.summary;
                 // The dry-run branch comes before the empty check, so a dry run with nothing to
                 // purge still answers Ok with wouldDelete 0 instead of being declined.
                 if (dryRun) return PipeDispatcher.Ok(requestId, "writeResult", new Dictionary<string, object?>
@@ -65,7 +65,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 return WriteGate.CommitWrite(doc, requestId, "Purge unused views", summary, "Dralelor: Purge unused views",
                     ids.Count, WriteKind.Destructive,
                     () => DocumentService.ApplyPurge(doc, ids),
-                    backgroundDoc: backgroundDocLabel);
+                    targetDocLabel: backgroundDocLabel);
             }
         }
         private sealed class ListFamiliesScope
@@ -130,7 +130,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 // Resolve was only given these candidates, so the chosen face is looked up among
                 // them to recover its Reference; First throws if no candidate compares equal to
                 // it.
-                var hostRef = facesWithReferences.First(c => c.Candidate == face).Reference;
+                var hostRef = facesWithReferences.First(c => c.Candidate == face).Handle;
                 // The requested direction is reduced to its part in the face plane; when it is
                 // parallel to the face normal nothing is left and the request is refused below.
                 var inPlaneDirection = FaceHostPlan.InPlaneDirection(request.Direction, PlacementService.HostAlong(host), face.Normal);
@@ -158,7 +158,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 using var autoUndo = SingleUndo.Begin(doc, undoGroupName);
                 return autoUndo.Done(PipeDispatcher.WithProvenance(WriteGate.CommitWrite(doc, requestId, "Place family instance", summary, undoGroupName, 1, WriteKind.Benign,
                     () => PlacementService.ApplyPlaceOnFace(doc, symbol, hostRef, location, new XYZ(dir.X, dir.Y, dir.Z), request.HostId, faceLabel, units, factor),
-                    backgroundDoc: backgroundDocLabel), doc, planFingerprint, elementRef));
+                    targetDocLabel: backgroundDocLabel), doc, planFingerprint, elementRef));
             }
         }
         private sealed class PlaceOnFaceCommitScope
@@ -214,7 +214,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
                     // inserts give 5.
                     var reply = WriteGate.CommitWrite(doc, requestId, "Split wall", summary,
                         undoGroupName, 2 + localized.Inserts.Count, WriteKind.Destructive,
-                        () => SplitWallService.Apply(doc, localized, out copies), backgroundDoc: backgroundDocLabel);
+                        () => SplitWallService.Apply(doc, localized, out copies), targetDocLabel: backgroundDocLabel);
                     return autoUndo.Done(PipeDispatcher.WithCopyAuditEntry(reply, doc, copies));
                 }
                 catch (SplitWallService.FarEndMovedException m)

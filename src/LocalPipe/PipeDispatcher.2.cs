@@ -8,7 +8,6 @@ using Dralelor.RevitPlugin.Revit;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
-using Dralelor.RevitPlugin.Session;
 using Dralelor.RevitPlugin.Support;
 
 namespace Dralelor.RevitPlugin.LocalPipe;
@@ -151,9 +150,9 @@ internal static partial class PipeDispatcher
                 (detach ? ", DETACHED from central" : "") + ". The document on screen does not change. Path: " + path;
             // doc is null because the commit opens a document and changes no existing one.
             return WriteGate.CommitWrite(doc: null, requestId,
-                confirmTitle: "Open document", confirmSummary: summary, telemetryPrefix: "Dralelor: Open document",
-                elementCount: 1, kind: WriteKind.Benign,
-                action: () => DocumentLifecycleService.OpenDocument(app, path, detach));
+                modalTitle: "Open document", summary: summary, undoName: "Dralelor: Open document",
+                affectedCount: 1, kind: WriteKind.Benign,
+                applyFn: () => DocumentLifecycleService.OpenDocument(app, path, detach));
         });
     }
 
@@ -193,9 +192,9 @@ internal static partial class PipeDispatcher
             string summary = $"Open '{Path.GetFileName(path)}' and make it the ACTIVE document" +
                 (detach ? ", DETACHED from central" : "") + ". Writes aimed at the active document will target it. Path: " + path;
             return WriteGate.CommitWrite(doc: null, requestId,
-                confirmTitle: "Open and activate document", confirmSummary: summary, telemetryPrefix: "Dralelor: Open and activate document",
-                elementCount: 1, kind: WriteKind.Benign,
-                action: () => DocumentLifecycleService.ApplyOpenAndActivate(app, path, detach, alreadyPreflighted: true));
+                modalTitle: "Open and activate document", summary: summary, undoName: "Dralelor: Open and activate document",
+                affectedCount: 1, kind: WriteKind.Benign,
+                applyFn: () => DocumentLifecycleService.ApplyOpenAndActivate(app, path, detach, alreadyPreflighted: true));
         });
     }
 
@@ -228,7 +227,7 @@ internal static partial class PipeDispatcher
         // File.Exists runs only for a non-blank path. Validation comes before the path bound, and
         // both run before Marshal.
         var sanction7 = DocumentLifecyclePolicy.ValidateNewDocument(saveAs, !string.IsNullOrWhiteSpace(saveAs) && File.Exists(saveAs));
-        if (sanction7 != DocumentLifecyclePolicy.SaveAsRefusal.Accepted)
+        if (sanction7 != DocumentLifecyclePolicy.SaveAsRefusal.None)
             return Error(requestId, DocumentLifecyclePolicy.SaveAsRefusalMessage(sanction7, saveAs, "new_document", "saveAs"), DocumentLifecyclePolicy.SaveAsRefusalCode(sanction7));
         if (RefuseModelPath(requestId, "new_document", saveAs) is { } offLimits) return offLimits;
         return await Marshal(app =>
@@ -237,10 +236,10 @@ internal static partial class PipeDispatcher
             string summary = $"Create a new project from template '{Path.GetFileName(templatePath)}' " +
                 $"and save it to {saveAs}.";
             return WriteGate.CommitWrite(doc: null, requestId,
-                confirmTitle: "New document", confirmSummary: summary, telemetryPrefix: "Dralelor: New document",
-                elementCount: 1, kind: WriteKind.Benign, // the commit creates a NEW document; it touches no existing one
+                modalTitle: "New document", summary: summary, undoName: "Dralelor: New document",
+                affectedCount: 1, kind: WriteKind.Benign, // the commit creates a NEW document; it touches no existing one
                 confirmTarget: $"{FamilyService.FileName(saveAs!)}  —  {saveAs} (new project file)",
-                action: () => DocumentLifecycleService.ApplyNewDocument(app, templatePath, saveAs!));
+                applyFn: () => DocumentLifecycleService.ApplyNewDocument(app, templatePath, saveAs!));
         });
     }
 
@@ -249,7 +248,7 @@ internal static partial class PipeDispatcher
         // PROJECT targeting, deliberately: .rfa files go through edit_family's saveAs.
         string? path = FlexString(node["path"]);
         var sanction7 = DocumentLifecyclePolicy.ValidateSaveAs(path, !string.IsNullOrWhiteSpace(path) && File.Exists(path));
-        if (sanction7 != DocumentLifecyclePolicy.SaveAsRefusal.Accepted)
+        if (sanction7 != DocumentLifecyclePolicy.SaveAsRefusal.None)
             return Error(requestId, DocumentLifecyclePolicy.SaveAsRefusalMessage(sanction7, path, "save_as", "path"), DocumentLifecyclePolicy.SaveAsRefusalCode(sanction7));
         if (RefuseModelPath(requestId, "save_as", path) is { } offLimits) return offLimits;
         return await Marshal(app =>
@@ -265,11 +264,11 @@ internal static partial class PipeDispatcher
                 : Path.GetFileName(doc.PathName);
             string summary = $"Save '{fromName}' to {path}.";
             return WriteGate.CommitWrite(doc, requestId,
-                confirmTitle: "Save as", confirmSummary: summary, telemetryPrefix: "Dralelor: Save as",
-                elementCount: 1, kind: WriteKind.Benign,
+                modalTitle: "Save as", summary: summary, undoName: "Dralelor: Save as",
+                affectedCount: 1, kind: WriteKind.Benign,
                 // Destination only: ResolveDoc already named the source above.
                 confirmTarget: $"{FamilyService.FileName(path!)}  —  {path}",
-                action: () => DocumentLifecycleService.ApplySaveAs(app, doc, path!));
+                applyFn: () => DocumentLifecycleService.ApplySaveAs(app, doc, path!));
         });
     }
 
@@ -313,11 +312,11 @@ internal static partial class PipeDispatcher
             // The argument after forceConfirm is the reason attached to the forced confirm. The
             // confirm is forced only when attached unsaved changes are being dropped.
             return WriteGate.CommitWrite(doc: null, requestId,
-                confirmTitle: "Close document", confirmSummary: summary, telemetryPrefix: "Dralelor: Close document",
-                elementCount: 1, kind: WriteKind.Benign,
-                action: () => DocumentLifecycleService.ApplyClose(app, doc, isModified),
+                modalTitle: "Close document", summary: summary, undoName: "Dralelor: Close document",
+                affectedCount: 1, kind: WriteKind.Benign,
+                applyFn: () => DocumentLifecycleService.ApplyClose(app, doc, isModified),
                 forceConfirm: discardsChanges, "unsaved_changes",
-                confirmTarget: backgroundLabel);
+                targetDocLabel: backgroundLabel);
         });
     }
 

@@ -132,7 +132,7 @@ internal static partial class PipeDispatcher
             if (uidoc == null) return Error(requestId, "No active document.");
             AnsweringDocument.Record(uidoc.Document);
             return JsonSerializer.Serialize(
-                new { type = "bench_result", requestId, data = ViewCaptureService.ExportTxnProbe(uidoc.Document, pixelSize) },
+                new { type = "bench_result", requestId, data = ViewCaptureService.InTransactionExportProbe(uidoc.Document, pixelSize) },
                 JsonOpts);
         });
     }
@@ -311,7 +311,7 @@ internal static partial class PipeDispatcher
         {
             // onScreen: false lets this export from a background document, which is why it never
             // touches the user's active view.
-            var document = DocTargeting.ResolveDoc(app, node, onScreen: false);
+            var document = DocTargeting.ResolveDoc(app, node, allowFamily: false);
             View? target;
             if (wantId != null)
             {
@@ -382,7 +382,7 @@ internal static partial class PipeDispatcher
             return await Marshal(app =>
             {
                 var result = BenchQueryService.QueryElements(
-                    DocTargeting.ResolveDoc(app, node, onScreen: false),
+                    DocTargeting.ResolveDoc(app, node, allowFamily: false),
                     category, groupBy, fields, filterParam, filterEquals, filterEmpty, sumParam, numeric);
                 return Ok(requestId, "result", result);
             });
@@ -432,7 +432,7 @@ internal static partial class PipeDispatcher
         return await Marshal(app =>
         {
             var result = BenchQueryService.CompoundQuery(
-                DocTargeting.ResolveDoc(app, node, onScreen: false),
+                DocTargeting.ResolveDoc(app, node, allowFamily: false),
                 category, predicates, level, bboxMin, bboxMax, view, groupBy, fields, aggregates,
                 offsetV, limitV, numeric);
             return Ok(requestId, "result", result);
@@ -457,7 +457,7 @@ internal static partial class PipeDispatcher
 
         return await Marshal(app =>
         {
-            var doc = DocTargeting.ResolveDoc(app, node, onScreen: false);
+            var doc = DocTargeting.ResolveDoc(app, node, allowFamily: false);
             var backgroundLabel = DocTargeting.BackgroundDocLabel(app, doc);
 
             // Member checking reads the document but changes nothing — it runs BEFORE the gate, so a
@@ -481,7 +481,7 @@ internal static partial class PipeDispatcher
 
         return await Marshal(app =>
         {
-            var doc = DocTargeting.ResolveDoc(app, node, onScreen: false);
+            var doc = DocTargeting.ResolveDoc(app, node, allowFamily: false);
             var backgroundLabel = DocTargeting.BackgroundDocLabel(app, doc);
 
             var assembly = AssemblyService.RequireAssembly(doc, request.AssemblyId);
@@ -491,7 +491,7 @@ internal static partial class PipeDispatcher
             // Built before the gate, so it names the assembly's current type name.
             var impact = $"Rename assembly '{assembly.AssemblyTypeName}' to '{request.Name}'.";
             return WriteGate.CommitWrite(doc, requestId, "Rename assembly", impact, "Dralelor: Rename assembly",
-                1, WriteKind.Benign, () => AssemblyService.Rename(assembly, request.Name), backgroundDocLabel: backgroundLabel);
+                1, WriteKind.Benign, () => AssemblyService.Rename(assembly, request.Name), targetDocLabel: backgroundLabel);
         });
     }
 
@@ -505,7 +505,7 @@ internal static partial class PipeDispatcher
 
         return await Marshal(app =>
         {
-            var doc = DocTargeting.ResolveDoc(app, node, onScreen: false);
+            var doc = DocTargeting.ResolveDoc(app, node, allowFamily: false);
             var backgroundLabel = DocTargeting.BackgroundDocLabel(app, doc);
 
             var assembly = AssemblyService.RequireAssembly(doc, request.AssemblyId);
@@ -524,7 +524,7 @@ internal static partial class PipeDispatcher
             return WriteGate.CommitWrite(doc, requestId, "Build assembly sheet", impact, "Dralelor: Build assembly sheet",
                 AssemblyPlan.SheetElementCount, WriteKind.Benign,
                 () => AssemblyService.BuildSheet(doc, assembly, titleBlock, request.SheetNumber, request.SheetName),
-                backgroundDocLabel: backgroundLabel);
+                targetDocLabel: backgroundLabel);
         });
     }
 
@@ -544,7 +544,7 @@ internal static partial class PipeDispatcher
 
         return await Marshal(app =>
         {
-            var doc = DocTargeting.ResolveDoc(app, node, onScreen: false);
+            var doc = DocTargeting.ResolveDoc(app, node, allowFamily: false);
             var backgroundLabel = DocTargeting.BackgroundDocLabel(app, doc);
             var target = AssemblyService.RequireAssembly(doc, targetId);
             var reference = AssemblyService.RequireAssembly(doc, referenceId);
@@ -554,7 +554,7 @@ internal static partial class PipeDispatcher
             return WriteGate.CommitWrite(doc, requestId, "Reproduce assembly sheet", impact, "Dralelor: Reproduce assembly shop drawing",
                 AssemblyPlan.SheetElementCount, WriteKind.Benign,
                 () => BenchWriteService.ReproduceAssemblyShopDrawing(doc, targetId, referenceId),
-                backgroundDocLabel: backgroundLabel);
+                targetDocLabel: backgroundLabel);
         });
     }
 
@@ -564,7 +564,7 @@ internal static partial class PipeDispatcher
     private static async Task<string> HandleAssemblyLayoutAsync(JsonNode node, string requestId) =>
         await Marshal(app =>
         {
-            var doc = DocTargeting.ResolveDoc(app, node, onScreen: false);
+            var doc = DocTargeting.ResolveDoc(app, node, allowFamily: false);
             // Read after the document is resolved, so a document targeting error is reported ahead
             // of a missing assemblyId.
             var assemblyRaw = node?["assemblyId"]

@@ -123,7 +123,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
                         result["typeWrites"] = BenchWriteService.TypeWriteRows(doc, writable);
                     }
                     return result;
-                }, docLabel: docLabel, elements: writable);
+                }, targetDocLabel: docLabel, touchedIds: writable);
             });
         }
 
@@ -160,7 +160,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
                             result["typeWrites"] = BenchWriteService.TypeWriteRows(doc, new List<ElementId> { targetId });
                         }
                         return result;
-                    }, docLabel: docLabel, elements: new List<ElementId> { targetId });
+                    }, targetDocLabel: docLabel, touchedIds: new List<ElementId> { targetId });
             });
         }
 
@@ -191,7 +191,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
                     return Declined(requestId, $"{summary} Change type did not run.", rej);
                 }
                 return WriteGate.CommitWrite(doc, requestId, "Change type", summary, "Dralelor: Change type", 1, WriteKind.Benign, () =>
-                    BenchWriteService.ApplyChangeType(doc, elementId, typeId), docLabel: docLabel, elements: new[] { elementId });
+                    BenchWriteService.ApplyChangeType(doc, elementId, typeId), targetDocLabel: docLabel, touchedIds: new[] { elementId });
             });
         }
 
@@ -210,7 +210,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 if (changedNow.Count == 0) return Declined(requestId, $"No sheet named '{fromName}'; nothing changed.", WriteRejection.TargetsNotFound);
                 // Every matching sheet is passed as an affected element.
                 return WriteGate.CommitWrite(doc, requestId, "Rename sheets", $"Rename sheet '{fromName}' → '{toName}'", "Dralelor: Rename sheets", 1, WriteKind.Benign, () =>
-                    BenchWriteService.ApplyRenameSheets(doc, fromName, toName), docLabel: docLabel, elements: changedNow);
+                    BenchWriteService.ApplyRenameSheets(doc, changedNow, toName), targetDocLabel: docLabel, touchedIds: changedNow);
             });
         }
 
@@ -245,7 +245,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 return WriteGate.CommitWrite(doc, requestId, "Set sheet identity",
                     SheetIdentityPlan.Summary(sheet, request.Name, request.Number), "Dralelor: Set sheet identity", 1, WriteKind.Benign,
                     () => BenchWriteService.ApplySheetIdentity(doc, new ElementId(sheet.Id), request.Name, request.Number),
-                    docLabel: docLabel);
+                    targetDocLabel: docLabel);
             });
         }
 
@@ -297,7 +297,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
                     return Declined(requestId, $"{summary} Move did not run.", rej);
                 }
                 return WriteGate.CommitWrite(doc, requestId, "Move element", summary, "Dralelor: Move element", 1, WriteKind.Benign, () =>
-                    BenchWriteService.ApplyMove(doc, elementId, dx, dy, dz), docLabel: docLabel, elements: new[] { elementId });
+                    BenchWriteService.ApplyMove(doc, elementId, dx, dy, dz), targetDocLabel: docLabel, touchedIds: new[] { elementId });
             });
         }
 
@@ -318,7 +318,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 // still runs when writes are locked.
                 var locked = WriteGate.WritesLocked(WriteGate.Current());
                 var sw = Stopwatch.StartNew();
-                var preview = BenchWriteService.PreviewDelete(doc, elementId, lockedHint: locked);
+                var preview = BenchWriteService.PreviewDelete(doc, elementId, skipTrial: locked);
                 var previewMs = sw.Elapsed.TotalMilliseconds;
                 var summary = preview["summary"] as string ?? "Delete element";
                 var decisions = BenchWriteService.FramingTypeDecisions(doc, new[] { elementId });
@@ -359,8 +359,8 @@ namespace Dralelor.RevitPlugin.LocalPipe
                 // exact or not reported as an int. The affected elements are the target first,
                 // then the owned ids.
                 return WriteGate.CommitWrite(doc, requestId, "Delete element", summary, "Dralelor: Delete element", childCount, WriteKind.Destructive, () =>
-                    BenchWriteService.ApplyDelete(doc, elementId, owned), strict: !exact || depCount == null, docLabel: docLabel,
-                    elements: owned.Prepend(elementId).Select(id => new ElementId(id)).ToArray());
+                    BenchWriteService.ApplyDelete(doc, elementId, owned), forceConfirm: !exact || depCount == null, targetDocLabel: docLabel,
+                    touchedIds: owned.Prepend(elementId).Select(id => new ElementId(id)).ToArray());
             });
         }
 
@@ -424,7 +424,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
                     request.Items.Count + replaceIds.Count,
                     replaceIds.Count > 0 ? WriteKind.Destructive : WriteKind.Benign,
                     () => DirectShapeService.Apply(doc, request, replaceIds, materials),
-                    docLabel: docLabel, elements: replaceIds.Select(id => new ElementId(id)).ToArray());
+                    targetDocLabel: docLabel, touchedIds: replaceIds.Select(id => new ElementId(id)).ToArray());
             });
         }
     }

@@ -5,7 +5,6 @@ using System.Text.Json.Nodes;
 using Dralelor.RevitPlugin.Revit;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using static Dralelor.RevitPlugin.LocalPipe.PipeProtocol;
 
 namespace Dralelor.RevitPlugin.LocalPipe;
 
@@ -30,7 +29,7 @@ internal static partial class PipeDispatcher
 
         return await Marshal<string>(app =>
         {
-            var doc = DocTargeting.ResolveDoc(app, node, write: false);
+            var doc = DocTargeting.ResolveDoc(app, node, allowFamily: false);
             var docLabel = DocTargeting.BackgroundDocLabel(app, doc);
             DeleteSetPlan.Resolved res;
             switch (targets.Kind)
@@ -46,7 +45,7 @@ internal static partial class PipeDispatcher
                 case DeleteSetPlan.Kind.ElementRefs:
                     // Element refs resolve against this document.
                     res = DeleteSetPlan.ResolveRefs(targets.ElementRefs,
-                        targets.ElementRefs.ToDictionary(r => r, r => doc.ResolveElementRef(r), StringComparer.Ordinal));
+                        targets.ElementRefs.ToDictionary(r => r, r => (IReadOnlyCollection<long>)SharedParameterHelper.WithSyncId(doc, r).Where(e => e.ReadSyncId() == r).Select(e => e.Id.Value).ToList(), StringComparer.Ordinal));
                     break;
                 default:
                     // The ordinal re-read keeps only elements whose stored fingerprint equals the
@@ -64,7 +63,7 @@ internal static partial class PipeDispatcher
             // The checks run in this order: missing, shared ref, empty, over cap. Each reply
             // describes the first problem found.
             if (res.SharedRef is var cls && cls.HasValue)
-                return Ok(requestId, "writeResult", DeleteSetPlan.SharedRef(cls.Value.Label, cls.Value.Ids));
+                return Ok(requestId, "writeResult", DeleteSetPlan.SharedRef(cls.Value.Reference, cls.Value.Carriers));
             // Plan is null for the id, ref and set kinds, and the fallback keeps the argument
             // non-null.
             if (res.Ids.Count == 0)
@@ -114,9 +113,9 @@ internal static partial class PipeDispatcher
             return WriteGate.CommitWrite(doc, requestId, "Delete elements", DeleteSetPlan.Summary(preview),
                 "Dralelor: Delete elements",
                 FramingTypeCleanup.CeilingCount(ids.Count + preview.Dependents.Count + owned.Count, typeDecisions), WriteKind.Destructive,
-                () => DeleteSetPlan.Applied(Deleter.DeleteAll(doc, ids), preview.Exact, owned),
-                approximate: !preview.Exact, docLabel: docLabel,
-                statusIds: ids.Concat(owned).Select(id => new ElementId(id)).ToArray());
+                () => BenchWriteService.ApplyDeleteSet(doc, ids, owned),
+                forceConfirm: !preview.Exact, targetDocLabel: docLabel,
+                touchedIds: ids.Concat(owned).Select(id => new ElementId(id)).ToArray());
         });
     }
 
@@ -146,7 +145,7 @@ internal static partial class PipeDispatcher
             return WriteGate.CommitWrite(doc, requestId, "Create 3D view from set", note,
                 "Dralelor: Create view from set", ceiling, WriteKind.Benign,
                 () => ArtifactService.ApplyCreateView(doc, previewIds, name, src, emphasis, colorBy, colorMode),
-                docLabel: docLabel);
+                targetDocLabel: docLabel);
         });
     }
 
@@ -168,7 +167,7 @@ internal static partial class PipeDispatcher
             return WriteGate.CommitWrite(doc, requestId, "Create selection filter", note,
                 "Dralelor: Materialize selection filter", 1, WriteKind.Benign,
                 () => ArtifactService.ApplyMaterializeFilter(doc, previewIds, name, src),
-                docLabel: docLabel);
+                targetDocLabel: docLabel);
         });
     }
 
@@ -251,7 +250,7 @@ internal static partial class PipeDispatcher
             return WriteGate.CommitWrite(doc, requestId, "Colorize view", note,
                 "Dralelor: Colorize view", Math.Max(1, previewIds.Count), WriteKind.Benign,
                 () => ArtifactService.ApplyColorizeView(doc, view, previewIds, colorBy, colorMode),
-                docLabel: docLabel);
+                targetDocLabel: docLabel);
         });
     }
 
@@ -276,7 +275,7 @@ internal static partial class PipeDispatcher
             return WriteGate.CommitWrite(doc, requestId, "Clear view overrides", note,
                 "Dralelor: Clear view overrides", Math.Max(1, previewIds.Count), WriteKind.Benign,
                 () => ArtifactService.ApplyClearOverrides(doc, view, previewIds),
-                docLabel: docLabel);
+                targetDocLabel: docLabel);
         });
     }
 
@@ -308,7 +307,7 @@ internal static partial class PipeDispatcher
         string title, string undoName, Func<ViewSchedule, string> summaryFn, Func<Document, ViewSchedule, Dictionary<string, object?>> apply,
         Action<Document, ViewSchedule>? preflight = null)
     {
-        var doc = DocTargeting.ResolveDoc(app, node, write: false);
+        var doc = DocTargeting.ResolveDoc(app, node, allowFamily: false);
         var docLabel = DocTargeting.BackgroundDocLabel(app, doc);
         var sch = ResolveSchedule(doc, node);
         // A miss is a plain error and opens no transaction.
@@ -318,7 +317,7 @@ internal static partial class PipeDispatcher
         preflight?.Invoke(doc, sch);
         // ceiling 1, WriteKind.Benign: none of these remove elements.
         return WriteGate.CommitWrite(doc, requestId, title, summaryFn(sch),
-            undoName, 1, WriteKind.Benign, () => apply(doc, sch), docLabel: docLabel);
+            undoName, 1, WriteKind.Benign, () => apply(doc, sch), targetDocLabel: docLabel);
     }
 
     /// <summary>
@@ -344,7 +343,7 @@ internal static partial class PipeDispatcher
         if (bic is null) return Error(requestId, $"Unknown category '{categoryRaw}' for a schedule.");
         return await Marshal<string>(app =>
         {
-            var doc = DocTargeting.ResolveDoc(app, node, write: false);
+            var doc = DocTargeting.ResolveDoc(app, node, allowFamily: false);
             var docLabel = DocTargeting.BackgroundDocLabel(app, doc);
             string word = kind == "material_takeoff" ? "material takeoff" : kind == "key" ? "key schedule" : "schedule";
             // ceiling 1, WriteKind.Benign: create_schedule never removes elements.
@@ -352,7 +351,7 @@ internal static partial class PipeDispatcher
                 $"Create an agent-tagged {categoryRaw} {word} “{AgentArtifact.Decorate(name)}”.",
                 "Dralelor: Create schedule", 1, WriteKind.Benign,
                 () => ScheduleService.ApplyCreateSchedule(doc, bic.Value, name, kind, itemize, grandTotal, fields, "create_schedule"),
-                docLabel: docLabel);
+                targetDocLabel: docLabel);
         });
     }
 
@@ -368,7 +367,7 @@ internal static partial class PipeDispatcher
         int limit = node["limit"]?.GetValue<int>() ?? 100;
         return await Marshal<string>(app =>
         {
-            var doc = DocTargeting.ResolveDoc(app, node, write: false, autoStage: true);
+            var doc = DocTargeting.ResolveDoc(app, node, allowFamily: false);
             var sch = ResolveSchedule(doc, node);
             if (sch is null) return Error(requestId, "No schedule matched scheduleId/scheduleName.");
             var summary = ScheduleService.Summarize(doc, sch);
@@ -385,7 +384,7 @@ internal static partial class PipeDispatcher
     {
         return await Marshal<string>(app =>
         {
-            var doc = DocTargeting.ResolveDoc(app, node, write: false);
+            var doc = DocTargeting.ResolveDoc(app, node, allowFamily: false);
             var sch = ResolveSchedule(doc, node);
             if (sch is null) return Error(requestId, "No schedule matched scheduleId/scheduleName.");
             return Ok(requestId, "fields", ScheduleService.ListFields(doc, sch));
@@ -401,7 +400,7 @@ internal static partial class PipeDispatcher
         return await Marshal<string>(app => ScheduleWrite(node, requestId, app,
             "Add schedule field", "Dralelor: Add schedule field",
             s => $"Add field “{field}” to schedule “{s.Name}”.",
-            (_, s) => ScheduleService.ApplyAddField(s, field)));
+            (doc, s) => ScheduleService.ApplyAddField(doc, s, field)));
     }
 
     /// <summary><c>write_remove_schedule_field</c> — remove a scheduled field by name. Undoable.</summary>

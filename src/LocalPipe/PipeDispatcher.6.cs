@@ -26,7 +26,7 @@ internal static partial class PipeDispatcher
         bool? itemize = node["itemize"]?.GetValue<bool>();
         bool? grandTotal = node["grandTotal"]?.GetValue<bool>();
         // Empty labels are dropped, so the joined summary never has a dangling " + ".
-        string summary = string.Join(" + ", new[] { ToggleLabel(itemize, "itemize", "collapse rows"), ToggleLabel(grandTotal, "grand total on", "grand total off") }.Where(x => x.Length > 0));
+        string summary = string.Join(" + ", new[] { OnOffLabel(itemize, "itemize", "collapse rows"), OnOffLabel(grandTotal, "grand total on", "grand total off") }.Where(x => x.Length > 0));
         return await Marshal(app => ScheduleWrite(node, requestId, app, "Set schedule display", "Dralelor: Set schedule display",
             s => $"Set {summary} on schedule “{s.Name}”.",
             (doc, s) => ScheduleService.ApplySetScheduleDisplay(s, itemize, grandTotal)));
@@ -40,7 +40,7 @@ internal static partial class PipeDispatcher
     {
         // A missing field name becomes an empty string, not null. The preview decides what it
         // resolves to.
-        var field = FlexString(node["field"]) ?? "";
+        var wanted = FlexString(node["field"]) ?? "";
         string? heading = FlexString(node["heading"]);
         bool? hidden = node["hidden"]?.GetValue<bool>();
         string? alignment = FlexString(node["alignment"]);
@@ -51,7 +51,7 @@ internal static partial class PipeDispatcher
         {
             Document doc = DocTargeting.ResolveDoc(app, node);
             string target = DocTargeting.BackgroundDocLabel(app, doc);
-            (bool ok, string field, string summary, ViewSchedule schedule) preview = ScheduleService.PreviewSetScheduleField(doc, node, field);
+            (bool ok, string field, string summary, ViewSchedule schedule) preview = ScheduleService.PreviewSetScheduleField(doc, node, wanted);
             bool ok = preview.ok;
             string field = preview.field;
             string summary = preview.summary;
@@ -66,7 +66,7 @@ internal static partial class PipeDispatcher
             // pass their item count instead.
             return WriteGate.CommitWrite(doc, requestId, "Set schedule field", summary, "Dralelor: Set schedule field", 1, WriteKind.Benign,
                 () => ScheduleService.ApplySetScheduleField(doc, schedule, field, heading, hidden, alignment, calcTotals, decimals, suppressZeros),
-                backgroundTargetLabel: target);
+                targetDocLabel: target);
         });
     }
 
@@ -93,7 +93,7 @@ internal static partial class PipeDispatcher
             // The export goes through the same write gate as model edits, so it uses the same
             // confirmation path.
             return WriteGate.CommitWrite(doc, requestId, "Export schedule", preview, "Dralelor: Export schedule", 1, WriteKind.Benign,
-                () => PipeDispatcher.ApplyExport(doc, schedId, opts), backgroundTargetLabel: target);
+                () => PipeDispatcher.ApplyExport(doc, schedId, opts), targetDocLabel: target);
         });
     }
 
@@ -126,7 +126,7 @@ internal static partial class PipeDispatcher
         return await Marshal(app => ScheduleWrite(node, requestId, app, "Add combined column", "Dralelor: Add combined schedule column",
             s => $"Add a combined column ({string.Join(" + ", fields)}) to schedule “{s.Name}”.",
             (doc, s) => ScheduleService.ApplyAddCombinedField(doc, s, fields, heading, separator),
-            precheck: (doc, s) => ScheduleService.RefuseIfSameCombinedFieldExists(doc, s, fields, separator)));
+            preflight: (doc, s) => ScheduleService.RefuseIfSameCombinedFieldExists(doc, s, fields, separator)));
     }
 
     /// <summary>
@@ -157,7 +157,7 @@ internal static partial class PipeDispatcher
 
             return WriteGate.CommitWrite(doc, requestId, "Place schedule on sheet", summary, "Dralelor: Place schedule on sheet",
                 1, WriteKind.Benign, () => ScheduleService.ApplyPlaceSchedule(doc, sheetId, scheduleId),
-                backgroundTargetLabel: target);
+                targetDocLabel: target);
         });
     }
 
@@ -229,7 +229,7 @@ internal static partial class PipeDispatcher
                 // The facts are compared only in return mode. In refuse mode the mismatch list
                 // stays empty, and an existing parameter always ends in the exists payload below.
                 List<string> mismatch = returnExisting
-                    ? ParameterPlan.Mismatch(existing.Facts, ParameterCreateService.WantedProjectFacts(type, cats, typeParam))
+                    ? ParameterPlan.Mismatch(existing.Facts, ParameterCreateService.WantedProjectFacts(type, cats, typeParam), false)
                     : new List<string>();
                 // Only return mode with no differing fact reuses the existing parameter. It
                 // replies with the parameter's id and GUID and performs no write.
@@ -246,7 +246,7 @@ internal static partial class PipeDispatcher
 
             return WriteGate.CommitWrite(doc, requestId, "Create project parameter", summary, "Dralelor: Create project parameter", 1,
                 WriteKind.Benign, () => ParameterCreateService.ApplyCreateProjectParameter(app.Application, doc, trimmed, type, cats, typeParam, unknown, explicitGuid),
-                backgroundTargetLabel: target);
+                targetDocLabel: target);
         });
     }
 
@@ -291,7 +291,7 @@ internal static partial class PipeDispatcher
                 // existing parameter's spec type, so the unit and value are judged in its terms.
                 List<string> mismatch = returnExisting
                     ? ParameterPlan.Mismatch(existing.Facts, ParameterCreateService.WantedGlobalFacts(
-                        doc, existing.Facts.SpecTypeId, type, formula, value, unit), compareFormula: true)
+                        doc, existing.Facts.SpecTypeId, type, formula, value, unit), isGlobal: true)
                     : new List<string>();
                 if (returnExisting && mismatch.Count == 0)
                 {
@@ -310,7 +310,7 @@ internal static partial class PipeDispatcher
 
             return WriteGate.CommitWrite(doc, requestId, "Create global parameter", summary, "Dralelor: Create global parameter", 1,
                 WriteKind.Benign, () => ParameterCreateService.ApplyCreateGlobalParameter(doc, trimmed, type, formula, value, unit),
-                backgroundTargetLabel: target);
+                targetDocLabel: target);
         });
     }
 
@@ -333,7 +333,7 @@ internal static partial class PipeDispatcher
             // false, changed is 0, and the summary is the current report.
             if (before.ParametersToWrite == 0)
             {
-                Dictionary<string, object?> idle = before.ToReply(changed: false);
+                Dictionary<string, object?> idle = before.ToReply(applied: false);
                 idle["confirmed"] = false;
                 idle["changed"] = 0;
                 idle["summary"] = before.Summary();
@@ -348,9 +348,9 @@ internal static partial class PipeDispatcher
                     SharedParameterHelper.ForgetDocument(doc);
                     SharedParameterHelper.EnsureSharedParametersWidening(doc);
                     DralelorBindingReport after = SharedParameterHelper.ReadBindingReport(doc);
-                    return after.ToReply(changed: after.FixedSince(before));
+                    return after.ToReply(applied: after.FixedSince(before));
                 },
-                backgroundTargetLabel: target);
+                targetDocLabel: target);
         });
     }
 
@@ -358,14 +358,14 @@ internal static partial class PipeDispatcher
     private static async Task<string> HandleModelInventoryAsync(JsonNode node, string requestId)
     {
         var cats = (node["categories"] as JsonArray)?.Select(n => n.GetValue<string>()).ToList();
-        // An omitted topN is 5. A missing 'categories' list is passed as null, which leaves the
-        // inventory unfiltered.
+        // An omitted topN is 5. A missing 'categories' list leaves the inventory unfiltered: every
+        // known category is listed.
         int topN = node["topN"]?.GetValue<int>() ?? 5;
         return await Marshal(app =>
         {
             Document doc = DocTargeting.ResolveDoc(app, node);
             string target = DocTargeting.BackgroundDocLabel(app, doc);
-            string inventory = ModelInventory.Build(doc, cats, topN);
+            var inventory = InventoryService.ModelInventory(doc, cats ?? BenchQueryService.KnownCategories, topN);
             // This is a read with no write gate. "background" is true whenever a target label was
             // produced.
             return JsonSerializer.Serialize(new Dictionary<string, object?>
@@ -393,7 +393,7 @@ internal static partial class PipeDispatcher
                 ["type"] = "writeResult",
                 ["requestId"] = requestId,
                 ["ok"] = true,
-                ["audit"] = ModelAudit.Build(doc, markCats),
+                ["audit"] = AuditService.ModelAudit(doc, markCats),
                 ["background"] = target is not null,
                 ["targetDocument"] = target,
             }, JsonOpts);
@@ -434,7 +434,7 @@ internal static partial class PipeDispatcher
 
             string summary = ViewService.PreviewSetScale(view, scale);
             return WriteGate.CommitWrite(doc, requestId, "Set view scale", summary, "Dralelor: Set view scale", 1,
-                WriteKind.Benign, () => ViewService.ApplySetScale(view, scale), backgroundTargetLabel: target);
+                WriteKind.Benign, () => ViewService.ApplySetScale(view, scale), targetDocLabel: target);
         });
     }
 
@@ -497,7 +497,7 @@ internal static partial class PipeDispatcher
                 return WriteGate.CommitWrite(doc, requestId, "Create area plans", areaSummary, "Dralelor: Create area plans",
                     toCreate.Count, WriteKind.Benign,
                     () => DocumentService.ApplyCreateAreaPlans(doc, levels, scheme, areaSchemeRef is null, "create_plan_views"),
-                    backgroundTargetLabel: target);
+                    targetDocLabel: target);
             }
             (int count, string summary) preview = DocumentService.PreviewPlanViews(doc, levels, kind);
             int count = preview.count;
@@ -511,7 +511,7 @@ internal static partial class PipeDispatcher
             return WriteGate.CommitWrite(doc, requestId, "Create plan views", summary, "Dralelor: Create plan views",
                 count, WriteKind.Benign,
                 () => DocumentService.ApplyCreatePlanViews(doc, levels, kind, "create_plan_views", discipline),
-                backgroundTargetLabel: target);
+                targetDocLabel: target);
         });
     }
 
@@ -542,7 +542,7 @@ internal static partial class PipeDispatcher
                 + (detailLevel is not null ? " detail=" + detailLevel : "") + ".";
             return WriteGate.CommitWrite(doc, requestId, "Set view property", summary, "Dralelor: Set view property", 1,
                 WriteKind.Benign, () => ViewService.ApplySetViewProperty(view, discipline, detailLevel),
-                backgroundTargetLabel: target);
+                targetDocLabel: target);
         });
     }
 
@@ -576,7 +576,7 @@ internal static partial class PipeDispatcher
             return WriteGate.CommitWrite(doc, requestId, "Tag astrays", summary, "Dralelor: Tag astrays",
                 1, WriteKind.Benign,
                 () => TagService.ApplyRichAnnotations(doc, node, addLeader, tagType, skipTagged, vertical, placement, side, offsetFt),
-                backgroundTargetLabel: target);
+                targetDocLabel: target);
         });
     }
 
@@ -612,8 +612,8 @@ internal static partial class PipeDispatcher
             return WriteGate.CommitWrite(doc, requestId, "Purge unused", preview, "Dralelor: Purge Unused", unused,
                 WriteKind.Benign,
                 () => DocumentService.ApplyPurge(doc, entryId, dryRun),
-                backgroundTargetLabel: target,
-                requireConfirm: !dryRun && unused > 0);
+                targetDocLabel: target,
+                forceConfirm: !dryRun && unused > 0);
         });
     }
 
@@ -628,7 +628,7 @@ internal static partial class PipeDispatcher
             string target = DocTargeting.BackgroundDocLabel(app, doc);
             string summary = ArtifactService.PreviewCreateSheet(name, number);
             return WriteGate.CommitWrite(doc, requestId, "Create sheet", summary, "Dralelor: Create sheet", 1,
-                WriteKind.Benign, () => ArtifactService.ApplyCreateSheet(doc, name, number, "create_sheet"), backgroundTargetLabel: target);
+                WriteKind.Benign, () => ArtifactService.ApplyCreateSheet(doc, name, number, "create_sheet"), targetDocLabel: target);
         });
     }
 
@@ -658,7 +658,7 @@ internal static partial class PipeDispatcher
 
             return WriteGate.CommitWrite(doc, requestId, "Place view on sheet", summary, "Dralelor: Place view on sheet", 1,
                 WriteKind.Benign, () => ArtifactService.ApplyPlaceView(doc, sheetId, viewId, fit),
-                backgroundTargetLabel: target);
+                targetDocLabel: target);
         });
     }
 }

@@ -1,18 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using Dralelor.RevitPlugin.LocalPipe.Handlers;
-using Dralelor.RevitPlugin.Local.Info;
-using Dralelor.RevitPlugin.Local.Places;
-using Dralelor.RevitPlugin.Local.Places.Detail;
-using Dralelor.RevitPlugin.Local.Place;
 using Dralelor.RevitPlugin.Revit;
-using Dralelor.RevitPlugin.Local.Emit;
-using Dralelor.RevitPlugin.Local.Joins;
-using Dralelor.RevitPlugin.Local.Markup;
-using Dralelor.RevitPlugin.Local.Patterns;
-using Dralelor.RevitPlugin.Local.Schedules;
-using Dralelor.RevitPlugin.Local.Systems;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
@@ -373,7 +362,7 @@ internal static partial class PipeDispatcher
         // it is non-null.
         if (!FamilyDoorPlan.TryResolveManaged(root, pathRaw, out var rooted))
             return (null, root,
-                RefusalJson(FamilyDoorPlan.PathNotManaged(requestId, pathRaw, param: "path", verb: verb)));
+                RefusalJson(FamilyDoorPlan.PathNotManaged(requestId, pathRaw, field: "path", verb: verb)));
         if (!File.Exists(rooted))
             return (null, root,
                 RefusalJson(FamilyDoorPlan.PathNotFound(requestId, pathRaw, verb: verb)));
@@ -424,7 +413,7 @@ internal static partial class PipeDispatcher
             return parsedDesktop.Refusal;
         var ops = parsedDesktop.Ops!;
 
-        return await EditFamilyCoreAsync(node, requestId, path, family, save, saveAs, ops, root: null);
+        return await EditFamilyCoreAsync(node, requestId, path, family, save, saveAs, ops, managedRoot: null);
     }
 
     private static async Task<string> HandleEditFamilyProductDoorAsync(JsonNode node, string requestId)
@@ -468,7 +457,7 @@ internal static partial class PipeDispatcher
         if (parsed.Refusal is not null)
             return parsed.Refusal;
 
-        return await EditFamilyCoreAsync(node, requestId, path, family, save, saveAs, parsed.Ops!, root: null);
+        return await EditFamilyCoreAsync(node, requestId, path, family, save, saveAs, parsed.Ops!, managedRoot: null);
 
         // Local function over node and requestId. It is passed as the parse delegate on the
         // product door and called directly on the desktop door.
@@ -518,7 +507,7 @@ internal static partial class PipeDispatcher
             // TryResolveManaged.
             if (!FamilyDoorPlan.TryResolveManaged(defaultRoot, pathRaw, out var rooted))
                 return RefusalJson(FamilyDoorPlan.PathNotManaged(
-                    requestId, pathRaw, param: "path", verb: "edit_family"));
+                    requestId, pathRaw, field: "path", verb: "edit_family"));
             target = rooted;
         }
 
@@ -543,7 +532,7 @@ internal static partial class PipeDispatcher
             var plan = FamilyDoorPlan.PlanSaveAs(defaultRoot, saveAs);
             if (plan.Verdict == FamilyDoorPlan.SaveAsVerdict.NotManaged)
                 return RefusalJson(FamilyDoorPlan.PathNotManaged(
-                    requestId, saveAs, param: "saveAs", verb: "edit_family"));
+                    requestId, saveAs, field: "saveAs", verb: "edit_family"));
             if (plan.Verdict == FamilyDoorPlan.SaveAsVerdict.NameInvalid)
                 return RefusalJson(FamilyDoorPlan.NameInvalid(
                     requestId, plan.Reason!, verb));
@@ -568,7 +557,7 @@ internal static partial class PipeDispatcher
         // The product door always scrubs the default root from the response, whether the target
         // came from 'path' or 'family'.
         return FamilyDoorPlan.ScrubRoot(
-            await EditFamilyCoreAsync(node, requestId, target, family, save, saveAsTarget, ops, root: defaultRoot),
+            await EditFamilyCoreAsync(node, requestId, target, family, save, saveAsTarget, ops, managedRoot: defaultRoot),
             defaultRoot);
     }
 }

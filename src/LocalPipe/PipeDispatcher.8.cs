@@ -6,7 +6,6 @@ using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
-using Dralelor.RevitPlugin.Contracts;
 using Dralelor.RevitPlugin.Revit;
 
 namespace Dralelor.RevitPlugin.LocalPipe;
@@ -69,7 +68,7 @@ internal static partial class PipeDispatcher
             {
                 // A family name is looked up in the targeted document rather than preferring the
                 // active one.
-                Document bgDoc = DocTargeting.ResolveDoc(app, node, preferActive: false);
+                Document bgDoc = DocTargeting.ResolveDoc(app, node, allowFamily: false);
                 Family fam = FamilyEditService.FindLoadedFamily(bgDoc, family);
                 dest = $"loaded family '{fam.Name}'";
                 string bg = DocTargeting.BackgroundDocLabel(app, bgDoc);
@@ -78,7 +77,7 @@ internal static partial class PipeDispatcher
             else
             {
                 // Without 'path' or 'family', the active document is preferred as the edit target.
-                editDoc = DocTargeting.ResolveDoc(app, node, preferActive: true);
+                editDoc = DocTargeting.ResolveDoc(app, node, allowFamily: true);
                 if (!editDoc.IsFamilyDocument)
                     return Error(requestId, "edit_family without 'path'/'family' needs a family document targeted or active.");
                 // A never-saved document has no file to save in place.
@@ -361,7 +360,7 @@ internal static partial class PipeDispatcher
 
         return await Marshal(app =>
         {
-            Document doc = DocTargeting.ResolveDoc(app, node, preferActive: false);
+            Document doc = DocTargeting.ResolveDoc(app, node, allowFamily: false);
             // Shown as the scope line when 'document' named a background document.
             string bgLabel = DocTargeting.BackgroundDocLabel(app, doc);
             FamilySymbol symbol = PlacementService.ResolveSymbol(doc, symbolId, typeRef, "family_instance");
@@ -411,7 +410,7 @@ internal static partial class PipeDispatcher
         var request = hostParse.Request!;
         return await Marshal(app =>
         {
-            Document doc = DocTargeting.ResolveDoc(app, node, preferActive: false);
+            Document doc = DocTargeting.ResolveDoc(app, node, allowFamily: false);
             string? bgLabel = DocTargeting.BackgroundDocLabel(app, doc);
             FamilySymbol symbol = PlacementService.ResolveSymbol(doc, symbolId, typeRef, "family_instance");
             // 'referenceHost' names an existing host, resolved before the gate.
@@ -470,7 +469,7 @@ internal static partial class PipeDispatcher
             return RefusalJson(FamilyDoorPlan.ArgumentShape(requestId, "create_curtain_system", failure));
         return await Marshal(app =>
         {
-            Document doc = DocTargeting.ResolveDoc(app, node, preferActive: false);
+            Document doc = DocTargeting.ResolveDoc(app, node, allowFamily: false);
             string? bgLabel = DocTargeting.BackgroundDocLabel(app, doc);
             var type = GeometryWriteService.ResolveCurtainSystemType(doc, parsed.TypeRef);
             var references = new List<Reference>();
@@ -531,7 +530,7 @@ internal static partial class PipeDispatcher
             return RefusalJson(FamilyDoorPlan.ArgumentShape(requestId, "place_family_instance", argFailure));
         return await Marshal(app =>
         {
-            Document doc = DocTargeting.ResolveDoc(app, node, preferActive: false);
+            Document doc = DocTargeting.ResolveDoc(app, node, allowFamily: false);
             string? bgLabel = DocTargeting.BackgroundDocLabel(app, doc);
             FamilySymbol symbol = PlacementService.ResolveSymbol(doc, symbolId, typeRef, "family_instance");
             // A non-adaptive type or a wrong point count is refused before the gate.
@@ -570,7 +569,7 @@ internal static partial class PipeDispatcher
             return RefusalJson(FamilyDoorPlan.ArgumentShape(requestId, "read_part_sources", failure));
         return await Marshal(app =>
         {
-            Document doc = DocTargeting.ResolveDoc(app, node, preferActive: false);
+            Document doc = DocTargeting.ResolveDoc(app, node, allowFamily: false);
             return Ok(requestId, "partSources", PartSourcesService.Read(doc, parsed.Ids));
         });
     }
@@ -586,7 +585,7 @@ internal static partial class PipeDispatcher
             return RefusalJson(FamilyDoorPlan.ArgumentShape(requestId, "read_bindable_categories", failure));
         return await Marshal(app =>
         {
-            Document doc = DocTargeting.ResolveDoc(app, node, preferActive: false);
+            Document doc = DocTargeting.ResolveDoc(app, node, allowFamily: false);
             return Ok(requestId, "bindableCategories", BindableCategoriesService.Read(doc, parsed.Names));
         });
     }

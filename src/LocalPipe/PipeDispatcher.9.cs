@@ -413,7 +413,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
             var limit = node["limit"]?.GetValue<int>();
             var offset = node["offset"]?.GetValue<int>();
             return await Marshal(app =>
-                Ok(requestId, "types", TypeListService.ListTypes(DocTargeting.ResolveDoc(app, node), category,
+                Ok(requestId, "types", ListTypesService.List(DocTargeting.ResolveDoc(app, node), category,
                     includeUnused, includeValues, limit, offset)));
         }
 

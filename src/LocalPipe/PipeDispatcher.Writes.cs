@@ -25,7 +25,7 @@ internal static partial class PipeDispatcher
         // instance id or a missing id is declined as type_not_found before any preview runs.
         if (doc.GetElement(new ElementId(typeId)) is not ElementType)
         {
-            return Declined(requestId, BenchTypeService.NotATypeSummary(typeId), reason: "type_not_found");
+            return Declined(requestId, BenchTypeService.NotATypeSummary(typeId), rejected: "type_not_found");
         }
 
         var (matchIds, action) = BenchTypeService.PreviewChangeType(doc, ids, typeId, scopedTo);
@@ -34,14 +34,14 @@ internal static partial class PipeDispatcher
         if (matchIds.Count == 0)
         {
             return Declined(requestId, action + " (nothing matched)",
-                reason: WriteRejection.ForChangeType(explicitIds, ids.Count));
+                rejected: WriteRejection.ForChangeType(explicitIds, ids.Count));
         }
 
         return WriteGate.CommitWrite(doc, requestId,
             "Change element type", action, "Dralelor: Change element type",
             matchIds.Count, WriteKind.Destructive,
             () => BenchTypeService.ApplyChangeType(doc, matchIds, typeId),
-            backgroundDocLabel: bgLabel, changedIds: matchIds);
+            targetDocLabel: bgLabel, touchedIds: matchIds);
     }
     /// <summary>RenameSheets: stage immediately, confirm via a gated card, then commit.</summary>
     private static string DispatchRenameSheets(JsonNode? node, string? fromName, string toName, string requestId, UIApplication app)
@@ -61,7 +61,7 @@ internal static partial class PipeDispatcher
             "Rename sheets", action, "Dralelor: Rename sheets to " + toName,
             ids.Count, WriteKind.Benign,
             () => BenchWriteService.ApplyRenameSheets(doc, ids, toName),
-            backgroundDocLabel: bgLabel);
+            targetDocLabel: bgLabel);
     }
     /// <summary>MoveOnIds: move the resolved id set by an offset (dx, dy, dz).</summary>
     private static string DispatchMoveOnIds(JsonNode? node, double dx, double dy, double dz, string requestId, UIApplication app)
@@ -85,7 +85,7 @@ internal static partial class PipeDispatcher
         if (matchIds.Count == 0)
         {
             return Declined(requestId, action + " (nothing matched)",
-                reason: WriteRejection.ForTargets(explicitIds));
+                rejected: WriteRejection.ForTargets(explicitIds));
         }
 
         // The count comes from the preview's elementCount, which need not equal matchIds.Count.
@@ -93,7 +93,7 @@ internal static partial class PipeDispatcher
             "Move elements", action, "Dralelor: Move elements",
             elementCount, WriteKind.Benign,
             () => BenchWriteService.ApplyMoveOnIds(doc, matchIds, dx, dy, dz),
-            backgroundDocLabel: bgLabel, changedIds: matchIds);
+            targetDocLabel: bgLabel, touchedIds: matchIds);
     }
 
     // ---------------- schedules (built-in ViewSchedule control) ----------------

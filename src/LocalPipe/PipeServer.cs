@@ -115,10 +115,10 @@ public sealed class PipeServer : IDisposable
                     $"[Dralelor.Pipe] SECURITY: pipe name '{PipeName}' is already owned by another " +
                     $"process — refusing to listen. Door B is DISABLED for this session. ({ex.Message})");
                 RaiseSecurityAlert(
-                    $"{Branding.DisplayName} could not open its local agent channel because another process on this " +
+                    $"{Brand.DisplayName} could not open its local agent channel because another process on this " +
                     $"machine already owns the name '{PipeName}'.\n\n" +
                     $"This can mean another program has claimed it, or that someone is attempting to impersonate " +
-                    $"{Branding.DisplayName} to intercept agent traffic.\n\n" +
+                    $"{Brand.DisplayName} to intercept agent traffic.\n\n" +
                     $"AI agent features (Claude Code / Claude Desktop) are disabled for this Revit session. " +
                     $"Your model is untouched. Restart Revit; if it recurs, contact support.");
                 return null;
@@ -276,7 +276,7 @@ public sealed class PipeServer : IDisposable
                     $"[Dralelor.Pipe] SECURITY: access denied opening an additional instance of " +
                     $"'{PipeName}', which this process owns. ({ex.Message})");
                 RaiseSecurityAlert(
-                    $"{Branding.DisplayName}'s local agent channel could not open additional connections, " +
+                    $"{Brand.DisplayName}'s local agent channel could not open additional connections, " +
                     $"even though this Revit session owns it.\n\n" +
                     $"One AI client can still connect; additional clients cannot. This is unexpected and may " +
                     $"indicate interference with the channel. Restart Revit; if it recurs, contact support.");

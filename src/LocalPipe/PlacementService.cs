@@ -2,7 +2,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Dralelor.RevitPlugin.Revit;
 using Dralelor.RevitPlugin.Support;
-using Dralelor.RevitPlugin.Support.Profile;
 
 namespace Dralelor.RevitPlugin.LocalPipe;
 

@@ -115,7 +115,7 @@ internal static class ReadWallsService
                     // and into geometry time, so the two timings do not count it twice.
                     var cutMeasure = cuts.MeasureTicks - tMeasure;
 
-                    var geometry = WallAnalyzer.Analyze(doc, id, cheap, includeAssembly: false);
+                    var geometry = WallAnalyzer.Analyze(doc, id, cheap, familySolids: false);
                     var tAfterWalk = Stopwatch.GetTimestamp();
 
                     // A type's bytes are kept only once a wall of that type ships. If its first

@@ -50,7 +50,7 @@ internal sealed class RevitFootprintReader : IFootprintProvenanceReader
         foreach (var c in batch)
         {
             var target = FootprintRowTargets.Of(c);
-            if (target.Kind is not (RowTargetKind.Element or RowTargetKind.SyncId
+            if (target.Kind is not (RowTargetKind.Id or RowTargetKind.SyncId
                     or RowTargetKind.LayerParts))
                 continue;
             // A target repeated in the batch is read only once.
@@ -94,7 +94,7 @@ internal sealed class RevitFootprintReader : IFootprintProvenanceReader
 
         // A slot outside the plan-time list gives no element, so it reads as Unreadable instead of
         // throwing.
-        Element? element = target.Kind is RowTargetKind.Element or RowTargetKind.SyncId
+        Element? element = target.Kind is RowTargetKind.Id or RowTargetKind.SyncId
             ? Resolve(_doc, target)
             : target.Kind == RowTargetKind.WallSlot
               && target.Slot is { } slot && slot >= 0 && slot < _wallSlots.Count

@@ -28,18 +28,18 @@ internal static class FootprintRowTargets {
                 // Deletion is named only by a positive element id. A zero, negative or missing id
                 // names nothing.
                 return row.RevitElementId is > 0
-                    ? new RowTargetRef(RowTargetKind.ById, row.RevitElementId, null, null, null)
+                    ? new RowTargetRef(RowTargetKind.Id, row.RevitElementId, null, null, null)
                     : RowTargetRef.NoName;
             }
             case "create_wall_parts":
                 return string.IsNullOrWhiteSpace(row.OwnerRef)
                     ? RowTargetRef.NoName
-                    : new RowTargetRef(RowTargetKind.ByRef, null, row.OwnerRef, null, null);
+                    : new RowTargetRef(RowTargetKind.SyncId, null, row.OwnerRef, null, null);
             case "divide_wall_layer":
                 if (string.IsNullOrWhiteSpace(row.OwnerRef)) return RowTargetRef.NoName;
                 // This is true for a null index as well as a negative one, so both name nothing.
                 if (row.LayerIndex is not >= 0) return RowTargetRef.NoName;
-                return new RowTargetRef(RowTargetKind.CreatedPartInLayer, null, row.OwnerRef, null,
+                return new RowTargetRef(RowTargetKind.LayerParts, null, row.OwnerRef, null,
                     row.LayerIndex);
             case "place_door":
             case "place_window": {
@@ -48,7 +48,7 @@ internal static class FootprintRowTargets {
                 int slot = row.HostWallIndex ?? -1;
                 return slot < 0
                     ? RowTargetRef.NoName
-                    : new RowTargetRef(RowTargetKind.HostedByCreateOwner, null, null, slot, null);
+                    : new RowTargetRef(RowTargetKind.WallSlot, null, null, slot, null);
             }
             default:
                 return RowTargetRef.NoName;
@@ -65,7 +65,7 @@ internal static class FootprintRowTargets {
         if (id is null && syncId is null) return RowTargetRef.NoName;
         // When both identities are present, the kind is ById but the sync id is still carried
         // along.
-        return new RowTargetRef(id.HasValue ? RowTargetKind.ById : RowTargetKind.ByRef, id, syncId,
+        return new RowTargetRef(id.HasValue ? RowTargetKind.Id : RowTargetKind.SyncId, id, syncId,
             null, null);
     }
 
@@ -115,7 +115,7 @@ internal static class FootprintRowTargets {
         for (int i = 0; i < batch.Count; i++) {
             RowTargetRef target = Of(batch[i]);
             switch (target.Kind) {
-                case RowTargetKind.Self:
+                case RowTargetKind.None:
                     // The row acts on itself, so it carries no element id and counts as the
                     // agent's.
                     inputs.Add(new(i, batch[i].Action, null, RowProvenance.Agent, false));

@@ -1,5 +1,5 @@
 using System.Text.Json.Nodes;
-using static Dralelor.RevitPlugin.FamilyEditPlan;
+using static Dralelor.RevitPlugin.LocalPipe.FamilyEditPlan;
 
 namespace Dralelor.RevitPlugin.LocalPipe;
 
@@ -34,20 +34,20 @@ internal static class SweepPlan
         var units = node["units"] == null ? "mm" : FlexText(node["units"])!;
         var factor = UnitFactor(units);
         if (factor is null) return Fail(new FlexArgFailure(
-            Field: "units", Violation: "unknown_token", Message: $"unknown units '{units}'.", AllUnitTokens: UnitTokenList));
+            Field: "units", Reason: "unknown_token", Message: $"unknown units '{units}'.", ValidUnits: UnitTokenList));
         double f = factor.Value;
 
         if (node["sweepPath"] is not JsonObject path) return Fail(new FlexArgFailure(
-            Field: "sweepPath", Violation: "missing", Message: "'sweepPath' must be {curves} or {modelLineIds}."));
+            Field: "sweepPath", Reason: "missing", Message: "'sweepPath' must be {curves} or {modelLineIds}."));
         // A JSON null reads as a null node, so a key set to null counts as absent.
         bool hasCurves = path[SourceCurves] != null;
         bool hasIds = path[SourceModelLineIds] != null;
         if (!hasCurves && !hasIds) return Fail(new FlexArgFailure(
-            Field: "sweepPath", Violation: "missing", Message: "'sweepPath' needs exactly one of 'curves' or 'modelLineIds'."));
+            Field: "sweepPath", Reason: "missing", Message: "'sweepPath' needs exactly one of 'curves' or 'modelLineIds'."));
         // The too_many shape is reused here, with a cap of one source and two received.
         if (hasCurves && hasIds) return Fail(new FlexArgFailure(
-            Field: "sweepPath", Violation: "too_many", Message: "'sweepPath' takes exactly one of 'curves' or 'modelLineIds', not both.",
-            AboveCap: 1, ReceivedCount: 2));
+            Field: "sweepPath", Reason: "too_many", Message: "'sweepPath' takes exactly one of 'curves' or 'modelLineIds', not both.",
+            Limit: 1, Count: 2));
 
         List<Segment>? curves = null;
         List<long>? ids = null;
@@ -71,7 +71,7 @@ internal static class SweepPlan
         }
 
         if (node["profile"] is not JsonObject profile) return Fail(new FlexArgFailure(
-            Field: "profile", Violation: "missing", Message: "'profile' must be {name} or {symbolId}: a profile family type."));
+            Field: "profile", Reason: "missing", Message: "'profile' must be {name} or {symbolId}: a profile family type."));
         // A name that is not a non-blank string is treated as absent rather than rejected.
         string? profileName = profile["name"] is { } pn ? FlexText(pn) : null;
         long? profileSymbolId = null;
@@ -81,27 +81,27 @@ internal static class SweepPlan
             // 5.5 or "5" is rejected.
             if (sid is not JsonValue sv || !sv.TryGetValue<double>(out double d) || !double.IsFinite(d) || d % 1 != 0)
                 return Fail(new FlexArgFailure(
-                    Field: "profile.symbolId", Violation: "not_a_number",
+                    Field: "profile.symbolId", Reason: "not_a_number",
                     Message: "'profile.symbolId' must be an element id (an integer)."));
             profileSymbolId = (long)d;
         }
         if (string.IsNullOrWhiteSpace(profileName)) profileName = null;
         if (profileName is null && profileSymbolId is null) return Fail(new FlexArgFailure(
-            Field: "profile", Violation: "missing", Message: "'profile' needs exactly one of 'name' or 'symbolId'."));
+            Field: "profile", Reason: "missing", Message: "'profile' needs exactly one of 'name' or 'symbolId'."));
         if (profileName is not null && profileSymbolId is not null) return Fail(new FlexArgFailure(
-            Field: "profile", Violation: "too_many", Message: "'profile' takes exactly one of 'name' or 'symbolId', not both.",
-            AboveCap: 1, ReceivedCount: 2));
+            Field: "profile", Reason: "too_many", Message: "'profile' takes exactly one of 'name' or 'symbolId', not both.",
+            Limit: 1, Count: 2));
 
         bool solid = true;
         // An absent or null 'solid' keeps the default of true.
         if (node["solid"] != null && !FamilyDoorPlan.TryReadBool(node["solid"], out solid)) return Fail(new FlexArgFailure(
-            Field: "solid", Violation: "not_a_number", Message: "'solid' must be true or false."));
+            Field: "solid", Reason: "not_a_number", Message: "'solid' must be true or false."));
 
         // A present value that is not a string becomes "", which is then reported as unknown. The
         // match is case-sensitive, so "Start" is rejected.
         string profilePlane = node["profilePlane"] is not null ? FlexText(node["profilePlane"]) ?? "" : "start";
         if (!ProfilePlanes.Contains(profilePlane)) return Fail(new FlexArgFailure(
-            Field: "profilePlane", Violation: "unknown_token", Message: $"unknown profilePlane '{profilePlane}'. Valid: start, end."));
+            Field: "profilePlane", Reason: "unknown_token", Message: $"unknown profilePlane '{profilePlane}'. Valid: start, end."));
 
         return new Parsed(
             Spec: new Spec(
@@ -119,14 +119,14 @@ internal static class SweepPlan
     private static CurvesResult ParseCurves(JsonNode? node, double factor)
     {
         if (node is not JsonArray arr) return new CurvesResult(null, new FlexArgFailure(
-            Field: "sweepPath.curves", Violation: "missing",
+            Field: "sweepPath.curves", Reason: "missing",
             Message: "'sweepPath.curves' must be an array of segments."));
         if (arr.Count == 0) return new CurvesResult(null, new FlexArgFailure(
-            Field: "sweepPath.curves", Violation: "empty", Message: "'sweepPath.curves' is empty: at least one segment is required."));
+            Field: "sweepPath.curves", Reason: "empty", Message: "'sweepPath.curves' is empty: at least one segment is required."));
         // The cap is checked before any element is parsed. Elements are then parsed in order, and
         // the first bad one is reported with its index.
         if (arr.Count > MaxSegments) return new CurvesResult(null, new FlexArgFailure(
-            Field: "sweepPath.curves", Violation: "too_many", AboveCap: MaxSegments, ReceivedCount: arr.Count,
+            Field: "sweepPath.curves", Reason: "too_many", Limit: MaxSegments, Count: arr.Count,
             Message: $"create_sweep accepts at most {MaxSegments} segments per path."));
 
         var segments = new List<Segment>(arr.Count);
@@ -134,12 +134,12 @@ internal static class SweepPlan
         {
             string field = $"sweepPath.curves[{i}]";
             if (arr[i] is not JsonObject obj) return new CurvesResult(null, new FlexArgFailure(
-                Field: field, Violation: "missing", Message: $"{field} must be {{type, start, end, through?}}."));
+                Field: field, Reason: "missing", Message: $"{field} must be {{type, start, end, through?}}."));
             string? type = FlexText(obj["type"]);
             if (type is null) return new CurvesResult(null, new FlexArgFailure(
-                Field: $"{field}.type", Violation: "missing", Message: $"{field}.type is required (line | arc)."));
+                Field: $"{field}.type", Reason: "missing", Message: $"{field}.type is required (line | arc)."));
             if (type is not ("line" or "arc")) return new CurvesResult(null, new FlexArgFailure(
-                Field: $"{field}.type", Violation: "unknown_token", Message: $"{field}.type '{type}' is not a segment type. Valid: line, arc."));
+                Field: $"{field}.type", Reason: "unknown_token", Message: $"{field}.type '{type}' is not a segment type. Valid: line, arc."));
 
             var start = ReadPoint(obj["start"], $"{field}.start", factor, out var failure);
             if (failure is not null) return new CurvesResult(null, failure);
@@ -157,7 +157,7 @@ internal static class SweepPlan
             // Points are already in feet here, so the tolerance is the same whatever units the
             // request used.
             if (IsDegenerate(start, end, through)) return new CurvesResult(null, new FlexArgFailure(
-                Field: field, Violation: "degenerate",
+                Field: field, Reason: "degenerate",
                 Message: type == "line"
                     ? $"{field} has zero length."
                     : $"{field} is not an arc: zero length, or its through-point lies on the line between start and end."));
@@ -170,20 +170,20 @@ internal static class SweepPlan
     private static IdsResult ParseIds(JsonNode? node)
     {
         if (node is not JsonArray arr) return new IdsResult(null, new FlexArgFailure(
-            Field: "sweepPath.modelLineIds", Violation: "missing",
+            Field: "sweepPath.modelLineIds", Reason: "missing",
             Message: "'sweepPath.modelLineIds' must be an array of element ids."));
         if (arr.Count == 0) return new IdsResult(null, new FlexArgFailure(
-            Field: "sweepPath.modelLineIds", Violation: "empty",
+            Field: "sweepPath.modelLineIds", Reason: "empty",
             Message: "'sweepPath.modelLineIds' is empty: at least one model line is required."));
         if (arr.Count > MaxSegments) return new IdsResult(null, new FlexArgFailure(
-            Field: "sweepPath.modelLineIds", Violation: "too_many", AboveCap: MaxSegments, ReceivedCount: arr.Count,
+            Field: "sweepPath.modelLineIds", Reason: "too_many", Limit: MaxSegments, Count: arr.Count,
             Message: $"create_sweep accepts at most {MaxSegments} segments per path."));
         var ids = new List<long>(arr.Count);
         for (int i = 0; i < arr.Count; i++)
         {
             if (arr[i] is not JsonValue v || !v.TryGetValue<double>(out double d) || !double.IsFinite(d) || d % 1 != 0)
                 return new IdsResult(null, new FlexArgFailure(
-                    Field: $"sweepPath.modelLineIds[{i}]", Violation: "not_a_number",
+                    Field: $"sweepPath.modelLineIds[{i}]", Reason: "not_a_number",
                     Message: $"modelLineIds[{i}] must be an element id (an integer)."));
             ids.Add((long)d);
         }
@@ -196,7 +196,7 @@ internal static class SweepPlan
         if (node is not JsonObject obj)
         {
             failure = new FlexArgFailure(
-                Field: field, Violation: "missing", Message: $"{field} must be {{x, y, z}}.");
+                Field: field, Reason: "missing", Message: $"{field} must be {{x, y, z}}.");
             // The default point (0,0,0) is meaningless. Callers must test failure before using the
             // result.
             return default;
@@ -210,7 +210,7 @@ internal static class SweepPlan
             if (obj[axes[a]] is not JsonValue v || !v.TryGetValue<double>(out double d) || !double.IsFinite(d))
             {
                 failure = new FlexArgFailure(
-                    Field: $"{field}.{axes[a]}", Violation: obj[axes[a]] == null ? "missing" : "not_a_number",
+                    Field: $"{field}.{axes[a]}", Reason: obj[axes[a]] == null ? "missing" : "not_a_number",
                     Message: $"{field}.{axes[a]} must be a number.");
                 return default;
             }

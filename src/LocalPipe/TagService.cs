@@ -258,7 +258,7 @@ internal static class TagService
 				};
 				// Tangential offset runs only in plan views, because wall and obstacle bodies are
 				// built only for plans.
-				LabelPlacer.Mode mode = ((wantOffset && isPlan) ? LabelPlacer.Mode.TangentialOffset : LabelPlacer.Mode.OnElement);
+				LabelPlacer.Mode mode = ((wantOffset && isPlan) ? LabelPlacer.Mode.Offset : LabelPlacer.Mode.OnElement);
 				LabelPlacer.Request request = new LabelPlacer.Request(pointU, pointV, dirU, dirV, anchorKeepFt, halfW, halfH, mode, sideSign, offset);
 				batch.Add(new Batchable(element, tagTypeId, point, pointU, pointV, dirU, dirV, request, catName));
 			}
@@ -412,9 +412,7 @@ internal static class TagService
 		List<LabelPlacer.Request> requests = new List<LabelPlacer.Request>(batch.Count);
 		for (int index = 0; index < batch.Count; index++)
 		{
-			LabelPlacer.Request sized = batch[index].Req;
-			sized.TagHalfW = boxHalfW[index];
-			sized.TagHalfH = boxHalfH[index];
+			LabelPlacer.Request sized = batch[index].Req with { TagHalfW = boxHalfW[index], TagHalfH = boxHalfH[index] };
 			requests.Add(sized);
 		}
 		List<LabelPlacer.Result> results = ((batch.Count > 0) ? LabelPlacer.PlaceAll(requests, field, clearance, batch.ConvertAll((Batchable b) => b.E.Id.Value), footprint) : new List<LabelPlacer.Result>());

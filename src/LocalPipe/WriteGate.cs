@@ -337,9 +337,9 @@ internal static class WriteGate
             grantGuid = _grantDocumentGuid;
             grantKey = _grantDocumentKey;
         }
-        // Only an exact SameDocument verdict ends the grant; any other verdict leaves it running.
+        // Only an exact Match verdict ends the grant; any other verdict leaves it running.
         if (GrantDocumentBinding.Check(grantGuid, closingDocumentGuid, grantKey, closingDocumentKey)
-            != GrantDocumentBinding.Verdict.SameDocument)
+            != GrantDocumentBinding.Verdict.Match)
             return false;
         // SetMode to Confirm also clears the document binding, identity and wait flags.
         SetMode(WriteMode.Confirm);
@@ -1144,7 +1144,7 @@ internal static class WriteGate
     /// Text for the modal: control characters and whitespace runs collapse to
     /// single spaces, the result is trimmed and capped at 300 characters.
     /// </summary>
-    internal static string SanitizeForDisplay(string? summary)
+    internal static string SanitizeForDisplay(this string? summary)
     {
         if (string.IsNullOrEmpty(summary)) return "";
         var sb = new StringBuilder(summary.Length);

@@ -19,8 +19,8 @@ namespace Dralelor.RevitPlugin.Models
         [property: JsonPropertyName("familyName")] string FamilyName,
         [property: JsonPropertyName("typeName")] string TypeName,
         [property: JsonPropertyName("fullName")] string FullName,
-        [property: JsonPropertyName("widthFt")] double? WidthFt,
-        [property: JsonPropertyName("heightFt")] double? HeightFt);
+        [property: JsonPropertyName("widthFt")] double? WidthFt = null,
+        [property: JsonPropertyName("heightFt")] double? HeightFt = null);
 
     public record ViewInfo(
         [property: JsonPropertyName("id")] long Id,

@@ -50,7 +50,7 @@ public static partial class BarTypeResolution
             return new Decision(-1, false, NeedsMint: true, MintIsRequired: true, null);
         // An empty normalized designation skips name matching and goes straight to the
         // nearest-diameter fallback.
-        var wanted = Normalize(designation);
+        var wanted = DefinitionKey(designation);
         if (wanted.Length > 0)
         {
             // Name matching is WHOLE-TOKEN containment on NON-ALPHANUMERIC
@@ -62,7 +62,7 @@ public static partial class BarTypeResolution
                 // The tolerance filter runs before any name test, so a type with the right name
                 // but a diameter outside tolerance is never picked by name.
                 if (!WithinTolerance(available[i].DiameterFt, targetFt)) continue;
-                var name = Normalize(available[i].Name);
+                var name = DefinitionKey(available[i].Name);
                 if (name == wanted)
                 {
                     // The first exact normalized match in list order wins, so the scan stops here.
@@ -156,7 +156,7 @@ public static partial class BarTypeResolution
     {
         // The "0.#" format gives one decimal at most: 16.0 becomes "16" and 12.5 stays "12.5".
         var d = $"CAI Ø{diameterMm:0.#} mm";
-        var sanitized = StripIllegalNameChars(designation);
+        var sanitized = WallLayerOutlinePlan.SanitizeShapeName(designation);
         if (sanitized.Length == 0)
             // No usable designation: fall back to the diameter-keyed name.
             return new[] { d };

@@ -29,4 +29,8 @@ public static class BatchActionClassifier
 
     /// <summary>delete_element is a whitelisted action with its own write branch.</summary>
     public static bool IsDeleteAction(string action) => action == "delete_element";
+
+    /// <summary>The row's model element; delete rows yield null without a document lookup.</summary>
+    internal static Autodesk.Revit.DB.Element? RowElement(Autodesk.Revit.DB.Document doc, Models.CreatedElement ce) =>
+        IsDeleteAction(ce.Action) ? null : doc.GetElement(new Autodesk.Revit.DB.ElementId(ce.RevitElementId));
 }

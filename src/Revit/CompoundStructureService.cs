@@ -55,14 +55,14 @@ namespace Dralelor.RevitPlugin.Revit
             {
                 return new SetCompoundStructureResponse(
                     requestId, false, "set_compound_structure_result", false,
-                    error: "At least one layer is required");
+                    Error: "At least one layer is required");
             }
 
             if (layers.Count > MaxLayerCount)
             {
                 return new SetCompoundStructureResponse(
                     requestId, false, "set_compound_structure_result", false,
-                    error: $"Too many layers: {layers.Count} (maximum is {MaxLayerCount})");
+                    Error: $"Too many layers: {layers.Count} (maximum is {MaxLayerCount})");
             }
 
             // Ids that don't exist and elements that aren't wall types both get this same error.
@@ -70,7 +70,7 @@ namespace Dralelor.RevitPlugin.Revit
             {
                 return new SetCompoundStructureResponse(
                     requestId, false, "set_compound_structure_result", false,
-                    error: $"WallType with ElementId {wallTypeId} not found");
+                    Error: $"WallType with ElementId {wallTypeId} not found");
             }
 
             // Only Basic walls carry an editable layer stack. Curtain and stacked walls stop here.
@@ -78,7 +78,7 @@ namespace Dralelor.RevitPlugin.Revit
             {
                 return new SetCompoundStructureResponse(
                     requestId, false, "set_compound_structure_result", false,
-                    error: $"CompoundStructure only supported on Basic wall types, " +
+                    Error: $"CompoundStructure only supported on Basic wall types, " +
                            $"but '{wallType.Name}' is {wallType.Kind}");
             }
 
@@ -93,7 +93,7 @@ namespace Dralelor.RevitPlugin.Revit
                 {
                     return new SetCompoundStructureResponse(
                         requestId, false, "set_compound_structure_result", false,
-                        error: err);
+                        Error: err);
                 }
             }
 
@@ -107,7 +107,7 @@ namespace Dralelor.RevitPlugin.Revit
                 {
                     return new SetCompoundStructureResponse(
                         requestId, false, "set_compound_structure_result", false,
-                        error: shellError);
+                        Error: shellError);
                 }
             }
 
@@ -118,7 +118,7 @@ namespace Dralelor.RevitPlugin.Revit
             {
                 return new SetCompoundStructureResponse(
                     requestId, false, "set_compound_structure_result", false,
-                    error: $"{materials.Count} material resolutions for {layers.Count} layers");
+                    Error: $"{materials.Count} material resolutions for {layers.Count} layers");
             }
 
             var compoundLayers  = new List<CompoundStructureLayer>();
@@ -169,7 +169,7 @@ namespace Dralelor.RevitPlugin.Revit
                     transaction.RollBack();
                     return new SetCompoundStructureResponse(
                         requestId, false, "set_compound_structure_result", false,
-                        error: $"Cannot get CompoundStructure from wall type '{wallType.Name}'");
+                        Error: $"Cannot get CompoundStructure from wall type '{wallType.Name}'");
                 }
 
                 // Replaces the whole layer list. Layers that aren't in the request are removed.
@@ -196,7 +196,7 @@ namespace Dralelor.RevitPlugin.Revit
                 {
                     return new SetCompoundStructureResponse(
                         requestId, false, "set_compound_structure_result", false,
-                        error: "Transaction was rolled back by Revit (invalid layer configuration)");
+                        Error: "Transaction was rolled back by Revit (invalid layer configuration)");
                 }
 
                 // ── Verify result ────────────────────────────────────────
@@ -216,9 +216,9 @@ namespace Dralelor.RevitPlugin.Revit
                     requestId, structKeyBefore != null && structKeyBefore == KeyOf(readBack),
                     "set_compound_structure_result", true,
                     finalWidth, layerResults,
-                    exteriorShellCount: shells.Any ? readBack?.GetNumberOfShellLayers(ShellLayerType.Exterior) : null,
-                    interiorShellCount: shells.Any ? readBack?.GetNumberOfShellLayers(ShellLayerType.Interior) : null,
-                    structuralMaterialIndex: shells.Any ? readBack?.StructuralMaterialIndex : null);
+                    ExteriorShellCount: shells.Any ? readBack?.GetNumberOfShellLayers(ShellLayerType.Exterior) : null,
+                    InteriorShellCount: shells.Any ? readBack?.GetNumberOfShellLayers(ShellLayerType.Interior) : null,
+                    StructuralMaterialIndex: shells.Any ? readBack?.StructuralMaterialIndex : null);
             }
             catch (Exception ex)
             {
@@ -232,7 +232,7 @@ namespace Dralelor.RevitPlugin.Revit
                     $"[CompoundStructureService] Failed to set CompoundStructure on '{wallType.Name}': {ex.Message}");
                 return new SetCompoundStructureResponse(
                     requestId, false, "set_compound_structure_result", false,
-                    error: ex.Message);
+                    Error: ex.Message);
             }
         }
     }

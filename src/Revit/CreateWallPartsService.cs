@@ -3,7 +3,6 @@ using Dralelor.RevitPlugin.Models;
 using Dralelor.RevitPlugin.Support;
 using Autodesk.Revit.DB;
 using System.Diagnostics;
-using PartInstrument;
 using ApplicationException = Autodesk.Revit.Exceptions.ApplicationException;
 
 namespace Dralelor.RevitPlugin.Revit;

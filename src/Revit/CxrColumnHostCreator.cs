@@ -83,7 +83,7 @@ public static class CxrColumnHostCreator
         if (stale.Count > 0)
         {
             using var adopt = new Transaction(doc, "Dralelor: Replace CXR Column");
-            var adoptCap = new BatchFailureHandler(onBatch: null);
+            var adoptCap = new BatchFailureHandler(sacrificialElementIds: null);
             var adoptOptions = adopt.GetFailureHandlingOptions();
             adoptOptions.SetFailuresPreprocessor(adoptCap);
             adoptOptions.SetClearAfterRollback(true);
@@ -149,7 +149,7 @@ public static class CxrColumnHostCreator
         // or not at all. The host is already committed and stays either way.
         using (var tx = new Transaction(doc, "Dralelor: CXR Identity"))
         {
-            var cap = new BatchFailureHandler(onBatch: null);
+            var cap = new BatchFailureHandler(sacrificialElementIds: null);
             var options = tx.GetFailureHandlingOptions();
             options.SetFailuresPreprocessor(cap);
             options.SetClearAfterRollback(true);
@@ -260,14 +260,13 @@ public static class CxrColumnHostCreator
         // Empty rebar, warning and failure lists go out as null, not as empty lists.
         return new CreateCxrColumnHostResponse(
             RequestId: cmd.RequestId,
-            Response: "create_cxr_column_host_response",
+            Type: "create_cxr_column_host_response",
             ColumnId: cmd.ColumnId,
-            ElementId: host.Host.Id.Value,
-            HostTier: host.Tier,
-            RebarIds: rebarIds is { Count: > 0 } ? rebarIds : null,
+            HostElementId: host.Host.Id.Value,
+            Tier: host.Tier,
+            CreatedRebarIds: rebarIds is { Count: > 0 } ? rebarIds : null,
             Warnings: notes.Count > 0 ? notes : null,
             Failures: failures.Count > 0 ? failures : null,
-            Holes: null,
             PlanFingerprint: fingerprint,
             FamilyName: reportedFamily,
             FamilySource: reportedSource);
@@ -282,7 +281,7 @@ public static class CxrColumnHostCreator
         GeneratedConcreteSolidDto solid, List<string> warnings)
     {
         using var directTx = new Transaction(doc, "Dralelor: Create CXR DirectShape Host");
-        var dsCap = new BatchFailureHandler(onBatch: null);
+        var dsCap = new BatchFailureHandler(sacrificialElementIds: null);
         var options = directTx.GetFailureHandlingOptions();
         options.SetFailuresPreprocessor(dsCap);
         options.SetClearAfterRollback(true);

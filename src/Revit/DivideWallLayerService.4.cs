@@ -235,11 +235,11 @@ internal static partial class DivideWallLayerService
             ?.GetLayers().Select(l => l.Width).ToList() ?? [];
         var (inputs, snapshots) = ResolveParts(doc, wall, layerWidths);
         LogUnmatched(doc, wall, layerWidths,
-            inputs.Where(x => !x.R.Has).Select(x => x.P).ToList());
+            inputs.Where(x => x.Value.Layer is null).Select(x => x.Part).ToList());
 
         // Every resolved layer Part, grouped by its layer.
-        var resolved = inputs.Where(x => x.R.Has)
-            .ToDictionary(x => x.P.Id.Value, x => x.R.Field);
+        var resolved = inputs.Where(x => x.Value.Layer is not null)
+            .ToDictionary(x => x.Part.ElementId, x => x.Value);
         var makersByLayer = new Dictionary<int, List<(Part Part, string Source)>>();
         // Only leaf Parts are listed: Parts that have their own Parts are excluded, and all
         // descendants are included.
@@ -253,7 +253,7 @@ internal static partial class DivideWallLayerService
             row.Add((part, field.Source));
         }
         string hostNow = makersByLayer.Values.SelectMany(r => r)
-            .Any(e => VocabularyResolver.HostAttributes(e.Source))
+            .Any(e => e.Source == PartLayerStamp.SourceStamp)
             ? HostFingerprint.Of(wall) : "";
         // Each layer's maker ids are gathered before the lost divisions are looked for, because
         // that search compares against this set.
@@ -279,19 +279,21 @@ internal static partial class DivideWallLayerService
                     if (doc.GetElement(curveId) is not ModelCurve mc ||
                         mc.GeometryCurve is not { } gc) continue;
 
+                    HostFramingEnvelope.Local a = frame.ToLocal(gc.GetEndPoint(0));
+                    HostFramingEnvelope.Local b = frame.ToLocal(gc.GetEndPoint(1));
                     jointInputs.Add(new LayerPartsRead.JointIn(
                         jointMap.TryGetValue(curveId.Value, out string? jid) ? jid : null,
-                        frame.Project(ToV3(gc.GetEndPoint(0))),
-                        frame.Project(ToV3(gc.GetEndPoint(1)))));
+                        new DivideWallLayerPlan.Uv(a.U, a.V),
+                        new DivideWallLayerPlan.Uv(b.U, b.V)));
                 }
             }
 
             // Joints are collected across all of the layer's makers and then made distinct.
             List<LayerPartsRead.JointIn> jointList = LayerPartsRead.DistinctJoints(jointInputs);
             var leafInputs = parts.Select(p => new LayerPartsRead.LeafIn(
-                                     Stamped: !string.IsNullOrEmpty(HostTag.Read(doc, p.Part)),
+                                     Stamped: !string.IsNullOrEmpty(ReadStoredHostFingerprint(p.Part)),
                                      p.Source,
-                                     Extent: frame.ExtentOf(Vertices(p.Part))))
+                                     Extent: MeasureLeaf(p.Part, frame).extent))
                                  .ToList();
             // Undivided layers and layers with a lost division carry no drift.
             double? drift = makers.Count <= 0
@@ -302,9 +304,9 @@ internal static partial class DivideWallLayerService
             layers.Add(new LayerPartsRead.LayerIn(layerIndex,
                 Divided: makers.Count > 0,
                 Joints: jointList,
-                Parts: leafInputs,
-                MakerVocabulary: lostByLayer.GetValueOrDefault(layerIndex),
-                Drift: drift));
+                Leaves: leafInputs,
+                DivisionLost: lostByLayer.GetValueOrDefault(layerIndex),
+                DivisionDriftMaxFt: drift));
         }
         return LayerPartsRead.Rows(layers);
     }

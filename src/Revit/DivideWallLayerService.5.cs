@@ -358,7 +358,24 @@ namespace Dralelor.RevitPlugin.Revit
 
         // -- geometry accumulators (ref ⇒ static methods) --
 
-        private static void CollectAlong(Autodesk.Revit.DB.GeometryElement g, ref mk a)
+        /// <summary>CollectAlong's state: the signed distances gathered and the normal they run along.</summary>
+        private struct AlongAccumulator
+        {
+            public List<double> along;
+            public Autodesk.Revit.DB.XYZ normal;
+        }
+
+        /// <summary>TallyGeometry's census of solids, their volume and edges, and instances.</summary>
+        private struct GeometryTally
+        {
+            public int solids;
+            public double volume;
+            public int withEdges;
+            public int edges;
+            public int instances;
+        }
+
+        private static void CollectAlong(Autodesk.Revit.DB.GeometryElement g, ref AlongAccumulator a)
         {
             // Where each edge endpoint of the solids lies along the accumulator's normal, descending
             // into instances.
@@ -378,7 +395,7 @@ namespace Dralelor.RevitPlugin.Revit
             }
         }
 
-        private static void TallyGeometry(Autodesk.Revit.DB.GeometryElement g, ref mn a)
+        private static void TallyGeometry(Autodesk.Revit.DB.GeometryElement g, ref GeometryTally a)
         {
             // Counts solids, their volume and edges, and the instances descended into.
             foreach (var o in g)

@@ -86,7 +86,7 @@ public static class FamilyEnsurer
 
         var bundlePath = Path.Combine(familiesDir, info.FileName);
         var result = FamilyLoader.Load(
-            doc, info.FamilyName, bundlePath, BundledFamilies.PlaceholderVersion);
+            doc, info.FamilyName, bundlePath, BundledFamilies.PackVersion);
         if (!result.Success)
         {
             // Only a Bundle-scoped failure takes the kind out for the session. A failure confined
@@ -161,7 +161,7 @@ public static class FamilyEnsurer
 
     /// <summary>
     /// Once per kind per batch, bring the document's copy of the bundled family up
-    /// to the stamp BundledFamilies.PlaceholderVersion declares. Documents carry the
+    /// to the stamp BundledFamilies.PackVersion declares. Documents carry the
     /// family they first loaded, and a later pack revision otherwise never reaches them.
     /// </summary>
     public static void EnsureCurrent(Document doc, BundledFamilies.Info info)
@@ -184,7 +184,7 @@ public static class FamilyEnsurer
         if (loaded == null) return;
 
         var stamp = FamilyLoader.ReadPackStamp(doc, loaded);
-        if (!BundledFamilies.NeedsPackRefresh(stamp.Version, BundledFamilies.PlaceholderVersion)) return;
+        if (!BundledFamilies.NeedsPackRefresh(stamp.Version, BundledFamilies.PackVersion)) return;
 
         lock (Gate)
         {
@@ -202,7 +202,7 @@ public static class FamilyEnsurer
 
         Trace.TraceInformation(
             $"[FamilyEnsurer] Document copy of '{info.FamilyName}' reads as pack {stamp.Describe()}; " +
-            $"the plugin ships v{BundledFamilies.PlaceholderVersion} — attempting one refresh for this " +
+            $"the plugin ships v{BundledFamilies.PackVersion} — attempting one refresh for this " +
             "document this session.");
         // False here, so one document's failed refresh cannot take the bundled tier away from
         // other documents.
@@ -263,11 +263,11 @@ public static class FamilyEnsurer
                    "The model now carries a family it can actually build with, where before it " +
                    "carried a name.";
         if (reloaded)
-            return $"UPDATED {Branding.ProductName} default family '{familyName}' to seed pack " +
-                   $"v{BundledFamilies.PlaceholderVersion} — the model carried an older " +
+            return $"UPDATED {Brand.DisplayName} default family '{familyName}' to seed pack " +
+                   $"v{BundledFamilies.PackVersion} — the model carried an older " +
                    "definition. Elements in this export are re-sized against the new one; any " +
                    "that were not exported keep what the old definition gave them until they are.";
-        return $"Loaded {Branding.ProductName} default family '{familyName}' from the plugin bundle — the model " +
+        return $"Loaded {Brand.DisplayName} default family '{familyName}' from the plugin bundle — the model " +
                "had no suitable family for this element. It now appears in the Project Browser " +
                "and will be reused by future exports.";
     }

@@ -240,7 +240,7 @@ namespace Dralelor.RevitPlugin.Revit
                     wallTypeName,
                     "wall",
                     WallTypeResolution.DeclineWhy(wallTypeName, resolution.NearMisses),
-                    new FamilyNearMiss(resolution.NearMisses, resolution.NearMissTotal));
+                    new FamilyNearMiss(resolution.NearMisses, resolution.NearMissTotal, null));
             }
 
             Trace.TraceInformation(
@@ -273,7 +273,7 @@ namespace Dralelor.RevitPlugin.Revit
                     wallTypeName,
                     "wall",
                     WallTypeResolution.DeclineWhyAnyKind(wallTypeName, resolution),
-                    new FamilyNearMiss(resolution.Candidates, resolution.CandidateTotal));
+                    new FamilyNearMiss(resolution.Candidates, resolution.CandidateTotal, null));
             }
             // names was built from all in the same order, so an index into one addresses the
             // other. If two entries compare equal, the first one is taken.
@@ -315,7 +315,7 @@ namespace Dralelor.RevitPlugin.Revit
                     null,
                     "wall",
                     WallTypeResolution.DeclineWhyDefault(resolution),
-                    new FamilyNearMiss(resolution.Candidates, resolution.CandidateTotal));
+                    new FamilyNearMiss(resolution.Candidates, resolution.CandidateTotal, null));
             }
             // loaded and candidates share order, so defaultIndex picks the type whose name was
             // preferred.

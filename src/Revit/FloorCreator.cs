@@ -35,7 +35,7 @@ namespace Dralelor.RevitPlugin.Revit
 
             using var t = new Transaction(doc, "Dralelor: Create Floor");
             var options = t.GetFailureHandlingOptions();
-            options.SetFailuresPreprocessor(new BatchFailureHandler(pendingDelete: false));
+            options.SetFailuresPreprocessor(new BatchFailureHandler(resolveResolvableErrors: false));
             options.SetClearAfterRollback(true);
             t.SetFailureHandlingOptions(options);
             t.Start();
@@ -145,7 +145,7 @@ namespace Dralelor.RevitPlugin.Revit
 
             using var t = new Transaction(doc, "Dralelor: Create Floor Type");
             var options = t.GetFailureHandlingOptions();
-            options.SetFailuresPreprocessor(new BatchFailureHandler(pendingDelete: false));
+            options.SetFailuresPreprocessor(new BatchFailureHandler(resolveResolvableErrors: false));
             options.SetClearAfterRollback(true);
             t.SetFailureHandlingOptions(options);
             t.Start();

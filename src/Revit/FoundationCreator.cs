@@ -7,7 +7,6 @@ using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
 using Dralelor.RevitPlugin.Models;
 using Dralelor.RevitPlugin.Support;
-using Dralelor.RevitPlugin.Support.Profile;
 using DbStructure = Autodesk.Revit.DB.Structure;
 using static Dralelor.RevitPlugin.Revit.FoundationRoleResolution;
 
@@ -216,7 +215,7 @@ public static partial class FoundationCreator
             doc,
             updateTarget == null ? "Dralelor: Place Pile" : "Dralelor: Update Pile");
         FailureHandlingOptions failOpts = t.GetFailureHandlingOptions();
-        failOpts.SetFailuresPreprocessor(new BatchFailureHandler(displayName: null));
+        failOpts.SetFailuresPreprocessor(new BatchFailureHandler(sacrificialElementIds: null));
         // Failures are cleared after a rollback, so a rejected attempt does not leave failures
         // behind for the next candidate.
         failOpts.SetClearAfterRollback(true);
@@ -1284,7 +1283,7 @@ public static partial class FoundationCreator
             // every instance of the type and survives a later placement rollback.
             using var t = new Transaction(doc, "Dralelor: Update Pile Type");
             FailureHandlingOptions failOpts = t.GetFailureHandlingOptions();
-            failOpts.SetFailuresPreprocessor(new BatchFailureHandler(displayName: null));
+            failOpts.SetFailuresPreprocessor(new BatchFailureHandler(sacrificialElementIds: null));
             failOpts.SetClearAfterRollback(true);
             t.SetFailureHandlingOptions(failOpts);
             t.Start();
@@ -1481,7 +1480,7 @@ public static partial class FoundationCreator
             doc,
             updateTarget == null ? "Dralelor: Place Foundation" : "Dralelor: Update Foundation");
         FailureHandlingOptions failOpts = t.GetFailureHandlingOptions();
-        failOpts.SetFailuresPreprocessor(new BatchFailureHandler(displayName: null));
+        failOpts.SetFailuresPreprocessor(new BatchFailureHandler(sacrificialElementIds: null));
         failOpts.SetClearAfterRollback(true);
         t.SetFailureHandlingOptions(failOpts);
         t.Start();
@@ -1629,7 +1628,7 @@ public static partial class FoundationCreator
 
         using var t = new Transaction(doc, "Dralelor: Place Foundation Slab");
         FailureHandlingOptions failOpts = t.GetFailureHandlingOptions();
-        failOpts.SetFailuresPreprocessor(new BatchFailureHandler(displayName: null));
+        failOpts.SetFailuresPreprocessor(new BatchFailureHandler(sacrificialElementIds: null));
         failOpts.SetClearAfterRollback(true);
         t.SetFailureHandlingOptions(failOpts);
         t.Start();
@@ -2218,7 +2217,7 @@ public static partial class FoundationCreator
         {
             using var t = new Transaction(doc, "Dralelor: Size Foundation Slab Type");
             FailureHandlingOptions failOpts = t.GetFailureHandlingOptions();
-            failOpts.SetFailuresPreprocessor(new BatchFailureHandler(displayName: null));
+            failOpts.SetFailuresPreprocessor(new BatchFailureHandler(sacrificialElementIds: null));
             failOpts.SetClearAfterRollback(true);
             t.SetFailureHandlingOptions(failOpts);
             t.Start();
@@ -2280,7 +2279,7 @@ public static partial class FoundationCreator
         {
             using var t = new Transaction(doc, "Dralelor: Update Foundation Slab Type");
             FailureHandlingOptions failOpts = t.GetFailureHandlingOptions();
-            failOpts.SetFailuresPreprocessor(new BatchFailureHandler(displayName: null));
+            failOpts.SetFailuresPreprocessor(new BatchFailureHandler(sacrificialElementIds: null));
             failOpts.SetClearAfterRollback(true);
             t.SetFailureHandlingOptions(failOpts);
             t.Start();
@@ -2521,7 +2520,7 @@ public static partial class FoundationCreator
         {
             using var t = new Transaction(doc, "Dralelor: Remove Superseded Foundation");
             FailureHandlingOptions failOpts = t.GetFailureHandlingOptions();
-            failOpts.SetFailuresPreprocessor(new BatchFailureHandler(displayName: null));
+            failOpts.SetFailuresPreprocessor(new BatchFailureHandler(sacrificialElementIds: null));
             failOpts.SetClearAfterRollback(true);
             t.SetFailureHandlingOptions(failOpts);
             t.Start();
@@ -2627,7 +2626,7 @@ public static partial class FoundationCreator
         {
             using var t = new Transaction(doc, "Dralelor: Sweep Unclaimed Foundation Bodies");
             FailureHandlingOptions failOpts = t.GetFailureHandlingOptions();
-            failOpts.SetFailuresPreprocessor(new BatchFailureHandler(displayName: null));
+            failOpts.SetFailuresPreprocessor(new BatchFailureHandler(sacrificialElementIds: null));
             failOpts.SetClearAfterRollback(true);
             t.SetFailureHandlingOptions(failOpts);
             t.Start();
@@ -2696,7 +2695,7 @@ public static partial class FoundationCreator
         {
             using var t = new Transaction(doc, "Dralelor: Update Foundation Type");
             FailureHandlingOptions failOpts = t.GetFailureHandlingOptions();
-            failOpts.SetFailuresPreprocessor(new BatchFailureHandler(displayName: null));
+            failOpts.SetFailuresPreprocessor(new BatchFailureHandler(sacrificialElementIds: null));
             failOpts.SetClearAfterRollback(true);
             t.SetFailureHandlingOptions(failOpts);
             t.Start();

@@ -46,7 +46,7 @@ internal static class FramingHostResolver
             var elem = elements[i];
             // Other actions get no verdict, so the result holds fewer entries than the batch and
             // must be matched by Index, not by position.
-            if (elem.Action != BatchProtocol.ActionFramingInHost)
+            if (elem.Action != BatchActions.PlaceFramingInHost)
             {
                 continue;
             }
@@ -85,8 +85,8 @@ internal static class FramingHostResolver
         if (elem.HostId is not { } hostId)
         {
             throw new BatchElementException(
-                BatchProtocol.ErrorHostNotFound,
-                $"{BatchProtocol.ActionFramingInHost} requires 'hostId' — the Revit element id of the wall to " +
+                BatchFailureCodes.HostNotFound,
+                $"{BatchActions.PlaceFramingInHost} requires 'hostId' — the Revit element id of the wall to " +
                 "frame. Points are WALL-LOCAL, so without a host they cannot be placed at all.");
         }
 
@@ -100,7 +100,7 @@ internal static class FramingHostResolver
         if (element is null)
         {
             throw new BatchElementException(
-                BatchProtocol.ErrorHostNotFound,
+                BatchFailureCodes.HostNotFound,
                 $"No element {hostId} in this document. A Revit element id is document-local and " +
                 $"does not survive a re-export; resolve the durable reference to an id against the document you " +
                 $"are writing to.");
@@ -109,23 +109,23 @@ internal static class FramingHostResolver
         if (element is not Wall wall)
         {
             throw new BatchElementException(
-                BatchProtocol.ErrorHostWrongType,
+                BatchFailureCodes.HostWrongType,
                 $"Element {hostId} is a {element.Category?.Name ?? element.GetType().Name}, not a " +
-                $"wall. {BatchProtocol.ActionFramingInHost} frames walls.");
+                $"wall. {BatchActions.PlaceFramingInHost} frames walls.");
         }
 
         // Kind, family and structural, down to the message — the SAME helper every wall verb uses, so
         // these two cannot drift into disagreeing about what counts as a basic wall.
         try
         {
-            PlacementService.RequireBasicWall(wall, BatchProtocol.ActionFramingInHost, "framing");
+            PlacementService.RequireBasicWall(wall, BatchActions.PlaceFramingInHost, "framing");
         }
         catch (Exception ex)
         {
             // Any failure from the shared check is rewrapped as a BatchElementException with the
             // wrong-type code, because Precheck only catches that type; another exception type
             // would escape and end the whole pass.
-            throw new BatchElementException(BatchProtocol.ErrorHostWrongType, ex.Message, ex);
+            throw new BatchElementException(BatchFailureCodes.HostWrongType, ex.Message, ex);
         }
 
         return wall;

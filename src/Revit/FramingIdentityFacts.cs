@@ -159,7 +159,7 @@ internal static class FramingIdentityFacts
             // message (for example "owner_ref_required") travels in the decision beside the fixed
             // "host_stamps_invalid" code.
             return new FramingIdentityGuard.Decision(
-                "host_stamps_invalid", FramingIdentityGuard.HostWrite.Undecided, null,
+                "host_stamps_invalid", FramingIdentityGuard.HostWrite.None, null,
                 null, null, null, false, null, null, null, null, shapeFault, null, null);
         }
 

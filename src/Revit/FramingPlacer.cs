@@ -121,7 +121,7 @@ public static class FramingPlacer
                 // EngineeredSpec already refused any name that does not split, so the value is
                 // present here.
                 var parts = EngineeredHeaderTypes.Split(familyType)!.Value;
-                string typeName = parts.Type;
+                string typeName = parts.TypeName;
 
                 // The duplicate takes the type half of familyType as its name.
                 prototype = EngineeredHeaderTypes.Duplicate(toCreate.Seed, typeName, engineeredHeader!)!;
@@ -316,7 +316,7 @@ public static class FramingPlacer
             if (engineeredHeader is not null && instance.GetTypeId() != prototype.Id)
             {
                 var parts = EngineeredHeaderTypes.Split(familyType)!.Value;
-                string typeName = parts.Type;
+                string typeName = parts.TypeName;
                 long typeId = instance.GetTypeId().Value;
                 FamilySymbol? stamped = doc.GetElement(instance.GetTypeId()) as FamilySymbol;
                 // A type that cannot be read as a FamilySymbol is judged with all-null values, so
@@ -444,12 +444,12 @@ public static class FramingPlacer
         step switch
         {
             EngineeredHeaderTypes.Step.Drifted drifted => DriftFailure(
-                familyType, EngineeredHeaderTypes.Split(familyType)!.Value.Type, drifted.Type.Id.Value,
+                familyType, EngineeredHeaderTypes.Split(familyType)!.Value.TypeName, drifted.Type.Id.Value,
                 created: false, spec, drifted.Read, drifted.Keys),
 
             EngineeredHeaderTypes.Step.SeedMissing seedless => new BatchElementException(
                     "engineered_seed_missing",
-                    EngineeredHeaderRules.SeedMissingMessage(spec.Product, EngineeredHeaderTypes.Split(familyType)!.Value.Type),
+                    EngineeredHeaderRules.SeedMissingMessage(spec.Product, EngineeredHeaderTypes.Split(familyType)!.Value.TypeName),
                     EngineeredHeaderRules.SeedMissingDetail(seedless.Family, spec.Product, seedless.SeedType))
                 { FamilyRequested = familyType, FamilyRequestedIsLoaded = true },
 
@@ -645,7 +645,7 @@ public static class FramingPlacer
             return new PreModalVerdict(null, malformed, null);
         }
 
-        string typeName = EngineeredHeaderTypes.Split(familyType)!.Value.Type;
+        string typeName = EngineeredHeaderTypes.Split(familyType)!.Value.TypeName;
         var step = EngineeredHeaderTypes.Plan(doc, familyType, spec, category);
 
         switch (step)
@@ -1080,10 +1080,12 @@ public static class FramingPlacer
 
         return ColumnAxisCache.SectionDriver(
             column.Parameters.Cast<Parameter>().Select(parameter => new ColumnAxisCache.InstanceParameter(
-                parameter.Id.Value,
                 parameter.Definition?.Name ?? "",
-                parameter.Definition is not ExternalDefinition external ? null : external.OwnerGroup?.Name,
-                parameter.Definition?.GetDataType().TypeId)),
+                parameter.IsReadOnly,
+                parameter.StorageType == StorageType.String,
+                parameter.Id.Value < 0,
+                parameter.Id.Value,
+                parameter.IsShared ? parameter.GUID : null)),
             bound,
             column.Symbol.FamilyName,
             FamilyLoader.ReadStampValue(column.Symbol),
@@ -1263,7 +1265,7 @@ public static class FramingPlacer
     private static bool EnsureReferenceLevel(FamilyInstance instance, Level level)
     {
         // It returns false when the level already agrees; nothing is written in that case.
-        if (BeamLevelPlan.Decide(ReferenceLevelId(instance), level.Id.Value) == BeamLevelPlan.Step.Agree)
+        if (BeamLevelPlan.Decide(ReferenceLevelId(instance), level.Id.Value) == BeamLevelPlan.Step.Keep)
             return false;
 
         Parameter? reference = instance.get_Parameter(BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM);

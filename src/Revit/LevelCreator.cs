@@ -128,7 +128,7 @@ public static class LevelCreator
                         case LevelDecision.Existing:
                             // Already there — keep it byte-for-byte. Not moved, not renamed.
                             var exists = existingByName[name];
-                            existing.Add(new LevelInfo(exists.Id, name, exists.Elevation));
+                            existing.Add(new LevelInfo(exists.Id, name, exists.Elevation, false));
                             break;
 
                         case LevelDecision.Conflict:
@@ -173,7 +173,7 @@ public static class LevelCreator
                             // same request is classified as Existing or Conflict, not created
                             // twice. The new level also counts in later coincidence checks.
                             existingByName[name] = (level.Id.Value, elevationFt);
-                            created.Add(new LevelInfo(level.Id.Value, name, elevationFt));
+                            created.Add(new LevelInfo(level.Id.Value, name, elevationFt, false));
 
                             Trace.TraceInformation(
                                 $"[LevelCreator] Created level: ElementId={level.Id.Value}, name='{name}', elevation={elevationFt:F4}ft");
@@ -321,7 +321,7 @@ public static class LevelCreator
                             // first would let the Remove drop the level from the index.
                             byName[desiredName] = subject.Id.Value;
 
-                            updated.Add(new LevelInfo(subject.Id.Value, desiredName, elevationFt));
+                            updated.Add(new LevelInfo(subject.Id.Value, desiredName, elevationFt, false));
                             Trace.TraceInformation(
                                 $"[LevelCreator] Updated level: ElementId={subject.Id.Value}, " +
                                 $"'{oldName}' → '{desiredName}', elevation={elevationFt:F4}ft");

@@ -255,8 +255,8 @@ public static class MelnetroAuthoringPlan
                     // With no candidates, the plain interior point is used with no fallbacks.
                     if (candidates.Count > 0)
                     {
-                        pointX = candidates[0].X;
-                        pointY = candidates[0].Y;
+                        pointX = candidates[0].x;
+                        pointY = candidates[0].y;
                         pointFallbacks = candidates;
                     }
                     else

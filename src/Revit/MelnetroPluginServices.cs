@@ -273,7 +273,7 @@ public static class MelnetroLineStyle
         // further down.
         created = true;
 
-        using (Profile.Regen.Time("MelnetroLineStyle"))
+        using (Regen.Time("MelnetroLineStyle"))
         {
             // Regenerating lets the new subcategory settle before its graphics are set and its
             // GraphicsStyle is read.
@@ -304,7 +304,7 @@ public static class MelnetroLineStyle
         GraphicsStyle projection = lineStyle.GetGraphicsStyle(GraphicsStyleType.Projection) ?? Find(doc);
         if (projection == null)
         {
-            using (Profile.Regen.Time("MelnetroLineStyle"))
+            using (Regen.Time("MelnetroLineStyle"))
             {
                 doc.Regenerate();
             }

@@ -58,15 +58,15 @@ internal static class OffsetPartFaceService
         if (decision.Kind == OffsetPartFacePlan.Kind.Refuse)
             throw Refusal(decision, part, sign, prior, reset ? cmd.ExpectOffsetFt!.Value : cmd.OffsetFt!.Value);
 
-        // For any decision other than Set or Transition, the result reports the prior offset and
+        // For any decision other than Set or Reset, the result reports the prior offset and
         // the unchanged extent.
         var nowOffset = prior;
         var measured = extent;
 
-        if (decision.Kind is OffsetPartFacePlan.Kind.Set or OffsetPartFacePlan.Kind.Transition)
+        if (decision.Kind is OffsetPartFacePlan.Kind.Set or OffsetPartFacePlan.Kind.Reset)
         {
             var face = ends.Single(e => e.Candidate.Index == matched[0].Index).Face;
-            // A Transition writes through ResetFaceOffset, so 0.0 is the offset reported
+            // A Reset writes through ResetFaceOffset, so 0.0 is the offset reported
             // afterwards.
             var target = decision.Kind == OffsetPartFacePlan.Kind.Set ? cmd.OffsetFt!.Value : 0.0;
 
@@ -85,7 +85,7 @@ internal static class OffsetPartFaceService
             new OffsetPartFaceResult(
                 part.Id.Value, sign, matched[0].CanOffset,
                 prior, nowOffset,
-                decision.Kind is OffsetPartFacePlan.Kind.Set or OffsetPartFacePlan.Kind.Transition,
+                decision.Kind is OffsetPartFacePlan.Kind.Set or OffsetPartFacePlan.Kind.Reset,
                 ToDto(extent), ToDto(measured)));
     }
 

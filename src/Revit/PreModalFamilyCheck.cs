@@ -86,7 +86,7 @@ internal static class PreModalFamilyCheck
         }
 
         // nearMiss is captured here so the failure below can describe the closest match.
-        if (FamilyResolver.FindFamilySymbol(doc, requestedFamily, recipe.Category, allowWarnings: true,
+        if (FamilyResolver.FindFamilySymbol(doc, requestedFamily, recipe.Category, strict: true,
                 out FamilyNearMiss nearMiss) != null)
         {
             return new FramingPlacer.PreModalVerdict(null, null);
@@ -96,7 +96,7 @@ internal static class PreModalFamilyCheck
         // failure.
         BundledFamilies.Info? bundled = FramingPlacer.BundledFamilyFor(requestedFamily);
         return bundled is { } info
-            ? new FramingPlacer.PreModalVerdict(info.FamilyName)
+            ? new FramingPlacer.PreModalVerdict(info.FamilyName, null)
             : new FramingPlacer.PreModalVerdict(
                 null,
                 MepPlacer.FamilyNotResolvable(cmd.Action, requestedFamily, recipe.Category, nearMiss));

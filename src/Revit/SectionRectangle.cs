@@ -18,7 +18,7 @@ internal static class SectionRectangle
     /// <summary>Smallest section extent treated as real geometry.</summary>
     internal const double MinSectionExtentFt = 0.01;
 
-    internal readonly record struct Section(double LongFt, double ShortFt, double? PrincipalAxisDeg);
+    internal record struct Section(double LongFt, double ShortFt, double? PrincipalAxisDeg);
 
     /// <summary>
     /// Returns null when there are fewer than three distinct hull vertices or

@@ -346,9 +346,9 @@ public static class SharedParameterHelper
         return new HostFramingRead.Bound(On(SyncIdGuid), On(OriginGuid), On(PlanFingerprintGuid), On(OwnerRefGuid));
     }
 
-    public static string? ReadSyncId(Element element) => ReadStringParam(element, SyncIdGuid);
+    public static string? ReadSyncId(this Element element) => ReadStringParam(element, SyncIdGuid);
 
-    public static string? ReadOrigin(Element element) => ReadStringParam(element, OriginGuid);
+    public static string? ReadOrigin(this Element element) => ReadStringParam(element, OriginGuid);
 
     public static string? ReadTypeMark(Element element) => ReadStringParam(element, TypeMarkGuid);
 
@@ -403,7 +403,7 @@ public static class SharedParameterHelper
     public static void WriteOwnerRef(Element element, string ownerRef) =>
         WriteStringParam(element, OwnerRefGuid, ownerRef);
 
-    public static string? ReadOwnerRef(Element element) => ReadStringParam(element, OwnerRefGuid);
+    public static string? ReadOwnerRef(this Element element) => ReadStringParam(element, OwnerRefGuid);
 
     /// <summary>
     /// Elements whose <see cref="OwnerRefParameterName"/> equals <paramref name="value"/>.
@@ -435,7 +435,7 @@ public static class SharedParameterHelper
             .Cast<Wall>();
     }
 
-    internal static IEnumerable<Element> WithPlanFingerprint(Document doc, string value) =>
+    internal static IEnumerable<Element> WithPlanFingerprint(this Document doc, string value) =>
         WithStringParam(doc, PlanFingerprintGuid, value);
 
     /// <summary>
@@ -477,7 +477,7 @@ public static class SharedParameterHelper
     /// <summary>
     /// Reads the DRALELOR string column with the given GUID.
     /// </summary>
-    internal static string? ReadText(Element element, Guid guid) => ReadStringParam(element, guid);
+    internal static string? ReadText(this Element element, Guid guid) => ReadStringParam(element, guid);
 
     /// <summary>
     /// Binds the given shared parameters onto the Generic Models category where
@@ -755,7 +755,7 @@ public static class SharedParameterHelper
     public static void WritePlanFingerprint(Element element, string planFingerprint)
         => WriteStringParam(element, PlanFingerprintGuid, planFingerprint);
 
-    public static string? ReadPlanFingerprint(Element element)
+    public static string? ReadPlanFingerprint(this Element element)
         => ReadStringParam(element, PlanFingerprintGuid);
 
     public static void WriteAuditEntry(Element element, string auditEntry)

@@ -330,7 +330,7 @@ internal static class SplitWallService
             ["splitUFt"] = p.SplitUFt,
             ["cutPoint"] = new Dictionary<string, object?> { ["x"] = cutPoint.X, ["y"] = cutPoint.Y, ["z"] = cutPoint.Z },
             ["reidentified"] = pairing.Pairs
-                .Select(x => new Dictionary<string, object?> { ["fromId"] = x.FromId, ["toId"] = x.ToId }).ToList(),
+                .Select(x => new Dictionary<string, object?> { ["fromId"] = x.PreInsertId, ["toId"] = x.PostInsertId }).ToList(),
             ["unpaired"] = new Dictionary<string, object> { ["deleted"] = pairing.UnpairedDeleted, ["kept"] = pairing.UnpairedKept },
             ["originalKeeps"] = original.OriginalKeeps,
             ["originalDeletes"] = original.OriginalDeletes,

@@ -33,7 +33,7 @@ public static class TypeDuplicator
         {
             return new DuplicateTypeResult(
                 Success: false,
-                ErrorMessage: $"Source type not found or not an ElementType (id: {sourceTypeId})");
+                Error: $"Source type not found or not an ElementType (id: {sourceTypeId})");
         }
 
         // For a FamilySymbol the name search stays within its own family, so different families
@@ -55,8 +55,8 @@ public static class TypeDuplicator
         {
             return new DuplicateTypeResult(
                 Success: true,
-                TypeId: existing.Id.Value,
-                TypeName: existing.Name,
+                NewTypeId: existing.Id.Value,
+                NewTypeName: existing.Name,
                 AlreadyExisted: true);
         }
 
@@ -104,13 +104,13 @@ public static class TypeDuplicator
             {
                 return new DuplicateTypeResult(
                     Success: false,
-                    ErrorMessage: "Transaction was rolled back by Revit failure handler");
+                    Error: "Transaction was rolled back by Revit failure handler");
             }
             Trace.TraceInformation($"[TypeDuplicator] Duplicated '{sourceType.Name}' → '{newTypeName}' (id: {duplicatedType.Id.Value})");
             return new DuplicateTypeResult(
                 Success: true,
-                TypeId: duplicatedType.Id.Value,
-                TypeName: duplicatedType.Name);
+                NewTypeId: duplicatedType.Id.Value,
+                NewTypeName: duplicatedType.Name);
         }
         catch (Exception ex)
         {
@@ -119,7 +119,7 @@ public static class TypeDuplicator
             Trace.TraceError($"[TypeDuplicator] Failed to duplicate type: {ex.Message}");
             return new DuplicateTypeResult(
                 Success: false,
-                ErrorMessage: ex.Message);
+                Error: ex.Message);
         }
     }
 

@@ -227,7 +227,7 @@ public static class WallAnalyzer
             WallTypeName = wallType?.Name ?? "",
             WallFunction = functionName.Name,
             WallFunctionUnavailable = functionName.Unavailable,
-            IsExterior = functionName.IsExterior,
+            IsExterior = functionName.IsWeatherBarrier,
             Openings = openings,
             StructuralLayerThicknessFt = structuralLayer.ThicknessFt is { } ft
                 ? Math.Round(ft, 6)
@@ -447,7 +447,7 @@ public static class WallAnalyzer
 
         if (cs is null)
             return StructuralLayerService.Resolve(
-                isBasic: true, hasCompoundStructure: false,
+                wallKindIsBasic: true, hasCompoundStructure: false,
                 layers: Array.Empty<(double width, bool isStructural)>());
 
         try
@@ -459,7 +459,7 @@ public static class WallAnalyzer
                 .ToList();
 
             return StructuralLayerService.Resolve(
-                isBasic: true, hasCompoundStructure: true, layers: layers);
+                wallKindIsBasic: true, hasCompoundStructure: true, layers: layers);
         }
         catch (Exception ex)
         {

@@ -144,7 +144,7 @@ internal static class WallLayerOutlinePlacer
                 .FirstOrDefault(i => string.Equals(i!.Value.FamilyName, half, StringComparison.Ordinal));
             // This is true only when a matching bundled family exists and EnsureLoaded returned a
             // non-null result.
-            return info is { } familyInfo && FamilyEnsurer.EnsureLoaded(doc, familyInfo, restoreFamilyOwn: true) is not null;
+            return info is { } familyInfo && FamilyEnsurer.EnsureLoaded(doc, familyInfo, markUnavailableOnFailure: true) is not null;
         },
         out Box? hit
     ) ? hit!.Value : null;
@@ -200,11 +200,11 @@ internal static class WallLayerOutlinePlacer
         SharedParameterHelper.WriteOwnerRef(shape, cmd.OwnerRef);
         SharedParameterHelper.WritePlanFingerprint(shape, cmd.PlanFingerprint);
         // The generic pack parameters.
-        SharedParameterHelper.WriteText(shape, InsulationBattPlacer.FillIdParam.param, cmd.FillId);
-        SharedParameterHelper.WriteText(shape, InsulationBattPlacer.GenerationIdParam.param, cmd.GenerationId);
+        SharedParameterHelper.WriteText(shape, InsulationBattPlacer.FillIdParam.Id, cmd.FillId);
+        SharedParameterHelper.WriteText(shape, InsulationBattPlacer.GenerationIdParam.Id, cmd.GenerationId);
         // The raw label is stored and later verified. Only the element name uses the sanitized
         // form.
-        SharedParameterHelper.WriteText(shape, InsulationBattPlacer.LabelParam.param, cmd.Label);
+        SharedParameterHelper.WriteText(shape, InsulationBattPlacer.LabelParam.Id, cmd.Label);
         return shape;
     }
 
@@ -253,14 +253,14 @@ internal static class WallLayerOutlinePlacer
             check("DRALELOR - Plan Fingerprint", cmd.PlanFingerprint, shape.ReadPlanFingerprint());
         if (origin is not null) check("DRALELOR - Origin", origin, shape.ReadOrigin());
         if (!string.IsNullOrEmpty(cmd.FillId))
-            check(InsulationBattPlacer.FillIdParam.name, cmd.FillId,
-                shape.ReadText(InsulationBattPlacer.FillIdParam.param));
+            check(InsulationBattPlacer.FillIdParam.Name, cmd.FillId,
+                shape.ReadText(InsulationBattPlacer.FillIdParam.Id));
         if (!string.IsNullOrEmpty(cmd.GenerationId))
-            check(InsulationBattPlacer.GenerationIdParam.name, cmd.GenerationId,
-                shape.ReadText(InsulationBattPlacer.GenerationIdParam.param));
+            check(InsulationBattPlacer.GenerationIdParam.Name, cmd.GenerationId,
+                shape.ReadText(InsulationBattPlacer.GenerationIdParam.Id));
         if (!string.IsNullOrEmpty(cmd.Label))
-            check(InsulationBattPlacer.LabelParam.name, cmd.Label,
-                shape.ReadText(InsulationBattPlacer.LabelParam.param));
+            check(InsulationBattPlacer.LabelParam.Name, cmd.Label,
+                shape.ReadText(InsulationBattPlacer.LabelParam.Id));
 
         if (wrong.Count == 0) return;
         throw new InvalidOperationException(

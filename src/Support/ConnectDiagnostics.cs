@@ -147,7 +147,7 @@ public static class ConnectDiagnostics
         var cls = Classify(probe);
         // Absent values are logged as "-", so every field is present in each event.
         PluginLogger.LogEvent("ws_preflight",
-            ("classification", Slug(cls)),
+            new[] { ("classification", Slug(cls)),
             ("dns", B(probe.DnsOk)),
             ("tcp", B(probe.TcpOk)),
             ("https", B(probe.HttpsOk)),
@@ -156,7 +156,7 @@ public static class ConnectDiagnostics
             ("ws_err", probe.WsErrorType ?? "-"),
             ("ws_status", probe.WsStatus?.ToString() ?? "-"),
             ("tls_error", B(probe.TlsError)),
-            ("proxy_detected", B(probe.ProxyDetected)));
+            ("proxy_detected", B(probe.ProxyDetected)) });
         return (cls, probe);
     }
 

@@ -124,7 +124,7 @@ namespace Dralelor.RevitPlugin.Transport
 			string body = await ReadBoundedAsync(resp, ct);
 			if (!resp.IsSuccessStatusCode)
 			{
-				PluginLogger.LogEvent("http_session_failed", new(string, string)[1] { ("status", ((int)resp.StatusCode).ToString()) }, null, forceTrace: true, forceLog: false, forceLogText: true);
+				PluginLogger.LogEvent("http_session_failed", new(string, string)[1] { ("status", ((int)resp.StatusCode).ToString()) }, null, ring: true, profileLog: false, telemetry: true);
 				// A 401 or 426 with a JSON body comes from the relay and is returned as an
 				// auth_error frame instead of the session body. Without a JSON body, for example a
 				// proxy page, it throws.
@@ -154,7 +154,7 @@ namespace Dralelor.RevitPlugin.Transport
 				_holdMs = Math.Min(hold, 25000);
 			}
 			_open = true;
-			PluginLogger.LogEvent("http_session_opened", new(string, string)[1] { ("hold_ms", _holdMs.ToString()) }, null, forceTrace: true, forceLog: false, forceLogText: true);
+			PluginLogger.LogEvent("http_session_opened", new(string, string)[1] { ("hold_ms", _holdMs.ToString()) }, null, ring: true, profileLog: false, telemetry: true);
 			return body;
 		}
 
@@ -194,7 +194,7 @@ namespace Dralelor.RevitPlugin.Transport
 					// kept for the exception.
 					if (num > 2097152)
 					{
-						throw new FrameTooLargeException(num, payload.Substring(0, Math.Min(payload.Length, 8192)), bodyTruncated: false);
+						throw new FrameTooLargeException(num, payload.Substring(0, Math.Min(payload.Length, 8192)), channelUnusable: false);
 					}
 					return payload;
 				}
@@ -309,7 +309,7 @@ namespace Dralelor.RevitPlugin.Transport
 				int num = attempt + 1;
 				attempt = num;
 				int delay = (int)Math.Pow(2.0, num) * 500 + _jitter.Next(0, 250);
-				PluginLogger.LogEvent("http_poll_retry", new(string, string)[1] { ("attempt", attempt.ToString()) }, null, forceTrace: true, forceLog: false, forceLogText: true);
+				PluginLogger.LogEvent("http_poll_retry", new(string, string)[1] { ("attempt", attempt.ToString()) }, null, ring: true, profileLog: false, telemetry: true);
 				await Task.Delay(delay, ct);
 			}
 			using (resp)
@@ -321,7 +321,7 @@ namespace Dralelor.RevitPlugin.Transport
 				}
 				if (!resp.IsSuccessStatusCode)
 				{
-					PluginLogger.LogEvent("http_poll_failed", new(string, string)[1] { ("status", ((int)resp.StatusCode).ToString()) }, null, forceTrace: true, forceLog: false, forceLogText: true);
+					PluginLogger.LogEvent("http_poll_failed", new(string, string)[1] { ("status", ((int)resp.StatusCode).ToString()) }, null, ring: true, profileLog: false, telemetry: true);
 					throw new HttpRequestException($"Poll failed: {(int)resp.StatusCode}");
 				}
 				string result = await ReadBoundedAsync(resp, ct);
@@ -400,7 +400,7 @@ namespace Dralelor.RevitPlugin.Transport
 					_degradedPolls = 0;
 					_consecutiveShortPolls = 0;
 					_holdMs = 25000;
-					PluginLogger.LogEvent("poll_hold_recheck", null, null, forceTrace: true, forceLog: false, forceLogText: true);
+					PluginLogger.LogEvent("poll_hold_recheck", null, null, ring: true, profileLog: false, telemetry: true);
 				}
 			}
 			else if (framesReceived > 0 || !(elapsedMs < (long)(_holdMs / 2)))
@@ -415,7 +415,7 @@ namespace Dralelor.RevitPlugin.Transport
 				{
 					_holdMs = 0;
 					_degradedPolls = 0;
-					PluginLogger.LogEvent("poll_hold_degraded", new(string, string)[1] { ("interval_ms", "2000") }, null, forceTrace: true, forceLog: false, forceLogText: true);
+					PluginLogger.LogEvent("poll_hold_degraded", new(string, string)[1] { ("interval_ms", "2000") }, null, ring: true, profileLog: false, telemetry: true);
 					Trace.TraceWarning("[http] Hold is being truncated upstream — falling back to short polling");
 				}
 			}
@@ -446,7 +446,7 @@ namespace Dralelor.RevitPlugin.Transport
 		private void MarkGone()
 		{
 			_open = false;
-			PluginLogger.LogEvent("http_session_gone", null, null, forceTrace: true, forceLog: false, forceLogText: true);
+			PluginLogger.LogEvent("http_session_gone", null, null, ring: true, profileLog: false, telemetry: true);
 		}
 
 		private HttpRequestMessage NewRequest(HttpMethod method, string url)
@@ -470,12 +470,12 @@ namespace Dralelor.RevitPlugin.Transport
 			// undisposed for the caller.
 			if (fresh == _token)
 			{
-				PluginLogger.LogEvent("http_token_refresh_unavailable", null, null, forceTrace: true, forceLog: false, forceLogText: true);
+				PluginLogger.LogEvent("http_token_refresh_unavailable", null, null, ring: true, profileLog: false, telemetry: true);
 				return first;
 			}
 			first.Dispose();
 			_token = fresh;
-			PluginLogger.LogEvent("http_token_refreshed", null, null, forceTrace: true, forceLog: false, forceLogText: true);
+			PluginLogger.LogEvent("http_token_refreshed", null, null, ring: true, profileLog: false, telemetry: true);
 			// The request is built again, since an HttpRequestMessage cannot be sent twice.
 			return await _http.SendAsync(build(), ct).ConfigureAwait(continueOnCapturedContext: false);
 		}

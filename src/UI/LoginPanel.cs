@@ -55,7 +55,7 @@ public partial class LoginPanel : BrandedWindow
         {
             var preference = HttpTransportCheck.IsChecked == true
                 ? TransportPreference.Http
-                : TransportPreference.Websocket;
+                : TransportPreference.WebSocket;
             _settings.PreferredTransport = TransportSelector.ToSettingValue(preference);
             ConnectionSettings.Save(_settings);
             PluginLogger.LogEvent("transport_preference_set", new[] { ("preferred_transport", _settings.PreferredTransport) }, null, true, false, true);

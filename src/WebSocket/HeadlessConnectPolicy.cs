@@ -66,16 +66,16 @@ internal static class HeadlessConnectPolicy
             null,
 
         Decision.Dial =>
-            $"[{PluginIdentity.Product}] headless connect = dialling ({EnvVar}=1) — WITHOUT a " +
+            $"[{Brand.Name}] headless connect = dialling ({EnvVar}=1) — WITHOUT a " +
             "ribbon click, at Revit's first Idling (and only then); the outcome is logged " +
             "on its own line",
 
         Decision.NoToken =>
-            $"[{PluginIdentity.Product}] headless connect = REFUSED ({EnvVar}=1 but no valid " +
+            $"[{Brand.Name}] headless connect = REFUSED ({EnvVar}=1 but no valid " +
             "token in settings.json) — sign in once interactively; OAuth cannot run headless",
 
         Decision.NoServerUrl =>
-            $"[{PluginIdentity.Product}] headless connect = REFUSED ({EnvVar}=1 but no " +
+            $"[{Brand.Name}] headless connect = REFUSED ({EnvVar}=1 but no " +
             "ServerUrl in settings.json)",
 
         _ => null,
@@ -87,7 +87,7 @@ internal static class HeadlessConnectPolicy
     /// </summary>
     /// <param name="sinceStartup">time since startup.</param>
     internal static string NeverIdledLine(TimeSpan sinceStartup) =>
-        $"[{PluginIdentity.Product}] headless connect: Idling never fired " +
+        $"[{Brand.Name}] headless connect: Idling never fired " +
         $"since startup ({Seconds(sinceStartup)} s); not connecting. " +
         "Revit.Async cannot run anything without Idling, so a dial now would give a " +
         "connected session that executes nothing (FER-500)";
@@ -97,7 +97,7 @@ internal static class HeadlessConnectPolicy
     /// same context as startup.
     /// </summary>
     internal static string DialLine(string trigger, TimeSpan sinceStartup, string startupContext, string dialContext) =>
-        $"[{PluginIdentity.Product}] headless connect: dialling now, on {trigger}, " +
+        $"[{Brand.Name}] headless connect: dialling now, on {trigger}, " +
         $"{Seconds(sinceStartup)} s after startup " +
         $"(SynchronizationContext at startup: {startupContext}; at dial: {dialContext})";
 
@@ -106,14 +106,14 @@ internal static class HeadlessConnectPolicy
     /// auth_ok.
     /// </summary>
     internal static string ConnectedLine(TimeSpan sinceDial) =>
-        $"[{PluginIdentity.Product}] headless connect: connected " +
+        $"[{Brand.Name}] headless connect: connected " +
         $"(first auth_ok {Seconds(sinceDial)} s after the dial)";
 
     /// <summary>
     /// Names the first failure after the dial, so different failures are different log lines.
     /// </summary>
     internal static string FirstFailureLine(string slug, TimeSpan sinceDial) =>
-        $"[{PluginIdentity.Product}] headless connect: first failure after the dial: {slug} " +
+        $"[{Brand.Name}] headless connect: first failure after the dial: {slug} " +
         $"({Seconds(sinceDial)} s); the client's reconnect budget decides what follows";
 
     /// <summary>
@@ -121,7 +121,7 @@ internal static class HeadlessConnectPolicy
     /// because nobody can answer it in a headless session.
     /// </summary>
     internal static string PickerSuppressedLine(string documentTitle) =>
-        $"[{PluginIdentity.Product}] '{documentTitle}' carries no {PluginIdentity.Product} project pairing. The project picker " +
+        $"[{Brand.Name}] '{documentTitle}' carries no {Brand.Name} project pairing. The project picker " +
         $"is SUPPRESSED because this is a headless session ({EnvVar}=1) and nobody could answer it; " +
         $"the connection stays UNPAIRED. Agent calls do not need a pairing (FER-940); the web app's pairing is available from the ribbon's Change Project in an interactive session.";
 

@@ -8,9 +8,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using Dralelor.RevitPlugin.Controls;
 using Dralelor.RevitPlugin.LocalPipe;
-using Dralelor.RevitPlugin.Main;
 using Dralelor.RevitPlugin.Models;
 using Dralelor.RevitPlugin.Revit;
 using Dralelor.RevitPlugin.Support;
@@ -742,10 +740,9 @@ public partial class MessageHandler
             staleIds.ToList(),
             loadedFamilies is { Count: > 0 } ? loadedFamilies.ToList() : null,
             audit,
-            RaiseReport: null,
             AnsweredFrom: answeredFrom,
-            ReplacedId: replaced is { Count: > 0 } ? replaced.OrderBy(id => id).ToList() : null,
-            ReplacementNote: replaced is { Count: > 0 }
+            Replaced: replaced is { Count: > 0 } ? replaced.OrderBy(id => id).ToList() : null,
+            ReplacedNote: replaced is { Count: > 0 }
                 ? replacedLayerCount == replaced.Count
                     ? "Insulation batts left by an earlier plan were deleted and placed again from this plan, so any edits made to them in Revit are lost. No framing member was touched. One Undo restores them as they were."
                     : "The listed framing members were deleted and placed again from the plan, so any edits made to them in Revit are lost. One Undo restores them as they were."

@@ -32,7 +32,7 @@ public partial class MessageHandler
     /// </summary>
     internal static RefusedResponse DocumentChangedRefusal(string requestId, DocumentTargetPlan.Mismatch m)
         => new(requestId, "document_changed", "result", "refused",
-            ExpectedDocumentKey: m.ExpectedKey, ActiveDocumentKey: m.ActiveKey,
+            ExpectedDocumentKey: m.ExpectedKey, ResolvedDocumentKey: m.ActiveKey,
             ResolvedTitle: m.ResolvedTitle, ExpectedTitle: m.ExpectedTitle);
 
     /// <summary>
@@ -41,8 +41,8 @@ public partial class MessageHandler
     /// A decision without a status is not a refusal.
     /// </summary>
     internal static RefusedResponse GuardRefusal(string requestId, FramingIdentityGuard.Decision refused) => new(
-        RequestId: requestId, Type: refused.Status ?? throw new ArgumentException("not a refusal", nameof(refused)),
-        Action: "result", Status: "refused",
+        RequestId: requestId, Error: refused.Status ?? throw new ArgumentException("not a refusal", nameof(refused)),
+        Type: "result", Status: "refused",
         HostId: refused.HostId,
         SharedWith: refused.SharedWith?.ToList(),
         Found: refused.Found,
@@ -228,7 +228,7 @@ public partial class MessageHandler
                 return undo.Done(LocalPipe.WriteGate.CommitWrite(
                     doc, query.RequestId, plan.ModalTitle, plan.Summary, plan.UndoName,
                     plan.AffectedCount, plan.Kind,
-                    body: () =>
+                    applyFn: () =>
                     {
                         bool changed;
                         if (query.Action == "duplicate_type")
@@ -259,8 +259,7 @@ public partial class MessageHandler
                         // The gate receives changed as 1 or 0, not as a bool.
                         return new Dictionary<string, object?> { ["changed"] = changed ? 1 : 0 };
                     },
-                    mutateType: false, probes: null, extraTouchedIds: null,
-                    touchedElementIds: plan.TouchedIds?.Select(id => new ElementId(id)).ToList()));
+                    touchedIds: plan.TouchedIds?.Select(id => new ElementId(id)).ToList()));
             }));
             if (reply.Refused || reply.Declined || reply.GateRefusalCode != null)
             {

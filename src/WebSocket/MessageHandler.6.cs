@@ -16,8 +16,119 @@ namespace Dralelor.RevitPlugin.WebSocket;
 
 public partial class MessageHandler
 {
-    private sealed partial class bu
+    /// <summary>
+    /// The create_batch turn on Revit's thread: pre-modal screening, then WriteGate.CommitWrite,
+    /// whose apply runs <see cref="BatchApplyScope.ApplyBatch"/>. The ref locals take the turn's
+    /// results back to the caller.
+    /// </summary>
+    private string? RunGatedCreate(UIApplication app, BatchCommand batch, PluginWebSocketClient client,
+        string callerLabel, string? pairingId, bool relayed, UpdateTargetResolver.Preflight preflight,
+        BatchTiming timing, MeasuredDeletes measuredDeletes, int chunkFrom, string? applyId,
+        Dictionary<int, long> chunkHostIds, ref int affectedCount, string undoGroupName, long gateCall,
+        Profile? profile, List<FailureDetail> failures, ref List<CreatedElement> createdElements,
+        List<(int, long, string)> extraStampTargets, List<Wall> createdWalls, Dictionary<int, Wall> hostedFrames,
+        Dictionary<int, Exception> preModalDeclines, ref Dictionary<RowTargetRef, RowReading>? footprintPreRead,
+        ref int footprintCreatedCount, ref FootprintJudgement? footprintJudged, ref string? footprintSkipped,
+        ref FramingIdentityGuard.Decision? identity, ref string? appliedUndoName, ref int? stoppedAtIndex,
+        ref long commitWriteTimestamp, ref long apiTurnEndTimestamp, ref bool gateSkippedAllDeclined,
+        ref AnsweredFrom? answeredFrom)
     {
+        var scope = new BatchApplyScope
+        {
+            owner = this, batch = batch, client = client, callerLabel = callerLabel, pairingId = pairingId,
+            relayed = relayed, preflight = preflight, timing = timing, measuredDeletes = measuredDeletes,
+            chunkFrom = chunkFrom, applyId = applyId, chunkHostIds = chunkHostIds, affectedCount = affectedCount,
+            undoGroupName = undoGroupName, gateCall = gateCall, profile = profile, failures = failures,
+            createdElements = createdElements, extraStampTargets = extraStampTargets, createdWalls = createdWalls,
+            hostedFrames = hostedFrames, preModalDeclines = preModalDeclines, footprintPreRead = footprintPreRead,
+            footprintCreatedCount = footprintCreatedCount, footprintJudged = footprintJudged,
+            footprintSkipped = footprintSkipped, identity = identity, appliedUndoName = appliedUndoName,
+            stoppedAtIndex = stoppedAtIndex, commitWriteTimestamp = commitWriteTimestamp,
+            apiTurnEndTimestamp = apiTurnEndTimestamp, gateSkippedAllDeclined = gateSkippedAllDeclined,
+            answeredFrom = answeredFrom,
+        };
+        try
+        {
+            return scope.RunGatedCreate(app);
+        }
+        finally
+        {
+            affectedCount = scope.affectedCount;
+            createdElements = scope.createdElements;
+            footprintPreRead = scope.footprintPreRead;
+            footprintCreatedCount = scope.footprintCreatedCount;
+            footprintJudged = scope.footprintJudged;
+            footprintSkipped = scope.footprintSkipped;
+            identity = scope.identity;
+            appliedUndoName = scope.appliedUndoName;
+            stoppedAtIndex = scope.stoppedAtIndex;
+            commitWriteTimestamp = scope.commitWriteTimestamp;
+            apiTurnEndTimestamp = scope.apiTurnEndTimestamp;
+            gateSkippedAllDeclined = scope.gateSkippedAllDeclined;
+            answeredFrom = scope.answeredFrom;
+        }
+    }
+
+    /// <summary>
+    /// The open batch transaction chunk, and the list counts (created, failures, stamp targets,
+    /// walls) and measured-delete mark when it opened.
+    /// </summary>
+    private struct ChunkState
+    {
+        public BatchTx? openChunk;
+        public (int, int, int, int, MeasuredDeletes.Checkpoint) openChunkStart;
+    }
+
+    /// <summary>
+    /// The batch_tx plan: whether rows are batched, the chunk size, the rows run one at a time
+    /// and the rows split out of a chunk.
+    /// </summary>
+    private struct TxPlanState
+    {
+        public bool batchTxOn;
+        public int batchTxSize;
+        public int perRowUntil;
+        public HashSet<int> splitRows;
+    }
+
+    private sealed partial class BatchApplyScope
+    {
+        public MessageHandler owner;
+        public BatchCommand batch;
+        public PluginWebSocketClient client;
+        public string callerLabel;
+        public string? pairingId;
+        public bool relayed;
+        public UpdateTargetResolver.Preflight preflight;
+        public BatchTiming timing;
+        public MeasuredDeletes measuredDeletes;
+        public int chunkFrom;
+        public string? applyId;
+        public Dictionary<int, long> chunkHostIds;
+        public int affectedCount;
+        public string undoGroupName;
+        public long gateCall;
+        public Profile? profile;
+        public List<FailureDetail> failures;
+        public List<CreatedElement> createdElements;
+        public List<(int, long, string)> extraStampTargets;
+        public List<Wall> createdWalls;
+        public Dictionary<int, Wall> hostedFrames;
+        public Dictionary<int, Exception> preModalDeclines;
+        public Dictionary<RowTargetRef, RowReading>? footprintPreRead;
+        public int footprintCreatedCount;
+        public FootprintJudgement? footprintJudged;
+        public string? footprintSkipped;
+        public FramingIdentityGuard.Decision? identity;
+        public string? appliedUndoName;
+        public int? stoppedAtIndex;
+        public long commitWriteTimestamp;
+        public long apiTurnEndTimestamp;
+        public bool gateSkippedAllDeclined;
+        public AnsweredFrom? answeredFrom;
+        public Func<object, Task>? cvc;
+        public Func<KeyValuePair<int, string>, bool>? cvd;
+
         internal (string, string) cvh(int k)
         {
             return (batch.Elements[k].Action, batch.Elements[k].OwnerRef);
@@ -48,7 +159,7 @@ public partial class MessageHandler
             return batch.Elements[late].Action == "divide_wall_layer" && !preModalDeclines.ContainsKey(late);
         }
 
-        internal bool cvn(int row, ref bz plan)
+        internal bool ShouldOpenChunk(int row, ref TxPlanState plan)
         {
             // A row joins a batch transaction only under all of these conditions: batching is on,
             // the row is past the one-at-a-time range, it is not a split row, it is not declined,
@@ -61,18 +172,18 @@ public partial class MessageHandler
             return false;
         }
 
-        internal bool cvo(int row, ref bz plan)
+        internal bool cvo(int row, ref TxPlanState plan)
         {
-            // A row is skipped by batching if it was declined before the modal or if cvn batches
-            // it.
-            return preModalDeclines.ContainsKey(row) || cvn(row, ref plan);
+            // A row is skipped by batching if it was declined before the modal or if
+            // ShouldOpenChunk batches it.
+            return preModalDeclines.ContainsKey(row) || ShouldOpenChunk(row, ref plan);
         }
 
         /// <summary>
         /// Closes the open chunk. A committed chunk returns null, so the caller carries on. A
         /// rolled-back chunk returns its first row, so the caller restarts there.
         /// </summary>
-        internal int? cvp(int lastRow, ref bw chunk, ref bz plan)
+        internal int? CommitOpenChunk(int lastRow, ref ChunkState chunk, ref TxPlanState plan)
         {
             BatchTx open = chunk.openChunk;
             BatchTx.Closed closed = open.Close();
@@ -121,7 +232,7 @@ public partial class MessageHandler
                 extraStampTargets.RemoveRange(chunk.openChunkStart.Item3, extraStampTargets.Count - chunk.openChunkStart.Item3);
                 createdWalls.RemoveRange(chunk.openChunkStart.Item4, createdWalls.Count - chunk.openChunkStart.Item4);
                 // Max keeps perRowUntil from moving backwards if an earlier rerun already pushed
-                // it further. Rows up to lastRow are no longer batched by cvn.
+                // it further. Rows up to lastRow are no longer batched by ShouldOpenChunk.
                 plan.perRowUntil = Math.Max(plan.perRowUntil, lastRow + 1);
                 // For example, FirstRow 4 and lastRow 9 counts 6 rerun rows.
                 Profile.Count("batch_tx.rerun_members", lastRow + 1 - open.FirstRow);
@@ -130,7 +241,7 @@ public partial class MessageHandler
             }
         }
 
-        internal int? cvr(int row, ref bw chunk, ref bz plan)
+        internal int? AfterRow(int row, ref ChunkState chunk, ref TxPlanState plan)
         {
             // The lookahead asks whether the next row is declined or batchable. The bounds check
             // keeps the last row from reading past the end.
@@ -140,10 +251,10 @@ public partial class MessageHandler
             {
                 return null;
             }
-            return cvp(row, ref chunk, ref plan);
+            return CommitOpenChunk(row, ref chunk, ref plan);
         }
 
-        internal string cvs(UIApplication app)
+        internal string? RunGatedCreate(UIApplication app)
         {
             PreModalRows rows = new();
             rows.turn = this;
@@ -501,7 +612,7 @@ public partial class MessageHandler
     {
         public Dictionary<int, DivideRowClass.DivisionState> divideStates;
         public Document doc;
-        public bu turn;
+        public BatchApplyScope turn;
 
         internal DivideRowClass.Row ToDivideRow(ElementCommand e, int i)
         {
@@ -527,14 +638,14 @@ public partial class MessageHandler
 
         internal Dictionary<string, object> AnswerEvidence()
         {
-            return turn.cvg(doc);
+            return turn.ApplyBatch(doc);
         }
     }
 
     private sealed class cf
     {
         public Dictionary<int, long> landed;
-        public bu cwj;
+        public BatchApplyScope cwj;
 
         internal bool cwk(UIApplication app)
         {
@@ -557,17 +668,6 @@ public partial class MessageHandler
                 return null;
             }
             return batch.Elements[index].PlanFingerprint;
-        }
-
-        internal Element cwo(CreatedElement ce)
-        {
-            // Delete rows yield null without a document lookup.
-            if (!(ce.Action == "delete_element"))
-            {
-                return doc.GetElement(new ElementId(ce.RevitElementId));
-            }
-
-            return null;
         }
 
         internal bool cwp(CreatedElement ce)

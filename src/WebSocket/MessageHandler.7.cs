@@ -4,15 +4,13 @@ using Autodesk.Revit.DB;
 using Dralelor.RevitPlugin.LocalPipe;
 using Dralelor.RevitPlugin.Models;
 using Dralelor.RevitPlugin.Revit;
-using Dralelor.RevitPlugin.Serialization;
 using Autodesk.Revit.UI;
-using Requests = Dralelor.RevitPlugin.LocalPipe.Requests;
 
 namespace Dralelor.RevitPlugin.WebSocket;
 
 public partial class MessageHandler
 {
-    public async Task Handle(WebSocketClient client, string json)
+    public async Task Handle(PluginWebSocketClient client, string json)
     {
         try
         {
@@ -223,11 +221,11 @@ public partial class MessageHandler
                                         ["changed"] = response.Success && !response.Unchanged ? 1 : 0
                                     };
                                 },
-                                askerDescription: relayed ? callerLabel : null,
-                                auditSource: relayed && !string.IsNullOrEmpty(pairingId)
+                                relayCaller: relayed ? callerLabel : null,
+                                relayIdentity: relayed && !string.IsNullOrEmpty(pairingId)
                                     ? "relay:" + pairingId
                                     : null,
-                                isRelayed: relayed));
+                                agentCaller: relayed));
                         }
                         finally
                         {

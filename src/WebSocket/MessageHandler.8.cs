@@ -23,13 +23,13 @@ namespace Dralelor.RevitPlugin.WebSocket
         /// <summary>Execute one slice of a `create_batch`, then reply the numbered partial.</summary>
         /// <param name="batch">The relayed batch; <see cref="BatchCommand.Chunk"/> may be set.</param>
         /// <param name="callerLabel">The commanding client's display label.</param>
-        /// <param name="pairingId">The relaying peer's pairing id, null on single-peer sockets.</param>
         /// <param name="relayed">Whether the batch arrived over the relayed server path.</param>
-        public async Task HandleCreateChunk(
+        /// <param name="pairingId">The relaying peer's pairing id, null on single-peer sockets.</param>
+        public async Task ProcessBatchAsync(
             BatchCommand batch,
             string callerLabel,
-            string pairingId,
-            bool relayed)
+            bool relayed,
+            string? pairingId = null)
         {
             System.Diagnostics.Trace.TraceInformation(
                 $"[MessageHandler] Processing batch {batch.RequestId}: {batch.Elements.Count} elements");
@@ -52,10 +52,8 @@ namespace Dralelor.RevitPlugin.WebSocket
             // The check runs on Revit's loop.
             if (batch.TargetDocument is { DocumentKey: { } expectedKey })
             {
-                // A null drift means the active document matches the promised key, project number
-                // and model guid.
-                var drift = await RevitTask.RunAsync(app => DocumentTargetPlan.Check(
-                    expectedKey, batch.TargetDocument.ProjectNumber, batch.TargetDocument.ModelGuid, app));
+                // A null drift means the active document carries the promised key.
+                var drift = await RevitTask.RunAsync(app => ActiveDocumentCheck(app, expectedKey));
                 if (drift is not null)
                 {
                     System.Diagnostics.Trace.TraceWarning(
@@ -97,10 +95,10 @@ namespace Dralelor.RevitPlugin.WebSocket
                 if (outsideHosts.Count > 0)
                 {
                     var priorIds = batch.PriorApplyIds ?? new List<string>();
-                    chunkHostIds = await RevitTask.RunAsync(app => BatchChunkPlan.ResolveHostIds(
-                        app.ActiveUIDocument.Document, priorIds, outsideHosts));
+                    chunkHostIds = await RevitTask.RunAsync(app => ResolveChunkHosts(
+                        app.ActiveUIDocument.Document, priorIds, outsideHosts, ApplyMapStore.Default));
                     // One unresolved outside host refuses the whole chunk before any write. The
-                    // drift flag is sent only when true and is null otherwise.
+                    // truncation flag is sent only when true and is null otherwise.
                     var (unresolved, driftedOut) = BatchChunkPlan.Unresolved(outsideHosts, chunkHostIds.Keys.ToHashSet());
                     if (unresolved.Count > 0)
                     {
@@ -109,8 +107,8 @@ namespace Dralelor.RevitPlugin.WebSocket
                         PluginLogger.LogEvent("batch_refused", new (string, string)[] { ("error", "host_unresolved") });
                         await PluginWebSocketClient.Instance.SendJsonAsync(new RefusedResponse(
                             batch.RequestId, "host_unresolved", "result", "refused",
-                            RevitDocumentDrift: driftedOut ? true : null,
-                            HostUnresolved: unresolved));
+                            UnresolvedTruncated: driftedOut ? true : null,
+                            Unresolved: unresolved));
                         return;
                     }
                 }
@@ -146,7 +144,7 @@ namespace Dralelor.RevitPlugin.WebSocket
             using var measuredDeletes = MeasuredDeletes.Create();
 
             var footprintCreatedCount = 0;
-            Dictionary<string, Dralelor.RevitPlugin.Support.FootprintPreRead>? footprintPreRead = null;
+            Dictionary<RowTargetRef, RowReading>? footprintPreRead = null;
             var createdWalls = new List<Wall>();
 
             var client = PluginWebSocketClient.Instance;
@@ -160,7 +158,7 @@ namespace Dralelor.RevitPlugin.WebSocket
             try
             {
                 // Pre-flight on Revit's thread: the active-document bimId surface for update_*/delete_*.
-                preflight = await RevitTask.RunAsync(app => UpdateTargetResolver.PreflightScan(app, batch.Elements));
+                preflight = await RevitTask.RunAsync(app => UpdateTargetResolver.Build(app.ActiveUIDocument.Document, batch.Elements, orgId, projectId));
             }
             catch (Exception ex)
             {
@@ -245,8 +243,8 @@ namespace Dralelor.RevitPlugin.WebSocket
             // local. Nothing after this reads them until it returns.
             var gateReplyJson = await RevitTask.RunAsync(app => RunGatedCreate(
                 app, batch, client, callerLabel, pairingId, relayed, preflight, timing, measuredDeletes,
-                chunkFrom, applyId, chunkHostIds, orgId, projectId, affectedCount, undoGroupName, gateCall,
-                failures, createdElements, extraStampTargets, createdWalls, hostedFrames, preModalDeclines,
+                chunkFrom, applyId, chunkHostIds, ref affectedCount, undoGroupName, gateCall, profile,
+                failures, ref createdElements, extraStampTargets, createdWalls, hostedFrames, preModalDeclines,
                 ref footprintPreRead, ref footprintCreatedCount, ref footprintJudged, ref footprintSkipped,
                 ref identity, ref appliedUndoName, ref stoppedAtIndex, ref commitWriteTimestamp,
                 ref apiTurnEndTimestamp, ref gateSkippedAllDeclined, ref answeredFrom));
@@ -357,8 +355,8 @@ namespace Dralelor.RevitPlugin.WebSocket
                     .ToDictionary(r => r.Index, r => r.RevitElementId);
                 // Rows are recorded under this apply id with absolute ordinals, the numbering
                 // later chunks use when resolving hosts against prior applies.
-                await RevitTask.RunAsync(app => BatchChunkPlan.RecordLanded(
-                    app.ActiveUIDocument.Document, applyId, landed));
+                await RevitTask.RunAsync(app => ApplyMapStore.Default.Save(
+                    applyId, ChunkDocIdentity(app.ActiveUIDocument.Document), landed));
             }
 
             // No audit is attached when the gate skipped because every row was declined.
@@ -430,13 +428,13 @@ namespace Dralelor.RevitPlugin.WebSocket
                 MemoSince(memoBefore),
                 CommitClock.Read().Since(commitBefore),
                 sentBytes, wallSent, timingSent, frames, handles),
-                flushWs: false, throttle: true, durable: true);
+                ring: false, profileLog: true, telemetry: true);
             if (profile is not null)
             {
                 PluginLogger.LogEvent("batch_profile",
                     profile.Fields(batch.RequestId, applyId,
                         chunk?.From, chunk?.To, batchTotal, batch.Elements.Count),
-                    flushWs: false, throttle: true, durable: false);
+                    ring: false, profileLog: true, telemetry: false);
             }
         }
     }

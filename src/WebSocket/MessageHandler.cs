@@ -251,8 +251,8 @@ namespace Dralelor.RevitPlugin.WebSocket
                     var refusal = new UpdateRequiredResponse(
                         requestId ?? "",
                         Status: "update_required",
-                        Error: "update_required",
-                        PluginVersion: plugin.LatestUpdateVersion,
+                        Type: "update_required",
+                        LatestVersion: plugin.LatestUpdateVersion,
                         UpdateUrl: plugin.UpdateUrl);
                     await plugin.SendJsonAsync(refusal);
                 }
@@ -342,9 +342,9 @@ namespace Dralelor.RevitPlugin.WebSocket
                 {
                     await plugin.SendJsonAsync(new MelnetroRefusedResponse(
                         RequestId: requestId ?? "",
-                        Status: "melnetro_refused",
-                        Code: "melnetro_not_enabled",
-                        Message: "The Melnetro module is not enabled for this organization."));
+                        Type: "melnetro_refused",
+                        Status: "melnetro_not_enabled",
+                        Reason: "The Melnetro module is not enabled for this organization."));
                 }
                 catch (Exception ex)
                 {

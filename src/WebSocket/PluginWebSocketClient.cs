@@ -172,7 +172,7 @@ namespace Dralelor.RevitPlugin.WebSocket
             if (_isConnected && _serverUrl == serverUrl && _token == token)
             {
                 Trace.TraceInformation($"[WebSocket] Connect requested while already connected — no-op");
-                PluginLogger.LogEvent("connect_noop", requestId: null, durationMs: null, success: true, cancelled: false);
+                PluginLogger.LogEvent("connect_noop", new[] { ("success", "true"), ("cancelled", "false") });
                 _shouldReconnect = true;
                 OnConnected?.Invoke();
                 return;
@@ -241,9 +241,9 @@ namespace Dralelor.RevitPlugin.WebSocket
             Trace.TraceWarning($"[WebSocket] Refusing oversized frame ({tooLarge.BytesSeen} bytes seen, " +
                 $"limit 2097152), requestId='{requestId}'");
             PluginLogger.LogEvent("frame_refused",
-                ("error", "frame_too_large"),
+                new[] { ("error", "frame_too_large"),
                 ("bytes_seen", tooLarge.BytesSeen.ToString()),
-                ("limit_bytes", 2097152.ToString()));
+                ("limit_bytes", 2097152.ToString()) });
             try
             {
                 // 2097152 bytes is 2 MiB. The same figure is logged and sent so both sides agree
@@ -296,7 +296,7 @@ namespace Dralelor.RevitPlugin.WebSocket
                 if (_shouldReconnect && _reconnectAttempts >= MaxReconnectAttempts)
                 {
                     Trace.TraceWarning("[WebSocket] Max reconnect attempts reached, giving up");
-                    PluginLogger.LogEvent("reconnect_exhausted", ("attempts", _reconnectAttempts.ToString()));
+                    PluginLogger.LogEvent("reconnect_exhausted", new[] { ("attempts", _reconnectAttempts.ToString()) });
                     TelemetryContext.EndAttempt();
                     OnReconnectExhausted?.Invoke();
                     OnGaveUp?.Invoke(true);
@@ -312,9 +312,9 @@ namespace Dralelor.RevitPlugin.WebSocket
             // all before the budget is spent.
             var delay = TimeSpan.FromSeconds(Math.Min(Math.Pow(2, _reconnectAttempts), 30));
             PluginLogger.LogEvent("reconnect_attempt",
-                ("attempt", _reconnectAttempts.ToString()),
+                new[] { ("attempt", _reconnectAttempts.ToString()),
                 ("max", MaxReconnectAttempts.ToString()),
-                ("delay_s", ((int)delay.TotalSeconds).ToString()));
+                ("delay_s", ((int)delay.TotalSeconds).ToString()) });
             OnStatusChanged?.Invoke($"Reconnecting ({_reconnectAttempts}/{MaxReconnectAttempts})...");
             Trace.TraceInformation($"[WebSocket] Reconnecting in {delay.TotalSeconds}s (attempt {_reconnectAttempts}/{MaxReconnectAttempts})...");
             await Task.Delay(delay).ConfigureAwait(false);
@@ -389,9 +389,9 @@ namespace Dralelor.RevitPlugin.WebSocket
                 OnStatusChanged?.Invoke("Connecting");
                 Trace.TraceInformation($"[WebSocket] Connecting to {_serverUrl} via {transport.Name}...");
                 PluginLogger.LogEvent("ws_connect_attempted",
-                    ("server_url_host", ServerHost(_serverUrl)),
+                    new[] { ("server_url_host", ServerHost(_serverUrl)),
                     ("proxy_detected", proxied ? "true" : "false"),
-                    ("transport", transport.Name));
+                    ("transport", transport.Name) });
                 OnStatusChanged?.Invoke("Authenticating");
 
                 // Refresh the token and open the transport off the calling context.
@@ -568,9 +568,9 @@ namespace Dralelor.RevitPlugin.WebSocket
                     : $"[WebSocket] No auth response received (close {closeCode} '{preAuthLoss.CloseReason}')";
                 Trace.TraceError(head + (preAuthLoss.CloseCode == RelayAuthTimeoutCloseCode ? " - the relay's auth timer fired before our auth frame arrived; reconnecting" : willReconnect ? " - reconnecting" : ""));
                 PluginLogger.LogEvent("auth_no_response",
-                    ("close_code", closeCode),
+                    new[] { ("close_code", closeCode),
                     ("timed_out", preAuthLoss.TimedOut ? "true" : "false"),
-                    ("will_reconnect", willReconnect ? "true" : "false"));
+                    ("will_reconnect", willReconnect ? "true" : "false") });
                 transport?.Dispose();
                 _isConnected = false;
                 _lastFailureWasServer = serverGoodbye;
@@ -615,19 +615,19 @@ namespace Dralelor.RevitPlugin.WebSocket
                 var webSocketErrorCode = TransportErrorDetail.FindInner<WebSocketException>(ex)?.WebSocketErrorCode.ToString();
                 var fallback = TransportSelector.NextPreference(
                     _activePreference,
-                    attemptWasElastic: transport is not HttpPollingTransport,
-                    lastProbeHttpsOk: _lastProbeHttpsOk,
-                    upgradeStatus: upgradeStatus,
-                    webSocketErrorCode: webSocketErrorCode);
+                    attemptWasUpgradeBased: transport is not HttpPollingTransport,
+                    httpsOk: _lastProbeHttpsOk,
+                    httpStatus: upgradeStatus,
+                    wsErrorCode: webSocketErrorCode);
                 // The fallback sticks. _activePreference carries into every reconnect of this
                 // session and is only reset by the next ConnectAsync.
                 if (fallback != _activePreference)
                 {
                     Trace.TraceInformation($"[WebSocket] Upgrade refused but HTTPS is healthy — falling back to {TransportSelector.ToSettingValue(fallback)}");
                     PluginLogger.LogEvent("transport_fallback",
-                        ("from", TransportSelector.ToSettingValue(_activePreference)),
+                        new[] { ("from", TransportSelector.ToSettingValue(_activePreference)),
                         ("to", TransportSelector.ToSettingValue(fallback)),
-                        ("classification", ConnectDiagnostics.Slug(_lastFailureClass)));
+                        ("classification", ConnectDiagnostics.Slug(_lastFailureClass)) });
                     _activePreference = fallback;
                 }
                 OnStatusChanged?.Invoke("Connection failed");
@@ -746,7 +746,7 @@ namespace Dralelor.RevitPlugin.WebSocket
                     }
                 }
                 PluginLogger.LogEvent("reauth_deferred",
-                    ("reason", fresh is null ? "no_token" : "not_newer"));
+                    new[] { ("reason", fresh is null ? "no_token" : "not_newer") });
             }
             catch (OperationCanceledException)
             {
@@ -756,7 +756,7 @@ namespace Dralelor.RevitPlugin.WebSocket
             catch (Exception ex)
             {
                 Trace.TraceWarning($"[WebSocket] Reauth failed ({ex.GetType().Name}): {ex.Message}");
-                PluginLogger.LogEvent("reauth_deferred", ("reason", ex.GetType().Name));
+                PluginLogger.LogEvent("reauth_deferred", new[] { ("reason", ex.GetType().Name) });
             }
 
             // Schedule a retry.
@@ -802,7 +802,7 @@ namespace Dralelor.RevitPlugin.WebSocket
                         case "auth_error" when LiveAuthErrorCode(message) is { } liveAuthError:
                             // A live auth_error ends this connection; the finally below runs the reconnect with a fresh token.
                             Trace.TraceWarning($"[WebSocket] Live auth_error '{liveAuthError}' - reconnecting with a fresh token");
-                            PluginLogger.LogEvent("auth_error_live", ("error", liveAuthError));
+                            PluginLogger.LogEvent("auth_error_live", new[] { ("error", liveAuthError) });
                             return;
                         case "projects_response":
                             HandleProjectsResponse(message);
@@ -827,7 +827,7 @@ namespace Dralelor.RevitPlugin.WebSocket
             catch (Exception ex)
             {
                 Trace.TraceError($"[WebSocket] Receive loop failed ({ex.GetType().Name}): {ex.Message}");
-                PluginLogger.LogEvent("receive_loop_error", ("exception_type", ex.GetType().Name));
+                PluginLogger.LogEvent("receive_loop_error", new[] { ("exception_type", ex.GetType().Name) });
                 OnError?.Invoke("network_error");
             }
             finally
@@ -847,8 +847,8 @@ namespace Dralelor.RevitPlugin.WebSocket
                     // down at 10:02:05 gives 125.
                     var sessionDuration = (int)(DateTime.UtcNow - (_connectedAtUtc ?? DateTime.UtcNow)).TotalSeconds;
                     PluginLogger.LogEvent("disconnect",
-                        ("session_duration_s", sessionDuration.ToString()),
-                        ("will_reconnect", _shouldReconnect ? "true" : "false"));
+                        new[] { ("session_duration_s", sessionDuration.ToString()),
+                        ("will_reconnect", _shouldReconnect ? "true" : "false") });
                     _connectedAtUtc = null;
                     _heartbeatTimer?.Dispose();
                     _heartbeatTimer = null;

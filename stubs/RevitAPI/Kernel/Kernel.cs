@@ -3,298 +3,126 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.Plumbing;
-using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.DB.ExtensibleStorage;
-using Autodesk.Revit.DB.Events;
-using Autodesk.Revit.ApplicationServices;
-
-namespace Autodesk.Revit.ApplicationServices
-{
-    public class Application : APIObject
-    {
-    }
-    public class ControlledApplication : APIObject
-    {
-    }
-    public class DocumentSet : APIObject
-    {
-    }
-}
-
-namespace Autodesk.Revit.Attributes
-{
-    public class TransactionAttribute : System.Attribute
-    {
-    }
-    public enum TransactionMode
-    {
-        Manual,
-        ReadOnly,
-    }
-}
-
-namespace Autodesk.Revit.Creation
-{
-    public class Application : APIObject
-    {
-    }
-    public class Document : ItemFactoryBase
-    {
-    }
-    public class ItemFactoryBase : APIObject
-    {
-    }
-}
 
 namespace Autodesk.Revit.DB
 {
-    public class AddInId : APIObject
+    public class APIObject : IDisposable
     {
+        public virtual void Dispose() { }
     }
-    public class BasicFileInfo : APIObject
+
+    public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
     {
+        public static readonly ElementId InvalidElementId = new ElementId(-1L);
+
+        public ElementId(long id)
+        {
+            Value = id;
+        }
+
+        public ElementId(BuiltInCategory builtInCategory)
+        {
+            Value = (long)builtInCategory;
+        }
+
+        public ElementId(BuiltInParameter builtInParameter)
+        {
+            Value = (long)builtInParameter;
+        }
+
+        public long Value { get; }
+
+        public bool Equals(ElementId other) => other is not null && other.Value == Value;
+        public override bool Equals(object obj) => Equals(obj as ElementId);
+        public override int GetHashCode() => Value.GetHashCode();
+        public int CompareTo(ElementId other) => other is null ? 1 : Value.CompareTo(other.Value);
+        public override string ToString() => Value.ToString();
+
+        public static bool operator ==(ElementId first, ElementId second) =>
+            first is null ? second is null : first.Equals(second);
+        public static bool operator !=(ElementId first, ElementId second) => !(first == second);
     }
-    public class Categories : APIObject
-    {
-    }
-    public class Category : APIObject
-    {
-    }
-    public class CategoryNameMap : APIObject
-    {
-    }
-    public class CategorySet : APIObject
-    {
-    }
-    public class Color : APIObject
-    {
-    }
-    public class DesignOption : Element
-    {
-    }
-    public class Document : APIObject
-    {
-    }
-    public class Element
-    {
-    }
-    public class ElementArray : APIObject
-    {
-    }
-    public class ElementId
-    {
-    }
-    public class ElementSet : APIObject
-    {
-    }
-    public class ElementType : Element
-    {
-    }
-    public class FailureDefinitionId : APIObject
-    {
-    }
-    public class FailureHandlingOptions : APIObject
-    {
-    }
-    public class FailureMessage : APIObject
-    {
-    }
-    public class FailureMessageAccessor : APIObject
-    {
-    }
-    public class FailuresAccessor : APIObject
-    {
-    }
-    public class FilteredWorksetCollector
-    {
-    }
-    public interface IFailuresPreprocessor
-    {
-    }
-    public interface IUpdater
-    {
-    }
+
     public class LinkElementId
     {
+        public LinkElementId(ElementId hostElementId)
+        {
+            HostElementId = hostElementId;
+        }
+
+        public ElementId HostElementId { get; }
     }
-    public class ModelPath : APIObject
+
+    public class ElementArray : APIObject, IEnumerable
     {
+        private readonly List<Element> _items = new List<Element>();
+
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
-    public static class ModelPathUtils
+
+    public class ElementSet : APIObject, IEnumerable
     {
+        private readonly List<Element> _items = new List<Element>();
+
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
-    public class OpenOptions : APIObject
+
+    public class Color : APIObject
     {
+        public Color(byte red, byte green, byte blue)
+        {
+            Red = red;
+            Green = green;
+            Blue = blue;
+        }
+
+        public byte Red { get; set; }
+        public byte Green { get; set; }
+        public byte Blue { get; set; }
+        public bool IsValid => true;
     }
-    public class Parameter : APIObject
-    {
-    }
-    public class ParameterSet : APIObject
-    {
-    }
+
     public class Phase : Element
     {
     }
+
+    public class DesignOption : Element
+    {
+        public static ElementId GetActiveDesignOptionId(Document document) => ElementId.InvalidElementId;
+
+        public bool IsPrimary { get; internal set; }
+    }
+
+    public class ProjectInfo : Element
+    {
+    }
+
     public class Settings : APIObject
     {
+        public Categories Categories { get; } = new Categories();
     }
-    public class SubTransaction
+
+    public class AddInId : APIObject
     {
+        public AddInId(Guid val)
+        {
+            Guid = val;
+        }
+
+        internal Guid Guid { get; }
     }
-    public class Transaction
-    {
-    }
-    public class TransactionGroup
-    {
-    }
-    public class UpdaterData : APIObject
-    {
-    }
-    public class UpdaterId : APIObject
-    {
-    }
-    public class UpdaterRegistry
-    {
-    }
-    public class Workset : APIObject
-    {
-    }
-    public class WorksetConfiguration : APIObject
-    {
-    }
-    public class WorksetId
-    {
-    }
-    public static class WorksharingUtils
-    {
-    }
-    public enum CategoryType
-    {
-        Annotation,
-    }
-    public enum ChangePriority
-    {
-        Annotations,
-    }
-    public enum CheckoutStatus
-    {
-        OwnedByCurrentUser,
-        OwnedByOtherUser,
-    }
-    public enum DetachFromCentralOption
-    {
-        DetachAndPreserveWorksets,
-        DoNotDetach,
-    }
+
     public enum ElementTypeGroup
     {
         WallType,
     }
-    public enum FailureProcessingResult
-    {
-        Continue,
-        ProceedWithCommit,
-        ProceedWithRollBack,
-    }
-    public enum FailureSeverity
-    {
-        Error,
-        Warning,
-    }
+
     public enum StorageType
     {
-        Double,
-        ElementId,
-        Integer,
-        String,
-    }
-    public enum TransactionStatus
-    {
-        Committed,
-        Error,
-        RolledBack,
-        Started,
-    }
-    public enum WorksetConfigurationOption
-    {
-        CloseAllWorksets,
-    }
-    public enum WorksetKind
-    {
-        UserWorkset,
-    }
-    public class APIObject
-    {
-    }
-}
-
-namespace Autodesk.Revit.DB.Events
-{
-    public class DocumentChangedEventArgs : RevitAPISingleEventArgs
-    {
-    }
-    public class DocumentClosedEventArgs : RevitAPIPostEventArgs
-    {
-    }
-    public class DocumentClosingEventArgs : RevitAPIPreDocEventArgs
-    {
-    }
-    public class DocumentOpenedEventArgs : RevitAPIPostDocEventArgs
-    {
-    }
-    public class DocumentSavedAsEventArgs : RevitAPIPostDocEventArgs
-    {
-    }
-    public class DocumentSavedEventArgs : RevitAPIPostDocEventArgs
-    {
-    }
-    public class DocumentSavingAsEventArgs : RevitAPIPreDocEventArgs
-    {
-    }
-    public class FailuresProcessingEventArgs : RevitAPIPreEventArgs
-    {
-    }
-    public class RevitAPIPostDocEventArgs : RevitAPIPostEventArgs
-    {
-    }
-    public class RevitAPIPostEventArgs : RevitAPIEventArgs
-    {
-    }
-    public class RevitAPIPreDocEventArgs : RevitAPIPreEventArgs
-    {
-    }
-    public enum RevitAPIEventStatus
-    {
-        Succeeded,
-    }
-    public class RevitAPIEventArgs
-    {
-    }
-    public class RevitAPIPreEventArgs
-    {
-    }
-    public class RevitAPISingleEventArgs
-    {
-    }
-}
-
-namespace Autodesk.Revit.Exceptions
-{
-    public class ApplicationException : System.Exception
-    {
-    }
-    public class ArgumentException : ApplicationException
-    {
-    }
-    public class InvalidObjectException : InvalidOperationException
-    {
-    }
-    public class InvalidOperationException : ApplicationException
-    {
+        None = 0,
+        Integer = 1,
+        Double = 2,
+        String = 3,
+        ElementId = 4,
     }
 }
