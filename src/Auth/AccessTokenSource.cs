@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
+using System.Threading.Tasks;
 using Dralelor.RevitPlugin.Logging;
 using Dralelor.RevitPlugin.Models;
 
@@ -39,6 +40,58 @@ public static class AccessTokenSource
         PluginLogger.LogEvent("token_save_failed",
             new[] { ("slug", slug), ("failure_type", retryFailure) }, null, true, false, true);
         return SaveOutcome.Lost;
+    }
+
+    /// <summary>
+    /// A token for an outbound call: the stored one while it has at least minRemaining (60 s by
+    /// default) left, else one refreshed and saved. A dead refresh chain clears the sign-in and
+    /// asks for a new one; any other failure keeps the stored tokens and returns no token.
+    /// </summary>
+    internal static async Task<FreshToken> GetFreshAsync(CancellationToken ct = default, TimeSpan? minRemaining = null)
+    {
+        // One at a time: refresh tokens rotate, so two concurrent refreshes would spend the same one.
+        await Gate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            var settings = ConnectionSettings.Load();
+            // An unreadable settings.json says nothing about the sign-in.
+            if (settings.LoadFailed)
+                return new FreshToken(null, false);
+
+            var access = settings.GetToken();
+            var refresh = settings.GetRefreshToken();
+            switch (Decide(access != null, settings.AccessExpiresAtUtc, refresh != null, DateTime.UtcNow, minRemaining))
+            {
+                case Need.UseStored:
+                    return new FreshToken(access, false);
+                case Need.SignIn:
+                    return FreshToken.SignIn;
+            }
+
+            try
+            {
+                var tokens = await ClerkOAuth.RefreshAsync(refresh!, ct).ConfigureAwait(false);
+                settings.SetTokens(tokens);
+                SaveTokens(settings, "refresh");
+                return new FreshToken(tokens.AccessToken, false);
+            }
+            catch (ClerkRefreshRejectedException)
+            {
+                Trace.TraceWarning("[AccessTokenSource] Refresh rejected; the sign-in has ended.");
+                settings.ClearToken();
+                SaveTokens(settings, "refresh_rejected");
+                return FreshToken.SignIn;
+            }
+            catch (Exception ex) when (!ct.IsCancellationRequested)
+            {
+                Trace.TraceWarning($"[AccessTokenSource] Refresh failed ({ex.GetType().Name}); stored tokens kept.");
+                return new FreshToken(null, false);
+            }
+        }
+        finally
+        {
+            Gate.Release();
+        }
     }
 
     private static readonly TokenSave MergeToDisk = s =>

@@ -73,7 +73,7 @@ public static class ClerkOAuth
 
         try
         {
-            var authorizeUrl = BuildAuthorizeUrl("YOUR_CLERK_CLIENT_ID", redirectUri, pkce.Challenge, state);
+            var authorizeUrl = BuildAuthorizeUrl(Brand.ClerkClientId, redirectUri, pkce.Challenge, state);
 
             PluginLogger.LogEvent("browser_launch_attempted");
             try
@@ -113,7 +113,7 @@ public static class ClerkOAuth
 
             PluginLogger.LogEvent("token_exchange_attempted");
             var tokens = await PostTokenAsync(
-                BuildCodeExchangeForm("YOUR_CLERK_CLIENT_ID", check.Code!, redirectUri, pkce.Verifier),
+                BuildCodeExchangeForm(Brand.ClerkClientId, check.Code!, redirectUri, pkce.Verifier),
                 "token_exchange", ct);
             // A missing refresh token is logged but not fatal. The session then has an access
             // token it cannot renew.
@@ -137,7 +137,7 @@ public static class ClerkOAuth
     /// </summary>
     public static async Task<ClerkTokens> RefreshAsync(string refreshToken, CancellationToken ct)
     {
-        var tokens = await PostTokenAsync(BuildRefreshForm("YOUR_CLERK_CLIENT_ID", refreshToken), "token_refresh", ct);
+        var tokens = await PostTokenAsync(BuildRefreshForm(Brand.ClerkClientId, refreshToken), "token_refresh", ct);
         // Keeps the caller's token when the server does not rotate it. Callers can then always
         // store whatever pair is returned.
         return tokens.RefreshToken == null ? tokens with { RefreshToken = refreshToken } : tokens;
@@ -151,8 +151,8 @@ public static class ClerkOAuth
     {
         try
         {
-            using var content = new FormUrlEncodedContent(BuildRevokeForm("YOUR_CLERK_CLIENT_ID", refreshToken));
-            using var response = await Http.PostAsync("https://clerk.modelbridge.example/oauth/token/revoke", content, ct);
+            using var content = new FormUrlEncodedContent(BuildRevokeForm(Brand.ClerkClientId, refreshToken));
+            using var response = await Http.PostAsync(Brand.ClerkIssuer + RevokePath, content, ct);
             // Only the status is logged. Network failure and cancellation both return false rather
             // than throwing.
             PluginLogger.LogEvent("token_revoke", new[] { ("http_status", ((int)response.StatusCode).ToString()) });
@@ -168,7 +168,7 @@ public static class ClerkOAuth
     internal static string RedirectUri(int port) => $"http://127.0.0.1:{port}{CallbackPath}";
 
     internal static string BuildAuthorizeUrl(string clientId, string redirectUri, string codeChallenge, string state) =>
-        "https://clerk.modelbridge.example" + AuthorizePath +
+        Brand.ClerkIssuer + AuthorizePath +
         "?response_type=code" +
         "&client_id=" + Uri.EscapeDataString(clientId) +
         "&redirect_uri=" + Uri.EscapeDataString(redirectUri) +
@@ -233,7 +233,7 @@ public static class ClerkOAuth
 
         // iss is optional here. A callback without it passes, but one that names a different
         // issuer is refused.
-        if (iss != null && !string.Equals(iss, "https://clerk.modelbridge.example", StringComparison.Ordinal))
+        if (iss != null && !string.Equals(iss, Brand.ClerkIssuer, StringComparison.Ordinal))
         {
             return new CallbackCheck(false, null, "issuer_mismatch");
         }
@@ -331,7 +331,7 @@ public static class ClerkOAuth
         IReadOnlyList<KeyValuePair<string, string>> form, string eventPrefix, CancellationToken ct)
     {
         using var content = new FormUrlEncodedContent(form);
-        using var response = await Http.PostAsync("https://clerk.modelbridge.example/oauth/token", content, ct);
+        using var response = await Http.PostAsync(Brand.ClerkIssuer + TokenPath, content, ct);
         // The body is read before the status check because the error path needs it for the OAuth
         // error code. Only its length is logged.
         var body = await response.Content.ReadAsStringAsync(ct);

@@ -187,6 +187,35 @@ internal static class FabricationPartService
         return new Resolved(level, button, service);
     }
 
+    /// <summary>
+    /// Creates the part from the resolved button on the resolved level — by the request's condition
+    /// index, or by its width and height (the button's first condition when neither is given) — moves
+    /// its origin to <c>req.At</c> (feet) and reads it back.
+    /// </summary>
+    internal static Dictionary<string, object?> Apply(Document doc, FabricationPlan.Request req, Resolved resolved)
+    {
+        var part = req.WidthFt is { } width && req.HeightFt is { } height
+            ? FabricationPart.Create(doc, resolved.Button, width, height, resolved.Level.Id)
+            : FabricationPart.Create(doc, resolved.Button, req.Condition ?? 0, resolved.Level.Id);
+        var target = new XYZ(req.At.X, req.At.Y, req.At.Z);
+        var offset = target - part.Origin;
+        if (offset.GetLength() > LocationToleranceFt)
+            ElementTransformUtils.MoveElement(doc, part.Id, offset);
+        // Read back: the origin the part actually has, in the caller's millimetres.
+        var placed = part.Origin;
+        return new Dictionary<string, object?>
+        {
+            ["elementId"] = part.Id.Value,
+            ["service"] = resolved.Service.Name,
+            ["button"] = resolved.Button.Name,
+            ["condition"] = req.Condition,
+            ["level"] = resolved.Level.Name,
+            ["originMm"] = new[] { placed.X * MmPerFoot, placed.Y * MmPerFoot, placed.Z * MmPerFoot },
+            ["placedMatchesRequest"] = placed.DistanceTo(target) <= LocationToleranceFt,
+            ["changedIds"] = new List<long> { part.Id.Value },
+        };
+    }
+
     /// <summary>The resolved placement — the level, the chosen service, its button. Built only
     /// through <see cref="Resolve"/>.</summary>
     internal sealed record Resolved(Level Level, FabricationServiceButton Button, FabricationService Service);

@@ -207,6 +207,13 @@ internal static class FaceHostPlan
             : new Resolution(pick, null);
     }
 
+    /// <summary>
+    /// Resolves the face a host request names among the host's candidates: the role form or the
+    /// normal form, with the request's point breaking a tie between parallel faces.
+    /// </summary>
+    internal static Resolution Resolve(Request request, IReadOnlyList<Candidate> candidates) =>
+        ResolveForCurtain(request.Role, request.Normal, request.Point, candidates);
+
     /// <summary>Distance from <paramref name="point"/> to the candidate's plane (ft).</summary>
     internal static double OffPlane(Vec point, Candidate c) => Math.Abs(point.Minus(c.Origin).Dot(c.Normal.Unit()));
 

@@ -412,6 +412,28 @@ internal static class FamilyEditPlan
     }
 
     /// <summary>
+    /// The <c>create_sweep</c> arguments as the single sweep op. Throws
+    /// <see cref="FamilyOpArgumentException"/> for a malformed argument and for curves that do not join.
+    /// </summary>
+    public static List<FamilyOp> ParseSweepOps(JsonNode node)
+    {
+        var parsed = SweepPlan.Parse(node);
+        // A malformed argument is reported before a gap in the path.
+        if (parsed.Failure is { } failure)
+        {
+            throw new FamilyOpArgumentException(failure);
+        }
+        if (parsed.Break is { } gap)
+        {
+            throw new FamilyOpArgumentException(new FlexArgFailure(
+                $"sweepPath.{SweepPlan.SourceCurves}[{gap.Segment + 1}]", "path_not_continuous",
+                $"the sweep path is not continuous: segment {gap.Segment} does not meet segment {gap.Segment + 1} "
+                + $"(gap {Math.Round(gap.OffFt, 4)} ft). Segments must join end to start within 1/32 in, in order."));
+        }
+        return new List<FamilyOp> { SweepOp(parsed.Spec!) };
+    }
+
+    /// <summary>
     /// One readable line per op for the confirm card. Names and formulas are user data, so they are clipped.
     /// </summary>
     public static string Summarize(IReadOnlyList<FamilyOp> ops, string targetDesc, string persistClause)

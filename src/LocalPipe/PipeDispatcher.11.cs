@@ -12,6 +12,12 @@ namespace Dralelor.RevitPlugin.LocalPipe
 {
     internal static partial class PipeDispatcher
     {
+        /// <summary>Millimetres in one foot, exactly.</summary>
+        private const double MmPerFoot = 304.8;
+
+        /// <summary>Square metres in one square foot, exactly (0.3048²).</summary>
+        private const double M2PerFt2 = 0.09290304;
+
         // ── Geometry & MEP writes ──────────────────
 
         private static async Task<string> HandleCreateCeilingAsync(JsonNode node, string requestId)
@@ -364,64 +370,10 @@ namespace Dralelor.RevitPlugin.LocalPipe
             long wallId = (node["wallId"] ?? throw new ArgumentException("split_wall requires 'wallId'")).GetValue<long>();
             long throughId = (node["throughWallId"] ?? throw new ArgumentException("split_wall requires 'throughWallId'")).GetValue<long>();
             double splitU = (node["splitUFt"] ?? throw new ArgumentException("split_wall requires 'splitUFt' (feet from the wall's location-curve start)")).GetValue<double>();
-            return await Marshal(app =>
+            return await Marshal(app => new SplitWallScope
             {
-                var doc = DocTargeting.ResolveDoc(app, node);
-                string bgDocLabel = DocTargeting.BackgroundDocLabel(app, doc);
-
-                // An id that is missing, or that names something other than a wall, is refused as
-                // DocumentMismatch in the target document.
-                if (!(doc.GetElement(new ElementId(wallId)) is Wall wall))
-                    return SplitWallRefusal(requestId, "DocumentMismatch", $"split_wall: no wall {wallId} in the target document.");
-                if (!(doc.GetElement(new ElementId(throughId)) is Wall through))
-                    return SplitWallRefusal(requestId, "DocumentMismatch", $"split_wall: no wall {throughId} in the target document.");
-                var ws = GeometryWriteService.RequireSplittableWall(wall);
-                var ts = GeometryWriteService.RequireSplittableWall(through);
-
-                // the plane: the THROUGH wall's facing the NEW wall's interior —
-                // the swap-reconciliation argument (linkage `CutWallUsingAnotherWall`)
-                Autodesk.Revit.DB.XYZ planePoint = GeometryWriteService.WallFaces(ts, ws).Interior.Origin;
-                Autodesk.Revit.DB.XYZ planeNormal = ts.Orientation;
-                var (cuts, hasCut) = GeometryWriteService.FindIdenticalCut(doc, through, planeNormal, planePoint);
-                if (hasCut)
-                    return SplitWallRefusal(requestId, "provably_false_precondition",
-                        $"split_wall: wall {throughId} already carries an identical two-plane cut at this location " +
-                        $"(its interior planes coincide with the requested split plane) — that split already exists.",
-                        new Dictionary<string, object> { ["throughWallId"] = throughId.ToString() });
-
-                // PRE-SHIP — probe the exact operation (split → quick regen →
-                // UNDONE, both messages suppressed): any cut-state WARNING
-                // (“unsplit”/“split block cannot be created”) is the post-split
-                // cleanup refusal that `tx.Commit()` swallows — report it as the
-                // structured error the reply contract owes, with NOTHING committed.
-                var cut = GeometryWriteService.SplitCutProbe(doc, wall, splitU, out string cutError);
-                // A null cut means the plane is degenerate at this position. It is checked before
-                // cutError so that case is reported as "degenerate" rather than "warning".
-                if (cut == null)
-                    return SplitWallRefusal(requestId, "provably_false_precondition",
-                        $"split_wall: cannot split wall {wallId} at {Math.Round(splitU)} ft along its axis (degenerate plane).",
-                        new Dictionary<string, object> { ["probe"] = "degenerate" });
-                // Probe text is truncated to its first 320 characters so a long warning cannot
-                // swamp the message.
-                if (cutError != null)
-                    return SplitWallRefusal(requestId, "provably_false_precondition",
-                        $"split_wall: the split at {Math.Round(splitU)} ft along wall {wallId} would fail — " +
-                        $"{(cutError.Length > 320 ? cutError[..320] : cutError)}.",
-                        new Dictionary<string, object> { ["probe"] = "warning" });
-
-                // The position is rounded to whole feet in the message only; 12.6 ft reads as 13,
-                // while the unrounded value is passed to the probe and the split.
-                string plannedMessage =
-                    $"Split wall {wallId} at {Math.Round(splitU)} ft along its axis (plane through wall {throughId}'s facing).";
-                const string geometryTxName = "Dralelor: Split wall";
-                using var tx = SingleUndo.Begin(doc, geometryTxName);
-                // A split records no plan fingerprint or element ref (both null). The element count is
-                // fixed at 3.
-                return tx.Done(WithProvenance(
-                    WriteGate.CommitWrite(doc, requestId, "Split wall", plannedMessage, geometryTxName, affectedCount: 3, kind: WriteKind.Destructive,
-                        applyFn: () => GeometryWriteService.ApplySplitWall(doc, wall, ws, through, throughId, planePoint, planeNormal, cut),
-                        targetDocLabel: bgDocLabel), doc, null, null));
-            });
+                node = node, wallId = wallId, throughId = throughId, splitU = splitU, requestId = requestId,
+            }.Run(app));
         }
 
         private static string SplitWallRefusal(string requestId, string code, string message, IReadOnlyDictionary<string, object>? detail = null)

@@ -116,14 +116,13 @@ internal static partial class PipeDispatcher
         // One undo entry name for the whole batch.
         var undoGroupName = UndoNames.Batch(batch.Elements.Select(e => e.Action ?? "").ToList());
 
-        return await Marshal(app =>
+        // The final undo name can differ from undoGroupName, because ApplyFoundationBatch
+        // renames the group from the landed count.
+        return await Marshal(app => new FoundationBatchScope
         {
-            var doc = DocTargeting.ResolveDoc(app, node);
-            // The final undo name can differ from undoGroupName, because ApplyFoundationBatch
-            // renames the group from the landed count.
-            return WriteGate.CommitWrite(doc, requestId, "Create batch", summary, undoGroupName, affected,
-                WriteKind.Benign, () => ApplyFoundationBatch(doc, requestId, batch, undoGroupName));
-        });
+            node = node, requestId = requestId, undoGroupName = undoGroupName, summary = summary,
+            affected = affected, batch = batch,
+        }.Run(app));
     }
 
     /// <summary>

@@ -21,6 +21,9 @@ namespace Dralelor.RevitPlugin.LocalPipe
     {
         private sealed partial class TagElementsScope
         {
+            public JsonNode node; public string requestId; public string? tagType;
+            public bool addLeader; public bool skipTagged; public bool vertical;
+            public string placement; public string side; public double? offsetFt;
             internal string Run(UIApplication app)
             {
                 var targets = WriteTargets.Resolve(app, node);

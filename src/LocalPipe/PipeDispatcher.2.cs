@@ -152,7 +152,9 @@ internal static partial class PipeDispatcher
             return WriteGate.CommitWrite(doc: null, requestId,
                 modalTitle: "Open document", summary: summary, undoName: "Dralelor: Open document",
                 affectedCount: 1, kind: WriteKind.Benign,
-                applyFn: () => DocumentLifecycleService.OpenDocument(app, path, detach));
+                applyFn: () => DocumentLifecycleService.OpenDocument(app, path, detach),
+                // The open changes no existing document, so there is no transaction to manage.
+                manageTransaction: false);
         });
     }
 
@@ -194,7 +196,8 @@ internal static partial class PipeDispatcher
             return WriteGate.CommitWrite(doc: null, requestId,
                 modalTitle: "Open and activate document", summary: summary, undoName: "Dralelor: Open and activate document",
                 affectedCount: 1, kind: WriteKind.Benign,
-                applyFn: () => DocumentLifecycleService.ApplyOpenAndActivate(app, path, detach, alreadyPreflighted: true));
+                applyFn: () => DocumentLifecycleService.ApplyOpenAndActivate(app, path, detach, alreadyPreflighted: true),
+                manageTransaction: false);
         });
     }
 
@@ -239,7 +242,8 @@ internal static partial class PipeDispatcher
                 modalTitle: "New document", summary: summary, undoName: "Dralelor: New document",
                 affectedCount: 1, kind: WriteKind.Benign, // the commit creates a NEW document; it touches no existing one
                 confirmTarget: $"{FamilyService.FileName(saveAs!)}  —  {saveAs} (new project file)",
-                applyFn: () => DocumentLifecycleService.ApplyNewDocument(app, templatePath, saveAs!));
+                applyFn: () => DocumentLifecycleService.ApplyNewDocument(app, templatePath, saveAs!),
+                manageTransaction: false);
         });
     }
 
@@ -268,7 +272,9 @@ internal static partial class PipeDispatcher
                 affectedCount: 1, kind: WriteKind.Benign,
                 // Destination only: ResolveDoc already named the source above.
                 confirmTarget: $"{FamilyService.FileName(path!)}  —  {path}",
-                applyFn: () => DocumentLifecycleService.ApplySaveAs(app, doc, path!));
+                applyFn: () => DocumentLifecycleService.ApplySaveAs(app, doc, path!),
+                // Revit cannot save a document while a transaction is open in it.
+                manageTransaction: false);
         });
     }
 
@@ -316,7 +322,7 @@ internal static partial class PipeDispatcher
                 affectedCount: 1, kind: WriteKind.Benign,
                 applyFn: () => DocumentLifecycleService.ApplyClose(app, doc, isModified),
                 forceConfirm: discardsChanges, "unsaved_changes",
-                targetDocLabel: backgroundLabel);
+                targetDocLabel: backgroundLabel, manageTransaction: false);
         });
     }
 
@@ -457,40 +463,17 @@ internal static partial class PipeDispatcher
         bool filterEmpty = node["filterEmpty"]?.GetValue<bool>() ?? false;
         var predicates = ParseWherePredicates(node);
         var name = node["name"]?.GetValue<string>();
-        return await Marshal(app =>
+        return await Marshal(app => new SaveQuerySetScope
         {
-            var (doc, ids, scope, collection) = BenchQueryService.ResolveScope(app,
-                WhereScopePlan.Parse(node, newWhere: false, defaultLoaded: true), node);
-            var (res, kept) = BenchQueryService.ByFilter(doc, category, collection, filterParam, filterEquals, filterEmpty, predicates, ids);
-            Dictionary<string, object?>? data = null;
-            // CreateScoped gives null when nothing was saved. The truncation test comes before the
-            // empty case, so a capped result is reported as unsaved rather than as an empty match.
-            var stamped = ElementSetStore.CreateScoped(doc, name, kept, scope, DocumentKey.For(doc.PathName), out string? handle);
-            if (stamped is not null) data = SetSummary(handle!, stamped.Count);
-            else if (res.Truncated) data = new()
-            {
-                ["count"] = res.Count, ["truncated"] = true, ["limit"] = res.Limit, ["saved"] = false,
-                ["note"] = $"Not saved: the result was truncated at {res.Limit}, so a set would silently miss anything past the cap. " +
-                    "Narrow the filter, then create the set — every member it names must actually exist.",
-            };
-            else data = new() { ["count"] = res.Count, ["saved"] = false,
-                ["note"] = "No elements matched the filter, so no set was created (it would have been empty)." };
-            // data is non-null here because every branch above assigns it.
-            return Ok(requestId, "set", BenchQueries.WithScope(data!, scope));
-        });
+            node = node, category = category, filterParam = filterParam!, filterEquals = filterEquals!,
+            filterEmpty = filterEmpty, predicates = predicates!, name = name!, requestId = requestId,
+        }.Run(app));
     }
 
     static async Task<string> HandleSetFromSelectionAsync(JsonNode node, string requestId)
     {
         var name = node["name"]?.GetValue<string>();
-        return await Marshal(app =>
-        {
-            var uidoc = app.ActiveUIDocument;
-            if (uidoc == null) throw new InvalidOperationException("No active document/selection.");
-            var ids = uidoc.Selection.GetElementIds().Select(id => id.Value).ToList();
-            var stamped = ElementSetStore.Create(uidoc.Document, name, ids, out string? handle)!;
-            return Ok(requestId, "set", SetSummary(handle!, stamped.Count));
-        });
+        return await Marshal(app => new SaveSelectionSetScope { node = node, name = name!, requestId = requestId }.Run(app));
     }
 
     static async Task<string> HandleSetCombineAsync(JsonNode node, string requestId)
@@ -500,14 +483,10 @@ internal static partial class PipeDispatcher
         string a = node["a"]?.GetValue<string>() ?? throw new ArgumentException("set_combine requires 'a'");
         string b = node["b"]?.GetValue<string>() ?? throw new ArgumentException("set_combine requires 'b'");
         var name = node["name"]?.GetValue<string>();
-        return await Marshal(app =>
+        return await Marshal(app => new CombineSetsScope
         {
-            // The argument values are passed to Combine as a dictionary. When the unions flag is
-            // true, the reply is a refusal instead of a set.
-            var (rs, handle, unions) = AgentFacadeService.Combine(app, new() { ["op"] = op, ["a"] = a, ["b"] = b, ["name"] = name });
-            if (unions) return SetRefused(requestId, rs);   // mixed-doc, caught BEFORE anything was stored
-            return Ok(requestId, "set", SetSummary(handle!, rs.Ids.Count));
-        });
+            node = node, handleA = a, handleB = b, op = op, name = name!, requestId = requestId,
+        }.Run(app));
     }
 
     static async Task<string> HandleSetFilterAsync(JsonNode node, string requestId)
@@ -519,20 +498,11 @@ internal static partial class PipeDispatcher
         bool filterEmpty = node["filterEmpty"]?.GetValue<bool>() ?? false;
         var predicates = ParseWherePredicates(node);
         var name = node["name"]?.GetValue<string>();
-        return await Marshal(app =>
+        return await Marshal(app => new FilterSetScope
         {
-            var (doc, ids) = ElementSetStore.Resolve(app, srcHandle);
-            var (res, kept) = BenchQueryService.ByFilter(doc, null, null, filterParam, filterEquals, filterEmpty, predicates, ids);
-            // Category and collection are null, so only the source set's own ids are filtered. An
-            // empty result creates no set and echoes the source handle.
-            if (res.Count == 0) return Ok(requestId, "set", new Dictionary<string, object?>
-            {
-                ["count"] = 0, ["saved"] = false, ["sourceId"] = srcHandle,
-                ["note"] = "No elements matched the filter, so no set was created (it would have been empty).",
-            });
-            var created = ElementSetStore.Create(doc, name, kept, out string? handle)!;
-            return Ok(requestId, "set", SetSummary(handle!, created.Count));
-        });
+            node = node, srcHandle = srcHandle, filterParam = filterParam!, filterEquals = filterEquals!,
+            filterEmpty = filterEmpty, predicates = predicates!, name = name!, requestId = requestId,
+        }.Run(app));
     }
 
     static async Task<string> HandleSetListAsync(JsonNode node, string requestId)
@@ -554,25 +524,17 @@ internal static partial class PipeDispatcher
         int limit = Math.Clamp(node["limit"]?.GetValue<int>() ?? 50, 1, 500);
         // A non-array 'fields' is treated the same as an absent one.
         var fields = node["fields"] is JsonArray fa ? fa.Select(n => n!.GetValue<string>()).ToList() : null;
-        return await Marshal(app =>
+        return await Marshal(app => new InspectSetScope
         {
-            var (doc, ids) = ElementSetStore.Resolve(app, handle);
-            var inspected = BenchQueryService.InspectByIds(doc, ids, fields, offset, limit);
-            return Ok(requestId, "setInspect", inspected);
-        });
+            node = node, handle = handle, offset = offset, limit = limit, fields = fields!, requestId = requestId,
+        }.Run(app));
     }
 
     static async Task<string> HandleSetDeleteAsync(JsonNode node, string requestId)
     {
         string handle = node["handle"]?.GetValue<string>()
             ?? throw new ArgumentException("set_delete requires 'handle'");
-        return await Marshal(app =>
-        {
-            // The handle is echoed even when nothing was removed, and 'removed' carries the
-            // result.
-            var removed = ElementSetStore.Delete(DocTargeting.ResolveDoc(app, node), handle);
-            return Ok(requestId, "setDeleted", new Dictionary<string, object?> { ["handle"] = handle, ["removed"] = removed });
-        });
+        return await Marshal(app => new DeleteSetScope { node = node, handle = handle, requestId = requestId }.Run(app));
     }
 
     static async Task<string> HandleListTypeOptionsAsync(JsonNode node, string requestId)

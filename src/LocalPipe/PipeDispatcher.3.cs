@@ -35,17 +35,21 @@ internal static partial class PipeDispatcher
         var fields = (node["fields"] as JsonArray)?.Select(n => n!.GetValue<string>()).ToList();
         var numeric = node["numeric"]?.GetValue<bool>() ?? false;
 
-        return await Marshal(app =>
+        return await Marshal(app => new InspectTargetsScope
         {
-            var (document, ids, scope, _) = WriteTargets.Resolve(app, node);
+            node = node, offset = offset, limit = limit, fields = fields!, numeric = numeric, requestId = requestId,
+        }.Run(app));
+    }
 
-            // Taken before paging so the page can report the full count alongside its slice.
-            var total = ids.Count;
-            var rows = InspectScopePaging.BuildRows(ids, offset, limit, scope, numeric, id =>
-                ElementInspection.Describe(document, id, fields, numeric));
-
-            return Ok(requestId, "elementRows", InspectScopePaging.Page(rows, offset, limit, total));
-        });
+    /// <summary>The parameters found on the targets (and optionally their types); scope is instance or type.</summary>
+    private static async Task<string> HandleDescribeParametersAsync(JsonNode node, string requestId)
+    {
+        var scope = TypeScopePlan.Parse(node);
+        var includeTypeParameters = node["includeTypeParameters"]?.GetValue<bool>() ?? true;
+        return await Marshal(app => new DescribeParametersScope
+        {
+            scope = scope, node = node, includeTypeParameters = includeTypeParameters, requestId = requestId,
+        }.Run(app));
     }
 
     private static async Task<string> HandleConfirmAsync(JsonNode node, string requestId)
@@ -126,15 +130,7 @@ internal static partial class PipeDispatcher
     private static async Task<string> HandleExportTxnProbeAsync(JsonNode node, string requestId)
     {
         var pixelSize = node["pixelSize"]?.GetValue<int>() ?? 512;
-        return await Marshal(app =>
-        {
-            var uidoc = DocTargeting.ResolveOnScreenUiDoc(app, node);
-            if (uidoc == null) return Error(requestId, "No active document.");
-            AnsweringDocument.Record(uidoc.Document);
-            return JsonSerializer.Serialize(
-                new { type = "bench_result", requestId, data = ViewCaptureService.InTransactionExportProbe(uidoc.Document, pixelSize) },
-                JsonOpts);
-        });
+        return await Marshal(app => new ExportProbeScope { node = node, requestId = requestId, pixelSize = pixelSize }.Run(app));
     }
 
     /// <summary>

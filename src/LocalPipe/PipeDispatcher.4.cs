@@ -164,35 +164,11 @@ namespace Dralelor.RevitPlugin.LocalPipe
             });
         }
 
-        /// <summary>Type membership: retype one element to a family type.</summary>
+        /// <summary>Type membership: retype the resolved targets to a family type.</summary>
         private static async Task<string> HandleWriteChangeTypeAsync(JsonNode node, string requestId)
         {
             var typeId = (node["typeId"] ?? throw new ArgumentException("write_change_type requires 'typeId'")).GetValue<long>();
-            return await Marshal(app =>
-            {
-                var doc = DocTargeting.ResolveDoc(app, node);
-                var docLabel = DocTargeting.BackgroundDocLabel(app, doc);
-                var elementId = new ElementId(WriteTargets.AsLong(node["elementId"]!));
-                var (writable, refusal, summary, hosting, hostingCode) = BenchWriteService.PreviewChangeType(doc, elementId, typeId);
-                if (writable.Count == 0)
-                {
-                    string rej;
-                    // A hosting refusal is serialised as its own payload rather than a
-                    // writeResult.
-                    if (hosting)
-                    {
-                        return System.Text.Json.JsonSerializer.Serialize(
-                            HostLead.RefusalPayload(requestId, hostingCode!, summary), JsonOpts);
-                    }
-                    // Any refusal code other than no_op or targets_not_found maps to CannotApply.
-                    rej = refusal == "no_op" ? WriteRejection.NoOp
-                        : refusal == "targets_not_found" ? WriteRejection.TargetsNotFound
-                        : WriteRejection.CannotApply;
-                    return Declined(requestId, $"{summary} Change type did not run.", rej);
-                }
-                return WriteGate.CommitWrite(doc, requestId, "Change type", summary, "Dralelor: Change type", 1, WriteKind.Benign, () =>
-                    BenchWriteService.ApplyChangeType(doc, elementId, typeId), targetDocLabel: docLabel, touchedIds: new[] { elementId });
-            });
+            return await Marshal(app => DispatchChangeType(node, typeId, requestId, app));
         }
 
         /// <summary>Name-targeted sheet rename.</summary>
@@ -200,18 +176,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
         {
             var fromName = node["fromName"]?.GetValue<string>() ?? throw new ArgumentException("write_rename_sheets requires 'fromName'");
             var toName = node["toName"]?.GetValue<string>() ?? throw new ArgumentException("write_rename_sheets requires 'toName'");
-            return await Marshal(app =>
-            {
-                var doc = DocTargeting.ResolveDoc(app, node);
-                var docLabel = DocTargeting.BackgroundDocLabel(app, doc);
-                RenameNormalisePlan.Normalise(toName);
-                // Matching is exact and case-sensitive on SheetNumber.
-                var changedNow = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).ToElementIds().Where(id => doc.GetElement(id) is ViewSheet sheet && string.Equals(sheet.SheetNumber, fromName, StringComparison.Ordinal)).ToList();
-                if (changedNow.Count == 0) return Declined(requestId, $"No sheet named '{fromName}'; nothing changed.", WriteRejection.TargetsNotFound);
-                // Every matching sheet is passed as an affected element.
-                return WriteGate.CommitWrite(doc, requestId, "Rename sheets", $"Rename sheet '{fromName}' → '{toName}'", "Dralelor: Rename sheets", 1, WriteKind.Benign, () =>
-                    BenchWriteService.ApplyRenameSheets(doc, changedNow, toName), targetDocLabel: docLabel, touchedIds: changedNow);
-            });
+            return await Marshal(app => DispatchRenameSheets(node, fromName, toName, requestId, app));
         }
 
         /// <summary>Sheet identity authoring: edit a sheet's number/name/both by a live
@@ -267,38 +232,17 @@ namespace Dralelor.RevitPlugin.LocalPipe
             };
         }
 
-        /// <summary>Plain translation: move one element by a user-stated distance along each axis.</summary>
+        /// <summary>Plain translation: move the resolved targets by a user-stated distance along each axis.</summary>
         private static async Task<string> HandleWriteMoveAsync(JsonNode node, string requestId)
         {
             // Units default to millimetres, and a missing axis moves by 0. Conversion happens
             // before marshalling, so an unknown unit fails without touching the document. Example:
-            // dx = 2 with units "m" passes 2000 to ApplyMove.
+            // dx = 2 with units "m" passes 2000 mm to DispatchMoveOnIds.
             var mmPerUnit = UnitsToMm(node["units"]?.GetValue<string>() ?? "mm");
             var dx = (node["dx"]?.GetValue<double>() ?? 0.0) * mmPerUnit;
             var dy = (node["dy"]?.GetValue<double>() ?? 0.0) * mmPerUnit;
             var dz = (node["dz"]?.GetValue<double>() ?? 0.0) * mmPerUnit;
-            return await Marshal(app =>
-            {
-                var doc = DocTargeting.ResolveDoc(app, node);
-                var docLabel = DocTargeting.BackgroundDocLabel(app, doc);
-                var elementId = new ElementId(WriteTargets.AsLong(node["elementId"]!));
-                var (writable, refusal, summary, hosting, hostingCode) = BenchWriteService.PreviewMove(doc, elementId);
-                if (writable.Count == 0)
-                {
-                    string rej;
-                    if (hosting)
-                    {
-                        return System.Text.Json.JsonSerializer.Serialize(
-                            HostLead.RefusalPayload(requestId, hostingCode!, summary), JsonOpts);
-                    }
-                    rej = refusal == "no_op" ? WriteRejection.NoOp
-                        : refusal == "targets_not_found" ? WriteRejection.TargetsNotFound
-                        : WriteRejection.CannotApply;
-                    return Declined(requestId, $"{summary} Move did not run.", rej);
-                }
-                return WriteGate.CommitWrite(doc, requestId, "Move element", summary, "Dralelor: Move element", 1, WriteKind.Benign, () =>
-                    BenchWriteService.ApplyMove(doc, elementId, dx, dy, dz), targetDocLabel: docLabel, touchedIds: new[] { elementId });
-            });
+            return await Marshal(app => DispatchMoveOnIds(node, dx, dy, dz, requestId, app));
         }
 
         /// <summary>Delete one element (a governed, destructive write).</summary>

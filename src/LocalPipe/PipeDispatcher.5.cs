@@ -365,18 +365,7 @@ internal static partial class PipeDispatcher
         // the second 100-row page.
         int offset = node["offset"]?.GetValue<int>() ?? 0;
         int limit = node["limit"]?.GetValue<int>() ?? 100;
-        return await Marshal<string>(app =>
-        {
-            var doc = DocTargeting.ResolveDoc(app, node, allowFamily: false);
-            var sch = ResolveSchedule(doc, node);
-            if (sch is null) return Error(requestId, "No schedule matched scheduleId/scheduleName.");
-            var summary = ScheduleService.Summarize(doc, sch);
-            var data = ScheduleService.PageData(ScheduleService.ReadBodyData(doc, sch), offset, limit);
-            // The reply type follows the schedule: material takeoffs answer as material_takeoff
-            // and all others as read_schedule.
-            var verb = ScheduleService.IsMaterialTakeoff(sch) ? "material_takeoff" : "read_schedule";
-            return Ok(requestId, verb, new { schedule = summary, data });
-        });
+        return await Marshal(app => DispatchScheduleRead(node, offset, limit, requestId!, app));
     }
 
     /// <summary><c>schedule_fields</c> — the schedule's current fields.</summary>
@@ -397,10 +386,7 @@ internal static partial class PipeDispatcher
         // A missing field becomes an empty name and still reaches ApplyAddField, which decides how
         // to treat it.
         var field = FlexString(node["field"]) ?? "";
-        return await Marshal<string>(app => ScheduleWrite(node, requestId, app,
-            "Add schedule field", "Dralelor: Add schedule field",
-            s => $"Add field “{field}” to schedule “{s.Name}”.",
-            (doc, s) => ScheduleService.ApplyAddField(doc, s, field)));
+        return await Marshal(app => DispatchAddFieldToSchedule(node, field, requestId!, app));
     }
 
     /// <summary><c>write_remove_schedule_field</c> — remove a scheduled field by name. Undoable.</summary>
@@ -408,10 +394,7 @@ internal static partial class PipeDispatcher
     {
         // A missing field becomes an empty name and still reaches ApplyRemoveField.
         var field = FlexString(node["field"]) ?? "";
-        return await Marshal<string>(app => ScheduleWrite(node, requestId, app,
-            "Remove schedule field", "Dralelor: Remove schedule field",
-            s => $"Remove field “{field}” from schedule “{s.Name}”.",
-            (_, s) => ScheduleService.ApplyRemoveField(s, field)));
+        return await Marshal(app => DispatchRemoveFieldFromSchedule(node, field, requestId!, app));
     }
 
     /// <summary><c>write_add_schedule_filter</c> — append a structured filter (field/op/value).
@@ -423,10 +406,7 @@ internal static partial class PipeDispatcher
         // to ApplyAddFilter.
         var opRaw = FlexString(node["op"]) ?? "equals";
         var value = FlexString(node["value"]) ?? "";
-        return await Marshal<string>(app => ScheduleWrite(node, requestId, app,
-            "Add schedule filter", "Dralelor: Add schedule filter",
-            s => $"Filter schedule “{s.Name}” where {field} {opRaw} {value}.",
-            (_, s) => ScheduleService.ApplyAddFilter(s, field, opRaw, value)));
+        return await Marshal(app => DispatchAddScheduleFilter(node, field, opRaw, value, requestId!, app));
     }
 
     /// <summary><c>write_clear_schedule_filters</c> —
@@ -449,10 +429,7 @@ internal static partial class PipeDispatcher
         bool header = node["header"]?.GetValue<bool>() ?? false;
         bool footer = node["footer"]?.GetValue<bool>() ?? false;
         bool blank = node["blankLine"]?.GetValue<bool>() ?? false;
-        return await Marshal<string>(app => ScheduleWrite(node, requestId, app,
-            "Add schedule sort/group", "Dralelor: Add schedule sort/group",
-            s => $"Sort/group schedule “{s.Name}” by {field} {(ascending ? "asc" : "desc")}.",
-            (_, s) => ScheduleService.ApplyAddSortGroup(s, field, ascending, header, footer, blank)));
+        return await Marshal(app => DispatchAddScheduleSortGroup(node, field, ascending, header, footer, blank, requestId!, app));
     }
 
     /// <summary><c>write_clear_schedule_sort_groups</c> — remove all sort/group fields.

@@ -38,7 +38,7 @@ internal static partial class PipeDispatcher
     /// trailing zeros. Only supplied properties change.</summary>
     private static async Task<string> HandleSetScheduleFieldAsync(JsonNode node, string requestId)
     {
-        // A missing field name becomes an empty string, not null. The preview decides what it
+        // A missing field name becomes an empty string, not null. ApplySetField decides what it
         // resolves to.
         var wanted = FlexString(node["field"]) ?? "";
         string? heading = FlexString(node["heading"]);
@@ -47,27 +47,7 @@ internal static partial class PipeDispatcher
         bool? calcTotals = node["calculateTotals"]?.GetValue<bool>();
         int? decimals = node["decimals"]?.GetValue<int>();
         bool? suppressZeros = node["suppressTrailingZeros"]?.GetValue<bool>();
-        return await Marshal(app =>
-        {
-            Document doc = DocTargeting.ResolveDoc(app, node);
-            string target = DocTargeting.BackgroundDocLabel(app, doc);
-            (bool ok, string field, string summary, ViewSchedule schedule) preview = ScheduleService.PreviewSetScheduleField(doc, node, wanted);
-            bool ok = preview.ok;
-            string field = preview.field;
-            string summary = preview.summary;
-            ViewSchedule schedule = preview.schedule;
-            // A failed preview declines with the preview's own message, and no write is opened.
-            if (!ok)
-            {
-                return Declined(requestId, summary, "precondition_failed");
-            }
-
-            // The count here is 1; handlers that touch several items, such as purge or plan views,
-            // pass their item count instead.
-            return WriteGate.CommitWrite(doc, requestId, "Set schedule field", summary, "Dralelor: Set schedule field", 1, WriteKind.Benign,
-                () => ScheduleService.ApplySetScheduleField(doc, schedule, field, heading, hidden, alignment, calcTotals, decimals, suppressZeros),
-                targetDocLabel: target);
-        });
+        return await Marshal(app => DispatchSetScheduleField(node, wanted, heading, hidden, alignment, calcTotals, decimals, suppressZeros, requestId, app));
     }
 
     private static async Task<string> HandleExportScheduleAsync(JsonNode node, string requestId)
@@ -75,26 +55,7 @@ internal static partial class PipeDispatcher
         // An omitted format is treated as "csv".
         var format = FlexString(node["format"]) ?? "csv";
 
-        return await Marshal(app =>
-        {
-            Document doc = DocTargeting.ResolveDoc(app, node);
-            bool asTable = DocTargeting.IsFamilyOf(DocTargeting.IntField(node, "elementId"), doc);
-            ForgeTypeId? unit = DocTargeting.UnitFrom(node);
-            DocTargeting.GuardBackgroundRead(doc, "export_schedule", unit is not null || asTable, "rows in the chosen unit or a table export");
-            ElementId schedId = ResolveScheduleId(doc, node);
-            string target = DocTargeting.BackgroundDocLabel(app, doc);
-
-            (uint ok, LocalPipeClient.ExportToExcelOptions opts, string preview) result =
-                PipeDispatcher.PreviewExport(doc, schedId, format, unit, asTable);
-            uint ok = result.ok;
-            LocalPipeClient.ExportToExcelOptions opts = result.opts;
-            string preview = result.preview;
-
-            // The export goes through the same write gate as model edits, so it uses the same
-            // confirmation path.
-            return WriteGate.CommitWrite(doc, requestId, "Export schedule", preview, "Dralelor: Export schedule", 1, WriteKind.Benign,
-                () => PipeDispatcher.ApplyExport(doc, schedId, opts), targetDocLabel: target);
-        });
+        return await Marshal(app => DispatchExportSchedule(node, format, requestId, app));
     }
 
     // ---- Combined parameters + sheet placement + project/global parameters -
@@ -561,23 +522,11 @@ internal static partial class PipeDispatcher
         string side = FlexString(node["side"]) ?? "auto";
         double? offsetFt = node["offset"]?.GetValue<double>();
 
-        return await Marshal(app =>
+        return await Marshal(app => new TagElementsScope
         {
-            Document doc = DocTargeting.ResolveDoc(app, node);
-            string target = DocTargeting.BackgroundDocLabel(app, doc);
-            (bool ok, string summary) preview = TagService.PreviewRichAnnotations(doc, node, tagType, skipTagged, vertical);
-            bool ok = preview.ok;
-            string summary = preview.summary;
-            if (!ok)
-            {
-                return Declined(requestId, summary, "precondition_failed");
-            }
-
-            return WriteGate.CommitWrite(doc, requestId, "Tag astrays", summary, "Dralelor: Tag astrays",
-                1, WriteKind.Benign,
-                () => TagService.ApplyRichAnnotations(doc, node, addLeader, tagType, skipTagged, vertical, placement, side, offsetFt),
-                targetDocLabel: target);
-        });
+            node = node, requestId = requestId, tagType = tagType, addLeader = addLeader, skipTagged = skipTagged,
+            vertical = vertical, placement = placement, side = side, offsetFt = offsetFt,
+        }.Run(app));
     }
 
     private static async Task<string> HandlePurgeAsync(JsonNode node, string requestId)
@@ -585,36 +534,7 @@ internal static partial class PipeDispatcher
         // An omitted dryRun is true, so a bare purge request only reviews.
         bool dryRun = node["dryRun"]?.GetValue<bool>() ?? true;
 
-        return await Marshal(app =>
-        {
-            Document doc = DocTargeting.ResolveDoc(app, node);
-            string target = DocTargeting.BackgroundDocLabel(app, doc);
-            // Accept " and " for " & " in the parent path.
-            ElementId entryId = DocumentService.ResolvePurgeEntry(
-                doc, (FlexString(node["parent"]) ?? "System Browser").Replace(" and ", " & "));
-            (int unused, IList<string> names) = DocumentService.PurgeableUnits(doc, entryId);
-            // A non-workshared document is named after the resolved purge entry. A workshared one
-            // is named after the requested 'model', or the active model leaf when none is given.
-            string subject = DocTargeting.ScopedSubject(
-                !doc.IsWorkshared ? doc.GetElement(entryId).Name
-                    : (FlexString(node["model"]) ?? DralelorTarget.ActiveModelLeaf(doc)));
-
-            // There are three previews: nothing to purge, a review that changes nothing, or a
-            // permanent purge. Only the last one tells the user it cannot be undone.
-            string preview = unused == 0
-                ? DeclinedPurge(subject)
-                : (dryRun
-                    ? $"Purge review in {subject}: {unused} unused {DralelorVagueness.MarkCountUnit(unused, DocumentService.PurgeUnit(entryId))}.\nNothing changes until a purge is approved."
-                    : $"Permanently purge {unused} unused {DocumentService.PurgeUnit(entryId)} from {subject}.\nIf accepted, this reduces document size and cannot be undone.");
-
-            // Confirmation is required only for a real purge that has something to remove. A dry
-            // run, or a purge with nothing unused, passes without the confirmation card.
-            return WriteGate.CommitWrite(doc, requestId, "Purge unused", preview, "Dralelor: Purge Unused", unused,
-                WriteKind.Benign,
-                () => DocumentService.ApplyPurge(doc, entryId, dryRun),
-                targetDocLabel: target,
-                forceConfirm: !dryRun && unused > 0);
-        });
+        return await Marshal(app => new PurgeViewsScope { node = node, dryRun = dryRun, requestId = requestId }.Run(app));
     }
 
     private static async Task<string> HandleCreateSheetAsync(JsonNode node, string requestId)

@@ -408,50 +408,11 @@ internal static partial class PipeDispatcher
             return RefusalJson(FamilyDoorPlan.ArgumentShape(requestId, "place_family_instance", hostFailure));
         // A null Failure means Parse produced a Request.
         var request = hostParse.Request!;
-        return await Marshal(app =>
+        return await Marshal(app => new PlaceOnFaceScope
         {
-            Document doc = DocTargeting.ResolveDoc(app, node, allowFamily: false);
-            string? bgLabel = DocTargeting.BackgroundDocLabel(app, doc);
-            FamilySymbol symbol = PlacementService.ResolveSymbol(doc, symbolId, typeRef, "family_instance");
-            // 'referenceHost' names an existing host, resolved before the gate.
-            ElementId? referenceHostId = null;
-            if (request.ReferenceHostId is { } rh)
-            {
-                // A referenceHost that is missing or is not a HostObject throws instead of
-                // producing a refusal payload. It is checked before the face-placeable refusal, so
-                // this error is reported first.
-                if (doc.GetElement(new ElementId(rh)) is not HostObject rhHost)
-                    throw new ArgumentException($"{"place_family_instance"}: referenceHost {rh} is not a host upon which another host can be placed in this document (only a host can carry a sibling host).");
-                referenceHostId = rhHost.Id;
-            }
-            if (PlacementService.NotFacePlaceable(symbol) is { } faceRefused)
-            {
-                var (fpKind, spec) = faceRefused;
-                return RefusalJson(FamilyDoorPlan.FamilyPlacementUnsupported(requestId, "place_family_instance", fpKind, "face", spec));
-            }
-            var structuralType = PlacementService.DeriveStructuralType(symbol, request.Structural);
-            var placementPoint = new XYZ(request.Point.X * factor, request.Point.Y * factor, request.Point.Z * factor);
-            ElementId? sentLevelId = request.LevelRef is null ? null
-                : PlacementService.FindLevel(doc, request.LevelRef)?.Id;
-            // A named level that does not resolve does not refuse the request. The summary keeps
-            // the caller's name with a note, and the raw LevelRef is still handed to
-            // ApplyPlaceOnFace.
-            string sentLevelPhrase = request.LevelRef is null ? "" : sentLevelId == null ? $" (Level “{request.LevelRef}” — omitted from the literal form's generic onto-host branch)" : "";
-
-            string summary = $"Place one “{symbol.FamilyName} : {symbol.Name}” at ({request.Point.X:0.###}, {request.Point.Y:0.###}, " +
-                $"{request.Point.Z:0.###}) {units} (world coordinates) on {(request.LevelRef == null ? "the host's own level" : $"level “{(sentLevelId is not null ? doc.GetElement(sentLevelId).Name : request.LevelRef)}”")}{sentLevelPhrase} ({structuralType}).";
-            string undoName = "Dralelor: Place " + symbol.Name;
-            var single_undo = SingleUndo.Begin(doc, undoName);
-            try
-            {
-                return single_undo.Done(WithProvenance(WriteGate.CommitWrite(doc, requestId, "Place family instance", summary, undoName, 1,
-                    WriteKind.Benign,
-                    () => PlacementService.ApplyPlaceOnFace(doc, symbol, request.HostId, placementPoint, request.Direction,
-                        structuralType, request.LevelRef, referenceHostId, units, factor, planFingerprint),
-                    false, null, bgLabel, null, true), doc, planFingerprint, elementRef));
-            }
-            finally { single_undo?.Dispose(); }
-        });
+            node = node, symbolId = symbolId, typeRef = typeRef!, requestId = requestId, request = request,
+            factor = factor, units = units, planFingerprint = planFingerprint!, elementRef = elementRef!,
+        }.Run(app));
     }
 
     /// <summary>create_curtain_system — a curtain system type placed on the named faces of accepted

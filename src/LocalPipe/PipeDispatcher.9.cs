@@ -412,9 +412,11 @@ namespace Dralelor.RevitPlugin.LocalPipe
             var includeValues = node["includeParameterValues"]?.GetValue<bool>() ?? false;
             var limit = node["limit"]?.GetValue<int>();
             var offset = node["offset"]?.GetValue<int>();
-            return await Marshal(app =>
-                Ok(requestId, "types", ListTypesService.List(DocTargeting.ResolveDoc(app, node), category,
-                    includeUnused, includeValues, limit, offset)));
+            return await Marshal(app => new ListTypesScope
+            {
+                node = node, requestId = requestId, category = category!, includeUnused = includeUnused,
+                includeValues = includeValues, limit = limit, offset = offset,
+            }.Run(app));
         }
 
         private static List<string>? StringList(JsonNode? node)

@@ -401,6 +401,9 @@ internal static class PlacementService
         catch { return null; }
     }
 
+    /// <summary>The command a face-hosted placement answers as in its messages.</summary>
+    public static string CommandFor(FaceHostPlan.Request request) => "place_family_instance";
+
     // The deepest a nested-family walk goes before it stops and counts the planar
     // faces it skipped.
     private const int MaxInstanceDepth = 4;

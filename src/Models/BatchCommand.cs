@@ -77,6 +77,13 @@ namespace Dralelor.RevitPlugin.Models
 
         [JsonPropertyName("elements")]
         public List<ElementCommand> Elements { get; set; } = new();
+
+        /// <summary>
+        /// The plan fingerprint to stamp on what element <paramref name="index"/> created; null for an
+        /// index outside the batch or an element that sent none.
+        /// </summary>
+        public string? StampEntry(int index) =>
+            index >= 0 && index < Elements.Count ? Elements[index].PlanFingerprint : null;
     }
 
     public class BatchHostStamp

@@ -30,6 +30,14 @@ public static class BatchActionClassifier
     /// <summary>delete_element is a whitelisted action with its own write branch.</summary>
     public static bool IsDeleteAction(string action) => action == "delete_element";
 
+    /// <summary>
+    /// Rows the outcome classifier reads as updates of an element the batch did not make (a
+    /// division, parts, a part-face offset): their row names the existing host, which keeps its
+    /// own provenance, so no plan provenance is stamped through them.
+    /// </summary>
+    public static bool PreProvenanceClassifierRow(string action) =>
+        action is "divide_wall_layer" or "create_wall_parts" or "offset_part_face";
+
     /// <summary>The row's model element; delete rows yield null without a document lookup.</summary>
     internal static Autodesk.Revit.DB.Element? RowElement(Autodesk.Revit.DB.Document doc, Models.CreatedElement ce) =>
         IsDeleteAction(ce.Action) ? null : doc.GetElement(new Autodesk.Revit.DB.ElementId(ce.RevitElementId));

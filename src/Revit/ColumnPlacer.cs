@@ -238,6 +238,91 @@ public static partial class ColumnPlacer
     }
 
     /// <summary>
+    /// Resolves the column type for a command through <see cref="ColumnSymbolResolution.Resolve"/>.
+    /// Nothing loaded, or a fallback family that is not concrete or cannot take the shape,
+    /// reroutes to the bundled family for the shape. A picked type whose dims differ from the
+    /// request, or a type that is not loaded, becomes a duplicate of the family's type sized to
+    /// the request; <paramref name="wasDuplicated"/> is true when that duplicate is new.
+    /// </summary>
+    private static FamilySymbol ResolveColumnSymbol(Document doc, ElementCommand cmd, out bool wasDuplicated)
+    {
+        wasDuplicated = false;
+        string shape = cmd.Shape ?? "";
+        var symbols = CollectColumnSymbols(doc);
+        var decision = ColumnSymbolResolution.Resolve(cmd.FamilyName, cmd.TypeName, Flatten(symbols));
+
+        if (decision.Error != null
+            || decision.FamilyFallback
+               && (!IsConcreteColumnSymbol(doc, symbols, decision.FamilyPick)
+                   || FallbackShapeIncompatible(symbols, decision.FamilyPick, shape)))
+        {
+            if (TryResolveWithBundledDefault(doc, cmd, out var bundled, out var bundledSymbols))
+            {
+                decision = bundled;
+                symbols = bundledSymbols;
+            }
+            else if (decision.Error != null)
+            {
+                throw new InvalidOperationException(decision.Error);
+            }
+            else
+            {
+                System.Diagnostics.Trace.TraceWarning(
+                    $"[ColumnPlacer] Column family '{cmd.FamilyName}' is not loaded and no bundled family " +
+                    $"serves shape '{shape}'; falling back to '{decision.FamilyPick}'.");
+            }
+        }
+
+        var family = symbols.Where(fs => fs.FamilyName == decision.FamilyPick).ToList();
+        string? sizedName = ColumnSymbolResolution.SynthesizeTypeName(
+            cmd.Label, shape, cmd.WidthFt, cmd.DepthFt, cmd.DiameterFt);
+        string typeName = decision.TypePick;
+        FamilySymbol source = family[0];
+        if (!decision.NeedsDuplicate)
+        {
+            var picked = family.First(fs => fs.Name == decision.TypePick);
+            var wanted = BuildDimensionOverrides(cmd, picked);
+            if (CountAppliedDimensionParams(picked, wanted) == wanted.Count)
+                return picked;
+            if (sizedName == null || sizedName == picked.Name)
+            {
+                System.Diagnostics.Trace.TraceWarning(
+                    $"[ColumnPlacer] Type '{picked.FamilyName} : {picked.Name}' does not carry the " +
+                    $"{DescribeRequestedDims(cmd)} and no sized name can be made; using it as it is.");
+                return picked;
+            }
+            source = picked;
+            typeName = sizedName;
+        }
+        else if (string.IsNullOrEmpty(cmd.TypeName) && sizedName != null)
+        {
+            // No type was asked for: the duplicate is named after its size, not after the
+            // family's first type (which would return that type unsized).
+            typeName = sizedName;
+        }
+
+        var overrides = BuildDimensionOverrides(cmd, source);
+        if (overrides.Count > 0 && CountPresentDimensionParams(source, overrides) == 0)
+            System.Diagnostics.Trace.TraceWarning(
+                $"[ColumnPlacer] Family '{source.FamilyName}' has none of the parameters tried " +
+                $"({ColumnSymbolResolution.DescribeTriedParams(shape)}); the duplicate keeps its size.");
+
+        var result = TypeDuplicator.Duplicate(doc, source.Id.Value, typeName, overrides);
+        if (!result.Success || result.NewTypeId == null
+            || doc.GetElement(new ElementId(result.NewTypeId.Value)) is not FamilySymbol duplicate)
+            throw new InvalidOperationException(
+                $"Could not create column type '{typeName}' in family '{source.FamilyName}' " +
+                $"({DescribeRequestedDims(cmd)}): {result.Error ?? "the duplicate could not be read back"}");
+
+        wasDuplicated = !result.AlreadyExisted;
+        if (CountAppliedDimensionParams(duplicate, overrides) < overrides.Count)
+            System.Diagnostics.Trace.TraceWarning(
+                $"[ColumnPlacer] Type '{duplicate.FamilyName} : {duplicate.Name}' does not carry the " +
+                $"{DescribeRequestedDims(cmd)}{(result.AlreadyExisted ? " (it already existed and was reused)" : "")}.");
+        return duplicate;
+    }
+
+    /// <summary>
     /// Human-readable label for the requested dims, in mm (Revit's internal unit
     /// is feet, so ×304.8).
     /// </summary>

@@ -60,7 +60,12 @@ namespace Dralelor.RevitPlugin.Revit
 
         /// Pure shell-cut half of the gate.
         internal readonly record struct Shells(
-            int? ExteriorShellCount, int? InteriorShellCount, int? StructuralMaterialIndex);
+            int? ExteriorShellCount, int? InteriorShellCount, int? StructuralMaterialIndex)
+        {
+            /// Whether the request sent any of the three; none sent is no shell change.
+            internal bool Any =>
+                ExteriorShellCount.HasValue || InteriorShellCount.HasValue || StructuralMaterialIndex.HasValue;
+        }
 
         internal static string ShellError(int layerCount, Shells shells)
         {

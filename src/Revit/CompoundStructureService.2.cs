@@ -56,6 +56,39 @@ namespace Dralelor.RevitPlugin.Revit
             }
         }
 
+        /// <summary>
+        /// The set_compound_structure command a frame carries, or null when it cannot be read or
+        /// carries no request id a reply could be about.
+        /// </summary>
+        internal static SetCompoundStructureCommand? TryParse(System.Text.Json.JsonElement root)
+        {
+            try
+            {
+                var cmd = System.Text.Json.JsonSerializer.Deserialize<SetCompoundStructureCommand>(root);
+                return string.IsNullOrWhiteSpace(cmd?.RequestId) ? null : cmd;
+            }
+            catch (System.Text.Json.JsonException ex)
+            {
+                Trace.TraceWarning($"[CompoundStructureService] Unreadable set_compound_structure frame: {ex.Message}");
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// A layer's result as the resolution plan decided it: the document's material (id, own
+        /// name, how it matched) or none, with the reason.
+        /// </summary>
+        private static LayerResult LayerResultOf(
+            int index, LayerDefinition layer, MaterialResolutionPlan.Resolution res) =>
+            new(index,
+                res.MaterialId.HasValue,
+                res.MaterialName,
+                res.MaterialId,
+                res.MaterialId is long id
+                    ? new ResolvedMaterial(id, res.MaterialName ?? "", res.MatchedBy ?? "")
+                    : null,
+                res.Reason);
+
         /// <summary>Count Wall instances referencing this WallType.</summary>
         internal static int CountWallsOfType(Document doc, long wallTypeId) =>
             new FilteredElementCollector(doc)

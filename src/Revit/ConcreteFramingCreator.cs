@@ -68,6 +68,69 @@ namespace Dralelor.RevitPlugin.Revit
             { "h", "Depth", "Peralte", "Altura", "H", "d", "D" };
 
         /// <summary>
+        /// create_framing: places a concrete beam from the command's start point to its end
+        /// point on the named level, at the level's elevation plus zOffsetFt, on the framing type
+        /// <see cref="ResolveFramingSymbol"/> resolves. The b/h its type does not carry are set
+        /// on the instance, joins at both ends are disallowed, and the beam carries the concrete
+        /// strength, the type mark and the identity stamp.
+        /// </summary>
+        public static FamilyInstance Create(Document doc, ElementCommand cmd)
+        {
+            if (cmd.StartPoint == null || cmd.EndPoint == null)
+                throw new ArgumentException("create_framing command missing startPoint/endPoint");
+
+            string levelName = cmd.LevelName ?? "";
+            Level level = FamilyResolver.FindLevelExact(doc, levelName)
+                ?? throw new InvalidOperationException($"Level '{levelName}' not found in the model");
+
+            // Resolved before this transaction opens: a bundled load or a type duplicate commits
+            // its own.
+            var (symbol, typeDimsCovered, duplicated, wasCreated) = ResolveFramingSymbol(doc, cmd);
+
+            double z = level.Elevation + (cmd.ZOffsetFt ?? 0.0);
+            var start = new XYZ(cmd.StartPoint.X, cmd.StartPoint.Y, z);
+            var end = new XYZ(cmd.EndPoint.X, cmd.EndPoint.Y, z);
+
+            using var t = new Transaction(doc, "Dralelor: Create Concrete Beam");
+            var options = t.GetFailureHandlingOptions();
+            var batchFailures = new BatchFailureHandler();
+            options.SetFailuresPreprocessor(batchFailures);
+            options.SetClearAfterRollback(true);
+            t.SetFailureHandlingOptions(options);
+            t.Start();
+
+            if (!symbol.IsActive) symbol.Activate();
+            StampTypeMark(symbol, cmd.Label, wasCreated);
+
+            var beam = doc.Create.NewFamilyInstance(
+                Line.CreateBound(start, end), symbol, level, StructuralType.Beam);
+            var instanceDims = ApplyInstanceDimensions(beam, cmd, typeDimsCovered);
+            DisallowEndJoins(beam);
+            StructuralConcreteMaterial.Apply(doc, beam, wasCreated ? symbol : null,
+                cmd.FcMpa, cmd.Material ?? cmd.ConcreteKind);
+            SharedParameterHelper.StampTypedInstanceIdentity(beam, cmd.TypeId, cmd.Label);
+            SharedParameterHelper.WriteOriginAndSyncId(beam, cmd.BimElementId);
+
+            var commitStatus = t.Commit();
+            if (commitStatus != TransactionStatus.Committed)
+            {
+                var why = batchFailures.CapturedErrors.Count > 0
+                    ? string.Join("; ", batchFailures.CapturedErrors)
+                    : $"transaction status {commitStatus}";
+                throw new TransactionRolledBackException(
+                    $"Concrete beam placement rolled back by Revit for '{cmd.BimElementId ?? "beam"}': {why}",
+                    commitStatus, cmd.BimElementId);
+            }
+
+            System.Diagnostics.Trace.TraceInformation(
+                $"[ConcreteFramingCreator] Placed concrete beam: ElementId={beam.Id}, " +
+                $"type='{symbol.FamilyName} : {symbol.Name}' ({(duplicated ? "duplicated" : "existing")}), " +
+                $"level='{level.Name}', dims on type=[{string.Join(",", typeDimsCovered)}], " +
+                $"on instance=[{string.Join(",", instanceDims)}]");
+            return beam;
+        }
+
+        /// <summary>
         /// Resolves the framing type for a concrete beam command: an existing
         /// type of the resolved family with the requested name, else a
         /// duplicate of the family's first type sized to the requested b/h.

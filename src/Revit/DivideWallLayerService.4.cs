@@ -290,11 +290,27 @@ internal static partial class DivideWallLayerService
 
             // Joints are collected across all of the layer's makers and then made distinct.
             List<LayerPartsRead.JointIn> jointList = LayerPartsRead.DistinctJoints(jointInputs);
-            var leafInputs = parts.Select(p => new LayerPartsRead.LeafIn(
-                                     Stamped: !string.IsNullOrEmpty(ReadStoredHostFingerprint(p.Part)),
-                                     p.Source,
-                                     Extent: MeasureLeaf(p.Part, frame).extent))
-                                 .ToList();
+            // A stamp-sourced leaf (its geometry gave no extent) is read from its stamp, whose
+            // freshness is judged against the host as it is now; any other from its geometry.
+            var leafInputs = parts.Select(p =>
+            {
+                var stamp = p.Source == PartLayerStamp.SourceStamp
+                    ? snapshots.GetValueOrDefault(p.Part.Id.Value) : null;
+                var tally = new GeometryTally();
+                if (stamp is null && p.Part.get_Geometry(new Options()) is { } g) TallyGeometry(g, ref tally);
+                return new LayerPartsRead.LeafIn(
+                    p.Part.Id.Value,
+                    SharedParameterHelper.ReadSyncId(p.Part),
+                    SharedParameterHelper.ReadText(p.Part, InsulationBattPlacer.FillIdParam.Item2),
+                    stamp is null ? MeasureLeaf(p.Part, frame).extent
+                        : new DivideWallLayerPlan.Extent(stamp.UMin, stamp.UMax, stamp.VMin, stamp.VMax),
+                    stamp?.AreaSqFt ?? p.Part.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED)?.AsDouble() ?? 0,
+                    stamp?.VolumeCuFt ?? tally.volume,
+                    p.Part.Excluded,
+                    Source: p.Source,
+                    StampFreshness: stamp is null ? null : HostFingerprint.Freshness(ReadStoredHostFingerprint(p.Part), hostNow),
+                    StampTakenUtc: stamp is null ? null : HostFingerprint.StampTaken(stamp.TakenUtc));
+            }).ToList();
             // Undivided layers and layers with a lost division carry no drift.
             double? drift = makers.Count <= 0
                    || lostByLayer.ContainsKey(layerIndex)

@@ -143,6 +143,15 @@ public sealed record DralelorBindingReport(
 // What a binding attempt should ask for.
 internal static class DralelorCategoryPlan
 {
+    // Every category Dralelor creates elements in and stamps with its identity: the base set the
+    // parameters are always bound to (Candidates widen it).
+    internal static readonly IReadOnlySet<string> PluginBound = new HashSet<string>(StringComparer.Ordinal)
+    {
+        "OST_Walls", "OST_Doors", "OST_Windows", "OST_Floors", "OST_Ceilings", "OST_Rooms",
+        "OST_StructuralColumns", "OST_StructuralFraming", "OST_StructuralFoundation", "OST_Rebar",
+        "OST_GenericModel", "OST_Parts", "OST_DuctTerminal", "OST_LightingFixtures", "OST_Sprinklers",
+    };
+
     // Every category a creation verb produces, with the verb that creates it.
     internal static readonly IReadOnlyList<Candidate> Candidates = new[]
     {

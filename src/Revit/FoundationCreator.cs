@@ -25,7 +25,6 @@ public static partial class FoundationCreator
     private const double DimToleranceFt = 1e-6;
     private const double ThicknessToleranceFt = 1e-4;        // ≈0.03mm — Floor.Create round-trip jitter
     private const double MmPerFoot = 304.8;
-    private const double CoverToleranceFt = 0.5 / MmPerFoot; // 0.5mm — Cover Distance round-trip jitter
     private const double SlabDatumToleranceFt = 1e-3;        // ≈0.3mm — recompute/bbox noise on the soffit
 
     // Recognized piece-as-PARAMETER names: `Diameter` is canonical,
@@ -57,6 +56,42 @@ public static partial class FoundationCreator
     private static readonly Dictionary<string, double> BatchTypeDims = new();
 
     private static readonly BuiltInCategory[] UpsertScanCategories = BuildUpsertScanCategories();
+
+    /// <summary>
+    /// create_footing: routes the element by its structural role (custom outlines with a type
+    /// pick become foundation slabs) to an isolated footing, a foundation slab or a strip
+    /// footing, updating a prior bake of the same element in place, then sweeps the owned
+    /// bodies of its bake identity that it no longer claims.
+    /// </summary>
+    public static Element Create(Document doc, ElementCommand cmd)
+    {
+        FoundationDecision decision = Resolve(
+            cmd.StructuralRole ?? "",
+            HasUsableFootprintRing(cmd.Contours!),
+            cmd.WidthFt.HasValue,
+            cmd.LengthFt.HasValue,
+            !string.IsNullOrEmpty(cmd.TypeId));
+        if (decision.Error != null)
+            Trace.TraceWarning($"[FoundationCreator] {decision.Error}; placing '{cmd.BimElementId}' as an isolated footing.");
+
+        string role = decision.NormalizedRole;
+        ExistingFoundation? existing = FindExistingOwnedFoundation(doc, cmd.BimElementId);
+        Element placed = decision.Kind switch
+        {
+            FoundationKind.FoundationSlab => PlaceFoundationSlab(doc, cmd, cmd.Contours!, role, existing),
+            FoundationKind.StripFooting => PlaceStripFooting(doc, cmd, role, existing),
+            _ => PlaceIsolatedFoundation(doc, cmd, role, existing),
+        };
+        SweepUnclaimedOwnedBodies(doc, cmd, placed);
+        return placed;
+    }
+
+    /// <summary>
+    /// The categories a re-export scans for this plugin's prior bakes: footings and foundation
+    /// slabs, and floors for the slab that degraded to a generic floor type.
+    /// </summary>
+    private static BuiltInCategory[] BuildUpsertScanCategories() =>
+        [BuiltInCategory.OST_StructuralFoundation, BuiltInCategory.OST_Floors];
 
     /// <summary>
     /// Places (or updates in place) a circular pile. Candidates come from
@@ -1155,64 +1190,28 @@ public static partial class FoundationCreator
     }
 
     /// <summary>
-    /// Applies the command's pile rebar-cover request to the placed instance:
-    /// a shared Dralelor cover type keyed by exact distance — reused when one
-    /// already exists, else created.
+    /// Applies the command's pile rebar-cover request to the placed instance through
+    /// <see cref="RebarCoverService"/>: the top and "other" faces only. No request leaves the
+    /// family's default cover untouched.
     /// </summary>
     private static void ApplyPileCover(Document doc, FamilyInstance instance, double? coverMm)
     {
-        // A null, zero or negative cover leaves the family's default cover untouched.
-        if (coverMm is null or <= 0) return;
-        // Example: 50 mm gives 50 / 304.8 ≈ 0.16404 ft.
-        double coverFt = coverMm.Value / MmPerFoot;
-        DbStructure.RebarCoverType? cover = FindOrCreateCoverType(doc, coverFt);
-        if (cover == null)
-        {
-            Trace.TraceWarning(
-                $"[FoundationCreator] Could not resolve a {coverMm.Value:0.#}mm Rebar Cover type — " +
-                $"pile {instance.Id.Value} keeps Revit's default cover.");
-            return;
-        }
-
-        // Only the top and "other" faces are written. Missing or read-only parameters are skipped
-        // without a warning.
-        foreach (BuiltInParameter bip in new[]
-        {
-            BuiltInParameter.CLEAR_COVER_TOP,
-            BuiltInParameter.CLEAR_COVER_OTHER,
-        })
-        {
-            Parameter? p = instance.get_Parameter(bip);
-            if (p is { IsReadOnly: false })
-                p.Set(cover.Id);
-        }
+        if (coverMm is null) return;
+        var cover = RebarCoverService.Apply(doc, instance, coverMm,
+            BuiltInParameter.CLEAR_COVER_TOP, BuiltInParameter.CLEAR_COVER_OTHER);
+        Trace.TraceInformation($"[FoundationCreator] Pile {instance.Id.Value} cover: {cover.Detail}");
     }
 
     /// <summary>
-    /// Shared Rebar Cover type for an exact distance: an existing type within
-    /// tolerance is reused, else one is created.
+    /// Applies the command's footing rebar-cover request to the placed footing or foundation
+    /// slab through <see cref="RebarCoverService"/>, on every face. No request leaves the
+    /// family's default cover untouched.
     /// </summary>
-    private static DbStructure.RebarCoverType? FindOrCreateCoverType(Document doc, double coverFt)
+    private static void ApplyFootingCover(Document doc, Element host, double? coverMm)
     {
-        DbStructure.RebarCoverType? existing = new FilteredElementCollector(doc)
-            .OfClass(typeof(DbStructure.RebarCoverType))
-            .Cast<DbStructure.RebarCoverType>()
-            .FirstOrDefault(ct => Math.Abs(ct.CoverDistance - coverFt) <= CoverToleranceFt);
-        if (existing != null) return existing;
-
-        int mm = (int)Math.Round(coverFt * MmPerFoot, MidpointRounding.AwayFromZero);
-        try
-        {
-            // The name holds the rounded mm, so two distances that round alike but differ by more
-            // than the tolerance map to the same name. If Create then throws, null is returned and
-            // the instance keeps its default cover.
-            return DbStructure.RebarCoverType.Create(doc, $"Dralelor {mm} mm", coverFt);
-        }
-        catch (Exception ex)
-        {
-            Trace.TraceWarning($"[FoundationCreator] Could not create a {mm}mm Rebar Cover type: {ex.Message}");
-            return null;
-        }
+        if (coverMm is null) return;
+        var cover = RebarCoverService.Apply(doc, host, coverMm);
+        Trace.TraceInformation($"[FoundationCreator] Footing {host.Id.Value} cover: {cover.Detail}");
     }
 
     private static (FamilySymbol Type, bool OwnsType, bool DedicatedType) ResolveIdentityOnlyPileType(

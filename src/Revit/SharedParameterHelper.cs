@@ -24,6 +24,7 @@ public static class SharedParameterHelper
     private static readonly Guid PlanFingerprintGuid = new("B7D4E2F1-3A9C-4E8B-9F2D-1C4A6E8B0D73");
     private static readonly Guid AuditEntryGuid = new("C8E5F3A2-4B0D-4F9C-8E3A-2D5B7F1A4C92");
     private static readonly Guid OwnerRefGuid = new("E2A7C5D4-8F1B-4C6E-9D3A-5B8F2E4C7A16");
+    private static readonly Guid BridgeCategoryGuid = new("BDD7CBAD-CD41-4F60-8411-DBE8065B659B");
 
     /// <summary>
     /// The element's DRALELOR identity.
@@ -353,6 +354,12 @@ public static class SharedParameterHelper
     public static string? ReadTypeMark(Element element) => ReadStringParam(element, TypeMarkGuid);
 
     public static string? ReadHostSyncId(Element element) => ReadStringParam(element, HostSyncIdGuid);
+
+    /// <summary>
+    /// The semantic category id a bound bridge-category parameter carries, or null. The plugin
+    /// reads it where another tool bound it; it binds none itself (not in AllParams).
+    /// </summary>
+    public static string? ReadBridgeCategory(Element element) => ReadStringParam(element, BridgeCategoryGuid);
 
     private static string? ReadStringParam(Element element, Guid guid)
     {

@@ -32,7 +32,7 @@ public partial class MessageHandler
         {
             Trace.TraceError("[MessageHandler] agent_dispatch parse error: " + ex.Message);
             // A malformed frame is answered as a query error, not a refusal.
-            await client.SendJsonAsync(new QueryErrorResponse(requestId, "malformed agent_dispatch frame", ""));
+            await client.SendJsonAsync(new QueryErrorResponse(requestId, Error: "malformed agent_dispatch frame"));
             return;
         }
 
@@ -40,7 +40,7 @@ public partial class MessageHandler
         // command.
         if (command?.Payload == null)
         {
-            await client.SendJsonAsync(new QueryErrorResponse(requestId, "agent_dispatch: missing payload", ""));
+            await client.SendJsonAsync(new QueryErrorResponse(requestId, Error: "agent_dispatch: missing payload"));
             return;
         }
 
@@ -100,7 +100,7 @@ public partial class MessageHandler
             BatchCommand batch = TryDeserializePayload<BatchCommand>(command.Payload, out string batchError);
             if (batch == null)
             {
-                await client.SendJsonAsync(new QueryErrorResponse(requestId, "agent_dispatch: bad create_batch payload — " + batchError, ""));
+                await client.SendJsonAsync(new QueryErrorResponse(requestId, Error: "agent_dispatch: bad create_batch payload — " + batchError));
                 return;
             }
             batch.RequestId = requestId;
@@ -113,7 +113,7 @@ public partial class MessageHandler
             SetCompoundStructureCommand compound = TryDeserializePayload<SetCompoundStructureCommand>(command.Payload, out string compoundError);
             if (compound == null)
             {
-                await client.SendJsonAsync(new QueryErrorResponse(requestId, "agent_dispatch: bad set_compound_structure payload — " + compoundError, ""));
+                await client.SendJsonAsync(new QueryErrorResponse(requestId, Error: "agent_dispatch: bad set_compound_structure payload — " + compoundError));
                 return;
             }
             compound.RequestId = requestId;

@@ -200,5 +200,123 @@ namespace Dralelor.RevitPlugin.WebSocket
                     ex.Message));
             }
         }
+
+        /// <summary>create_levels: creates or reuses each requested level on the active document.</summary>
+        private Task ProcessCreateLevelsAsync(QueryCommand cmd) =>
+            ProcessDatumsAsync(cmd, "create_levels", doc => LevelCreator.Create(doc, cmd.RequestId, cmd.Levels ?? []));
+
+        /// <summary>update_level: renames or moves each requested level on the active document.</summary>
+        private Task ProcessUpdateLevelsAsync(QueryCommand cmd) =>
+            ProcessDatumsAsync(cmd, "update_level", doc => LevelCreator.Update(doc, cmd.RequestId, cmd.Levels ?? []));
+
+        /// <summary>create_grids: creates, reuses or overwrites each requested grid on the active document.</summary>
+        private Task ProcessCreateGridsAsync(QueryCommand cmd) =>
+            ProcessDatumsAsync(cmd, "create_grids", doc => GridCreator.Create(doc, cmd.RequestId, cmd.Grids ?? []));
+
+        /// <summary>
+        /// Runs one datum command on Revit's thread (the creator owns its transaction) and replies
+        /// its response, or a query_error if anything throws.
+        /// </summary>
+        private static async Task ProcessDatumsAsync<TResponse>(QueryCommand cmd, string action, Func<Document, TResponse> run)
+        {
+            Trace.TraceInformation(
+                $"[MessageHandler] Processing {action} {cmd.RequestId}: levels={cmd.Levels?.Count ?? 0}, grids={cmd.Grids?.Count ?? 0}");
+            PluginWebSocketClient client = PluginWebSocketClient.Instance;
+            try
+            {
+                var response = await RevitTask.RunAsync(app => run(app.ActiveUIDocument.Document));
+                await client.SendJsonAsync(response);
+                Trace.TraceInformation($"[MessageHandler] {action} {cmd.RequestId} completed");
+            }
+            catch (Exception ex)
+            {
+                Trace.TraceError($"[MessageHandler] {action} {cmd.RequestId} error: {ex.Message}");
+                await client.SendJsonAsync(new QueryErrorResponse(cmd.RequestId, "query_error", ex.Message));
+            }
+        }
+
+        /// <summary>
+        /// Reads a Melnetro frame as its command and hands it on; a frame that does not read as one
+        /// is answered with a query_error. The Melnetro gate has already let the action through.
+        /// </summary>
+        private static async Task DispatchMelnetroAsync<TCommand>(
+            string json, string action, string? requestId, Func<TCommand, Task> process)
+            where TCommand : class
+        {
+            TCommand? cmd;
+            try
+            {
+                cmd = JsonSerializer.Deserialize<TCommand>(json, JsonOptions);
+            }
+            catch (JsonException ex)
+            {
+                Trace.TraceWarning($"[MessageHandler] {action} {requestId}: malformed command: {ex.Message}");
+                cmd = null;
+            }
+            if (cmd is null)
+            {
+                await PluginWebSocketClient.Instance.SendJsonAsync(
+                    new QueryErrorResponse(requestId ?? "", Error: $"{action}: malformed command"));
+                return;
+            }
+            await process(cmd);
+        }
+
+        /// <summary>author_melnetro: authors the detections on the active document in one transaction.</summary>
+        private async Task ProcessAuthorMelnetroAsync(AuthorMelnetroCommand cmd)
+        {
+            Trace.TraceInformation($"[MessageHandler] Processing author_melnetro {cmd.RequestId}");
+            PluginWebSocketClient client = PluginWebSocketClient.Instance;
+            try
+            {
+                var response = await RevitTask.RunAsync(app =>
+                    MelnetroAuthoringService.Author(app.ActiveUIDocument.Document, cmd));
+                await client.SendJsonAsync(response);
+                Trace.TraceInformation(
+                    $"[MessageHandler] author_melnetro {cmd.RequestId} completed: status={response.Status}, " +
+                    $"failures={response.Failures?.Count ?? 0}");
+            }
+            catch (Exception ex)
+            {
+                Trace.TraceError($"[MessageHandler] author_melnetro {cmd.RequestId} error: {ex.Message}");
+                await client.SendJsonAsync(new QueryErrorResponse(cmd.RequestId, "query_error", ex.Message));
+            }
+        }
+
+        /// <summary>
+        /// readback_melnetro: reads the Melnetro baselines of the active document, or of the model at
+        /// DocumentPath through a detached copy.
+        /// </summary>
+        private async Task ProcessReadBackMelnetroAsync(ReadBackMelnetroCommand cmd)
+        {
+            Trace.TraceInformation(
+                $"[MessageHandler] Processing readback_melnetro {cmd.RequestId}: path='{cmd.DocumentPath ?? "(active)"}'");
+            PluginWebSocketClient client = PluginWebSocketClient.Instance;
+            try
+            {
+                var response = await RevitTask.RunAsync(app =>
+                {
+                    if (string.IsNullOrWhiteSpace(cmd.DocumentPath))
+                    {
+                        var doc = app.ActiveUIDocument.Document;
+                        return new ReadBackMelnetroResponse(cmd.RequestId, DocumentTitle: doc.Title,
+                            Baselines: MelnetroReadbackService.Read(doc));
+                    }
+                    var (title, baselines) = MelnetroDocumentOpener.OpenDetachedAndRead(
+                        app.Application, cmd.DocumentPath, d => (d.Title, MelnetroReadbackService.Read(d)),
+                        out var detached);
+                    return new ReadBackMelnetroResponse(cmd.RequestId, DocumentTitle: title,
+                        OpenedDetached: detached, Baselines: baselines);
+                });
+                await client.SendJsonAsync(response);
+                Trace.TraceInformation(
+                    $"[MessageHandler] readback_melnetro {cmd.RequestId} completed: baselines={response.Baselines?.Count ?? 0}");
+            }
+            catch (Exception ex)
+            {
+                Trace.TraceError($"[MessageHandler] readback_melnetro {cmd.RequestId} error: {ex.Message}");
+                await client.SendJsonAsync(new QueryErrorResponse(cmd.RequestId, "query_error", ex.Message));
+            }
+        }
     }
 }

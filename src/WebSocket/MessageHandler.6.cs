@@ -54,7 +54,8 @@ public partial class MessageHandler
         finally
         {
             affectedCount = scope.affectedCount;
-            createdElements = scope.createdElements;
+            // Rows the apply left without an outcome are classified here.
+            createdElements = scope.createdElements.Select(scope.cvv).ToList();
             footprintPreRead = scope.footprintPreRead;
             footprintCreatedCount = scope.footprintCreatedCount;
             footprintJudged = scope.footprintJudged;
@@ -674,24 +675,5 @@ public partial class MessageHandler
         {
             return !string.IsNullOrEmpty(this.cwn(ce.Index));
         }
-    }
-
-    private sealed class cn
-    {
-        public bool relayed;
-        public SetCompoundStructureCommand cmd;
-        public PluginWebSocketClient client;
-        public string callerLabel;
-        public string pairingId;
-        public Func<object, Task> cwv;
-    }
-
-    private sealed partial class co
-    {
-        public AnsweredFrom answeredFrom;
-        public bool refusedBeforeGate;
-        public SetCompoundStructureResponse response;
-        public CompoundStructurePlan.Shells shells;
-        public cn cwx;
     }
 }

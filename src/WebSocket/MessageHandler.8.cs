@@ -82,7 +82,7 @@ namespace Dralelor.RevitPlugin.WebSocket
                     System.Diagnostics.Trace.TraceWarning(
                         $"[MessageHandler] batch {batch.RequestId} refused: {refusal}");
                     await PluginWebSocketClient.Instance.SendJsonAsync(
-                        new QueryErrorResponse(batch.RequestId, $"create_batch: {refusal}", ""));
+                        new QueryErrorResponse(batch.RequestId, Error: $"create_batch: {refusal}"));
                     return;
                 }
 

@@ -6,12 +6,17 @@ using Autodesk.Revit.UI;
 
 namespace Revit.Async
 {
-    /// <summary>Runs work on Revit's API thread and hands back its result as a task.</summary>
+    /// <summary>
+    /// Runs work on Revit's API thread and hands back its result as a task. Work is queued, never
+    /// run inline on the caller, and runs in order with the UIApplication; the task ends with the
+    /// work's result or exception.
+    /// </summary>
     public static class RevitTask
     {
         private static UIControlledApplication _application;
 
-        public static void Initialize(UIControlledApplication application) => _application = application;
+        public static void Initialize(UIControlledApplication application) =>
+            _application = application ?? throw new ArgumentNullException(nameof(application));
 
         public static Task RunAsync(Action action) => RunAsync(_ => action());
 
@@ -19,7 +24,12 @@ namespace Revit.Async
 
         public static Task<TResult> RunAsync<TResult>(Func<TResult> function) => RunAsync(_ => function());
 
-        public static Task<TResult> RunAsync<TResult>(Func<UIApplication, TResult> function) =>
-            Task.Factory.StartNew(() => function(null), TaskCreationOptions.LongRunning);
+        public static Task<TResult> RunAsync<TResult>(Func<UIApplication, TResult> function)
+        {
+            var application = _application
+                ?? throw new InvalidOperationException(
+                    "RevitTask.RunAsync was called before RevitTask.Initialize(UIControlledApplication): the add-in's startup must initialise Revit.Async first.");
+            return RevitHost.Post(application, function);
+        }
     }
 }

@@ -16,6 +16,7 @@ namespace Autodesk.Revit.Creation
         public CategorySet NewCategorySet() => new CategorySet();
         public InstanceBinding NewInstanceBinding(CategorySet categorySet) => new InstanceBinding(categorySet);
         public TypeBinding NewTypeBinding(CategorySet categorySet) => new TypeBinding(categorySet);
+        public FamilySymbolProfile NewFamilySymbolProfile(FamilySymbol familySymbol) => new FamilySymbolProfile(familySymbol);
     }
 
     public class ItemFactoryBase : APIObject

@@ -97,6 +97,8 @@ namespace Autodesk.Revit.DB.Events
         }
 
         public FailuresAccessor GetFailuresAccessor() => _failuresAccessor;
+
+        internal FailureProcessingResult ProcessingResult { get; set; } = FailureProcessingResult.Continue;
     }
 
     public enum RevitAPIEventStatus

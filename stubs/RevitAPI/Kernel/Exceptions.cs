@@ -31,4 +31,11 @@ namespace Autodesk.Revit.Exceptions
         public InvalidObjectException(string message) : base(message) { }
         public InvalidObjectException(string message, System.Exception innerException) : base(message, innerException) { }
     }
+
+    public class ModificationOutsideTransactionException : InvalidOperationException
+    {
+        public ModificationOutsideTransactionException() { }
+        public ModificationOutsideTransactionException(string message) : base(message) { }
+        public ModificationOutsideTransactionException(string message, System.Exception innerException) : base(message, innerException) { }
+    }
 }

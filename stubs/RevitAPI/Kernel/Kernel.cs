@@ -88,6 +88,7 @@ namespace Autodesk.Revit.DB
 
     public class DesignOption : Element
     {
+        /// <summary>The design option being edited; the stand-in always edits the main model.</summary>
         public static ElementId GetActiveDesignOptionId(Document document) => ElementId.InvalidElementId;
 
         public bool IsPrimary { get; internal set; }
@@ -99,7 +100,12 @@ namespace Autodesk.Revit.DB
 
     public class Settings : APIObject
     {
-        public Categories Categories { get; } = new Categories();
+        internal Settings(Document document)
+        {
+            Categories = new Categories(document);
+        }
+
+        public Categories Categories { get; }
     }
 
     public class AddInId : APIObject

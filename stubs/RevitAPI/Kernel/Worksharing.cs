@@ -27,8 +27,23 @@ namespace Autodesk.Revit.DB
         internal BasicFileInfo() { }
 
         public bool IsWorkshared { get; internal set; }
+        public bool IsCentral { get; internal set; }
 
-        public static BasicFileInfo Extract(string file) => new BasicFileInfo();
+        /// <summary>Reads the file's header (the stand-in's file form); a file in another form reads as not workshared.</summary>
+        public static BasicFileInfo Extract(string file)
+        {
+            if (string.IsNullOrEmpty(file) || !System.IO.File.Exists(file))
+                throw new Autodesk.Revit.Exceptions.ArgumentException($"The file '{file}' does not exist.");
+            var header = DocumentFile.ReadHeader(file);
+            bool workshared = header?["isWorkshared"]?.GetValue<bool>() ?? false;
+            string central = header?["centralPath"]?.GetValue<string>();
+            return new BasicFileInfo
+            {
+                IsWorkshared = workshared,
+                IsCentral = workshared && !string.IsNullOrEmpty(central)
+                    && string.Equals(System.IO.Path.GetFullPath(central), System.IO.Path.GetFullPath(file), StringComparison.OrdinalIgnoreCase),
+            };
+        }
     }
 
     public class OpenOptions : APIObject
@@ -76,9 +91,11 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Workset> _worksets = new List<Workset>();
 
+        /// <summary>A workshared document has one user workset, Workset1; other documents have none.</summary>
         public FilteredWorksetCollector(Document document)
         {
             Document = document;
+            if (document != null && document.IsWorkshared) _worksets.Add(new Workset(new WorksetId(0)));
         }
 
         internal Document Document { get; }

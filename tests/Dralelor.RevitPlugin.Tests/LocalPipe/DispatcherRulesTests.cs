@@ -1,0 +1,58 @@
+using Dralelor.RevitPlugin.LocalPipe;
+using Xunit;
+
+namespace Dralelor.RevitPlugin.Tests.LocalPipe
+{
+    /// <summary>The pure rules the pipe's write replies and placement reports rest on.</summary>
+    public class DispatcherRulesTests
+    {
+        [Fact]
+        public void WriteRejection_SaysWhyAnEmptyPreviewDidNotRun()
+        {
+            Assert.Equal("no_targets", WriteRejection.ForTargets(false));
+            Assert.Equal("targets_not_found", WriteRejection.ForTargets(true));
+            Assert.Equal("targets_not_found", WriteRejection.ForSetParameter(true, 0, 0));
+            Assert.Equal("cannot_apply", WriteRejection.ForSetParameter(true, 3, 3));
+            Assert.Equal("no_op", WriteRejection.ForChangeType(true, 2));
+        }
+
+        [Fact]
+        public void WallDzMovePlan_RefusesOnlyAVerticalMoveThatNamesWalls()
+        {
+            Assert.Null(WallDzMovePlan.Decide(0, new long[] { 1, 2 }));
+            Assert.Null(WallDzMovePlan.Decide(300, System.Array.Empty<long>()));
+            var refusal = WallDzMovePlan.Decide(300, Enumerable.Range(1, 60).Select(i => (long)i));
+            Assert.NotNull(refusal);
+            Assert.Equal(WallDzMovePlan.WallIdCap, refusal!.WallIds.Count);
+            Assert.True(refusal.WallIdsTruncated);
+            Assert.Equal(300, refusal.DzMm);
+        }
+
+        [Fact]
+        public void PlacementProvenance_ReadsTheWriteReplyAndSplicesTheReport()
+        {
+            const string applied = "{\"type\":\"bench_result\",\"requestId\":\"r\",\"writeResult\":" +
+                "{\"confirmed\":true,\"changed\":1,\"elementId\":42,\"auditSeq\":7,\"auditHash\":\"0123456789abcdef0123\"}}";
+            const string declined = "{\"type\":\"bench_result\",\"requestId\":\"r\",\"writeResult\":{\"confirmed\":false,\"changed\":0}}";
+
+            Assert.True(PipePlacementProvenance.Applied(applied));
+            Assert.False(PipePlacementProvenance.Applied(declined));
+            Assert.Equal(new long[] { 42 }, PipePlacementProvenance.AppliedElementIds(applied));
+            Assert.Empty(PipePlacementProvenance.AppliedElementIds(declined));
+            Assert.Equal("7:0123456789abcdef", PipePlacementProvenance.AuditEntryOf(applied));
+
+            var (one, noGap) = PipePlacementProvenance.PairElementRefs(1, "ref-1");
+            Assert.Equal("ref-1", one[0]);
+            Assert.Null(noGap);
+            var (two, gap) = PipePlacementProvenance.PairElementRefs(2, "ref-1");
+            Assert.All(two, r => Assert.Null(r));
+            Assert.NotNull(gap);
+
+            var row = PipePlacementProvenance.IdentityRow(42, "Walls", true, "ref-1", "ref-1", null, null, null, null, false, false);
+            Assert.Equal(PipePlacementProvenance.IdentityFields, row.Keys.ToList());
+            var spliced = System.Text.Json.Nodes.JsonNode.Parse(
+                PipePlacementProvenance.SpliceIdentity(applied, new List<Dictionary<string, object?>> { row }))!;
+            Assert.True(spliced["writeResult"]!["identity"]![0]!["syncIdStamped"]!.GetValue<bool>());
+        }
+    }
+}
