@@ -8,9 +8,9 @@ namespace Dralelor.RevitPlugin.LocalPipe;
 /// </summary>
 internal static class CategoryResolver
 {
-    /// <summary>The token with the category it names.</summary>
+    /// <summary>The token (as its name) with the category it names.</summary>
     /// <exception cref="PredicateRefusal">A token that is neither in the table nor an OST_* name.</exception>
-    internal static (string Token, BuiltInCategory BuiltIn) Resolve(string token)
+    internal static (string Name, BuiltInCategory BuiltIn) Resolve(string token)
     {
         if (BenchQueryService.ResolveCategory(token) is { } known) return (token, known);
         var trimmed = token.Trim();

@@ -25,7 +25,7 @@ internal static class ListTypesService {
         bool includeUnused, bool includeParameterValues, int? limitRequested, int? offsetRequested) {
         // The category filter resolves BEFORE the limit and offset clamp. A null category
         // lets every ElementType row through.
-        var category = categoryRaw is null ? null : CategoryResolver.Resolve(categoryRaw);
+        (string Name, BuiltInCategory BuiltIn)? category = categoryRaw is null ? null : CategoryResolver.Resolve(categoryRaw);
 
         var (limit, limitClamped) = ListTypesPlan.Limit(limitRequested);
         var offset = ListTypesPlan.Offset(offsetRequested);

@@ -65,7 +65,7 @@ internal static class PipeActionClassification
     /// <summary>Actions answered without the Revit API thread.</summary>
     private static readonly HashSet<string> PluginActions = new(StringComparer.Ordinal)
     {
-        "get_capabilities", "echo", "probe", "client_hello", "get_mode", "set_naming_prefix",
+        "get_capabilities", "echo", "probe", "client_hello", "get_mode", "set_naming_prefix", "bench_categories",
     };
 
     /// <summary>Actions that act on the application rather than one document.</summary>
@@ -114,8 +114,7 @@ internal static class PipeActionClassification
         var effect = spec.Mutates ? Effect.Write
             : SessionActions.Contains(spec.Action) ? Effect.Session
             : ViewActions.Contains(spec.Action) ? Effect.View
-            : spec.Surface == PipeActionCatalogue.SurfaceEnvelope && spec.Action != "list_bundled_families"
-                && spec.Action != "bench_categories" ? Effect.None
+            : spec.Surface == PipeActionCatalogue.SurfaceEnvelope && spec.Action != "list_bundled_families" ? Effect.None
             : Effect.Read;
         var reach = PluginActions.Contains(spec.Action) ? Reach.Plugin
             : FileSystemActions.Contains(spec.Action) ? Reach.FileSystem

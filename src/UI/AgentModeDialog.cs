@@ -61,6 +61,26 @@ public partial class AgentModeDialog : Window
     private void OnLoaded(object sender, RoutedEventArgs e) =>
         Dispatcher.BeginInvoke(new Action(() => FindDescendant<Button>(OptionsList)?.Focus()), DispatcherPriority.Input);
 
+    /// <summary>The first <typeparamref name="T"/> below <paramref name="root"/> in the visual tree, depth first; null when none.</summary>
+    private static T? FindDescendant<T>(DependencyObject root) where T : DependencyObject
+    {
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
+        {
+            DependencyObject child = VisualTreeHelper.GetChild(root, i);
+            if (child is T found)
+            {
+                return found;
+            }
+
+            if (FindDescendant<T>(child) is { } deeper)
+            {
+                return deeper;
+            }
+        }
+
+        return null;
+    }
+
     // Enter runs the focused option button; everything else keeps the default handling.
     protected override void OnPreviewKeyDown(KeyEventArgs e)
     {

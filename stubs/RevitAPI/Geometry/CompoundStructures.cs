@@ -40,8 +40,31 @@ namespace Autodesk.Revit.DB
         public IList<CompoundStructureLayer> GetLayers() =>
             _layers.Select(l => new CompoundStructureLayer(l.Width, l.Function, l.MaterialId)).ToList();
 
-        public void SetLayers(IList<CompoundStructureLayer> layers) =>
+        /// <summary>Replaces the layers; shell counts and indices that no longer fit the new layers are reset.</summary>
+        public void SetLayers(IList<CompoundStructureLayer> layers)
+        {
+            if (layers == null)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The layers are null.");
             _layers = layers.Select(l => new CompoundStructureLayer(l.Width, l.Function, l.MaterialId)).ToList();
+            if (_exteriorShellLayers + _interiorShellLayers >= _layers.Count)
+                _exteriorShellLayers = _interiorShellLayers = 0;
+            if (StructuralMaterialIndex >= _layers.Count) StructuralMaterialIndex = -1;
+            if (VariableLayerIndex >= _layers.Count) VariableLayerIndex = -1;
+        }
+
+        /// <summary>What Revit checks before it takes a structure: layers, widths, membranes, a core, indices in range.</summary>
+        internal bool IsValidStructure(out string why)
+        {
+            why = null;
+            if (_layers.Count == 0) why = "it has no layers";
+            else if (_layers.Any(l => l.Function == MaterialFunctionAssignment.Membrane ? l.Width != 0 : !(l.Width > 0)))
+                why = "a membrane layer must have zero width and every other layer a positive width";
+            else if (_exteriorShellLayers < 0 || _interiorShellLayers < 0 || _exteriorShellLayers + _interiorShellLayers >= _layers.Count)
+                why = "the shell layers leave no core";
+            else if (StructuralMaterialIndex >= _layers.Count || VariableLayerIndex >= _layers.Count)
+                why = "a layer index is out of range";
+            return why == null;
+        }
 
         public double GetWidth() => _layers.Sum(l => l.Width);
 
@@ -50,6 +73,9 @@ namespace Autodesk.Revit.DB
 
         public void SetNumberOfShellLayers(ShellLayerType shellLayerType, int numLayers)
         {
+            int other = shellLayerType == ShellLayerType.Exterior ? _interiorShellLayers : _exteriorShellLayers;
+            if (numLayers < 0 || numLayers + other >= _layers.Count)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The number of shell layers leaves no core layer.");
             if (shellLayerType == ShellLayerType.Exterior)
                 _exteriorShellLayers = numLayers;
             else

@@ -29,6 +29,12 @@ namespace Autodesk.Revit.DB
 
         internal abstract Curve Reversed();
 
+        /// <summary>The unit tangent at a raw parameter, in the direction of increasing parameter.</summary>
+        internal abstract XYZ TangentAt(double parameter);
+
+        /// <summary>This curve moved by a transform (Revit's CreateTransformed).</summary>
+        internal abstract Curve Transformed(Transform transform);
+
         public bool IsBound { get; }
 
         public double Length => IsBound ? (EndParameter - StartParameter) * ParameterScale : double.PositiveInfinity;
@@ -53,6 +59,9 @@ namespace Autodesk.Revit.DB
     /// <summary>A straight line; the raw parameter is the distance from its start.</summary>
     public class Line : Curve
     {
+        /// <summary>Revit's short-curve tolerance (Application.ShortCurveTolerance): 1/256 ft.</summary>
+        internal const double ShortCurveTolerance = 1.0 / 256;
+
         private Line(XYZ origin, XYZ direction, double length, bool isBound)
             : base(0, length, isBound)
         {
@@ -66,10 +75,22 @@ namespace Autodesk.Revit.DB
 
         internal override double ParameterScale => 1;
 
+        /// <summary>The segment between two points; Revit refuses one shorter than its short-curve tolerance.</summary>
         public static Line CreateBound(XYZ endpoint1, XYZ endpoint2)
         {
+            if (endpoint1 == null || endpoint2 == null)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("An end point of the line is null.");
+            if (endpoint1.DistanceTo(endpoint2) < ShortCurveTolerance)
+                throw new Autodesk.Revit.Exceptions.ArgumentException(
+                    "Curve length is too small for Revit's tolerance (as identified by Application.ShortCurveTolerance).");
+            return Segment(endpoint1, endpoint2);
+        }
+
+        /// <summary>A bound line without the tolerance check (edges of the stand-in's own solids).</summary>
+        internal static Line Segment(XYZ endpoint1, XYZ endpoint2)
+        {
             double length = endpoint1.DistanceTo(endpoint2);
-            return new Line(endpoint1, (endpoint2 - endpoint1) / length, length, true);
+            return new Line(endpoint1, length > 0 ? (endpoint2 - endpoint1) / length : XYZ.BasisX, length, true);
         }
 
         public static Line CreateUnbound(XYZ origin, XYZ direction) => new Line(origin, direction.Normalize(), 0, false);
@@ -83,7 +104,14 @@ namespace Autodesk.Revit.DB
         }
 
         internal override Curve Reversed() =>
-            IsBound ? CreateBound(GetEndPoint(1), GetEndPoint(0)) : CreateUnbound(Origin, -Direction);
+            IsBound ? Segment(GetEndPoint(1), GetEndPoint(0)) : CreateUnbound(Origin, -Direction);
+
+        internal override XYZ TangentAt(double parameter) => Direction;
+
+        internal override Curve Transformed(Transform transform) =>
+            IsBound
+                ? Segment(transform.OfPoint(GetEndPoint(0)), transform.OfPoint(GetEndPoint(1)))
+                : CreateUnbound(transform.OfPoint(Origin), transform.OfVector(Direction));
     }
 
     /// <summary>A circular arc; the raw parameter is the angle in radians from its start.</summary>
@@ -141,6 +169,13 @@ namespace Autodesk.Revit.DB
         internal override Curve Reversed() =>
             Create(GetEndPoint(1), GetEndPoint(0), PointAt((StartParameter + EndParameter) / 2));
 
+        internal override XYZ TangentAt(double parameter) =>
+            (YDirection * Math.Cos(parameter) - XDirection * Math.Sin(parameter)).Normalize();
+
+        internal override Curve Transformed(Transform transform) =>
+            Create(transform.OfPoint(GetEndPoint(0)), transform.OfPoint(GetEndPoint(1)),
+                transform.OfPoint(PointAt((StartParameter + EndParameter) / 2)));
+
         public override IList<XYZ> Tessellate()
         {
             int segments = Math.Max(2, (int)Math.Ceiling((EndParameter - StartParameter) / (Math.PI / 24)));
@@ -179,6 +214,15 @@ namespace Autodesk.Revit.DB
         }
 
         public void Append(Curve curve) => _curves.Add(curve);
+
+        /// <summary>Whether the chain fails to close: an end that does not meet the next curve's start.</summary>
+        public bool IsOpen()
+        {
+            for (int i = 0; i < _curves.Count; i++)
+                if (!_curves[i].IsBound || _curves[i].GetEndPoint(1).DistanceTo(_curves[(i + 1) % _curves.Count].GetEndPoint(0)) > 1e-6)
+                    return true;
+            return _curves.Count == 0;
+        }
 
         /// <summary>Reverses the loop: the curves in reverse order, each reversed.</summary>
         public void Flip()

@@ -1,14 +1,73 @@
 // Stands in for the Revit API so that the add-in builds and runs without Revit.
 
+using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
+    /// <summary>A floor or ceiling: sketch loops on a level at a height offset, as thick as its type's structure.</summary>
     public class CeilingAndFloor : HostObject
     {
         /// <summary>The sketch loops the element was created from.</summary>
-        internal IList<CurveLoop> Profile { get; set; }
+        internal IList<CurveLoop> Profile { get; set; } = new List<CurveLoop>();
+
+        /// <summary>The offset of its reference face (a floor's top, a ceiling's bottom) above its level.</summary>
+        internal double HeightOffset { get; set; }
+
+        /// <summary>The elevation of the reference face.</summary>
+        internal double ReferenceElevation => ((Document?.GetElement(LevelId) as Level)?.Elevation ?? 0) + HeightOffset;
+
+        /// <summary>True for a floor, whose body lies below its reference face; a ceiling's lies above.</summary>
+        internal virtual bool HangsBelow => true;
+
+        /// <summary>The area of the outline less the holes, in plan.</summary>
+        internal double PlanArea
+        {
+            get
+            {
+                var areas = Profile.Select(l => Math.Abs(SolidBuilder.AreaVector(SolidBuilder.PointsOf(l)).Z)).ToList();
+                return areas.Count == 0 ? 0 : 2 * areas.Max() - areas.Sum();
+            }
+        }
+
+        /// <summary>Builds the element from its loops, checked as Revit checks them.</summary>
+        internal static T Make<T>(T element, Document document, IList<CurveLoop> profile, ElementId typeId, ElementId levelId) where T : CeilingAndFloor
+        {
+            if (document == null || profile == null || profile.Count == 0 || profile.Any(l => l == null || l.IsOpen()))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The profile must be closed curve loops.");
+            if (document.GetElement(typeId) is not HostObjAttributes)
+                throw new Autodesk.Revit.Exceptions.ArgumentException($"The element {typeId} is not a {typeof(T).Name.ToLowerInvariant()} type.");
+            if (document.GetElement(levelId) is not Level)
+                throw new Autodesk.Revit.Exceptions.ArgumentException($"The element {levelId} is not a level.");
+            document.RequireModifiable("create a " + typeof(T).Name.ToLowerInvariant());
+            document.AddElement(element);
+            element.Profile = profile.Select(l => CurveLoop.Create(l.ToList())).ToList();
+            element.LevelId = levelId;
+            element.ChangeTypeId(typeId);
+            return element;
+        }
+
+        internal override Parameter GetBuiltInParameter(BuiltInParameter parameterId) =>
+            parameterId == BuiltInParameter.HOST_AREA_COMPUTED
+                ? LiveParameter(parameterId, "Area", StorageType.Double, () => PlanArea, null, SpecTypeId.Area)
+                : base.GetBuiltInParameter(parameterId);
+
+        /// <summary>The loops at the reference face swept through the type's thickness.</summary>
+        internal override GeometryElement GetGeometry(Options options)
+        {
+            double thickness = (Document?.GetElement(GetTypeId()) as HostObjAttributes)?.GetCompoundStructure()?.GetWidth() ?? 0;
+            if (thickness <= 0 || Profile.Count == 0) return new GeometryElement(Array.Empty<GeometryObject>());
+            double bottom = HangsBelow ? ReferenceElevation - thickness : ReferenceElevation;
+            var loops = Profile.Select(l => (IList<XYZ>)SolidBuilder.PointsOf(l).Select(p => new XYZ(p.X, p.Y, bottom)).ToList()).ToList();
+            return new GeometryElement(new GeometryObject[] { SolidBuilder.Prism(loops, XYZ.BasisZ, thickness, null, this) });
+        }
+
+        /// <summary>The body's box, or the loops' box at the reference face when the type has no thickness.</summary>
+        internal override BoundingBoxXYZ GetBoundingBox(View view) =>
+            base.GetBoundingBox(view)
+            ?? SolidBuilder.BoxOf(Profile.SelectMany(SolidBuilder.PointsOf).Select(p => new XYZ(p.X, p.Y, ReferenceElevation)));
     }
 
     public class Floor : CeilingAndFloor
@@ -20,20 +79,32 @@ namespace Autodesk.Revit.DB
             get => Document?.GetElement(GetTypeId()) as FloorType ?? _floorType;
             set
             {
-                _floorType = value;
                 ChangeTypeId(value.Id);
+                _floorType = value;
             }
         }
 
-        public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId)
+        internal bool IsStructural { get; set; }
+
+        public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId) =>
+            Make(new Floor(), document, profile, floorTypeId, levelId);
+
+        /// <summary>The stand-in's floors are flat: the slope arrow and slope are taken and not applied.</summary>
+        public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId, bool isStructural, Line slopeArrow, double slope)
         {
-            var floor = new Floor { Document = document, Profile = profile, LevelId = levelId };
-            floor.ChangeTypeId(floorTypeId);
+            var floor = Make(new Floor(), document, profile, floorTypeId, levelId);
+            floor.IsStructural = isStructural;
             return floor;
         }
 
-        public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId, bool isStructural, Line slopeArrow, double slope) =>
-            Create(document, profile, floorTypeId, levelId);
+        internal override Parameter GetBuiltInParameter(BuiltInParameter parameterId) => parameterId switch
+        {
+            BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM =>
+                LiveParameter(parameterId, "Height Offset From Level", StorageType.Double, () => HeightOffset, v => HeightOffset = (double)v),
+            BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL =>
+                LiveParameter(parameterId, "Structural", StorageType.Integer, () => IsStructural ? 1 : 0, v => IsStructural = (int)v != 0, SpecTypeId.Boolean.YesNo),
+            _ => base.GetBuiltInParameter(parameterId),
+        };
     }
 
     public class FloorType : HostObjAttributes
@@ -42,12 +113,15 @@ namespace Autodesk.Revit.DB
 
     public class Ceiling : CeilingAndFloor
     {
-        public static Ceiling Create(Document document, IList<CurveLoop> profile, ElementId ceilingTypeId, ElementId levelId)
-        {
-            var ceiling = new Ceiling { Document = document, Profile = profile, LevelId = levelId };
-            ceiling.ChangeTypeId(ceilingTypeId);
-            return ceiling;
-        }
+        internal override bool HangsBelow => false;
+
+        public static Ceiling Create(Document document, IList<CurveLoop> profile, ElementId ceilingTypeId, ElementId levelId) =>
+            Make(new Ceiling(), document, profile, ceilingTypeId, levelId);
+
+        internal override Parameter GetBuiltInParameter(BuiltInParameter parameterId) =>
+            parameterId == BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM
+                ? LiveParameter(parameterId, "Height Offset From Level", StorageType.Double, () => HeightOffset, v => HeightOffset = (double)v)
+                : base.GetBuiltInParameter(parameterId);
     }
 
     public class CeilingType : HostObjAttributes

@@ -1,6 +1,7 @@
 // Stands in for the Revit API so that the add-in builds and runs without Revit.
 
 using System;
+using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
@@ -12,21 +13,35 @@ namespace Autodesk.Revit.DB
         public ElementId ThermalAssetId { get; set; } = ElementId.InvalidElementId;
         public ElementId SurfaceForegroundPatternId { get; set; } = ElementId.InvalidElementId;
 
-        /// <summary>The new material's id; the stand-in's document does not hold it yet.</summary>
-        public static ElementId Create(Document document, string name) => ElementId.InvalidElementId;
-
-        public static bool IsNameUnique(Document document, string name) => true;
-
-        public Material Duplicate(string name) => new Material
+        /// <summary>A new material of the name in the document; the name must be free.</summary>
+        public static ElementId Create(Document document, string name)
         {
-            Document = Document,
-            Name = name,
-            MaterialClass = MaterialClass,
-            AppearanceAssetId = AppearanceAssetId,
-            StructuralAssetId = StructuralAssetId,
-            ThermalAssetId = ThermalAssetId,
-            SurfaceForegroundPatternId = SurfaceForegroundPatternId,
-        };
+            if (document == null || string.IsNullOrEmpty(name))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("A material needs a document and a name.");
+            if (!IsNameUnique(document, name))
+                throw new Autodesk.Revit.Exceptions.ArgumentException($"The name \"{name}\" is already in use.");
+            document.RequireModifiable("create a material");
+            var material = document.AddElement(new Material());
+            material.SetNameUnchecked(name);
+            return material.Id;
+        }
+
+        public static bool IsNameUnique(Document document, string name) =>
+            !document.GetElements().OfType<Material>().Any(m => m.Name == name);
+
+        /// <summary>A copy of this material (its properties, assets and parameters) under a new, free name.</summary>
+        public Material Duplicate(string name)
+        {
+            CheckValid();
+            if (string.IsNullOrEmpty(name) || !IsNameUnique(Document, name))
+                throw new Autodesk.Revit.Exceptions.ArgumentException($"The name \"{name}\" is empty or already in use.");
+            Document.RequireModifiable("duplicate a material");
+            var copy = ObjectState.Clone(this);
+            copy.Id = ElementId.InvalidElementId;
+            copy.UniqueId = string.Empty;
+            copy.SetNameUnchecked(name);
+            return Document.AddElement(copy);
+        }
     }
 
     /// <summary>The structural (physical) properties of a material.</summary>
@@ -44,6 +59,8 @@ namespace Autodesk.Revit.DB
         public double ConcreteCompression { get; set; }
 
         public void Dispose() { }
+
+        internal StructuralAsset Copy() => (StructuralAsset)MemberwiseClone();
     }
 
     /// <summary>The element that holds a material asset in the document.</summary>
@@ -51,10 +68,19 @@ namespace Autodesk.Revit.DB
     {
         private StructuralAsset _structuralAsset;
 
-        public static PropertySetElement Create(Document document, StructuralAsset structuralAsset) =>
-            new PropertySetElement { Document = document, Name = structuralAsset.Name, _structuralAsset = structuralAsset };
+        /// <summary>An element holding a copy of the asset, named after it.</summary>
+        public static PropertySetElement Create(Document document, StructuralAsset structuralAsset)
+        {
+            if (document == null || structuralAsset == null)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("A property set needs a document and an asset.");
+            document.RequireModifiable("create a property set");
+            var element = document.AddElement(new PropertySetElement { _structuralAsset = structuralAsset.Copy() });
+            element.SetNameUnchecked(structuralAsset.Name);
+            return element;
+        }
 
-        public StructuralAsset GetStructuralAsset() => _structuralAsset;
+        /// <summary>A copy of the held asset, as Revit hands out.</summary>
+        public StructuralAsset GetStructuralAsset() => _structuralAsset?.Copy();
     }
 
     public enum StructuralAssetClass

@@ -113,6 +113,19 @@ namespace Autodesk.Revit.DB
             return rotation;
         }
 
+        /// <summary>The mirror image in a plane (Revit's CreateReflection).</summary>
+        internal static Transform CreateReflection(Plane plane)
+        {
+            XYZ n = plane.Normal.Normalize();
+            XYZ Reflect(XYZ v) => v - n * (2 * v.DotProduct(n));
+            var reflection = new Transform(XYZ.Zero, Reflect(XYZ.BasisX), Reflect(XYZ.BasisY), Reflect(XYZ.BasisZ));
+            reflection.Origin = n * (2 * plane.Origin.DotProduct(n));
+            return reflection;
+        }
+
+        /// <summary>Whether the transform turns right-handed frames left-handed (a reflection).</summary>
+        internal bool HasReflection => BasisX.CrossProduct(BasisY).DotProduct(BasisZ) < 0;
+
         public XYZ OfPoint(XYZ point) => Origin + OfVector(point);
 
         public XYZ OfVector(XYZ vec) => BasisX * vec.X + BasisY * vec.Y + BasisZ * vec.Z;

@@ -52,14 +52,15 @@ namespace Autodesk.Revit.ApplicationServices
             if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return null;
             lock (_sharedParameterFiles)
             {
-                if (!_sharedParameterFiles.TryGetValue(Path.GetFullPath(path), out var file))
-                    _sharedParameterFiles[Path.GetFullPath(path)] = file = new DefinitionFile();
+                // Read afresh on each open, as Revit does (null for a file not in the shared parameter form).
+                var file = DefinitionFile.Load(path);
+                _sharedParameterFiles[Path.GetFullPath(path)] = file;
                 return file;
             }
         }
 
-        /// <summary>Writes a family file's part atom (XML); the stand-in's families area gives it its content.</summary>
-        public void ExtractPartAtomFromFamilyFile(string familyFilePath, string xmlFilePath) { }
+        /// <summary>Writes a family file's part atom (XML).</summary>
+        public void ExtractPartAtomFromFamilyFile(string familyFilePath, string xmlFilePath) => FamilyFile.WritePartAtom(familyFilePath, xmlFilePath);
 
         public IDictionary<string, string> GetLibraryPaths() => new Dictionary<string, string>(LibraryPaths);
 
@@ -116,7 +117,9 @@ namespace Autodesk.Revit.ApplicationServices
                 {
                     foreach (var phaseName in new[] { "Existing", "New Construction" })
                         new Phase { Document = document }.SetNameUnchecked(phaseName);
+                    ViewFactory.AddDefaultTypes(document);
                     var view = new View3D { Document = document, ViewType = ViewType.ThreeD };
+                    view.ChangeTypeId(document.GetElements().OfType<ViewFamilyType>().First(t => t.ViewFamily == ViewFamily.ThreeDimensional).Id);
                     view.SetNameUnchecked("{3D}");
                     document.ActiveView = view;
                 }
@@ -175,8 +178,19 @@ namespace Autodesk.Revit.ApplicationServices
             return true;
         }
 
-        internal void RaiseDocumentChanged(Document document, ChangeSet changes) =>
-            ControlledApplication?.Raise(this, new DocumentChangedEventArgs(document, changes.Added, changes.Modified, changes.Deleted));
+        /// <summary>Raises DocumentChanged; as in Revit, its handlers cannot start a transaction on the document.</summary>
+        internal void RaiseDocumentChanged(Document document, ChangeSet changes)
+        {
+            document.InChangedEvent++;
+            try
+            {
+                ControlledApplication?.Raise(this, new DocumentChangedEventArgs(document, changes.Added, changes.Modified, changes.Deleted));
+            }
+            finally
+            {
+                document.InChangedEvent--;
+            }
+        }
 
         internal FailureProcessingResult RaiseFailuresProcessing(Document document, FailuresAccessor accessor)
         {

@@ -2,7 +2,9 @@
 
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Revit.DB;
+using DB = Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Structure;
@@ -19,44 +21,177 @@ namespace Autodesk.Revit.Creation
         public FamilySymbolProfile NewFamilySymbolProfile(FamilySymbol familySymbol) => new FamilySymbolProfile(familySymbol);
     }
 
+    /// <summary>
+    /// Element creation shared by project and family documents. Each call adds an element holding what it
+    /// was given (location, type, host, level, view); Revit's own computation (room extents, fitting
+    /// geometry) is not made up here.
+    /// </summary>
     public class ItemFactoryBase : APIObject
     {
         internal ItemFactoryBase() { }
 
-        public DetailCurve NewDetailCurve(View view, Curve geometryCurve) => null;
-        public FamilyInstance NewFamilyInstance(Reference reference, XYZ location, XYZ referenceDirection, FamilySymbol symbol) => null;
-        public Group NewGroup(ICollection<ElementId> elementIds) => null;
-        public Opening NewOpening(Element famInstElement, CurveArray profile, bool cutEntireThickness) => null;
-        public Opening NewOpening(Wall wall, XYZ pntFrom, XYZ pntTo) => null;
+        /// <summary>The document this factory creates in.</summary>
+        internal DB.Document Owner { get; set; }
+
+        public DetailCurve NewDetailCurve(View view, Curve geometryCurve) =>
+            new DetailCurve { Document = Owner, OwnerViewId = view.Id, GeometryCurve = geometryCurve, Location = new LocationCurve(geometryCurve) };
+
+        public FamilyInstance NewFamilyInstance(Reference reference, XYZ location, XYZ referenceDirection, FamilySymbol symbol)
+        {
+            var host = reference == null ? null : Owner.GetElement(reference.ElementId);
+            var instance = Instance(symbol, new LocationPoint(location, 0), host?.LevelId, host);
+            instance.HandOrientation = referenceDirection;
+            return instance;
+        }
+
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType) =>
+            Instance(symbol, new LocationPoint(location, 0), null, null, structuralType);
+
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType structuralType) =>
+            Instance(symbol, new LocationPoint(location, 0), level?.Id, null, structuralType);
+
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType) =>
+            Instance(symbol, new LocationPoint(location, 0), level?.Id ?? host?.LevelId, host, structuralType);
+
+        public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType structuralType) =>
+            Instance(symbol, new LocationCurve(curve), level?.Id, null, structuralType);
+
+        /// <summary>A group of the elements, with a new group type.</summary>
+        public Group NewGroup(ICollection<ElementId> elementIds)
+        {
+            int number = Owner.GetElements().OfType<GroupType>().Count() + 1;
+            var type = new GroupType { Document = Owner };
+            type.SetNameUnchecked("Group " + number);
+            var group = new Group { Document = Owner, GroupType = type };
+            group.SetNameUnchecked(type.Name);
+            group.ChangeTypeId(type.Id);
+            foreach (var id in elementIds ?? new List<ElementId>())
+            {
+                var member = Owner.GetElement(id)
+                    ?? throw new Autodesk.Revit.Exceptions.ArgumentException($"The element {id} does not exist in the document.");
+                member.GroupId = group.Id;
+                group.MemberIds.Add(id);
+            }
+            return group;
+        }
+
+        public Opening NewOpening(Element famInstElement, CurveArray profile, bool cutEntireThickness)
+        {
+            var opening = new Opening { Document = Owner, Host = famInstElement, BoundaryCurves = profile ?? new CurveArray(), LevelId = famInstElement?.LevelId ?? ElementId.InvalidElementId };
+            return opening;
+        }
+
+        public Opening NewOpening(Wall wall, XYZ pntFrom, XYZ pntTo) =>
+            new Opening { Document = Owner, Host = wall, IsRectBoundary = true, BoundaryRect = new List<XYZ> { pntFrom, pntTo }, LevelId = wall?.LevelId ?? ElementId.InvalidElementId };
+
+        /// <summary>A new family instance of the symbol (typed, placed, leveled and hosted as given).</summary>
+        internal FamilyInstance Instance(FamilySymbol symbol, Location location, ElementId levelId, Element host, StructuralType structuralType = StructuralType.NonStructural)
+        {
+            if (symbol == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The family symbol is null.");
+            var instance = new FamilyInstance { Document = Owner, Symbol = symbol, Host = host, Location = location, LevelId = levelId ?? ElementId.InvalidElementId };
+            instance.ChangeTypeId(symbol.Id);
+            instance.OnPlaced(structuralType);
+            return instance;
+        }
     }
 
+    /// <summary>Element creation in a project document.</summary>
     public class Document : ItemFactoryBase
     {
-        internal Document() { }
+        internal Document(DB.Document owner)
+        {
+            Owner = owner;
+        }
 
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType) => null;
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType structuralType) => null;
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType) => null;
-        public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType structuralType) => null;
+        /// <summary>A shaft opening from the bottom level to the top level.</summary>
+        public Opening NewOpening(Level bottomLevel, Level topLevel, CurveArray profile) =>
+            new Opening { Document = Owner, BoundaryCurves = profile ?? new CurveArray(), LevelId = bottomLevel?.Id ?? ElementId.InvalidElementId };
 
-        public Opening NewOpening(Level bottomLevel, Level topLevel, CurveArray profile) => null;
+        /// <summary>A room at the point on the level, numbered after the rooms already there.</summary>
+        public Room NewRoom(Level level, UV point) => Spatial(new Room(), level, point, "Room");
 
-        public Room NewRoom(Level level, UV point) => null;
-        public ModelCurveArray NewRoomBoundaryLines(SketchPlane sketchPlane, CurveArray curves, View view) => null;
-        public RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId) => null;
-        public Area NewArea(ViewPlan areaView, UV point) => null;
-        public ModelCurve NewAreaBoundaryLine(SketchPlane sketchPlane, Curve geometryCurve, ViewPlan areaView) => null;
-        public AreaTag NewAreaTag(ViewPlan areaView, Area area, UV point) => null;
-        public Space NewSpace(Level level, UV point) => null;
-        public SpaceTag NewSpaceTag(Space space, UV point, View view) => null;
+        public ModelCurveArray NewRoomBoundaryLines(SketchPlane sketchPlane, CurveArray curves, View view)
+        {
+            var lines = new ModelCurveArray();
+            foreach (Curve curve in curves ?? new CurveArray())
+            {
+                var line = new ModelCurve { Document = Owner, GeometryCurve = curve, SketchPlane = sketchPlane, Location = new LocationCurve(curve) };
+                line.Category = Category.GetCategory(Owner, BuiltInCategory.OST_RoomSeparationLines);
+                lines.Items.Add(line);
+            }
+            return lines;
+        }
 
-        public ICollection<ElementId> NewCurtainSystem2(ReferenceArray faces, CurtainSystemType curtainSystemType) => new List<ElementId>();
+        public RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId)
+        {
+            var room = Owner.GetElement(roomId?.HostElementId) as Room;
+            return Tag(new RoomTag { Room = room }, room, viewId, point);
+        }
 
-        public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2) => null;
-        public FamilyInstance NewTeeFitting(Connector connector1, Connector connector2, Connector connector3) => null;
-        public FamilyInstance NewCrossFitting(Connector connector1, Connector connector2, Connector connector3, Connector connector4) => null;
-        public FamilyInstance NewTransitionFitting(Connector connector1, Connector connector2) => null;
-        public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2) => null;
-        public FamilyInstance NewTakeoffFitting(Connector connector, MEPCurve curve) => null;
+        public Area NewArea(ViewPlan areaView, UV point) => Spatial(new Area(), areaView?.GenLevel, point, "Area");
+
+        public ModelCurve NewAreaBoundaryLine(SketchPlane sketchPlane, Curve geometryCurve, ViewPlan areaView)
+        {
+            var line = new ModelCurve { Document = Owner, GeometryCurve = geometryCurve, SketchPlane = sketchPlane, Location = new LocationCurve(geometryCurve) };
+            line.Category = Category.GetCategory(Owner, BuiltInCategory.OST_AreaSchemeLines);
+            return line;
+        }
+
+        public AreaTag NewAreaTag(ViewPlan areaView, Area area, UV point) => Tag(new AreaTag { Area = area }, area, areaView?.Id, point);
+
+        public Space NewSpace(Level level, UV point) => Spatial(new Space(), level, point, "Space");
+
+        public SpaceTag NewSpaceTag(Space space, UV point, View view) => Tag(new SpaceTag { Space = space }, space, view?.Id, point);
+
+        /// <summary>One curtain system of the type over the faces.</summary>
+        public ICollection<ElementId> NewCurtainSystem2(ReferenceArray faces, CurtainSystemType curtainSystemType)
+        {
+            var system = new CurtainSystem { Document = Owner };
+            if (curtainSystemType != null) system.ChangeTypeId(curtainSystemType.Id);
+            return new List<ElementId> { system.Id };
+        }
+
+        public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2) => Fitting(connector1, connector2);
+        public FamilyInstance NewTeeFitting(Connector connector1, Connector connector2, Connector connector3) => Fitting(connector1, connector2, connector3);
+        public FamilyInstance NewCrossFitting(Connector connector1, Connector connector2, Connector connector3, Connector connector4) => Fitting(connector1, connector2, connector3, connector4);
+        public FamilyInstance NewTransitionFitting(Connector connector1, Connector connector2) => Fitting(connector1, connector2);
+        public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2) => Fitting(connector1, connector2);
+        public FamilyInstance NewTakeoffFitting(Connector connector, MEPCurve curve) => Fitting(connector);
+
+        private T Spatial<T>(T element, Level level, UV point, string name) where T : SpatialElement
+        {
+            int number = Owner.GetElements().OfType<T>().Count() + 1;
+            element.Level = level;
+            element.LevelId = level?.Id ?? ElementId.InvalidElementId;
+            element.Number = number.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            element.SetNameUnchecked(name);
+            element.Location = point == null ? null : new LocationPoint(new XYZ(point.U, point.V, level?.Elevation ?? 0), 0);
+            element.Document = Owner;
+            return element;
+        }
+
+        private T Tag<T>(T tag, Element tagged, ElementId viewId, UV point) where T : SpatialElementTag
+        {
+            tag.OwnerViewId = viewId ?? ElementId.InvalidElementId;
+            tag.Location = point == null ? null : new LocationPoint(new XYZ(point.U, point.V, 0), 0);
+            tag.Document = Owner;
+            if (tagged != null) Owner.AddDependant(tagged.Id, tag.Id);
+            return tag;
+        }
+
+        /// <summary>A fitting joining the connectors: placed at the first one, the connectors marked connected.</summary>
+        private FamilyInstance Fitting(params Connector[] connectors)
+        {
+            var first = connectors.FirstOrDefault(c => c != null)
+                ?? throw new Autodesk.Revit.Exceptions.ArgumentException("A fitting needs a connector.");
+            var fitting = new FamilyInstance { Document = Owner, Location = new LocationPoint(first.Origin, 0), LevelId = first.Owner?.LevelId ?? ElementId.InvalidElementId };
+            foreach (var connector in connectors.Where(c => c != null))
+            {
+                connector.IsConnected = true;
+                foreach (var other in connectors.Where(c => c != null && c != connector))
+                    if (!other.AllRefs.Items.Contains(connector)) other.AllRefs.Items.Add(connector);
+            }
+            return fitting;
+        }
     }
 }

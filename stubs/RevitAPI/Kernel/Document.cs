@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.ApplicationServices;
-using Autodesk.Revit.DB.Events;
 
 namespace Autodesk.Revit.DB
 {
@@ -30,11 +29,12 @@ namespace Autodesk.Revit.DB
         {
             RuntimeId = System.Threading.Interlocked.Increment(ref _nextRuntimeId);
             Settings = new Settings(this);
-            ParameterBindings = new BindingMap();
+            Create = new Autodesk.Revit.Creation.Document(this);
+            ParameterBindings = new BindingMap(this);
         }
 
         public Application Application { get; internal set; }
-        public Autodesk.Revit.Creation.Document Create { get; } = new Autodesk.Revit.Creation.Document();
+        public Autodesk.Revit.Creation.Document Create { get; }
         public Settings Settings { get; }
         public string Title { get; internal set; } = string.Empty;
         public string PathName { get; internal set; } = string.Empty;
@@ -64,6 +64,8 @@ namespace Autodesk.Revit.DB
         internal TransactionGroup ActiveGroup { get; set; }
         internal Stack<SubTransaction> SubTransactions { get; } = new Stack<SubTransaction>();
         internal List<FailureMessage> PendingFailures { get; } = new List<FailureMessage>();
+        /// <summary>Above zero while DocumentChanged handlers run (the document is read-only to them).</summary>
+        internal int InChangedEvent { get; set; }
         /// <summary>The element ids selected in this document's window (UIDocument.Selection).</summary>
         internal List<ElementId> SelectedIds { get; } = new List<ElementId>();
 
@@ -206,7 +208,8 @@ namespace Autodesk.Revit.DB
         /// <summary>The central model's path of a workshared document (the stand-in's file form records it).</summary>
         internal string CentralPath { get; set; }
 
-        public void ExportImage(ImageExportOptions options) { }
+        /// <summary>Writes blank PNGs of the asked size for the current view or the set of views (ImageExporter).</summary>
+        public void ExportImage(ImageExportOptions options) => ImageExporter.Export(this, options);
 
         /// <summary>Posts a failure to the open transaction; the transaction's failure processing sees it at commit.</summary>
         public FailureMessageKey PostFailure(FailureMessage failure)

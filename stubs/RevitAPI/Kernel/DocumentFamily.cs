@@ -5,7 +5,7 @@ using Autodesk.Revit.Creation;
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>The family-document members of Document (kept apart so that the families area can take them over).</summary>
+    /// <summary>The family-document members of Document; the families area (Elements/FamilyFile.cs) does the work.</summary>
     public partial class Document
     {
         private FamilyManager _familyManager;
@@ -28,17 +28,22 @@ namespace Autodesk.Revit.DB
         private Family _ownerFamily;
 
         public FamilyManager FamilyManager => IsFamilyDocument ? _familyManager ??= new FamilyManager() : null;
-        public FamilyItemFactory FamilyCreate => IsFamilyDocument ? _familyCreate ??= new FamilyItemFactory() : null;
+        public FamilyItemFactory FamilyCreate => IsFamilyDocument ? _familyCreate ??= new FamilyItemFactory { Owner = this } : null;
 
-        /// <summary>Loads a family file into this document; the stand-in's families area gives it its behaviour.</summary>
-        public bool LoadFamily(string filename, IFamilyLoadOptions familyLoadOptions, out Family family)
+        /// <summary>Loads a family file (the stand-in's file form) into this document.</summary>
+        public bool LoadFamily(string filename, IFamilyLoadOptions familyLoadOptions, out Family family) =>
+            FamilyFile.Load(this, FamilyFile.ReadFile(filename), familyLoadOptions, out family);
+
+        /// <summary>Loads this family document into a project (or another family) document; returns the loaded family.</summary>
+        public Family LoadFamily(Document targetDocument, IFamilyLoadOptions familyLoadOptions)
         {
-            RequireModifiable("load a family");
-            family = null;
-            return false;
+            if (!IsFamilyDocument)
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("Only a family document can be loaded into another document.");
+            FamilyFile.Load(targetDocument, FamilyFile.FromFamilyDocument(this), familyLoadOptions, out var family);
+            return family;
         }
 
-        /// <summary>Opens a loaded family for editing as a family document; the stand-in's families area gives it its behaviour.</summary>
-        public Document EditFamily(Family loadedFamily) => null;
+        /// <summary>Opens a loaded family for editing as a new family document.</summary>
+        public Document EditFamily(Family loadedFamily) => FamilyFile.Edit(this, loadedFamily);
     }
 }

@@ -19,7 +19,8 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// The stand-in's own document file form: a JSON file holding the document's identity and each
     /// element's class, ids, simple properties, location, stored parameter values and entities (of
-    /// schemas registered in this process when the file is opened).
+    /// schemas registered in this process when the file is opened), its parameter bindings and, for a
+    /// family document, its family (FamilyFile).
     /// </summary>
     internal static class DocumentFile
     {
@@ -44,8 +45,10 @@ namespace Autodesk.Revit.DB
                 ["nextId"] = document.NextId,
                 ["projectInformationId"] = document.ProjectInformation?.Id.Value,
                 ["activeViewId"] = document.ActiveView?.Id.Value,
+                ["bindings"] = WriteBindings(document),
                 ["elements"] = elements,
             };
+            if (document.IsFamilyDocument) root["family"] = FamilyFile.Write(FamilyFile.FromFamilyDocument(document));
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             File.WriteAllText(path, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
         }
@@ -99,8 +102,54 @@ namespace Autodesk.Revit.DB
                     document.ProjectInformation = new ProjectInfo { Document = document };
                 if (root["activeViewId"] is JsonNode view)
                     document.ActiveView = document.GetElement(new ElementId(view.GetValue<long>())) as View;
+                ReadBindings(document, root["bindings"] as JsonArray);
+                if (document.IsFamilyDocument && root["family"] is JsonObject family)
+                {
+                    var data = FamilyFile.Read(family);
+                    data.Name = Path.GetFileNameWithoutExtension(path);
+                    FamilyFile.Fill(document, data);
+                }
             }
             return document;
+        }
+
+        /// <summary>Project and shared parameter bindings: definition (name, spec, GUID when shared), kind and categories.</summary>
+        private static JsonArray WriteBindings(Document document)
+        {
+            var bindings = new JsonArray();
+            var iterator = document.ParameterBindings?.ForwardIterator();
+            while (iterator != null && iterator.MoveNext())
+            {
+                if (iterator.Current is not ElementBinding binding || iterator.Key == null) continue;
+                bindings.Add(new JsonObject
+                {
+                    ["name"] = iterator.Key.Name,
+                    ["spec"] = iterator.Key.GetDataType()?.TypeId,
+                    ["guid"] = ((iterator.Key as ExternalDefinition)?.Guid ?? (iterator.Key as InternalDefinition)?.SharedGuid)?.ToString(),
+                    ["kind"] = binding is TypeBinding ? "type" : "instance",
+                    ["categories"] = new JsonArray((binding.Categories?.Cast<Category>() ?? Enumerable.Empty<Category>())
+                        .Select(c => (JsonNode)c.Id.Value).ToArray()),
+                });
+            }
+            return bindings;
+        }
+
+        private static void ReadBindings(Document document, JsonArray bindings)
+        {
+            foreach (var node in bindings ?? new JsonArray())
+            {
+                if (node is not JsonObject json) continue;
+                var name = json["name"]?.GetValue<string>();
+                var spec = new ForgeTypeId(json["spec"]?.GetValue<string>());
+                Definition definition = Guid.TryParse(json["guid"]?.GetValue<string>(), out var guid)
+                    ? new ExternalDefinition(new ExternalDefinitionCreationOptions(name, spec) { GUID = guid }, null)
+                    : new InternalDefinition(name, spec, GroupTypeId.Data, ElementId.InvalidElementId, BuiltInParameter.INVALID);
+                var categories = new CategorySet();
+                foreach (var id in json["categories"]?.AsArray() ?? new JsonArray())
+                    categories.Insert(Category.GetCategory(document, new ElementId(id.GetValue<long>())));
+                Binding binding = json["kind"]?.GetValue<string>() == "type" ? new TypeBinding(categories) : new InstanceBinding(categories);
+                document.ParameterBindings.Insert(definition, binding, GroupTypeId.Data);
+            }
         }
 
         private static JsonObject WriteElement(Element element)
@@ -148,6 +197,13 @@ namespace Autodesk.Revit.DB
                     if (WriteValue(pair.Value) is JsonNode node) fields[pair.Key] = node;
                 entities[entity.Schema.GUID.ToString()] = fields;
             }
+            foreach (var pending in element.PendingEntities)
+            {
+                var fields = new JsonObject();
+                foreach (var pair in pending.Value)
+                    if (WriteValue(pair.Value) is JsonNode node) fields[pair.Key] = node;
+                entities[pending.Key.ToString()] = fields;
+            }
             json["entities"] = entities;
             return json;
         }
@@ -182,12 +238,11 @@ namespace Autodesk.Revit.DB
                 element.SetStoredValue(pair.Key, ReadValue(pair.Value, null));
             foreach (var pair in json["entities"] as JsonObject ?? new JsonObject())
             {
-                var schema = Guid.TryParse(pair.Key, out var guid) ? Schema.Lookup(guid) : null;
-                if (schema == null || pair.Value is not JsonObject fields) continue;
-                var entity = new Entity(schema);
-                var values = EntityValues(entity);
-                foreach (var field in fields) values[field.Key] = ReadValue(field.Value, null);
-                element.SetEntity(entity);
+                if (!Guid.TryParse(pair.Key, out var guid) || pair.Value is not JsonObject fields) continue;
+                var values = fields.ToDictionary(f => f.Key, f => ReadValue(f.Value, null));
+                var schema = Schema.Lookup(guid);
+                if (schema != null) element.SetEntity(MakeEntity(schema, values));
+                else element.AddPendingEntity(guid, values);
             }
         }
 
@@ -203,6 +258,14 @@ namespace Autodesk.Revit.DB
                 }
             foreach (var name in new[] { nameof(Element.LevelId), nameof(Element.OwnerViewId), nameof(Element.CreatedPhaseId), nameof(Element.DemolishedPhaseId), nameof(Element.Pinned) })
                 yield return typeof(Element).GetProperty(name);
+        }
+
+        internal static Entity MakeEntity(Schema schema, IDictionary<string, object> values)
+        {
+            var entity = new Entity(schema);
+            var fields = EntityValues(entity);
+            foreach (var pair in values) fields[pair.Key] = pair.Value;
+            return entity;
         }
 
         /// <summary>The entity's field values (the Data stand-in keeps them in a private dictionary).</summary>

@@ -18,6 +18,8 @@ namespace Autodesk.Revit.DB
         private static readonly ConcurrentDictionary<Type, PropertyInfo> HostProperties = new ConcurrentDictionary<Type, PropertyInfo>();
 
         private readonly Dictionary<Schema, Entity> _entities = new Dictionary<Schema, Entity>();
+        /// <summary>Entities read from a file before their schema was built in this process: schema GUID → field values.</summary>
+        private readonly Dictionary<Guid, Dictionary<string, object>> _pendingEntities = new Dictionary<Guid, Dictionary<string, object>>();
         /// <summary>Stored parameter values by key ("bip:…", "guid:…", "def:…", "name:…").</summary>
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
         /// <summary>Parameters known on this element by name only (family parameters): name → storage type and read-only flag.</summary>
@@ -26,6 +28,7 @@ namespace Autodesk.Revit.DB
         private Document _document;
         private Category _category;
         private string _name = string.Empty;
+        private Location _location;
 
         protected Element() { }
 
@@ -67,7 +70,16 @@ namespace Autodesk.Revit.DB
             internal set => _category = value;
         }
 
-        public Location Location { get; internal set; }
+        public Location Location
+        {
+            get => _location;
+            internal set
+            {
+                _location = value;
+                if (value != null) value.Owner = this;
+            }
+        }
+
         public ParameterSet Parameters => new ParameterSet(AllParameters());
         public ElementId LevelId { get; internal set; } = ElementId.InvalidElementId;
         public ElementId OwnerViewId { get; internal set; } = ElementId.InvalidElementId;
@@ -88,7 +100,7 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(Guid guid)
         {
             CheckValid();
-            return BoundParameters().FirstOrDefault(p => p.IsShared && p.GUID == guid);
+            return BoundParameters().Concat(OwnParameters()).FirstOrDefault(p => p.IsShared && p.GUID == guid);
         }
 
         public Parameter LookupParameter(string name)
@@ -143,6 +155,8 @@ namespace Autodesk.Revit.DB
         public Entity GetEntity(Schema schema)
         {
             CheckValid();
+            if (schema != null && !_entities.ContainsKey(schema) && _pendingEntities.Remove(schema.GUID, out var pending))
+                _entities[schema] = DocumentFile.MakeEntity(schema, pending);
             return schema != null && _entities.TryGetValue(schema, out var entity) ? ObjectState.Clone(entity) : new Entity();
         }
 
@@ -159,7 +173,7 @@ namespace Autodesk.Revit.DB
         {
             CheckValid();
             if (IsInStore) Document.RequireModifiable("delete an entity");
-            return schema != null && _entities.Remove(schema);
+            return schema != null && (_entities.Remove(schema) | _pendingEntities.Remove(schema.GUID));
         }
 
         public static ChangeType GetChangeTypeAny() => new ChangeType(false);
@@ -178,7 +192,11 @@ namespace Autodesk.Revit.DB
         internal Element HostElement => HostProperties.GetOrAdd(GetType(), t =>
             t.GetProperty("Host", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))?.GetValue(this) as Element;
 
-        internal bool HasEntity(Guid schemaGuid) => _entities.Keys.Any(s => s.GUID == schemaGuid);
+        internal bool HasEntity(Guid schemaGuid) => _entities.Keys.Any(s => s.GUID == schemaGuid) || _pendingEntities.ContainsKey(schemaGuid);
+
+        /// <summary>Keeps an entity read from a file whose schema is not built yet; GetEntity makes it when the schema exists.</summary>
+        internal void AddPendingEntity(Guid schemaGuid, Dictionary<string, object> values) => _pendingEntities[schemaGuid] = values;
+        internal IEnumerable<KeyValuePair<Guid, Dictionary<string, object>>> PendingEntities => _pendingEntities.ToList();
         internal IEnumerable<Entity> Entities => _entities.Values;
 
         internal void CheckValid()
@@ -196,6 +214,9 @@ namespace Autodesk.Revit.DB
         internal virtual GeometryObject GeometryObjectFromReference(Reference reference) => null;
 
         internal virtual ICollection<ElementId> MaterialIds(bool returnPaintMaterials) => new List<ElementId>();
+
+        /// <summary>Parameters an element class carries beyond built-in, bound and named ones (a family type's shared parameters).</summary>
+        internal virtual IEnumerable<Parameter> OwnParameters() => Enumerable.Empty<Parameter>();
 
         /// <summary>The built-in parameter this element exposes, or null. Element classes extend this with their own live ones.</summary>
         internal virtual Parameter GetBuiltInParameter(BuiltInParameter parameterId)
@@ -269,6 +290,7 @@ namespace Autodesk.Revit.DB
             }
             foreach (var parameter in BoundParameters()) yield return parameter;
             foreach (var name in _named.Keys.ToList()) yield return NamedParameter(name);
+            foreach (var parameter in OwnParameters()) yield return parameter;
         }
 
         /// <summary>Project and shared parameters that the document binds to this element's category.</summary>
@@ -359,7 +381,7 @@ namespace Autodesk.Revit.DB
             ElementClassFilter byClass => byClass.Type.IsInstanceOfType(element),
             ElementCategoryFilter byCategory => element.Category?.Id.Value == (long)byCategory.Category,
             ExtensibleStorageFilter byStorage => element.HasEntity(byStorage.SchemaGuid),
-            _ => true,
+            _ => filter.PassesElement(element),
         };
     }
 }

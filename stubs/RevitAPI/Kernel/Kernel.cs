@@ -58,6 +58,8 @@ namespace Autodesk.Revit.DB
         private readonly List<Element> _items = new List<Element>();
 
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
+
+        internal void Append(Element element) => _items.Add(element);
     }
 
     public class ElementSet : APIObject, IEnumerable

@@ -65,7 +65,7 @@ namespace Autodesk.Revit.DB
         public string AsString() => StorageType == StorageType.String ? Value as string : null;
         public ElementId AsElementId() => Value as ElementId ?? ElementId.InvalidElementId;
 
-        /// <summary>The value as Revit shows it: numbers plainly (no unit symbol), Yes/No, or the named element.</summary>
+        /// <summary>The value as Revit shows it: numbers in the document's display units, Yes/No, or the named element.</summary>
         public string AsValueString()
         {
             var value = Value;
@@ -79,7 +79,7 @@ namespace Autodesk.Revit.DB
                     var id = AsElementId();
                     return Element.Document?.GetElement(id)?.Name ?? (id == ElementId.InvalidElementId ? "<None>" : id.ToString());
                 case StorageType.Double:
-                    return AsDouble().ToString("0.###", CultureInfo.InvariantCulture);
+                    return UnitFormatUtils.DisplayString(Element.Document, spec, AsDouble()) ?? AsDouble().ToString("0.###", CultureInfo.InvariantCulture);
                 default:
                     return Convert.ToString(value, CultureInfo.InvariantCulture);
             }
@@ -88,7 +88,7 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId GetUnitTypeId()
         {
             var spec = Definition?.GetDataType();
-            return StorageType == StorageType.Double && spec != null && !spec.Empty() ? UnitUtils.DefaultUnitFor(spec) : new ForgeTypeId();
+            return StorageType == StorageType.Double && spec != null && !spec.Empty() ? UnitFormatUtils.DisplayUnit(Element.Document, spec) : new ForgeTypeId();
         }
 
         public bool Set(double value) => Store(StorageType.Double, value);
@@ -123,8 +123,8 @@ namespace Autodesk.Revit.DB
         internal static Parameter Bound(Element element, Definition definition)
         {
             var storageType = StorageFor(definition.GetDataType());
-            if (definition is ExternalDefinition external)
-                return new Parameter(element, definition, storageType, "guid:" + external.Guid, false) { IsShared = true, GUID = external.Guid };
+            if (((definition as ExternalDefinition)?.Guid ?? (definition as InternalDefinition)?.SharedGuid) is Guid guid)
+                return new Parameter(element, definition, storageType, "guid:" + guid, false) { IsShared = true, GUID = guid };
             return new Parameter(element, definition, storageType, "def:" + definition.Name, false);
         }
 

@@ -35,6 +35,8 @@ namespace Autodesk.Revit.DB
             if (Document.ActiveTransaction != null)
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException(
                     "Starting a new transaction is not permitted: another transaction has started and has not been completed yet.");
+            if (Document.InChangedEvent > 0)
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("A transaction cannot be started while the DocumentChanged event is being handled.");
             if (Document.IsReadOnly || Document.IsLinked)
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is read-only; a transaction cannot start.");
             _before = StoreSnapshot.Take(Document);

@@ -79,6 +79,9 @@ namespace Autodesk.Revit.DB
 
         public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories, ElementFilter elementFilter)
         {
+            FilterNames.RequireUnique(document, name);
+            if (categories == null || categories.Count == 0 || categories.Any(c => Category.GetCategory(document, c) == null))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The filter needs one or more valid categories.");
             var filter = new ParameterFilterElement { Document = document, Name = name, ElementFilter = elementFilter };
             filter._categories.AddRange(categories);
             return filter;
@@ -94,14 +97,30 @@ namespace Autodesk.Revit.DB
 
         internal SelectionFilterElement() { }
 
-        public static SelectionFilterElement Create(Document document, string name) =>
-            new SelectionFilterElement { Document = document, Name = name };
+        public static SelectionFilterElement Create(Document document, string name)
+        {
+            FilterNames.RequireUnique(document, name);
+            return new SelectionFilterElement { Document = document, Name = name };
+        }
 
         public ICollection<ElementId> GetElementIds() => new List<ElementId>(_elementIds);
         public void SetElementIds(ICollection<ElementId> elementIds)
         {
+            if (IsInStore) Document.RequireModifiable("set a selection filter's elements");
             _elementIds.Clear();
             _elementIds.AddRange(elementIds);
+        }
+    }
+
+    /// <summary>Revit keeps view filter names unique (case-insensitively) among all filters.</summary>
+    internal static class FilterNames
+    {
+        internal static void RequireUnique(Document document, string name)
+        {
+            if (string.IsNullOrWhiteSpace(name))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The filter name is empty.");
+            if (document.GetElements().OfType<FilterElement>().Any(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase)))
+                throw new Autodesk.Revit.Exceptions.ArgumentException($"The filter name \"{name}\" is already in use.");
         }
     }
 

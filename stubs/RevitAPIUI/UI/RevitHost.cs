@@ -60,6 +60,16 @@ namespace Autodesk.Revit.UI
             set => RequireApplication().DefaultProjectTemplate = value ?? string.Empty;
         }
 
+        /// <summary>The folder Application.FamilyTemplatePath names.</summary>
+        public static string FamilyTemplatePath
+        {
+            get => Application?.FamilyTemplatePath;
+            set => RequireApplication().FamilyTemplatePath = value ?? string.Empty;
+        }
+
+        /// <summary>The library folders Application.GetLibraryPaths reports (name → folder); add to it to configure them.</summary>
+        public static IDictionary<string, string> LibraryPaths => RequireApplication().LibraryPaths;
+
         /// <summary>The document in front, or null.</summary>
         public static Document ActiveDocument => Application?.ActiveDocument;
 
@@ -94,7 +104,7 @@ namespace Autodesk.Revit.UI
             }
             try
             {
-                Invoke(_ =>
+                Func<UIApplication, object> closeAll = _ =>
                 {
                     Application.ActiveDocument = null;
                     foreach (Document document in Application.Documents.Cast<Document>().ToList())
@@ -102,7 +112,12 @@ namespace Autodesk.Revit.UI
                         if (document.ActiveTransaction != null) document.ActiveTransaction.RollBack();
                         Application.CloseDocument(document, saveModified: false, byUser: true);
                     }
-                });
+                    return null;
+                };
+                // A thread stuck in add-in work does not hold up the stop for more than a few seconds.
+                if (thread.IsCurrent) closeAll(UIApplication);
+                else if (!thread.Post(closeAll).Wait(TimeSpan.FromSeconds(10)))
+                    Trace.TraceWarning("[Revit stand-in] The API thread was busy; documents were left open at stop.");
             }
             finally
             {

@@ -17,6 +17,30 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         }
 
         [Fact]
+        public void PipeConnections_RecordWhatAClientSaysAboutItself()
+        {
+            Assert.Equal(0, PipeConnections.Current.Value);
+            using var stream = new System.IO.Pipes.NamedPipeServerStream("dralelor-test-" + Guid.NewGuid().ToString("N"));
+            var conn = PipeConnections.Register(stream);
+            try
+            {
+                Assert.True(conn.ConnId > 0);
+                PipeConnections.SetDeclaredIdentity(conn.ConnId, new ClientDeclaredIdentity("cli", "agent", "/w"));
+                PipeConnections.SetPresentedKey(conn.ConnId, "key");
+                PipeConnections.SetDeclaredIdentity(0, new ClientDeclaredIdentity("cli", "nobody", null));
+                var row = PipeConnections.Snapshot().Single(c => c.ConnId == conn.ConnId);
+                Assert.Equal("agent", row.Declared!.Label);
+                Assert.Equal("key", row.PresentedKey);
+                Assert.DoesNotContain(PipeConnections.Snapshot(), c => c.ConnId == 0);
+            }
+            finally
+            {
+                PipeConnections.Unregister(conn.ConnId);
+            }
+            Assert.DoesNotContain(PipeConnections.Snapshot(), c => c.ConnId == conn.ConnId);
+        }
+
+        [Fact]
         public void WallDzMovePlan_RefusesOnlyAVerticalMoveThatNamesWalls()
         {
             Assert.Null(WallDzMovePlan.Decide(0, new long[] { 1, 2 }));
