@@ -105,17 +105,16 @@ namespace Dralelor.Example
             }
         }
 
-        /// <summary>Makes a project with two levels, saves it, closes it and opens it again (DocumentOpened).</summary>
+        /// <summary>Makes a project, adds a level, saves it, closes it and opens it again (DocumentOpened).</summary>
         private static Document OpenExampleDocument()
         {
             string path = Path.Combine(Path.GetTempPath(), "dralelor-example", "Example.rvt");
             Document created = RevitHost.NewProjectDocument("Example");
             RevitHost.Invoke(_ =>
             {
-                using var transaction = new Transaction(created, "Example levels");
+                using var transaction = new Transaction(created, "Example level");
                 transaction.Start();
-                Level.Create(created, 0.0).Name = "Level 1";
-                Level.Create(created, 10.0).Name = "Level 2";
+                Level.Create(created, 20.0).Name = "Example roof";
                 transaction.Commit();
             });
             RevitHost.SaveAs(created, path);

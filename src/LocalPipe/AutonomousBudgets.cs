@@ -42,7 +42,11 @@ internal static class AutonomousBudgets
         new Spec(SessionElementBudget, 20000, 0, DefaultEnabled: false),
     };
 
-    internal readonly record struct Budget(int Value, string Source, long? Requested = null, bool Enabled = true);
+    internal readonly record struct Budget(int Value, string Source, long? Requested = null, bool Enabled = true)
+    {
+        /// <summary>The user's value could not apply as given (Requested carries the clamp signal).</summary>
+        internal bool Clamped => Requested is not null;
+    }
 
     // A user Value always wins over the authored Default, above or below it; only the
     // floor (and the int range) clamps.

@@ -241,7 +241,7 @@ internal static partial class PipeDispatcher
             return WriteGate.CommitWrite(doc: null, requestId,
                 modalTitle: "New document", summary: summary, undoName: "Dralelor: New document",
                 affectedCount: 1, kind: WriteKind.Benign, // the commit creates a NEW document; it touches no existing one
-                confirmTarget: $"{FamilyService.FileName(saveAs!)}  —  {saveAs} (new project file)",
+                targetDocLabel: $"{FamilyService.FileName(saveAs!)}  —  {saveAs} (new project file)",
                 applyFn: () => DocumentLifecycleService.ApplyNewDocument(app, templatePath, saveAs!),
                 manageTransaction: false);
         });
@@ -271,7 +271,7 @@ internal static partial class PipeDispatcher
                 modalTitle: "Save as", summary: summary, undoName: "Dralelor: Save as",
                 affectedCount: 1, kind: WriteKind.Benign,
                 // Destination only: ResolveDoc already named the source above.
-                confirmTarget: $"{FamilyService.FileName(path!)}  —  {path}",
+                targetDocLabel: $"{FamilyService.FileName(path!)}  —  {path}",
                 applyFn: () => DocumentLifecycleService.ApplySaveAs(app, doc, path!),
                 // Revit cannot save a document while a transaction is open in it.
                 manageTransaction: false);

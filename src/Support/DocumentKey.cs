@@ -107,7 +107,7 @@ internal static class DocumentKeySecret
             return secret;
         }
         catch (Exception ex) when (
-            ex is IOException or UnauthorizedAccessException or CryptographicException)
+            ex is IOException or UnauthorizedAccessException or CryptographicException or DllNotFoundException)
         {
             // Diagnostics must degrade, not fail: still return a per-process
             // secret so the plugin keeps working, and note why.

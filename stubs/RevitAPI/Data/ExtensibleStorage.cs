@@ -59,7 +59,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         internal Guid GUID { get; }
         internal string SchemaName { get; }
-        internal IEnumerable<Field> Fields => _fields.Values;
 
         public static Schema Lookup(Guid guid)
         {
@@ -206,11 +205,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             return (FieldType)Convert.ChangeType(value, typeof(FieldType), System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        public FieldType Get<FieldType>(string fieldName, ForgeTypeId unitTypeId) => Get<FieldType>(FieldOf(fieldName), unitTypeId);
-
-        public FieldType Get<FieldType>(Field field, ForgeTypeId unitTypeId)
+        public FieldType Get<FieldType>(string fieldName, ForgeTypeId unitTypeId)
         {
-            var value = Get<FieldType>(field);
+            var value = Get<FieldType>(FieldOf(fieldName));
             return value is double number ? (FieldType)(object)UnitUtils.ConvertFromInternalUnits(number, unitTypeId) : value;
         }
 
@@ -222,10 +219,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             _values[field.Name] = Stored(value);
         }
 
-        public void Set<FieldType>(string fieldName, FieldType value, ForgeTypeId unitTypeId) => Set(FieldOf(fieldName), value, unitTypeId);
-
-        public void Set<FieldType>(Field field, FieldType value, ForgeTypeId unitTypeId)
+        public void Set<FieldType>(string fieldName, FieldType value, ForgeTypeId unitTypeId)
         {
+            var field = FieldOf(fieldName);
             CheckField(field, typeof(FieldType));
             _values[field.Name] = value is double number ? UnitUtils.ConvertToInternalUnits(number, unitTypeId) : Stored(value);
         }

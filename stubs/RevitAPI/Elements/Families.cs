@@ -75,14 +75,22 @@ namespace Autodesk.Revit.DB
         internal override IEnumerable<Parameter> OwnParameters() =>
             Family?.ParameterData.Where(p => !p.IsInstance && p.Guid != null).Select(p => p.On(this)) ?? Enumerable.Empty<Parameter>();
 
+        /// <summary>The type's parameter known by the name, if it has one.</summary>
+        private Parameter Named(string name)
+        {
+            foreach (var pair in NamedParameters)
+                if (pair.Key == name) return AddNamedParameter(name, pair.Value.Key, null, pair.Value.Value);
+            return null;
+        }
+
         internal override Parameter GetBuiltInParameter(BuiltInParameter parameterId)
         {
             switch (parameterId)
             {
                 case BuiltInParameter.DOOR_WIDTH:
-                    return LookupParameter("Width");
+                    return Named("Width");
                 case BuiltInParameter.DOOR_HEIGHT:
-                    return LookupParameter("Height");
+                    return Named("Height");
                 case BuiltInParameter.WINDOW_TYPE_ID:
                     return base.GetBuiltInParameter(BuiltInParameter.ALL_MODEL_TYPE_MARK);
                 case BuiltInParameter.STRUCTURAL_MATERIAL_PARAM:
@@ -110,6 +118,10 @@ namespace Autodesk.Revit.DB
         internal double TopOffset { get; set; }
         internal StructuralType StructuralType { get; set; }
         internal List<ElementId> PlacementPointIds { get; } = new List<ElementId>();
+
+        /// <summary>The facing and hand the instance was placed with, if any (so that the document file form keeps them).</summary>
+        internal XYZ PlacedFacing { get => _facing; set => _facing = value; }
+        internal XYZ PlacedHand { get => _hand; set => _hand = value; }
 
         public FamilySymbol Symbol
         {
@@ -241,6 +253,18 @@ namespace Autodesk.Revit.DB
                 TopLevelId = above?.Id ?? LevelId;
                 TopOffset = above == null ? Dimension(10.0, "Height", "Length") : 0;
             }
+            if (Host is Wall wall && wall.Orientation is XYZ facing && !facing.IsZeroLength())
+            {
+                _facing = facing;
+                _hand = facing.CrossProduct(XYZ.BasisZ);
+            }
+            if (IsHosted && string.IsNullOrEmpty(get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString()))
+            {
+                int next = Document.GetElements().OfType<FamilyInstance>().Where(i => i != this && i.CategoryKind == CategoryKind)
+                    .Select(i => int.TryParse(i.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString(), out var n) ? n : 0)
+                    .DefaultIfEmpty(0).Max() + 1;
+                SetStoredValue("bip:" + (int)BuiltInParameter.ALL_MODEL_MARK, next.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            }
             if (IsHosted && Host is Wall && Location is LocationPoint { Point: XYZ point } && LevelId != ElementId.InvalidElementId
                 && Math.Abs(point.Z - LevelElevation(LevelId)) < 1e-9 && CategoryKind == BuiltInCategory.OST_Windows)
                 Offset = Dimension(3.0, "Default Sill Height", "Sill Height");
@@ -344,10 +368,13 @@ namespace Autodesk.Revit.DB
                 case BuiltInParameter.CLEAR_COVER_OTHER:
                     return StoredParameter(parameterId, "Rebar Cover - Other Faces", StorageType.ElementId);
                 case BuiltInParameter.Y_JUSTIFICATION:
+                    return IsFraming ? StoredParameter(parameterId, "y Justification", StorageType.Integer) : null;
                 case BuiltInParameter.Z_JUSTIFICATION:
+                    return IsFraming ? StoredParameter(parameterId, "z Justification", StorageType.Integer) : null;
                 case BuiltInParameter.YZ_JUSTIFICATION:
+                    return IsFraming ? StoredParameter(parameterId, "yz Justification", StorageType.Integer) : null;
                 case BuiltInParameter.SLANTED_COLUMN_TYPE_PARAM:
-                    return IsFraming || IsColumn ? StoredParameter(parameterId, parameterId.ToString(), StorageType.Integer) : null;
+                    return IsColumn ? StoredParameter(parameterId, "Column Style", StorageType.Integer) : null;
                 case BuiltInParameter.STRUCTURAL_BEND_DIR_ANGLE:
                     return IsFraming ? StoredParameter(parameterId, "Cross-Section Rotation", StorageType.Double, SpecTypeId.Angle) : null;
             }

@@ -34,7 +34,7 @@ namespace Autodesk.Revit.DB
             if (document == null)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The document is null.");
             document.RequireModifiable("create a level");
-            var level = document.AddElement(new Level { _elevation = elevation });
+            var level = document.AddElement(new Level { Document = document, _elevation = elevation });
             level.SetNameUnchecked(FreeName(document, "Level ", typeof(Level)));
             return level;
         }
@@ -61,7 +61,7 @@ namespace Autodesk.Revit.DB
             if (Math.Abs(line.Direction.Z) > 1e-9)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The line of a grid must be horizontal.");
             document.RequireModifiable("create a grid");
-            var grid = document.AddElement(new Grid { Curve = line });
+            var grid = document.AddElement(new Grid { Document = document, Curve = line });
             grid.SetNameUnchecked(Level.FreeName(document, string.Empty, typeof(Grid)));
             return grid;
         }
@@ -112,7 +112,7 @@ namespace Autodesk.Revit.DB
             if (document == null || plane == null)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The sketch plane needs a document and a plane.");
             document.RequireModifiable("create a sketch plane");
-            return document.AddElement(new SketchPlane { _plane = plane });
+            return document.AddElement(new SketchPlane { Document = document, _plane = plane });
         }
 
         public Plane GetPlane() => _plane;

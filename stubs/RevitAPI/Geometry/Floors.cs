@@ -22,13 +22,28 @@ namespace Autodesk.Revit.DB
         /// <summary>True for a floor, whose body lies below its reference face; a ceiling's lies above.</summary>
         internal virtual bool HangsBelow => true;
 
-        /// <summary>The area of the outline less the holes, in plan.</summary>
+        /// <summary>The area of the outline less its holes, its openings and the shafts through it, in plan.</summary>
         internal double PlanArea
         {
             get
             {
-                var areas = Profile.Select(l => Math.Abs(SolidBuilder.AreaVector(SolidBuilder.PointsOf(l)).Z)).ToList();
-                return areas.Count == 0 ? 0 : 2 * areas.Max() - areas.Sum();
+                var loops = Profile.Select(SolidBuilder.PointsOf).ToList();
+                var areas = loops.Select(l => Math.Abs(SolidBuilder.AreaVector(l).Z)).ToList();
+                if (areas.Count == 0) return 0;
+                var outline = loops[areas.IndexOf(areas.Max())];
+                double cut = 0;
+                foreach (var opening in Document?.GetElements().OfType<Opening>() ?? Enumerable.Empty<Opening>())
+                {
+                    if (ReferenceEquals(opening.Host, this)) cut += opening.BoundaryArea();
+                    else if (opening.Host == null && Document.GetElement(opening.LevelId) is Level bottom && Document.GetElement(opening.TopLevelId) is Level top
+                        && ReferenceElevation >= bottom.Elevation - 1e-9 && ReferenceElevation <= top.Elevation + 1e-9)
+                    {
+                        var points = opening.BoundaryCurves.Cast<Curve>().SelectMany(c => c.Tessellate().SkipLast(1)).ToList();
+                        if (points.Count > 0 && SolidBuilder.IsInside(new XYZ(points.Average(q => q.X), points.Average(q => q.Y), 0), outline))
+                            cut += opening.BoundaryArea();
+                    }
+                }
+                return Math.Max(0, 2 * areas.Max() - areas.Sum() - cut);
             }
         }
 
@@ -42,10 +57,11 @@ namespace Autodesk.Revit.DB
             if (document.GetElement(levelId) is not Level)
                 throw new Autodesk.Revit.Exceptions.ArgumentException($"The element {levelId} is not a level.");
             document.RequireModifiable("create a " + typeof(T).Name.ToLowerInvariant());
-            document.AddElement(element);
+            element.Document = document;
             element.Profile = profile.Select(l => CurveLoop.Create(l.ToList())).ToList();
             element.LevelId = levelId;
             element.ChangeTypeId(typeId);
+            element.CreatedPhaseId = NewConstruction(document);
             return element;
         }
 
@@ -136,6 +152,16 @@ namespace Autodesk.Revit.DB
     public class Opening : Element
     {
         public Element Host { get; internal set; }
+
+        /// <summary>The top level of a shaft opening (its bottom level is its LevelId).</summary>
+        internal ElementId TopLevelId { get; set; } = ElementId.InvalidElementId;
+
+        /// <summary>The plan area of its boundary curves.</summary>
+        internal double BoundaryArea()
+        {
+            var points = BoundaryCurves.Cast<Curve>().SelectMany(c => c.Tessellate().SkipLast(1)).ToList();
+            return points.Count < 3 ? 0 : Math.Abs(SolidBuilder.AreaVector(points).Z);
+        }
         public bool IsRectBoundary { get; internal set; }
         public IList<XYZ> BoundaryRect { get; internal set; } = new List<XYZ>();
         public CurveArray BoundaryCurves { get; internal set; } = new CurveArray();

@@ -21,7 +21,7 @@ namespace Autodesk.Revit.DB
             if (!IsNameUnique(document, name))
                 throw new Autodesk.Revit.Exceptions.ArgumentException($"The name \"{name}\" is already in use.");
             document.RequireModifiable("create a material");
-            var material = document.AddElement(new Material());
+            var material = document.AddElement(new Material { Document = document });
             material.SetNameUnchecked(name);
             return material.Id;
         }
@@ -74,7 +74,7 @@ namespace Autodesk.Revit.DB
             if (document == null || structuralAsset == null)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("A property set needs a document and an asset.");
             document.RequireModifiable("create a property set");
-            var element = document.AddElement(new PropertySetElement { _structuralAsset = structuralAsset.Copy() });
+            var element = document.AddElement(new PropertySetElement { Document = document, _structuralAsset = structuralAsset.Copy() });
             element.SetNameUnchecked(structuralAsset.Name);
             return element;
         }

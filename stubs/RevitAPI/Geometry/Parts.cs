@@ -42,8 +42,12 @@ namespace Autodesk.Revit.DB
         internal ElementId MakerId { get; set; } = ElementId.InvalidElementId;
         internal int LayerIndex { get; set; }
 
-        /// <summary>Ends along the wall (feet from the curve's start) and bottom and top (feet above the wall's base);
-        /// each side is the wall's own unless a division maker cut it.</summary>
+        /// <summary>
+        /// Ends along the wall (feet from the curve's start) and bottom and top (feet above the wall's
+        /// base). Each side is the wall's own unless a division cut it: then it lies where the cutting
+        /// sketch curve (…Curve) lies, gives up half the gap of the maker that cut it (…Cut), and keeps
+        /// its last place (the plain value) should the curve go.
+        /// </summary>
         internal double U0 { get; set; }
         internal double U1 { get; set; }
         internal double Z0 { get; set; }
@@ -52,6 +56,10 @@ namespace Autodesk.Revit.DB
         internal ElementId U1Cut { get; set; } = ElementId.InvalidElementId;
         internal ElementId Z0Cut { get; set; } = ElementId.InvalidElementId;
         internal ElementId Z1Cut { get; set; } = ElementId.InvalidElementId;
+        internal ElementId U0Curve { get; set; } = ElementId.InvalidElementId;
+        internal ElementId U1Curve { get; set; } = ElementId.InvalidElementId;
+        internal ElementId Z0Curve { get; set; } = ElementId.InvalidElementId;
+        internal ElementId Z1Curve { get; set; } = ElementId.InvalidElementId;
 
         internal double OffsetU0 { get; set; }
         internal double OffsetU1 { get; set; }
@@ -126,9 +134,14 @@ namespace Autodesk.Revit.DB
         {
             var wall = HostWall;
             double length = (wall?.Location as LocationCurve)?.Curve?.Length ?? 0, height = wall?.Height ?? 0;
-            return (U0Cut == ElementId.InvalidElementId ? 0 : U0, U1Cut == ElementId.InvalidElementId ? length : U1,
-                Z0Cut == ElementId.InvalidElementId ? 0 : Z0, Z1Cut == ElementId.InvalidElementId ? height : Z1);
+            double Side(ElementId curve, ElementId cut, double kept, double own, bool along) =>
+                PartUtils.CutPosition(Document, wall, curve, along) ?? (cut == ElementId.InvalidElementId ? own : kept);
+            return (Side(U0Curve, U0Cut, U0, 0, true), Side(U1Curve, U1Cut, U1, length, true),
+                Side(Z0Curve, Z0Cut, Z0, 0, false), Side(Z1Curve, Z1Cut, Z1, height, false));
         }
+
+        /// <summary>The key of the cell: which curves (or inherited sides) bound it.</summary>
+        internal string CellKey => string.Join(",", U0Curve.Value, U1Curve.Value, Z0Curve.Value, Z1Curve.Value);
 
         private double HalfGap(ElementId cut) =>
             Document?.GetElement(cut) is PartMaker maker && maker.IsDivision ? maker.DivisionGap / 2 : 0;
@@ -204,6 +217,8 @@ namespace Autodesk.Revit.DB
         internal double DivisionGap { get; set; }
         /// <summary>The source element ids, comma-separated.</summary>
         internal string Sources { get; set; } = string.Empty;
+        /// <summary>A division's sketch.</summary>
+        internal ElementId SketchId { get; set; } = ElementId.InvalidElementId;
 
         public ICollection<LinkElementId> GetSourceElementIds() =>
             Sources.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => new LinkElementId(new ElementId(long.Parse(s)))).ToList();
@@ -254,13 +269,13 @@ namespace Autodesk.Revit.DB
             foreach (var hostId in hostIds.Distinct())
             {
                 var wall = (Wall)hostDocument.GetElement(hostId);
-                var maker = hostDocument.AddElement(new PartMaker { Sources = hostId.Value.ToString() });
+                var maker = hostDocument.AddElement(new PartMaker { Document = hostDocument, Sources = hostId.Value.ToString() });
                 hostDocument.AddDependant(hostId, maker.Id);
                 var layers = wall.WallType.GetCompoundStructure().GetLayers();
                 for (int i = 0; i < layers.Count; i++)
                 {
                     if (!(layers[i].Width > 0)) continue;
-                    var part = hostDocument.AddElement(new Part { HostId = hostId, SourceId = hostId, MakerId = maker.Id, LayerIndex = i });
+                    var part = hostDocument.AddElement(new Part { Document = hostDocument, HostId = hostId, SourceId = hostId, MakerId = maker.Id, LayerIndex = i });
                     hostDocument.AddDependant(hostId, part.Id);
                     hostDocument.AddDependant(maker.Id, part.Id);
                 }
@@ -294,67 +309,113 @@ namespace Autodesk.Revit.DB
         /// <summary>
         /// Divides each part by the curves: a curve running up the wall cuts it across its length at
         /// the curve's place along the wall, one running along the wall cuts it at the curve's height.
-        /// Each part gets one new part per cell, all made by one new division PartMaker whose sketch
-        /// holds the curves as model curves on the sketch plane.
+        /// One new division PartMaker makes one new part per cell; its sketch holds the curves as
+        /// model curves on the sketch plane, and the cells follow those curves when the document
+        /// regenerates.
         /// </summary>
         public static PartMaker DivideParts(Document document, ICollection<ElementId> elementIdsToDivide, ICollection<ElementId> intersectingReferenceIds, IList<Curve> curveArray, ElementId sketchPlaneId)
         {
             var parts = (elementIdsToDivide ?? new List<ElementId>()).Select(id => document.GetElement(id) as Part).ToList();
             if (parts.Count == 0 || parts.Any(p => p == null || p.HostWall == null || HasAssociatedParts(document, p.Id)))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The elements to divide must be undivided parts of walls.");
-            if ((curveArray == null || curveArray.Count == 0) && (intersectingReferenceIds == null || intersectingReferenceIds.Count == 0))
-                throw new Autodesk.Revit.Exceptions.ArgumentException("There are no curves or references to divide with.");
+            if (curveArray == null || curveArray.Count == 0)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("There are no curves to divide with.");
             var sketchPlane = document.GetElement(sketchPlaneId) as SketchPlane;
             document.RequireModifiable("divide parts");
 
-            var maker = document.AddElement(new PartMaker { IsDivision = true, Sources = string.Join(",", parts.Select(p => p.Id.Value)) });
-            var sketch = document.AddElement(new Sketch { SketchPlane = sketchPlane });
+            var maker = document.AddElement(new PartMaker { Document = document, IsDivision = true, Sources = string.Join(",", parts.Select(p => p.Id.Value)) });
+            var sketch = document.AddElement(new Sketch { Document = document, SketchPlane = sketchPlane });
+            maker.SketchId = sketch.Id;
             document.AddDependant(maker.Id, sketch.Id);
-            foreach (var curve in curveArray ?? new List<Curve>())
+            foreach (var curve in curveArray)
             {
-                var line = document.AddElement(new ModelCurve { SketchPlane = sketchPlane });
+                var line = document.AddElement(new ModelCurve { Document = document, SketchPlane = sketchPlane });
                 line.GeometryCurve = curve;
                 sketch.ElementIds.Add(line.Id);
                 document.AddDependant(sketch.Id, line.Id);
             }
+            foreach (var part in parts) document.AddDependant(part.Id, maker.Id);
+            Divide(document, maker);
+            return maker;
+        }
 
-            foreach (var part in parts)
+        /// <summary>Revit's regeneration of divisions: each division's cells follow its sketch curves as they are now.</summary>
+        internal static void Regenerate(Document document)
+        {
+            if (!document.IsModifiable) return;
+            foreach (var maker in document.GetElements().OfType<PartMaker>().Where(m => m.IsDivision).ToList())
+                if (maker.IsValidObject && document.GetElement(maker.Id) != null) Divide(document, maker);
+        }
+
+        /// <summary>Brings a division's parts in line with its curves: cells still bounded by the same curves keep their
+        /// parts, cells that went lose theirs and new cells get new parts.</summary>
+        private static void Divide(Document document, PartMaker maker)
+        {
+            var curves = (document.GetElement(maker.SketchId) as Sketch)?.GetAllElements() ?? new List<ElementId>();
+            foreach (var source in maker.GetSourceElementIds().Select(l => document.GetElement(l.HostElementId)).OfType<Part>().ToList())
             {
-                var (u0, u1, z0, z1) = part.Cell();
-                var uCuts = new SortedSet<double>();
-                var zCuts = new SortedSet<double>();
-                foreach (var curve in curveArray ?? new List<Curve>())
+                var wall = source.HostWall;
+                if (wall == null) continue;
+                var (u0, u1, z0, z1) = source.Cell();
+                var us = new List<(double At, ElementId Curve, ElementId Cut)> { (u0, source.U0Curve, source.U0Cut) };
+                var zs = new List<(double At, ElementId Curve, ElementId Cut)> { (z0, source.Z0Curve, source.Z0Cut) };
+                foreach (var id in curves)
                 {
-                    var (ua, za) = WallCoordinates(part.HostWall, curve.GetEndPoint(0));
-                    var (ub, zb) = WallCoordinates(part.HostWall, curve.GetEndPoint(1));
-                    if (Math.Abs(ua - ub) <= Math.Abs(za - zb))
-                    {
-                        double u = (ua + ub) / 2;
-                        if (u > u0 + 1e-6 && u < u1 - 1e-6) uCuts.Add(Math.Round(u, 9));
-                    }
-                    else
-                    {
-                        double z = (za + zb) / 2;
-                        if (z > z0 + 1e-6 && z < z1 - 1e-6) zCuts.Add(Math.Round(z, 9));
-                    }
+                    bool along = IsAcross(document, wall, id);
+                    double at = CutPosition(document, wall, id, along) ?? double.NaN;
+                    if (along && at > u0 + 1e-6 && at < u1 - 1e-6 && us.All(c => Math.Abs(c.At - at) > 1e-6)) us.Add((at, id, maker.Id));
+                    if (!along && at > z0 + 1e-6 && at < z1 - 1e-6 && zs.All(c => Math.Abs(c.At - at) > 1e-6)) zs.Add((at, id, maker.Id));
                 }
-                var us = new[] { u0 }.Concat(uCuts).Append(u1).ToList();
-                var zs = new[] { z0 }.Concat(zCuts).Append(z1).ToList();
-                document.AddDependant(part.Id, maker.Id);
+                us.Add((u1, source.U1Curve, source.U1Cut));
+                zs.Add((z1, source.Z1Curve, source.Z1Cut));
+                us = us.OrderBy(c => c.At).ToList();
+                zs = zs.OrderBy(c => c.At).ToList();
+
+                var children = document.GetElements().OfType<Part>().Where(p => p.MakerId == maker.Id && p.SourceId == source.Id).ToList();
+                var wanted = new HashSet<string>();
                 for (int i = 0; i + 1 < us.Count; i++)
                     for (int k = 0; k + 1 < zs.Count; k++)
                     {
-                        var child = document.AddElement(new Part
+                        var cell = new Part
                         {
-                            HostId = part.HostId, SourceId = part.Id, MakerId = maker.Id, LayerIndex = part.LayerIndex,
-                            U0 = us[i], U1 = us[i + 1], Z0 = zs[k], Z1 = zs[k + 1],
-                            U0Cut = i == 0 ? part.U0Cut : maker.Id, U1Cut = i + 2 == us.Count ? part.U1Cut : maker.Id,
-                            Z0Cut = k == 0 ? part.Z0Cut : maker.Id, Z1Cut = k + 2 == zs.Count ? part.Z1Cut : maker.Id,
-                        });
-                        document.AddDependant(maker.Id, child.Id);
+                            HostId = source.HostId, SourceId = source.Id, MakerId = maker.Id, LayerIndex = source.LayerIndex,
+                            U0 = us[i].At, U1 = us[i + 1].At, Z0 = zs[k].At, Z1 = zs[k + 1].At,
+                            U0Curve = us[i].Curve, U1Curve = us[i + 1].Curve, Z0Curve = zs[k].Curve, Z1Curve = zs[k + 1].Curve,
+                            U0Cut = us[i].Cut, U1Cut = us[i + 1].Cut, Z0Cut = zs[k].Cut, Z1Cut = zs[k + 1].Cut,
+                        };
+                        wanted.Add(cell.CellKey);
+                        var kept = children.FirstOrDefault(c => c.CellKey == cell.CellKey);
+                        if (kept != null)
+                        {
+                            (kept.U0, kept.U1, kept.Z0, kept.Z1) = (cell.U0, cell.U1, cell.Z0, cell.Z1);
+                            continue;
+                        }
+                        cell.Document = document;
+                        document.AddDependant(maker.Id, cell.Id);
                     }
+                var gone = children.Where(c => !wanted.Contains(c.CellKey) && c.IsValidObject).Select(c => c.Id).ToList();
+                if (gone.Count > 0) document.Delete(gone);
             }
-            return maker;
+        }
+
+        /// <summary>Whether a sketch curve runs up the wall (so cuts across its length) rather than along it.</summary>
+        private static bool IsAcross(Document document, Wall wall, ElementId curveId)
+        {
+            if (document.GetElement(curveId) is not CurveElement { GeometryCurve: { } curve }) return true;
+            var (ua, za) = WallCoordinates(wall, curve.GetEndPoint(0));
+            var (ub, zb) = WallCoordinates(wall, curve.GetEndPoint(1));
+            return Math.Abs(ua - ub) <= Math.Abs(za - zb);
+        }
+
+        /// <summary>Where a cutting curve lies: its middle's distance along the wall, or its middle's height above the
+        /// wall's base; null when the curve is gone.</summary>
+        internal static double? CutPosition(Document document, Wall wall, ElementId curveId, bool along)
+        {
+            if (wall == null || curveId == null || curveId == ElementId.InvalidElementId
+                || document?.GetElement(curveId) is not CurveElement { GeometryCurve: { } curve }) return null;
+            var (ua, za) = WallCoordinates(wall, curve.GetEndPoint(0));
+            var (ub, zb) = WallCoordinates(wall, curve.GetEndPoint(1));
+            return along ? (ua + ub) / 2 : (za + zb) / 2;
         }
 
         /// <summary>A point's distance along the wall's curve from its start and its height above the wall's base.</summary>

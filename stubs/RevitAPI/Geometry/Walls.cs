@@ -9,6 +9,13 @@ namespace Autodesk.Revit.DB
     /// <summary>An element that hosts inserts and has a compound structure: walls, floors, roofs, ceilings.</summary>
     public class HostObject : Element
     {
+        /// <summary>As in Revit, a host instance is named after its type.</summary>
+        public override string Name
+        {
+            get => Document?.GetElement(GetTypeId()) is ElementType type ? type.Name : base.Name;
+            set => base.Name = value;
+        }
+
         /// <summary>The elements hosted by this one (family instances and openings whose Host it is), by id.</summary>
         public IList<ElementId> FindInserts(bool addRectOpenings, bool includeShadows, bool includeEmbeddedWalls, bool includeSharedEmbeddedInserts)
         {
@@ -27,6 +34,10 @@ namespace Autodesk.Revit.DB
         internal override ICollection<ElementId> MaterialIds(bool returnPaintMaterials) =>
             ((Document?.GetElement(GetTypeId()) as HostObjAttributes)?.GetCompoundStructure()?.GetLayers() ?? new List<CompoundStructureLayer>())
                 .Select(l => l.MaterialId).Where(id => id != null && id != ElementId.InvalidElementId).Distinct().ToList();
+
+        /// <summary>The phase new elements are created in: the project's last phase, as in a view of the default template.</summary>
+        internal static ElementId NewConstruction(Document document) =>
+            document.GetElements().OfType<Phase>().LastOrDefault()?.Id ?? ElementId.InvalidElementId;
 
         /// <summary>The references of the faces of this element's geometry with the given key.</summary>
         internal IList<Reference> FaceReferences(string key)
@@ -151,7 +162,7 @@ namespace Autodesk.Revit.DB
             if (!(height > 0))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The height of the wall must be positive.");
             document.RequireModifiable("create a wall");
-            var wall = document.AddElement(new Wall());
+            var wall = document.AddElement(new Wall { Document = document });
             wall.Location = new LocationCurve(curve);
             wall.LevelId = levelId;
             wall.ChangeTypeId(wallTypeId);
@@ -160,6 +171,7 @@ namespace Autodesk.Revit.DB
             wall.Flipped = flip;
             wall.IsStructural = structural;
             wall.StructuralUsage = structural ? Structure.StructuralWallUsage.Bearing : Structure.StructuralWallUsage.NonBearing;
+            wall.CreatedPhaseId = NewConstruction(document);
             return wall;
         }
 
@@ -194,10 +206,24 @@ namespace Autodesk.Revit.DB
                 case BuiltInParameter.CURVE_ELEM_LENGTH:
                     return LiveParameter(parameterId, "Length", StorageType.Double, () => (Location as LocationCurve)?.Curve?.Length ?? 0, null);
                 case BuiltInParameter.HOST_AREA_COMPUTED:
-                    return LiveParameter(parameterId, "Area", StorageType.Double,
-                        () => ((Location as LocationCurve)?.Curve?.Length ?? 0) * Math.Max(0, Height), null, SpecTypeId.Area);
+                    return LiveParameter(parameterId, "Area", StorageType.Double, () => Area, null, SpecTypeId.Area);
                 default:
                     return base.GetBuiltInParameter(parameterId);
+            }
+        }
+
+        /// <summary>The area of one side: length by height, less its rectangular openings.</summary>
+        private double Area
+        {
+            get
+            {
+                var curve = (Location as LocationCurve)?.Curve;
+                if (curve == null) return 0;
+                XYZ along = curve is Line line ? line.Direction : (curve.GetEndPoint(1) - curve.GetEndPoint(0)).Normalize();
+                double cut = FindInserts(true, false, false, false).Select(id => Document.GetElement(id)).OfType<Opening>()
+                    .Where(o => o.IsRectBoundary && o.BoundaryRect.Count == 2)
+                    .Sum(o => Math.Abs((o.BoundaryRect[1] - o.BoundaryRect[0]).DotProduct(along)) * Math.Abs(o.BoundaryRect[1].Z - o.BoundaryRect[0].Z));
+                return Math.Max(0, curve.Length * Math.Max(0, Height) - cut);
             }
         }
 
@@ -293,6 +319,16 @@ namespace Autodesk.Revit.DB
             var footprint = outer.Concat(inner).ToList();
             var keys = Enumerable.Repeat("w1", segments).Append("u1").Concat(Enumerable.Repeat("w0", segments)).Append("u0").ToList();
             return SolidBuilder.Prism(new List<IList<XYZ>> { footprint }, XYZ.BasisZ, zTo - zFrom, new List<IList<string>> { keys }, owner);
+        }
+
+        /// <summary>The body's box; a wall without thickness (a curtain wall) spans its curve from base to top.</summary>
+        internal override BoundingBoxXYZ GetBoundingBox(View view)
+        {
+            var box = base.GetBoundingBox(view);
+            var curve = (Location as LocationCurve)?.Curve;
+            if (box != null || curve == null || !curve.IsBound) return box;
+            double bottom = BaseElevation + BaseOffset;
+            return SolidBuilder.BoxOf(curve.Tessellate().SelectMany(p => new[] { new XYZ(p.X, p.Y, bottom), new XYZ(p.X, p.Y, bottom + Height) }));
         }
 
         /// <summary>The body: the whole compound structure along the whole curve, from base to top.</summary>

@@ -118,6 +118,8 @@ namespace Autodesk.Revit.ApplicationServices
                     foreach (var phaseName in new[] { "Existing", "New Construction" })
                         new Phase { Document = document }.SetNameUnchecked(phaseName);
                     ViewFactory.AddDefaultTypes(document);
+                    MepConnections.AddDefaultTypes(document);
+                    HostDefaults.AddDefaultTypes(document);
                     var view = new View3D { Document = document, ViewType = ViewType.ThreeD };
                     view.ChangeTypeId(document.GetElements().OfType<ViewFamilyType>().First(t => t.ViewFamily == ViewFamily.ThreeDimensional).Id);
                     view.SetNameUnchecked("{3D}");

@@ -105,7 +105,7 @@ namespace Autodesk.Revit.Creation
 
         /// <summary>A shaft opening from the bottom level to the top level.</summary>
         public Opening NewOpening(Level bottomLevel, Level topLevel, CurveArray profile) =>
-            new Opening { Document = Owner, BoundaryCurves = profile ?? new CurveArray(), LevelId = bottomLevel?.Id ?? ElementId.InvalidElementId };
+            new Opening { Document = Owner, BoundaryCurves = profile ?? new CurveArray(), LevelId = bottomLevel?.Id ?? ElementId.InvalidElementId, TopLevelId = topLevel?.Id ?? ElementId.InvalidElementId };
 
         /// <summary>A room at the point on the level, numbered after the rooms already there.</summary>
         public Room NewRoom(Level level, UV point) => Spatial(new Room(), level, point, "Room");
@@ -179,19 +179,7 @@ namespace Autodesk.Revit.Creation
             return tag;
         }
 
-        /// <summary>A fitting joining the connectors: placed at the first one, the connectors marked connected.</summary>
-        private FamilyInstance Fitting(params Connector[] connectors)
-        {
-            var first = connectors.FirstOrDefault(c => c != null)
-                ?? throw new Autodesk.Revit.Exceptions.ArgumentException("A fitting needs a connector.");
-            var fitting = new FamilyInstance { Document = Owner, Location = new LocationPoint(first.Origin, 0), LevelId = first.Owner?.LevelId ?? ElementId.InvalidElementId };
-            foreach (var connector in connectors.Where(c => c != null))
-            {
-                connector.IsConnected = true;
-                foreach (var other in connectors.Where(c => c != null && c != connector))
-                    if (!other.AllRefs.Items.Contains(connector)) other.AllRefs.Items.Add(connector);
-            }
-            return fitting;
-        }
+        /// <summary>A fitting joining the connectors (MepConnections.NewFitting).</summary>
+        private FamilyInstance Fitting(params Connector[] connectors) => MepConnections.NewFitting(Owner, connectors);
     }
 }

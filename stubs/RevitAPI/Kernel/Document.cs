@@ -77,6 +77,7 @@ namespace Autodesk.Revit.DB
         {
             if (element is null || (element.Id.Value > 0 && Store.Elements.TryGetValue(element.Id.Value, out var held) && ReferenceEquals(held, element))) return element;
             RequireModifiable("create an element");
+            if (element.Document != this) element.AttachLoaded(this);
             long id = NextId++;
             element.Id = new ElementId(id);
             element.UniqueId = $"{_episode}-{id:x8}";
@@ -192,7 +193,8 @@ namespace Autodesk.Revit.DB
             return deleted;
         }
 
-        public void Regenerate() { }
+        /// <summary>Recomputes what Revit derives: the cells of divided parts follow their sketch curves.</summary>
+        public void Regenerate() => PartUtils.Regenerate(this);
 
         public Units GetUnits() => _units ??= new Units();
         public IList<FailureMessage> GetWarnings() => new List<FailureMessage>(_warnings);

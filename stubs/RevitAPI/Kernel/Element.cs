@@ -338,7 +338,7 @@ namespace Autodesk.Revit.DB
 
         internal void SetNameUnchecked(string name) => _name = name ?? string.Empty;
 
-        /// <summary>Joins a document without taking a new id (an element read from a file).</summary>
+        /// <summary>Joins a document without taking a new id (an element read from a file, or one AddElement is storing).</summary>
         internal void AttachLoaded(Document document) => _document = document;
     }
 

@@ -26,6 +26,19 @@ namespace Autodesk.Revit.DB
         public LeaderEndCondition LeaderEndCondition { get; set; } = LeaderEndCondition.Attached;
 
         internal XYZ HeadPosition { get; set; } = XYZ.Zero;
+
+        /// <summary>The tagged element ids as text (so that the document file form keeps them).</summary>
+        internal string TaggedIdsText
+        {
+            get => string.Join(",", _references.Select(r => r.ElementId.Value));
+            set
+            {
+                _references.Clear();
+                foreach (var part in (value ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries))
+                    if (long.TryParse(part, out var id) && Document?.GetElement(new ElementId(id)) is Element element)
+                        _references.Add(new Reference(element));
+            }
+        }
         internal bool HasLeader { get; set; }
         internal TagOrientation Orientation { get; set; }
 

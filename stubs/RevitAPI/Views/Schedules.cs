@@ -19,6 +19,14 @@ namespace Autodesk.Revit.DB
         }
 
         public ScheduleDefinition Definition { get; }
+
+        /// <summary>The definition as text (so that the document file form keeps it).</summary>
+        internal string DefinitionText
+        {
+            get => Definition.ToText();
+            set => Definition.FromText(value);
+        }
+
         public bool IsInternalKeynoteSchedule { get; internal set; }
         public bool IsTitleblockRevisionSchedule { get; internal set; }
 
@@ -235,6 +243,104 @@ namespace Autodesk.Revit.DB
         {
             if (Owner != null && Owner.IsInStore) Owner.Document.RequireModifiable("change a schedule");
         }
+
+        /// <summary>Fields, filters and sort/group entries as JSON.</summary>
+        internal string ToText()
+        {
+            int IndexOf(ScheduleFieldId id) => _fields.FindIndex(f => f.FieldId.Value == id.Value);
+            var json = new System.Text.Json.Nodes.JsonObject
+            {
+                ["categoryId"] = CategoryId.Value,
+                ["itemized"] = IsItemized,
+                ["grandTotal"] = ShowGrandTotal,
+                ["fields"] = new System.Text.Json.Nodes.JsonArray(_fields.Select(f => (System.Text.Json.Nodes.JsonNode)new System.Text.Json.Nodes.JsonObject
+                {
+                    ["name"] = f.GetName(),
+                    ["parameterId"] = f.ParameterId.Value,
+                    ["kind"] = (int)f.Kind,
+                    ["heading"] = f.ColumnHeading,
+                    ["hidden"] = f.IsHidden,
+                    ["totals"] = f.DisplayType == ScheduleFieldDisplayType.Totals,
+                    ["width"] = f.GridColumnWidth,
+                    ["align"] = (int)f.HorizontalAlignment,
+                    ["combined"] = f.IsCombinedParameterField
+                        ? new System.Text.Json.Nodes.JsonArray(f.Combined.Select(c => (System.Text.Json.Nodes.JsonNode)new System.Text.Json.Nodes.JsonObject
+                        {
+                            ["parameterId"] = c.ParamId.Value,
+                            ["separator"] = c.Separator,
+                        }).ToArray())
+                        : null,
+                }).ToArray()),
+                ["filters"] = new System.Text.Json.Nodes.JsonArray(_filters.Select(f => (System.Text.Json.Nodes.JsonNode)new System.Text.Json.Nodes.JsonObject
+                {
+                    ["field"] = IndexOf(f.FieldId),
+                    ["type"] = (int)f.FilterType,
+                    ["text"] = f.Value as string,
+                    ["number"] = f.Value is double d ? d : null,
+                }).ToArray()),
+                ["sorts"] = new System.Text.Json.Nodes.JsonArray(_sortGroupFields.Select(g => (System.Text.Json.Nodes.JsonNode)new System.Text.Json.Nodes.JsonObject
+                {
+                    ["field"] = IndexOf(g.FieldId),
+                    ["order"] = (int)g.SortOrder,
+                    ["header"] = g.ShowHeader,
+                    ["footer"] = g.ShowFooter,
+                    ["blank"] = g.ShowBlankLine,
+                }).ToArray()),
+            };
+            return json.ToJsonString();
+        }
+
+        /// <summary>Puts back what <see cref="ToText"/> wrote.</summary>
+        internal void FromText(string text)
+        {
+            if (string.IsNullOrEmpty(text) || System.Text.Json.Nodes.JsonNode.Parse(text) is not System.Text.Json.Nodes.JsonObject json) return;
+            _fields.Clear();
+            _filters.Clear();
+            _sortGroupFields.Clear();
+            CategoryId = new ElementId(json["categoryId"]?.GetValue<long>() ?? -1);
+            IsItemized = json["itemized"]?.GetValue<bool>() ?? true;
+            ShowGrandTotal = json["grandTotal"]?.GetValue<bool>() ?? false;
+            foreach (var node in json["fields"]?.AsArray() ?? new System.Text.Json.Nodes.JsonArray())
+            {
+                var combined = node["combined"]?.AsArray().Select(c => new TableCellCombinedParameterData
+                {
+                    ParamId = new ElementId(c["parameterId"].GetValue<long>()),
+                    Separator = c["separator"]?.GetValue<string>() ?? string.Empty,
+                }).ToList();
+                var field = new ScheduleField(new ScheduleFieldId(_nextFieldId++), node["name"]?.GetValue<string>(),
+                    new ElementId(node["parameterId"]?.GetValue<long>() ?? -1), combined)
+                {
+                    Kind = (ScheduleFieldKind)(node["kind"]?.GetValue<int>() ?? 0),
+                    Definition = this,
+                    ColumnHeading = node["heading"]?.GetValue<string>(),
+                    IsHidden = node["hidden"]?.GetValue<bool>() ?? false,
+                    GridColumnWidth = node["width"]?.GetValue<double>() ?? 1.0 / 12,
+                    HorizontalAlignment = (ScheduleHorizontalAlignment)(node["align"]?.GetValue<int>() ?? 0),
+                };
+                if (node["totals"]?.GetValue<bool>() == true) field.RestoreTotals();
+                _fields.Add(field);
+            }
+            foreach (var node in json["filters"]?.AsArray() ?? new System.Text.Json.Nodes.JsonArray())
+            {
+                int index = node["field"]?.GetValue<int>() ?? -1;
+                if (index < 0 || index >= _fields.Count) continue;
+                var type = (ScheduleFilterType)(node["type"]?.GetValue<int>() ?? 2);
+                _filters.Add(node["number"] is System.Text.Json.Nodes.JsonNode number
+                    ? new ScheduleFilter(_fields[index].FieldId, type, number.GetValue<double>())
+                    : new ScheduleFilter(_fields[index].FieldId, type, node["text"]?.GetValue<string>() ?? string.Empty));
+            }
+            foreach (var node in json["sorts"]?.AsArray() ?? new System.Text.Json.Nodes.JsonArray())
+            {
+                int index = node["field"]?.GetValue<int>() ?? -1;
+                if (index < 0 || index >= _fields.Count) continue;
+                _sortGroupFields.Add(new ScheduleSortGroupField(_fields[index].FieldId, (ScheduleSortOrder)(node["order"]?.GetValue<int>() ?? 0))
+                {
+                    ShowHeader = node["header"]?.GetValue<bool>() ?? false,
+                    ShowFooter = node["footer"]?.GetValue<bool>() ?? false,
+                    ShowBlankLine = node["blank"]?.GetValue<bool>() ?? false,
+                });
+            }
+        }
     }
 
     /// <summary>What a schedule field shows: a parameter, the count, or the element's family and type names.</summary>
@@ -308,6 +414,9 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException($"The field '{_name}' has no unit format.");
             _formatOptions = options;
         }
+
+        /// <summary>Restores a saved totals setting without the numeric check (the schedule's elements may not be read yet).</summary>
+        internal void RestoreTotals() => _displayType = ScheduleFieldDisplayType.Totals;
 
         internal bool IsNumeric => Kind == ScheduleFieldKind.Parameter && !IsCombinedParameterField && Parameter.StorageFor(GetSpecTypeId()) == StorageType.Double;
 
