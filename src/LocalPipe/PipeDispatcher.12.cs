@@ -398,7 +398,7 @@ internal static partial class PipeDispatcher
                 {
                     var resp = LevelCreator.Create(doc, requestId, levels);
                     return DoorAAudit(resp, resp.Created?.Count ?? 0);
-                }, targetDocLabel: label));
+                }, targetDocLabel: label, manageTransaction: false));
         });
     }
 
@@ -448,7 +448,7 @@ internal static partial class PipeDispatcher
                     // LoadedFamilies is set only when the batch loaded at least one family.
                     if (loaded.Count > 0) resp = resp with { LoadedFamilies = loaded.ToList() };
                     return DoorAAudit(resp, 1 + (resp.CreatedRebarIds?.Count ?? 0));
-                }, targetDocLabel: label);
+                }, targetDocLabel: label, manageTransaction: false);
             // The audit entry is stamped after the write has committed, inside the same
             // undo group.
             return singleUndo.Done(PipePlacementProvenance.WithHostAuditEntry(

@@ -103,7 +103,7 @@ internal static partial class PipeDispatcher
                         res.Failures.Count > 0 ? res.Failures : null,
                         loaded.Count > 0 ? loaded.ToList() : null),
                         res.CreatedRebarIds.Count);
-                }, targetDocLabel: bgDoc));
+                }, targetDocLabel: bgDoc, manageTransaction: false));
         });
     }
 

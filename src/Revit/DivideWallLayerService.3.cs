@@ -318,11 +318,11 @@ internal static partial class DivideWallLayerService
             BuiltInCategory.OST_Parts);
         // Any parameter that could not be bound stops the pass. The throw rolls back whatever
         // binding was done.
-        if (ensured.missing.Count > 0)
+        if (ensured.failed.Count > 0)
         {
             throw new InvalidOperationException(
                 "divide_wall_layer: could not bind to Parts: "
-                + string.Join(", ", ensured.missing) + ". Nothing was changed.");
+                + string.Join(", ", ensured.failed) + ". Nothing was changed.");
         }
 
         // One regenerate per undivided wall, so a rerun creates nothing and costs nothing.

@@ -94,28 +94,39 @@ namespace Autodesk.Revit.DB
     /// <summary>A sketch: a plane and the curves drawn on it.</summary>
     public class Sketch : SketchBase
     {
-        public SketchPlane SketchPlane { get; internal set; }
+        public SketchPlane SketchPlane
+        {
+            get => Document?.GetElement(SketchPlaneId) as SketchPlane;
+            internal set => SketchPlaneId = value?.Id ?? ElementId.InvalidElementId;
+        }
 
-        /// <summary>The ids of the sketch's own elements (its curves).</summary>
-        internal List<ElementId> ElementIds { get; } = new List<ElementId>();
+        internal ElementId SketchPlaneId { get; set; } = ElementId.InvalidElementId;
+
+        /// <summary>The ids of the sketch's own elements (its curves), comma-separated so that the file form keeps them.</summary>
+        internal string Members { get; set; } = string.Empty;
+
+        internal void AddMember(ElementId id) => Members = Members.Length == 0 ? id.Value.ToString() : Members + "," + id.Value;
 
         public IList<ElementId> GetAllElements() =>
-            ElementIds.Where(id => Document?.GetElement(id) != null).ToList();
+            Members.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(v => new ElementId(long.Parse(v)))
+                .Where(id => Document?.GetElement(id) != null).ToList();
     }
 
     public class SketchPlane : Element
     {
-        private Plane _plane;
-
         public static SketchPlane Create(Document document, Plane plane)
         {
             if (document == null || plane == null)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The sketch plane needs a document and a plane.");
             document.RequireModifiable("create a sketch plane");
-            return document.AddElement(new SketchPlane { Document = document, _plane = plane });
+            return document.AddElement(new SketchPlane { Document = document, Origin = plane.Origin, Normal = plane.Normal });
         }
 
-        public Plane GetPlane() => _plane;
+        /// <summary>The plane, kept as its origin and normal so that the file form keeps it.</summary>
+        internal XYZ Origin { get; set; } = XYZ.Zero;
+        internal XYZ Normal { get; set; } = XYZ.BasisZ;
+
+        public Plane GetPlane() => Plane.CreateByNormalAndOrigin(Normal, Origin);
     }
 
     /// <summary>A line element: its geometry curve is its location curve.</summary>
@@ -133,7 +144,14 @@ namespace Autodesk.Revit.DB
         }
 
         public Element LineStyle { get; set; }
-        public SketchPlane SketchPlane { get; set; }
+
+        public SketchPlane SketchPlane
+        {
+            get => Document?.GetElement(SketchPlaneId) as SketchPlane;
+            set => SketchPlaneId = value?.Id ?? ElementId.InvalidElementId;
+        }
+
+        internal ElementId SketchPlaneId { get; set; } = ElementId.InvalidElementId;
 
         internal override Parameter GetBuiltInParameter(BuiltInParameter parameterId) =>
             parameterId == BuiltInParameter.CURVE_ELEM_LENGTH

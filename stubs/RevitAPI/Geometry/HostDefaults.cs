@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>What a new project holds from Revit's default template for hosts: two levels, a few materials, and wall, floor and ceiling types.</summary>
+    /// <summary>What a new project holds from Revit's default template for hosts: two levels, a few materials, wall, floor, ceiling and curtain system types, and an area scheme.</summary>
     internal static class HostDefaults
     {
         private const double Inch = 1.0 / 12;
@@ -63,6 +63,8 @@ namespace Autodesk.Revit.DB
             Type(new WallType { Kind = WallKind.Curtain, Function = WallFunction.Exterior }, "Curtain Wall", "Curtain Wall", 0, 0);
             Type(new FloorType(), "Floor", "Generic 12\"", 0, 0, Layer(MaterialFunctionAssignment.Structure, 12, concrete));
             Type(new CeilingType(), "Compound Ceiling", "Generic", 0, 0, Layer(MaterialFunctionAssignment.Finish2, 0.625, gypsum));
+            new CurtainSystemType { Document = document, FamilyName = "Curtain System" }.SetNameUnchecked("5' x 10'");
+            new AreaScheme { Document = document }.SetNameUnchecked("Gross Building");
         }
     }
 }

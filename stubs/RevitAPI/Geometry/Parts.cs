@@ -217,6 +217,8 @@ namespace Autodesk.Revit.DB
         internal double DivisionGap { get; set; }
         /// <summary>The source element ids, comma-separated.</summary>
         internal string Sources { get; set; } = string.Empty;
+        /// <summary>The levels and grids a division also cuts at, comma-separated.</summary>
+        internal string References { get; set; } = string.Empty;
         /// <summary>A division's sketch.</summary>
         internal ElementId SketchId { get; set; } = ElementId.InvalidElementId;
 
@@ -318,20 +320,25 @@ namespace Autodesk.Revit.DB
             var parts = (elementIdsToDivide ?? new List<ElementId>()).Select(id => document.GetElement(id) as Part).ToList();
             if (parts.Count == 0 || parts.Any(p => p == null || p.HostWall == null || HasAssociatedParts(document, p.Id)))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The elements to divide must be undivided parts of walls.");
-            if (curveArray == null || curveArray.Count == 0)
-                throw new Autodesk.Revit.Exceptions.ArgumentException("There are no curves to divide with.");
+            var references = (intersectingReferenceIds ?? new List<ElementId>()).Where(id => document.GetElement(id) is Level || document.GetElement(id) is Grid).ToList();
+            if ((curveArray == null || curveArray.Count == 0) && references.Count == 0)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("There are no curves or levels and grids to divide with.");
             var sketchPlane = document.GetElement(sketchPlaneId) as SketchPlane;
             document.RequireModifiable("divide parts");
 
-            var maker = document.AddElement(new PartMaker { Document = document, IsDivision = true, Sources = string.Join(",", parts.Select(p => p.Id.Value)) });
+            var maker = document.AddElement(new PartMaker
+            {
+                Document = document, IsDivision = true, Sources = string.Join(",", parts.Select(p => p.Id.Value)),
+                References = string.Join(",", references.Select(id => id.Value)),
+            });
             var sketch = document.AddElement(new Sketch { Document = document, SketchPlane = sketchPlane });
             maker.SketchId = sketch.Id;
             document.AddDependant(maker.Id, sketch.Id);
-            foreach (var curve in curveArray)
+            foreach (var curve in curveArray ?? new List<Curve>())
             {
                 var line = document.AddElement(new ModelCurve { Document = document, SketchPlane = sketchPlane });
                 line.GeometryCurve = curve;
-                sketch.ElementIds.Add(line.Id);
+                sketch.AddMember(line.Id);
                 document.AddDependant(sketch.Id, line.Id);
             }
             foreach (var part in parts) document.AddDependant(part.Id, maker.Id);
@@ -351,7 +358,8 @@ namespace Autodesk.Revit.DB
         /// parts, cells that went lose theirs and new cells get new parts.</summary>
         private static void Divide(Document document, PartMaker maker)
         {
-            var curves = (document.GetElement(maker.SketchId) as Sketch)?.GetAllElements() ?? new List<ElementId>();
+            var curves = ((document.GetElement(maker.SketchId) as Sketch)?.GetAllElements() ?? new List<ElementId>())
+                .Concat(maker.References.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(v => new ElementId(long.Parse(v)))).ToList();
             foreach (var source in maker.GetSourceElementIds().Select(l => document.GetElement(l.HostElementId)).OfType<Part>().ToList())
             {
                 var wall = source.HostWall;
@@ -398,9 +406,10 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        /// <summary>Whether a sketch curve runs up the wall (so cuts across its length) rather than along it.</summary>
+        /// <summary>Whether a sketch curve (or grid) runs up the wall, so cuts across its length, rather than along it (as a level does).</summary>
         private static bool IsAcross(Document document, Wall wall, ElementId curveId)
         {
+            if (document.GetElement(curveId) is Level) return false;
             if (document.GetElement(curveId) is not CurveElement { GeometryCurve: { } curve }) return true;
             var (ua, za) = WallCoordinates(wall, curve.GetEndPoint(0));
             var (ub, zb) = WallCoordinates(wall, curve.GetEndPoint(1));
@@ -411,8 +420,24 @@ namespace Autodesk.Revit.DB
         /// wall's base; null when the curve is gone.</summary>
         internal static double? CutPosition(Document document, Wall wall, ElementId curveId, bool along)
         {
-            if (wall == null || curveId == null || curveId == ElementId.InvalidElementId
-                || document?.GetElement(curveId) is not CurveElement { GeometryCurve: { } curve }) return null;
+            if (wall == null || curveId == null || curveId == ElementId.InvalidElementId) return null;
+            switch (document?.GetElement(curveId))
+            {
+                case Level level:
+                    return along ? null : level.Elevation - (wall.BaseElevation + wall.BaseOffset);
+                case Grid { Curve: Line grid } when along && ((LocationCurve)wall.Location).Curve is Line wallLine:
+                    // Where the grid's line crosses the wall's line, in plan.
+                    XYZ d1 = new XYZ(wallLine.Direction.X, wallLine.Direction.Y, 0), d2 = new XYZ(grid.Direction.X, grid.Direction.Y, 0);
+                    double cross = d1.X * d2.Y - d1.Y * d2.X;
+                    if (Math.Abs(cross) < 1e-9) return null;
+                    XYZ delta = grid.GetEndPoint(0) - wallLine.GetEndPoint(0);
+                    return (delta.X * d2.Y - delta.Y * d2.X) / cross;
+                case CurveElement { GeometryCurve: not null }:
+                    break;
+                default:
+                    return null;
+            }
+            var curve = ((CurveElement)document.GetElement(curveId)).GeometryCurve;
             var (ua, za) = WallCoordinates(wall, curve.GetEndPoint(0));
             var (ub, zb) = WallCoordinates(wall, curve.GetEndPoint(1));
             return along ? (ua + ub) / 2 : (za + zb) / 2;

@@ -1,0 +1,62 @@
+using Dralelor.Relay;
+using Dralelor.RevitPlugin.Models;
+using Dralelor.RevitPlugin.WebSocket;
+using Xunit;
+
+namespace Dralelor.RevitPlugin.Tests.Relay
+{
+    /// <summary>The one relay fixture: the relay stand-in on 127.0.0.1 for every relay job test.</summary>
+    public sealed class RelayFixture : IAsyncLifetime
+    {
+        private bool _joined;
+
+        public RelayServer Relay { get; } = new();
+
+        public Task InitializeAsync()
+        {
+            // The client reads settings.json on auth_ok; tests get a file of their own.
+            ConnectionSettings.ProcessWideSettingsPathForTests ??= Path.Combine(
+                Path.GetTempPath(), "dralelor-relay-tests-" + Guid.NewGuid().ToString("N"), "settings.json");
+            return Relay.StartAsync();
+        }
+
+        public async Task DisposeAsync()
+        {
+            // The joined client is the process-wide one: it must not go on reconnecting to a relay that is gone.
+            if (_joined)
+                await PluginWebSocketClient.Instance.DisconnectAsync();
+            await Relay.DisposeAsync();
+        }
+
+        /// <summary>
+        /// A client of the add-in's own, connected through its ServerUrl setting with a token the
+        /// relay issued, as the Connect command does.
+        /// </summary>
+        internal async Task<PluginWebSocketClient> ConnectAsync(string transport = "websocket", string? token = null)
+        {
+            var client = new PluginWebSocketClient();
+            await client.ConnectAsync(Relay.ServerUrl, token ?? Relay.IssueAccessToken(), transport);
+            return client;
+        }
+
+        /// <summary>
+        /// The add-in's client, joined to MessageHandler as the start joins it (ClientWiring) and
+        /// connected to the relay with a token it issued; reused while it stays connected.
+        /// </summary>
+        internal async Task<PluginWebSocketClient> ConnectJoinedAsync()
+        {
+            _joined = true;
+            var client = PluginWebSocketClient.Instance;
+            ClientWiring.EnsureWired(client);
+            if (!client.IsConnected)
+                await client.ConnectAsync(Relay.ServerUrl, Relay.IssueAccessToken(), "websocket");
+            return client;
+        }
+    }
+
+    /// <summary>Relay tests change process-wide state (the entitlement verdict), so they run alone.</summary>
+    [CollectionDefinition("Relay", DisableParallelization = true)]
+    public sealed class RelayCollection : ICollectionFixture<RelayFixture>
+    {
+    }
+}
