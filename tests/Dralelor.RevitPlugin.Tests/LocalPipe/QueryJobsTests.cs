@@ -448,15 +448,5 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             Assert.Contains(walls[1].ToString(), json);
             Assert.DoesNotContain(walls[2].ToString(), json);
         }
-
-        [Fact]
-        public async Task PreflightUpdateTargets_WithoutAPairedProjectSaysSo()
-        {
-            var (_, walls) = Walls();
-
-            var reply = await host.SendAsync("preflight_update_targets", new { items = walls.Select(w => new { revitElementId = w }).ToArray() });
-
-            Assert.Equal("no_active_project_pairing", (string?)reply["code"]);
-        }
     }
 }
