@@ -226,88 +226,7 @@ namespace Dralelor.RevitPlugin
                     PluginWebSocketClient.Instance,
                     ReReportAfterLeavingOff);
 
-                // FER-128 Pillar A: subscribe to DocumentOpened to detect paired documents.
-                application.ControlledApplication.DocumentOpened += OnDocumentOpened;
-
-                // FER-129: View-based active-project tracking. Revit raises ViewActivated
-                // whenever the active document/view changes, so this is the reliable
-                // per-document activation signal.
-                application.ViewActivated += OnViewActivated;
-
-                // FER-647: hook from document activation paths into DocumentLifecycleService.
-                DocumentLifecycleService.ActivatedDocumentReporter = doc =>
-                {
-                    ReportActiveDocument(doc);
-                    // Family documents are still reported as the active document, but never as the
-                    // active project.
-                    if (!doc.IsFamilyDocument)
-                    {
-                        ReportActiveProject(doc);
-                    }
-                };
-
-                // Subscribe to document lifecycle events for active document reporting.
-                application.ControlledApplication.DocumentClosed += OnDocumentClosed;
-                application.ControlledApplication.DocumentSaved += OnDocumentSaved;
-                application.ControlledApplication.DocumentSavedAs += OnDocumentSavedAs;
-
-                // Record committed changes into the change journal and the synced-element tracker.
-                application.ControlledApplication.DocumentChanged += OnDocumentChanged;
-
-                // FER-315: loss-cause capture at failures processing.
-                application.ControlledApplication.FailuresProcessing +=
-                    LossCauseCapture.OnFailuresProcessing;
-
-                // FER-315: register the loss-cause Updater. A registration failure
-                // does not block the rest of plugin startup; the trace line
-                // surfaces the gap.
-                try
-                {
-                    // Only these two exception types are absorbed, here and for the edit marker
-                    // below. Any other exception reaches the outer catch, and OnStartup returns
-                    // Failed.
-                    _lossCauseAnchor = LossCauseCapture.Register(application.ActiveAddInId);
-                }
-                catch (Autodesk.Revit.Exceptions.ApplicationException ex)
-                {
-                    Trace.TraceWarning(
-                        "[Dralelor] evt=loss_cause_capture updater registration " +
-                        "failed, the event half still records: " + ex.Message);
-                }
-                catch (System.InvalidOperationException ex)
-                {
-                    Trace.TraceWarning(
-                        "[Dralelor] evt=loss_cause_capture updater registration " +
-                        "failed, the event half still records: " + ex.Message);
-                }
-
-                // FER-700: mark every element an agent commits as an agent edit.
-                try
-                {
-                    _editMarker = AgentEditMarker.Register(application.ActiveAddInId);
-                }
-                catch (Autodesk.Revit.Exceptions.ApplicationException ex)
-                {
-                    Trace.TraceWarning(
-                        "[Dralelor] evt=edit_marker registration failed, user edits will " +
-                        "not be marked: " + ex.Message);
-                }
-                catch (System.InvalidOperationException ex)
-                {
-                    Trace.TraceWarning(
-                        "[Dralelor] evt=edit_marker registration failed, user edits will " +
-                        "not be marked: " + ex.Message);
-                }
-
-                application.ControlledApplication.DocumentClosing += OnDocumentClosing;
-
-                // FER-620: these write no Dralelor property — the document KEEPS its
-                // guid, so the tracker (keyed on that guid) stays live.
-                application.ControlledApplication.DocumentReloadedLatest += OnDocumentReplacedUnderUs;
-                application.ControlledApplication.DocumentSynchronizedWithCentral += OnDocumentReplacedUnderUs;
-
-                // FER-728: Save As changes the document key; drop its framing scan first.
-                application.ControlledApplication.DocumentSavingAs += OnDocumentSavingAs;
+                WireDocumentEvents(application);
 
                 // FER-111 + FER-117: subscribe to all incoming WebSocket message
                 // callbacks here, so the Ribbon connect button can go straight
@@ -589,9 +508,99 @@ namespace Dralelor.RevitPlugin
             }
         }
 
+        /// <summary>
+        /// The Revit half of OnStartup: document and view events and the two updaters. Kept apart
+        /// from the WPF parts so that it runs where WPF does not.
+        /// </summary>
+        internal void WireDocumentEvents(UIControlledApplication application)
+        {
+            // FER-128 Pillar A: subscribe to DocumentOpened to detect paired documents.
+            application.ControlledApplication.DocumentOpened += OnDocumentOpened;
+
+            // FER-129: View-based active-project tracking. Revit raises ViewActivated
+            // whenever the active document/view changes, so this is the reliable
+            // per-document activation signal.
+            application.ViewActivated += OnViewActivated;
+
+            // FER-647: hook from document activation paths into DocumentLifecycleService.
+            DocumentLifecycleService.ActivatedDocumentReporter = doc =>
+            {
+                ReportActiveDocument(doc);
+                // Family documents are still reported as the active document, but never as the
+                // active project.
+                if (!doc.IsFamilyDocument)
+                {
+                    ReportActiveProject(doc);
+                }
+            };
+
+            // Subscribe to document lifecycle events for active document reporting.
+            application.ControlledApplication.DocumentClosed += OnDocumentClosed;
+            application.ControlledApplication.DocumentSaved += OnDocumentSaved;
+            application.ControlledApplication.DocumentSavedAs += OnDocumentSavedAs;
+
+            // Record committed changes into the change journal and the synced-element tracker.
+            application.ControlledApplication.DocumentChanged += OnDocumentChanged;
+
+            // FER-315: loss-cause capture at failures processing.
+            application.ControlledApplication.FailuresProcessing +=
+                LossCauseCapture.OnFailuresProcessing;
+
+            // FER-315: register the loss-cause Updater. A registration failure
+            // does not block the rest of plugin startup; the trace line
+            // surfaces the gap.
+            try
+            {
+                // Only these two exception types are absorbed, here and for the edit marker
+                // below. Any other exception reaches the outer catch, and OnStartup returns
+                // Failed.
+                _lossCauseAnchor = LossCauseCapture.Register(application.ActiveAddInId);
+            }
+            catch (Autodesk.Revit.Exceptions.ApplicationException ex)
+            {
+                Trace.TraceWarning(
+                    "[Dralelor] evt=loss_cause_capture updater registration " +
+                    "failed, the event half still records: " + ex.Message);
+            }
+            catch (System.InvalidOperationException ex)
+            {
+                Trace.TraceWarning(
+                    "[Dralelor] evt=loss_cause_capture updater registration " +
+                    "failed, the event half still records: " + ex.Message);
+            }
+
         // ====================================================================
         // FER-296: Revit IdlingEvent handler
         // ====================================================================
+
+            // FER-700: mark every element an agent commits as an agent edit.
+            try
+            {
+                _editMarker = AgentEditMarker.Register(application.ActiveAddInId);
+            }
+            catch (Autodesk.Revit.Exceptions.ApplicationException ex)
+            {
+                Trace.TraceWarning(
+                    "[Dralelor] evt=edit_marker registration failed, user edits will " +
+                    "not be marked: " + ex.Message);
+            }
+            catch (System.InvalidOperationException ex)
+            {
+                Trace.TraceWarning(
+                    "[Dralelor] evt=edit_marker registration failed, user edits will " +
+                    "not be marked: " + ex.Message);
+            }
+
+            application.ControlledApplication.DocumentClosing += OnDocumentClosing;
+
+            // FER-620: these write no Dralelor property — the document KEEPS its
+            // guid, so the tracker (keyed on that guid) stays live.
+            application.ControlledApplication.DocumentReloadedLatest += OnDocumentReplacedUnderUs;
+            application.ControlledApplication.DocumentSynchronizedWithCentral += OnDocumentReplacedUnderUs;
+
+            // FER-728: Save As changes the document key; drop its framing scan first.
+            application.ControlledApplication.DocumentSavingAs += OnDocumentSavingAs;
+        }
 
         // Stamps the API-thread pulse and fires the pending headless dial on the
         // first idling event.

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using Autodesk.Revit.DB;
 
 namespace Dralelor.RevitPlugin.LocalPipe;
@@ -34,7 +33,8 @@ internal static class ChangeJournals
     }
 
     private static long _clock;
-    private static readonly ConditionalWeakTable<Document, Journal> Journals = new();
+    // Keyed by Document.Equals: Revit can hand out more than one instance for one open document.
+    private static readonly Dictionary<Document, Journal> Journals = new();
     private static readonly object Gate = new();
 
     private static Journal For(Document doc)

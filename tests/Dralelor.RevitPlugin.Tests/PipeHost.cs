@@ -15,8 +15,9 @@ namespace Dralelor.RevitPlugin.Tests
 {
     /// <summary>
     /// The one host fixture: Revit's part for the pipe job tests. It starts the stand-in Revit,
-    /// initialises RevitTask and boots the write gate as App.OnStartup does; requests go through
-    /// PipeDispatcher.DispatchAsync, exactly what PipeServer calls for each request line.
+    /// initialises RevitTask, boots the write gate and joins the document events as App.OnStartup
+    /// does; requests go through PipeDispatcher.DispatchAsync, exactly what PipeServer calls for
+    /// each request line.
     /// </summary>
     public sealed class PipeHost
     {
@@ -29,6 +30,8 @@ namespace Dralelor.RevitPlugin.Tests
             RevitHost.Start();
             RevitTask.Initialize(RevitHost.UIControlledApplication);
             WriteGate.InitFromEnvironment();
+            // The Revit half of App.OnStartup (document events, updaters): the background jobs hang on it.
+            RevitHost.Invoke(_ => new App().WireDocumentEvents(RevitHost.UIControlledApplication));
         }
 
         /// <summary>A new project document in front, as when the user opens one.</summary>

@@ -253,6 +253,9 @@ namespace Autodesk.Revit.DB
                 TopLevelId = above?.Id ?? LevelId;
                 TopOffset = above == null ? Dimension(10.0, "Height", "Length") : 0;
             }
+            if (Host is Wall { Location: LocationCurve { Curve: Curve wallLine } } && Location is LocationPoint { Point: XYZ onWall } placed
+                && wallLine.Project(onWall)?.XYZPoint is XYZ snapped)
+                placed.Point = new XYZ(snapped.X, snapped.Y, onWall.Z);
             if (Host is Wall wall && wall.Orientation is XYZ facing && !facing.IsZeroLength())
             {
                 _facing = facing;
@@ -538,7 +541,17 @@ namespace Autodesk.Revit.DB
             Shape = new List<GeometryObject>(shape ?? new List<GeometryObject>());
         }
 
-        internal override GeometryElement GetGeometry(Options options) => new GeometryElement(Shape);
+        internal override GeometryElement GetGeometry(Options options)
+        {
+            // Revit references the faces of a direct shape's geometry as the shape's own.
+            if (Shape.OfType<Solid>().FirstOrDefault() is { } solid && Id.Value > 0)
+                for (int i = 0; i < solid.Faces.Items.Count; i++)
+                    if (solid.Faces.Items[i].Reference == null) { solid.Faces.Items[i].Owner = this; solid.Faces.Items[i].Reference = new Reference(this, i); }
+            return new GeometryElement(Shape);
+        }
+
+        internal override GeometryObject GeometryObjectFromReference(Reference reference) =>
+            reference != null && reference.ElementId == Id ? SolidBuilder.FaceOf(GetGeometry(new Options { ComputeReferences = true }), reference) : null;
 
         internal override BoundingBoxXYZ GetBoundingBox(View view)
         {

@@ -29,8 +29,9 @@ namespace Autodesk.Revit.DB
         /// <summary>Places the connector at a point facing a direction.</summary>
         internal void Place(XYZ origin, XYZ facing)
         {
-            Origin = origin;
             var z = facing == null || facing.IsZeroLength() ? XYZ.BasisZ : facing.Normalize();
+            if (Origin != null && Origin.DistanceTo(origin) < 1e-9 && CoordinateSystem?.BasisZ != null && CoordinateSystem.BasisZ.DistanceTo(z) < 1e-9) return;
+            Origin = origin;
             var x = Math.Abs(z.Z) > 0.9 ? XYZ.BasisX : XYZ.BasisZ.CrossProduct(z).Normalize();
             var frame = Transform.Identity;
             frame.Origin = origin;
@@ -84,6 +85,9 @@ namespace Autodesk.Revit.DB
         {
             get
             {
+                if (_connectorManager.Connectors.Items.Count == 0 && Location is LocationCurve)
+                    for (int i = 0; i < 2; i++)
+                        _connectorManager.Connectors.Items.Add(new Connector { Id = i, Owner = this, Domain = ConnectorDomain });
                 if (Location is LocationCurve { Curve: Curve curve } && _connectorManager.Connectors.Items.Count == 2)
                 {
                     var a = curve.GetEndPoint(0);
@@ -125,8 +129,6 @@ namespace Autodesk.Revit.DB
             curve.LevelId = curve.ReferenceLevelId;
             curve.Points = new List<XYZ>(points);
             curve.Location = new LocationCurve(Line.CreateBound(points[0], points[^1]));
-            for (int i = 0; i < 2; i++)
-                curve._connectorManager.Connectors.Items.Add(new Connector { Id = i, Owner = curve, Domain = curve.ConnectorDomain });
             _ = curve.ConnectorManager;
             return curve;
         }
@@ -244,6 +246,9 @@ namespace Autodesk.Revit.DB
             get
             {
                 var items = _connectorManager.Connectors.Items;
+                if (items.Count == 0)
+                    for (int i = 0; i < 2; i++)
+                        items.Add(new Connector { Id = i, Owner = this, Domain = Domain.DomainHvac });
                 for (int i = 0; i < items.Count && i < 2; i++)
                 {
                     var facing = i == 0 ? -XYZ.BasisX : XYZ.BasisX;
@@ -287,8 +292,6 @@ namespace Autodesk.Revit.DB
                 Location = new LocationPoint(new XYZ(0, 0, level.Elevation), 0),
             };
             part.SetNameUnchecked(button.Name);
-            for (int i = 0; i < 2; i++)
-                part._connectorManager.Connectors.Items.Add(new Connector { Id = i, Owner = part, Domain = Domain.DomainHvac });
             _ = part.ConnectorManager;
             return part;
         }

@@ -15,7 +15,11 @@ namespace Autodesk.Revit.DB.Structure
     {
         private Element _host;
 
-        internal Rebar() { }
+        internal Rebar()
+        {
+            FreeFormAccessor.Owner = this;
+            ShapeDrivenAccessor.Owner = this;
+        }
 
         internal Element Host
         {
@@ -138,14 +142,12 @@ namespace Autodesk.Revit.DB.Structure
         public RebarFreeFormAccessor GetFreeFormAccessor()
         {
             if (!IsFreeForm) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The rebar is not free-form.");
-            FreeFormAccessor.Owner = this;
             return FreeFormAccessor;
         }
 
         public RebarShapeDrivenAccessor GetShapeDrivenAccessor()
         {
             if (IsFreeForm) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The rebar is not shape-driven.");
-            ShapeDrivenAccessor.Owner = this;
             return ShapeDrivenAccessor;
         }
 

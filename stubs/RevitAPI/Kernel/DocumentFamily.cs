@@ -27,7 +27,7 @@ namespace Autodesk.Revit.DB
 
         private Family _ownerFamily;
 
-        public FamilyManager FamilyManager => IsFamilyDocument ? _familyManager ??= new FamilyManager() : null;
+        public FamilyManager FamilyManager => IsFamilyDocument ? _familyManager ??= new FamilyManager { Owner = this } : null;
         public FamilyItemFactory FamilyCreate => IsFamilyDocument ? _familyCreate ??= new FamilyItemFactory { Owner = this } : null;
 
         /// <summary>Loads a family file (the stand-in's file form) into this document.</summary>

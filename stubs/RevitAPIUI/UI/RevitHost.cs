@@ -193,6 +193,15 @@ namespace Autodesk.Revit.UI
         public static void ReloadLatest(Document document) =>
             Invoke(_ => ControlledApplication.Raise(Application, new DocumentReloadedLatestEventArgs { Document = document }));
 
+        /// <summary>Loads a fabrication configuration into a document, as the user does from the MEP settings: one service holding one palette of the named buttons.</summary>
+        public static void LoadFabricationService(Document document, string service, params string[] buttons) => Invoke(_ =>
+        {
+            var loaded = new FabricationService { Name = service, ServiceId = FabricationConfiguration.LoadFor(document).Services.Count + 1 };
+            loaded.PaletteNames.Add(service);
+            loaded.Buttons.Add(buttons.Select(b => new FabricationServiceButton { Name = b }).ToList());
+            FabricationConfiguration.LoadFor(document).Services.Add(loaded);
+        });
+
         /// <summary>Switches the UI theme (ThemeChanged).</summary>
         public static void SetTheme(UITheme theme) => Invoke(_ =>
         {

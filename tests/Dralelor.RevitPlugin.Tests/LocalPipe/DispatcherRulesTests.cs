@@ -17,6 +17,34 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         }
 
         [Fact]
+        public void PipeActionClassification_ClassifiesEveryCatalogueAction()
+        {
+            Assert.All(PipeActionCatalogue.All, spec => PipeActionClassification.Of(spec.Action));
+            string[] Wire(string action)
+            {
+                var c = PipeActionClassification.Of(action);
+                return new[] { PipeActionClassification.Wire(c.Effect), PipeActionClassification.Wire(c.Reach), PipeActionClassification.Wire(c.DocScope) };
+            }
+            Assert.Equal(new[] { "write", "document", "target" }, Wire("write_move"));
+            Assert.Equal(new[] { "none", "plugin", "none" }, Wire("echo"));
+            Assert.Equal(new[] { "read", "application", "all" }, Wire("list_documents"));
+            Assert.Equal(new[] { "session", "document", "target" }, Wire("set_create"));
+            Assert.Equal(new[] { "write", "file_system", "file" }, Wire("open_document"));
+            Assert.Throws<ArgumentException>(() => PipeActionClassification.Of("no_such_action"));
+        }
+
+        [Fact]
+        public void PendingConfirmation_RefusesOnlyWhatWouldNeedAnotherModal()
+        {
+            var open = new PendingConfirmation.Snapshot("w1", "write_move", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddMinutes(5));
+            Assert.False(PendingConfirmation.Refuses(null, "write_move"));
+            Assert.True(PendingConfirmation.Refuses(open, "write_move"));
+            Assert.True(PendingConfirmation.Refuses(open, "confirm"));
+            Assert.False(PendingConfirmation.Refuses(open, "read_walls"));
+            Assert.False(PendingConfirmation.Refuses(open, "get_mode"));
+        }
+
+        [Fact]
         public void PipeConnections_RecordWhatAClientSaysAboutItself()
         {
             Assert.Equal(0, PipeConnections.Current.Value);

@@ -31,7 +31,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             .ToArray());
 
         [Fact]
-        public async Task Off_RefusesReadsAndAnswersOnlyTheMode()
+        public async Task Off_RefusesReadsAndAnswersOnlyTheModeAndTheHello()
         {
             var (doc, walls) = TwoWalls();
             WriteGate.SetMode(WriteMode.Off);
@@ -39,11 +39,13 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             {
                 var read = await host.SendAsync("bench_query", new { category = "Walls" });
                 var mode = await host.SendAsync("get_mode");
+                var hello = await host.SendAsync("client_hello", new { client = new { kind = "cli", label = "agent" }, autonomousRequested = true });
 
                 Assert.Equal("error_response", (string?)read["type"]);
                 Assert.Equal("agent_off", (string?)read["code"]);
                 Assert.Equal("off", (string?)mode["mode"]!["mode"]);
                 Assert.Null(mode["mode"]!["writesEnabled"]);
+                Assert.Equal("agent_off", (string?)hello["autonomousRequest"]);
                 Assert.Equal(2, host.Read(() => new FilteredElementCollector(doc).OfClass(typeof(Wall)).GetElementCount()));
             }
             finally

@@ -2,14 +2,18 @@ using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Dralelor.RevitPlugin.Revit;
+using Dralelor.RevitPlugin.Tests.Relay;
 using Xunit;
 
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
     /// <summary>P4 through the pipe: query and inspect the model.</summary>
-    public class QueryJobsTests
+    public class QueryJobsTests : IClassFixture<RelayFixture>
     {
         private readonly PipeHost host = PipeHost.Instance;
+        private readonly RelayFixture relay;
+
+        public QueryJobsTests(RelayFixture relay) => this.relay = relay;
 
         /// <summary>Two walls meeting at a corner on Level 1, and a third apart from them, 50 ft away.</summary>
         private (Document Doc, long[] Walls) Walls()
@@ -47,40 +51,41 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         }
 
         [Fact]
-        public async Task BenchQuery_WithoutACategorySaysSo()
-        {
-            Walls();
-
-            var reply = await host.SendAsync("bench_query", new { groupBy = "Comments" });
-
-            Assert.Equal("error_response", (string?)reply["type"]);
-            Assert.Contains("category", (string?)reply["message"]);
-        }
-
-        [Fact]
         public async Task BenchSummaries_ListTheDocumentsViewsSheetsRoomsAssembliesWarningsAndFacts()
         {
             var doc = host.NewDocument("Summaries");
-            host.Build(doc, () =>
+            var (walls, rooms, sheets, assembly) = host.Build(doc, () =>
             {
+                var levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).ToList();
                 var planType = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().First(t => t.ViewFamily == ViewFamily.FloorPlan).Id;
-                foreach (var level in new FilteredElementCollector(doc).OfClass(typeof(Level)).ToElementIds()) ViewPlan.Create(doc, planType, level);
-                return 0;
+                foreach (var level in levels) ViewPlan.Create(doc, planType, level.Id);
+                var wallType = new FilteredElementCollector(doc).OfClass(typeof(WallType)).First().Id;
+                var walls = new[]
+                {
+                    Wall.Create(doc, Line.CreateBound(new XYZ(0, 0, 0), new XYZ(20, 0, 0)), wallType, levels[0].Id, 10, 0, false, false).Id,
+                    Wall.Create(doc, Line.CreateBound(new XYZ(20, 0, 0), new XYZ(20, 15, 0)), wallType, levels[0].Id, 10, 0, false, false).Id,
+                };
+                var rooms = new[] { doc.Create.NewRoom(levels[0], new UV(5, 5)).Id.Value, doc.Create.NewRoom(levels[1], new UV(5, 5)).Id.Value };
+                var sheets = new[] { ViewSheet.Create(doc, ElementId.InvalidElementId), ViewSheet.Create(doc, ElementId.InvalidElementId) };
+                sheets[0].SheetNumber = "A101";
+                sheets[1].SheetNumber = "A102";
+                var assembly = AssemblyInstance.Create(doc, walls, new ElementId(BuiltInCategory.OST_Walls)).Id.Value;
+                return (walls, rooms, sheets.Select(v => v.Id.Value).ToArray(), assembly);
             });
 
             var views = await host.SendAsync("bench_views");
-            var sheets = await host.SendAsync("bench_sheets");
-            var rooms = await host.SendAsync("bench_rooms");
+            var sheetList = await host.SendAsync("bench_sheets");
+            var roomList = await host.SendAsync("bench_rooms");
             var assemblies = await host.SendAsync("bench_assemblies");
             var warnings = await host.SendAsync("bench_warnings");
             var info = await host.SendAsync("bench_docinfo");
 
             var names = Rows(views["views"]).Select(v => (string)v!["name"]!).ToList();
-            Assert.Equal(new[] { "Level 1", "Level 2", "{3D}" }, names.OrderBy(n => n, StringComparer.Ordinal));
+            Assert.Equal(new[] { "Level 1", "Level 2", "Unnamed", "Unnamed", "{3D}" }, names.OrderBy(n => n, StringComparer.Ordinal));
             Assert.Equal(host.Read(() => new FilteredElementCollector(doc).OfClass(typeof(View)).GetElementCount()), names.Count);
-            Assert.Empty(Rows(sheets["sheets"]));
-            Assert.Empty(Rows(rooms["rooms"]));
-            Assert.Empty(Rows(assemblies["assemblies"]));
+            Assert.Equal(new[] { "A101", "A102" }, Rows(sheetList["sheets"]).Select(r => (string)r!["number"]!).OrderBy(n => n));
+            Assert.Equal(rooms, Rows(roomList["rooms"]).Select(r => (long)r!["id"]!).OrderBy(i => i));
+            Assert.Equal(assembly, (long)Rows(assemblies["assemblies"]).Single()!["id"]!);
             Assert.Equal(0, (int)warnings["warnings"]!["warningCount"]!);
             Assert.Equal("Summaries", (string?)info["docInfo"]!["title"]);
             Assert.Equal(host.Read(() => doc.CreationGUID.ToString()), (string?)info["docInfo"]!["creationGuid"]);
@@ -225,17 +230,6 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         }
 
         [Fact]
-        public async Task ElementsNear_WithoutARadiusSaysSo()
-        {
-            var (_, walls) = Walls();
-
-            var reply = await host.SendAsync("elements_near", new { elementIds = walls });
-
-            Assert.Equal("error_response", (string?)reply["type"]);
-            Assert.Contains("radius", (string?)reply["message"]);
-        }
-
-        [Fact]
         public async Task ExtractWallsNear_GivesTheWallsAndTheirFramesNearTheSelection()
         {
             var (_, walls) = Walls();
@@ -261,29 +255,34 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         }
 
         [Fact]
-        public async Task ReadInstanceParams_WithoutAnElementIdSaysSo()
+        public async Task ReadConnectors_ReadsEachMepElementsConnectors()
         {
-            Walls();
+            var (doc, walls) = Walls();
+            var ducts = host.Build(doc, () =>
+            {
+                var level = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).First();
+                var ductType = new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Mechanical.DuctType)).First().Id;
+                var system = new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Mechanical.MechanicalSystemType)).First().Id;
+                return new[]
+                {
+                    Autodesk.Revit.DB.Mechanical.Duct.Create(doc, system, ductType, level.Id, new XYZ(0, 0, 9), new XYZ(10, 0, 9)).Id.Value,
+                    Autodesk.Revit.DB.Mechanical.Duct.Create(doc, system, ductType, level.Id, new XYZ(10, 0, 9), new XYZ(10, 10, 9)).Id.Value,
+                };
+            });
 
-            var reply = await host.SendAsync("read_instance_params", new { elementIds = new[] { 1 } });
-
-            Assert.Equal("read_instance_params requires 'elementId'.", (string?)reply["message"]);
-        }
-
-        [Fact]
-        public async Task ReadConnectors_SaysWhichElementsHaveNone()
-        {
-            var (_, walls) = Walls();
-
-            var reply = await host.SendAsync("read_connectors", new { elementIds = walls.Append(999999).ToArray() });
+            var reply = await host.SendAsync("read_connectors", new { elementIds = ducts.Append(walls[0]).Append(999999).ToArray() });
 
             var connectors = reply["connectors"]!;
-            Assert.Equal(walls, Rows(connectors["noConnectors"]).Select(i => (long)i!));
+            var rows = Rows(connectors["elements"]);
+            Assert.Equal(ducts, rows.Select(r => (long)r!["elementId"]!));
+            Assert.All(rows, r => Assert.Equal(2, Rows(r!["connectors"]).Count));
+            Assert.Equal(new[] { 3048.0, 3048.0, 2743.2 }, Rows(Rows(rows[1]!["connectors"])[1]!["originMm"]).Select(v => (double)v!));
+            Assert.Equal(new[] { walls[0] }, Rows(connectors["noConnectors"]).Select(i => (long)i!));
             Assert.Equal(new long[] { 999999 }, Rows(connectors["missing"]).Select(i => (long)i!));
         }
 
         [Fact]
-        public async Task ReadPartSources_NamesTheWallAndLayerEachPartCameFrom()
+        public async Task ReadPartSources_NamesTheWallEachPartCameFrom()
         {
             var (doc, walls) = Walls();
             var parts = host.Build(doc, () =>
@@ -292,12 +291,12 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
                 return walls.Take(2).SelectMany(w => PartUtils.GetAssociatedParts(doc, new ElementId(w), false, true)).Select(p => p.Value).ToArray();
             });
 
-            var reply = await host.SendAsync("read_part_sources", new { partIds = parts });
+            var reply = await host.SendAsync("read_part_sources", new { partIds = parts.Append(walls[2]).ToArray() });
 
-            Assert.True(parts.Length >= 2);
-            Assert.Equal("bench_result", (string?)reply["type"]);
-            var json = reply.ToJsonString();
-            Assert.All(walls.Take(2), w => Assert.Contains(w.ToString(), json));
+            var rows = Rows(reply["partSources"]!["parts"]);
+            Assert.Equal(parts, rows.Select(r => (long)r!["partId"]!));
+            Assert.Equal(walls.Take(2), rows.Select(r => (long)r!["sources"]![0]!["elementId"]!).Distinct().OrderBy(i => i));
+            Assert.Equal(new[] { walls[2] }, Rows(reply["partSources"]!["notParts"]).Select(i => (long)i!));
         }
 
         [Fact]
@@ -305,12 +304,12 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         {
             Walls();
 
-            var reply = await host.SendAsync("read_bindable_categories", new { categories = new[] { "OST_Walls", "OST_Doors" } });
+            var reply = await host.SendAsync("read_bindable_categories", new { categories = new[] { "OST_Walls", "OST_Doors", "OST_NoSuchThing" } });
 
-            Assert.Equal("bench_result", (string?)reply["type"]);
-            var json = reply.ToJsonString();
-            Assert.Contains("OST_Walls", json);
-            Assert.Contains("OST_Doors", json);
+            var answer = reply["bindableCategories"]!;
+            Assert.Equal(new[] { "OST_Walls", "OST_Doors" }, Rows(answer["categories"]).Select(c => (string)c!["category"]!));
+            Assert.All(Rows(answer["categories"]), c => Assert.True((bool)c!["allowsBoundParameters"]!));
+            Assert.Equal(new[] { "OST_NoSuchThing" }, Rows(answer["unknown"]).Select(c => (string)c!));
         }
 
         [Fact]
@@ -419,12 +418,14 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         {
             var (doc, walls) = StampedFloors();
 
-            var reply = await host.SendAsync("reconcile_elements", new { elementRefs = new[] { "ref-a", "ref-b", "ref-gone" }, revitIds = new[] { walls[2], 999999 } });
+            var reply = await host.SendAsync("reconcile_elements", new { elementRefs = new[] { "ref-a", "ref-gone" }, revitIds = new[] { walls[2], 999999 } });
 
-            Assert.Equal("bench_result", (string?)reply["type"]);
-            var json = reply["reconcileList"]!.ToJsonString();
-            Assert.Contains("ref-gone", json);
-            Assert.Contains(walls[0].ToString(), json);
+            var rows = Rows(reply["reconcileList"]!["rows"]);
+            Assert.Equal(4, rows.Count);
+            Assert.Equal(walls[0], (long)rows.Single(r => (string?)r!["requested"]!["elementRef"] == "ref-a")!["revitId"]!);
+            Assert.False((bool)rows.Single(r => (string?)r!["requested"]!["elementRef"] == "ref-gone")!["exists"]!);
+            Assert.Equal("ref-c", (string?)rows.Single(r => (long?)r!["requested"]!["revitId"] == walls[2])!["elementRef"]);
+            Assert.False((bool)rows.Single(r => (long?)r!["requested"]!["revitId"] == 999999)!["exists"]!);
         }
 
         [Fact]
@@ -447,6 +448,52 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             Assert.Contains(walls[0].ToString(), json);
             Assert.Contains(walls[1].ToString(), json);
             Assert.DoesNotContain(walls[2].ToString(), json);
+        }
+
+        [Fact]
+        public async Task PreflightUpdateTargets_ClassifiesEachUpdateAgainstTheModel()
+        {
+            var (doc, walls) = Walls();
+            await relay.ConnectJoinedAsync();
+
+            var reply = await host.SendAsync("preflight_update_targets", new
+            {
+                elements = new object[]
+                {
+                    new { action = "update_wall", bimElementId = "b-1", revitElementId = walls[0] },
+                    new { action = "update_wall", bimElementId = "b-2", revitElementId = 999999L },
+                    new { action = "update_wall", revitElementId = walls[1] },
+                    new { action = "create_wall", bimElementId = "b-3" },
+                },
+            });
+
+            var preflight = reply["updatePreflight"]!;
+            Assert.Equal(3, (int)preflight["updateCount"]!);
+            Assert.Equal(new[] { "resolves", "stale", "unanchored" }, Rows(preflight["rows"]).Select(r => (string)r!["decision"]!));
+            Assert.Equal("clean", (string?)preflight["verdict"]);
+            Assert.Equal(3, host.Read(() => new FilteredElementCollector(doc).OfClass(typeof(Wall)).GetElementCount()));
+        }
+
+        [Theory]
+        [InlineData("bench_query", "{\"groupBy\":\"Comments\"}", "category")]
+        [InlineData("elements_near", "{\"elementIds\":[1]}", "radius")]
+        [InlineData("extract_walls_near", "{\"radiusFt\":2}", "selectedWallIds")]
+        [InlineData("read_instance_params", "{\"elementIds\":[1]}", "elementId")]
+        [InlineData("read_part_sources", "{\"elementIds\":[1]}", "partIds")]
+        [InlineData("read_bindable_categories", "{}", "categories")]
+        [InlineData("query_by_sync_id", "{\"syncId\":\"a\"}", "syncIds")]
+        [InlineData("reconcile_elements", "{\"elementRefs\":[]}", "elementRefs")]
+        [InlineData("list_by_stamp", "{\"plan\":\" \"}", "plan")]
+        public async Task AMissingParameter_IsNamedAndNothingIsRead(string action, string args, string named)
+        {
+            var (doc, _) = Walls();
+            var count = host.Read(() => new FilteredElementCollector(doc).GetElementCount());
+
+            var reply = await host.SendAsync(action, JsonNode.Parse(args));
+
+            Assert.Equal("error_response", (string?)reply["type"]);
+            Assert.Contains($"'{named}'", (string?)reply["message"]);
+            Assert.Equal(count, host.Read(() => new FilteredElementCollector(doc).GetElementCount()));
         }
     }
 }

@@ -10,7 +10,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
     {
         private readonly PipeHost host = PipeHost.Instance;
 
-        /// <summary>A document with two walls on Level 1 and a floor plan of each level; the 3D view stays in front.</summary>
+        /// <summary>A document with three walls on Level 1 and a floor plan of each level; the 3D view stays in front.</summary>
         private (Document Doc, long[] Walls, long[] Plans) Model()
         {
             var doc = host.NewDocument();
@@ -22,8 +22,9 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
                     .First(t => t.ViewFamily == ViewFamily.FloorPlan).Id;
                 var a = Wall.Create(doc, Line.CreateBound(new XYZ(0, 0, 0), new XYZ(20, 0, 0)), wallType, levels[0].Id, 10, 0, false, false);
                 var b = Wall.Create(doc, Line.CreateBound(new XYZ(20, 0, 0), new XYZ(20, 15, 0)), wallType, levels[0].Id, 10, 0, false, false);
+                var c = Wall.Create(doc, Line.CreateBound(new XYZ(0, 40, 0), new XYZ(60, 40, 0)), wallType, levels[0].Id, 10, 0, false, false);
                 var plans = levels.Select(l => ViewPlan.Create(doc, planType, l.Id).Id.Value).ToArray();
-                return (new[] { a.Id.Value, b.Id.Value }, plans);
+                return (new[] { a.Id.Value, b.Id.Value, c.Id.Value }, plans);
             });
             return (doc, walls, plans);
         }
@@ -39,6 +40,17 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             Assert.True((long)reply["bytes"]! > 0);
             Assert.True(File.Exists((string)reply["path"]!));
             Assert.Equal("{3D}", host.Read(() => doc.ActiveView.Name));
+        }
+
+        [Fact]
+        public async Task CaptureView_OfAnUnknownMethodSaysSo()
+        {
+            Model();
+
+            var reply = await host.SendAsync("capture_view", new { method = "photograph" });
+
+            Assert.Equal("error_response", (string?)reply["type"]);
+            Assert.Contains("Unknown capture method 'photograph'", (string?)reply["message"]);
         }
 
         [Fact]
@@ -62,10 +74,11 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         {
             var (doc, walls, _) = Model();
 
-            var reply = await host.SendAsync("capture_set", new { elementIds = walls.Append(walls[0]).ToArray(), highlight = "isolate" });
+            var reply = await host.SendAsync("capture_set", new { elementIds = new[] { walls[0], walls[1], walls[0] }, highlight = "isolate" });
 
             Assert.Equal("capture_set", (string?)reply["method"]);
             Assert.Equal(2, (int)reply["memberCount"]!);
+            Assert.True((bool)reply["highlighted"]!);
             Assert.True(File.Exists((string)reply["path"]!));
             Assert.False(host.Read(() => doc.ActiveView.IsTemporaryHideIsolateActive()));
         }
