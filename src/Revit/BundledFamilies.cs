@@ -44,11 +44,10 @@ public static class BundledFamilies
         var families = new List<Dictionary<string, object>>(All.Count);
         foreach (Info info in All)
         {
-            // A null directory reports every family as absent without calling fileExists. Trailing
-            // separators are trimmed and a backslash is always used as the joiner, so "C:\pack/"
-            // becomes "C:\pack\DRALELOR_Pile-Round.rfa".
+            // A null directory reports every family as absent without calling fileExists. The path
+            // is joined with the platform's separator.
             bool present = familiesDir != null
-                && fileExists(familiesDir.TrimEnd('\\', '/') + "\\" + info.FileName);
+                && fileExists(Path.Combine(familiesDir, info.FileName));
             families.Add(new Dictionary<string, object>
             {
                 ["kind"] = info.Kind.ToString(),

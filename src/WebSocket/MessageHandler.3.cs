@@ -573,7 +573,7 @@ public partial class MessageHandler
             var stamped = created.Where(row => row.Action is not ("anchored_placement_skipped" or
                     "mitered_connection_recorded" or CarryForward.Action or CarryForward.RemovedAction or CarryForward.ClassifierOnlyDesistedAction or
                     AgentWriteReceipt.ConvenienceRoomAutoplanAction)
-                                               && !row.Warnings.Any(w => w.StartsWith("ROOFEASE_SKIP_WARN:", StringComparison.Ordinal))
+                                               && row.Warnings?.Any(w => w.StartsWith("ROOFEASE_SKIP_WARN:", StringComparison.Ordinal)) != true
                                                && !BatchActionClassifier.PreProvenanceClassifierRow(row.Action))
                 .ToList();
             // When writes are locked, stamping is skipped but the readback still runs. A row that

@@ -96,6 +96,21 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         }
 
         [Fact]
+        public async Task RenameAssembly_NameHeldByAnother_IsRefused()
+        {
+            var (doc, walls) = Model();
+            await using var account = await _host.ArmAutonomousAsync(_host.Connect());
+            var a = await Assembly(walls[..2]);
+            var b = await Assembly(walls[2..]);
+            await Send("rename_assembly", new { assemblyId = a, name = "Frame A" });
+
+            var reply = await Send("rename_assembly", new { assemblyId = b, name = "Frame A" });
+
+            Assert.Equal("name_taken", (string?)reply["code"]);
+            Assert.NotEqual("Frame A", _host.Read(() => ((AssemblyInstance)doc.GetElement(new ElementId(b))).AssemblyTypeName));
+        }
+
+        [Fact]
         public async Task BuildAssemblySheet_ThenAssemblyLayoutListsItsViews()
         {
             var (doc, walls) = Model();
@@ -111,6 +126,20 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             Assert.Equal(a, _host.Read(() => sheet.AssociatedAssemblyInstanceId.Value));
             Assert.True(_host.Read(() => new FilteredElementCollector(doc).OfClass(typeof(Viewport)).GetElementCount()) >= 2);
             Assert.Contains(sheet.Id.Value.ToString(), layout["layout"]!.ToJsonString());
+        }
+
+        [Fact]
+        public async Task BuildAssemblySheet_SecondSheet_IsRefused()
+        {
+            var (doc, walls) = Model();
+            await using var account = await _host.ArmAutonomousAsync(_host.Connect());
+            var a = await Assembly(walls[..2]);
+            await Send("build_assembly_sheet", new { assemblyId = a, sheetNumber = "SD-1" });
+
+            var reply = await Send("build_assembly_sheet", new { assemblyId = a, sheetNumber = "SD-2" });
+
+            Assert.Equal("assembly_has_sheet", (string?)reply["code"]);
+            Assert.Single(_host.Read(() => new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).ToElementIds()));
         }
 
         [Fact]

@@ -41,7 +41,8 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             var reply = await _host.SendAsync("create_level", new { name = "Level 2", elevationMm = 9000 });
             _out.WriteLine(reply.ToJsonString());
 
-            Assert.Contains("Level 2", reply.ToJsonString());
+            Assert.Equal("error_response", (string?)reply["type"]);
+            Assert.Contains("already exists", (string?)reply["message"]);
             Assert.Equal(2, _host.Read(() => new FilteredElementCollector(doc).OfClass(typeof(Level)).GetElementCount()));
         }
 

@@ -11,6 +11,9 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
     {
         private readonly PipeHost host = PipeHost.Instance;
 
+        /// <summary>Each test starts from the boot mode, whatever grant an earlier test left armed.</summary>
+        public HandshakeJobsTests() => WriteGate.InitFromEnvironment();
+
         [Fact]
         public async Task GetCapabilities_ListsEveryCatalogueActionWithItsShape()
         {
@@ -127,6 +130,8 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             Assert.True(families.Count > 1);
             Assert.Contains(families, f => (string?)f!["kind"] == "ColumnRect" && ((string)f["fileName"]!).EndsWith(".rfa"));
             Assert.All(families, f => Assert.NotNull(f!["present"]));
+            // Every family but the one still awaiting its file ships beside the add-in.
+            Assert.All(families, f => Assert.Equal((string?)f!["kind"] != "TagMultiCategory", (bool)f["present"]!));
         }
 
         [Fact]

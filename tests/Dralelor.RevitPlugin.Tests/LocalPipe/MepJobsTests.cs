@@ -103,6 +103,20 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         }
 
         [Fact]
+        public async Task ListFabricationServices_ListsTheLoadedButtons()
+        {
+            var doc = _host.NewDocument();
+            Autodesk.Revit.UI.RevitHost.LoadFabricationService(doc, "Low Pressure Supply", "Straight", "Elbow");
+
+            var reply = await Send("list_fabrication_services", new { });
+
+            var text = reply["fabricationServices"]!.ToJsonString();
+            Assert.Contains("Low Pressure Supply", text);
+            Assert.Contains("Straight", text);
+            Assert.Contains("Elbow", text);
+        }
+
+        [Fact]
         public async Task ListFabricationServices_NoConfigurationLoaded_IsRefused()
         {
             var doc = _host.NewDocument();
@@ -111,6 +125,23 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
 
             Assert.Equal("fabrication_configuration_missing", (string?)reply["code"]);
             Assert.Equal(false, (bool?)reply["configurationPresent"]);
+        }
+
+        [Fact]
+        public async Task CreateFabricationPart_MakesPartsOfTheButtonsAtTheirPoints()
+        {
+            var doc = _host.NewDocument();
+            Autodesk.Revit.UI.RevitHost.LoadFabricationService(doc, "Low Pressure Supply", "Straight", "Elbow");
+            await using var account = await _host.ArmAutonomousAsync(_host.Connect());
+
+            var a = await Send("create_fabrication_part", new { service = "Low Pressure Supply", button = "Straight", width = 400, height = 300, level = "Level 1", at = new { x = 1000, y = 0, z = 2700 } });
+            var b = await Send("create_fabrication_part", new { service = "Low Pressure Supply", button = "Elbow", width = 400, height = 300, level = "Level 1", at = new { x = 3000, y = 0, z = 2700 } });
+
+            Assert.Equal("bench_result", (string?)a["type"]);
+            var parts = _host.Read(() => new FilteredElementCollector(doc).OfClass(typeof(FabricationPart)).Cast<FabricationPart>().ToList());
+            Assert.Equal(new[] { "Elbow", "Straight" }, _host.Read(() => parts.Select(p => p.Name).OrderBy(n => n).ToArray()));
+            var elbow = parts.Single(p => p.Name == "Elbow");
+            Assert.Equal(3000 / 304.8, _host.Read(() => elbow.Origin.X), 6);
         }
     }
 }

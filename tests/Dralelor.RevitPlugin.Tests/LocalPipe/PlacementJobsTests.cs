@@ -37,6 +37,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
                 },
             }.ToJsonString());
             Assert.True(_host.Build(doc, () => doc.LoadFamily(path, null, out _)));
+            Directory.Delete(Path.GetDirectoryName(path)!, true);
         }
 
         private List<FamilyInstance> Instances(Document doc) =>

@@ -233,6 +233,19 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         }
 
         [Fact]
+        public async Task CreateViewFilter_MissingParameter_IsRefused()
+        {
+            var (doc, plan, _) = PlanWithWalls();
+            await using var account = await _host.ArmAutonomousAsync(_host.Connect());
+
+            var reply = await Send("create_view_filter", new { viewId = plan.Id.Value, category = "Walls", value = "demo" });
+
+            Assert.Equal("error_response", (string?)reply["type"]);
+            Assert.Contains("parameter", (string?)reply["message"]);
+            Assert.Empty(_host.Read(() => plan.GetFilters()));
+        }
+
+        [Fact]
         public async Task RemoveViewFilter_UnknownName_RemovesNothing()
         {
             var (doc, plan, _) = PlanWithWalls();
@@ -254,6 +267,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             File.WriteAllText(tagFile, "{\"format\":\"revit-stand-in-document\",\"version\":1,\"isFamily\":true,\"elements\":[]," +
                 "\"family\":{\"name\":\"Wall Tag\",\"category\":\"OST_WallTags\",\"types\":[{\"name\":\"Standard\"}]}}");
             Assert.True(_host.Build(doc, () => doc.LoadFamily(tagFile, null, out _)));
+            Directory.Delete(Path.GetDirectoryName(tagFile)!, true);
             await using var account = await _host.ArmAutonomousAsync(_host.Connect());
 
             var reply = await Send("tag_elements", new { viewId = plan.Id.Value, elementIds = walls });

@@ -181,6 +181,7 @@ namespace Dralelor.RevitPlugin.Tests.Relay
 
             Assert.Equal("done", Str(batch["status"]));
             Assert.Equal(1, (int)batch["summary"]!["created"]!);
+            Assert.Null(batch["created"]![0]!["warnings"]); // the provenance pass ran through
             var wallId = (long)batch["created"]![0]!["revitElementId"]!;
             Assert.True(_host.Read(() => _doc.GetElement(new ElementId(wallId)) is Wall));
         });
