@@ -151,6 +151,8 @@ public partial class MessageHandler
                     relayIdentity: relayed && !string.IsNullOrEmpty(pairingId)
                         ? "relay:" + pairingId
                         : null,
+                    // SetLayers runs its own transaction.
+                    manageTransaction: false,
                     agentCaller: relayed));
             }
             finally

@@ -430,5 +430,53 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             AssertError(reply, "No material is named 'No Such Material'");
             Assert.Equal(before, host.Read(() => new FilteredElementCollector(doc).OfClass(typeof(Material)).GetElementCount()));
         }
+
+        /// <summary>An error failure the test's updater posts on every wall a transaction modifies.</summary>
+        private static readonly FailureDefinitionId WallFault = new(Guid.NewGuid());
+
+        static EditJobsTests() => FailureDefinition.CreateFailureDefinition(WallFault, FailureSeverity.Error, "Test fault: wall edits are refused");
+
+        /// <summary>Posts <see cref="WallFault"/> during the commit, as an add-in's updater may.</summary>
+        private sealed class WallFaultUpdater : IUpdater
+        {
+            private readonly UpdaterId id = new(new AddInId(Guid.NewGuid()), Guid.NewGuid());
+            public void Execute(UpdaterData data) => data.GetDocument().PostFailure(new FailureMessage(WallFault).SetFailingElements(data.GetModifiedElementIds()));
+            public string GetAdditionalInformation() => "test";
+            public ChangePriority GetChangePriority() => ChangePriority.Annotations;
+            public UpdaterId GetUpdaterId() => id;
+            public string GetUpdaterName() => "Wall fault";
+        }
+
+        [Fact]
+        public async Task WriteSetParam_RollsBackWhenRevitReportsAnErrorAtCommit()
+        {
+            var doc = host.NewDocument();
+            var walls = JobModel.Walls(host, doc, 2);
+            var conn = Connect();
+            await using var account = await host.ArmAutonomousAsync(conn);
+            var updater = new WallFaultUpdater();
+            host.Read(() =>
+            {
+                UpdaterRegistry.RegisterUpdater(updater, true);
+                UpdaterRegistry.AddTrigger(updater.GetUpdaterId(), new ElementClassFilter(typeof(Wall)), Element.GetChangeTypeAny());
+                return 0;
+            });
+            System.Text.Json.Nodes.JsonObject reply;
+            try
+            {
+                reply = await host.SendAsync("write_set_param", new { elementIds = walls.Select(w => w.Id.Value).ToArray(), parameter = "Comments", value = "edited" });
+            }
+            finally
+            {
+                host.Read(() => { UpdaterRegistry.UnregisterUpdater(updater.GetUpdaterId()); return 0; });
+            }
+
+            var result = JobModel.Result(reply);
+            Assert.True((bool)result["rolledBack"]!);
+            Assert.Equal(0, (int)result["changed"]!);
+            Assert.Contains("Test fault: wall edits are refused", (string?)result["reason"]);
+            Assert.Equal(new string?[] { null, null }, host.Read(() => walls.Select(Comment).ToArray()));
+            Assert.Equal(2, AllWalls(doc).Count);
+        }
     }
 }

@@ -48,6 +48,9 @@ namespace Dralelor.RevitPlugin.Tests.Relay
             _joined = true;
             var client = PluginWebSocketClient.Instance;
             ClientWiring.EnsureWired(client);
+            // A later connection of another client takes the relay's add-in slot; join again when it is gone.
+            if (client.IsConnected && Relay.ConnectedTransport is null)
+                await client.DisconnectAsync();
             if (!client.IsConnected)
                 await client.ConnectAsync(Relay.ServerUrl, Relay.IssueAccessToken(), "websocket");
             return client;
