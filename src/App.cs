@@ -569,10 +569,6 @@ namespace Dralelor.RevitPlugin
                     "failed, the event half still records: " + ex.Message);
             }
 
-        // ====================================================================
-        // FER-296: Revit IdlingEvent handler
-        // ====================================================================
-
             // FER-700: mark every element an agent commits as an agent edit.
             try
             {
@@ -601,6 +597,10 @@ namespace Dralelor.RevitPlugin
             // FER-728: Save As changes the document key; drop its framing scan first.
             application.ControlledApplication.DocumentSavingAs += OnDocumentSavingAs;
         }
+
+        // ====================================================================
+        // FER-296: Revit IdlingEvent handler
+        // ====================================================================
 
         // Stamps the API-thread pulse and fires the pending headless dial on the
         // first idling event.

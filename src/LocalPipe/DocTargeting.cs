@@ -176,41 +176,6 @@ namespace Dralelor.RevitPlugin.LocalPipe
             }
         }
 
-        /// <summary>The subject a scoped reply names: the name in quotes.</summary>
-        public static string ScopedSubject(string name) => $"'{name}'";
-
-        /// <summary>Whether the element with this id is a loadable family of the document.</summary>
-        public static bool IsFamilyOf(int? elementId, Document doc) =>
-            elementId is int id && doc.GetElement(new ElementId((long)id)) is Family;
-
-        /// <summary>An integer argument, or null when absent or not an integer.</summary>
-        public static int? IntField(JsonNode node, string name) =>
-            node?[name] is JsonValue v && v.TryGetValue<int>(out var i) ? i : null;
-
-        /// <summary>The display unit named by the 'unit' argument (mm, cm, m, ft, in), or null.</summary>
-        public static ForgeTypeId? UnitFrom(JsonNode node) =>
-            (node?["unit"] is JsonValue v && v.TryGetValue<string>(out var s) ? s.Trim().ToLowerInvariant() : null) switch
-            {
-                "mm" => UnitTypeId.Millimeters,
-                "cm" => UnitTypeId.Centimeters,
-                "m" => UnitTypeId.Meters,
-                "ft" => UnitTypeId.Feet,
-                "in" => UnitTypeId.Inches,
-                _ => null,
-            };
-
-        /// <summary>
-        /// Refuses a read that needs the document's window (<paramref name="what"/>) when the
-        /// document is open in the background, which has no active view.
-        /// </summary>
-        public static void GuardBackgroundRead(Document doc, string verb, bool condition, string what)
-        {
-            if (condition && doc.ActiveView == null)
-                throw new InvalidOperationException(
-                    $"{verb}: '{doc.Title}' is open in the background, and {what} needs it on screen. "
-                    + "Activate it in Revit first, or drop that option.");
-        }
-
         // ---- identity vocabulary ----
         internal static bool IsPinned(JsonNode? node) => TargetIdentity(node).IsPinned;
 

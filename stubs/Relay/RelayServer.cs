@@ -19,7 +19,7 @@ namespace Dralelor.Relay;
 /// The relay on 127.0.0.1 at a port chosen at start: the WebSocket session and the HTTP long-poll
 /// quartet, /api/health, /relay/artifacts, /v1/me and the OAuth token and revoke endpoints
 /// (shared/hosts.md). Frames given to <see cref="SendToPluginAsync(string)"/> go to the connected
-/// add-in; every frame the add-in sends is kept in <see cref="Received"/>.
+/// add-in; every frame the add-in sends is kept (<see cref="WaitForFrameAsync"/> finds it).
 /// </summary>
 public sealed partial class RelayServer : IAsyncDisposable
 {
@@ -70,12 +70,6 @@ public sealed partial class RelayServer : IAsyncDisposable
 
     /// <summary>Raised with each frame the add-in sends, auth included.</summary>
     public event Action<string>? FrameReceived;
-
-    /// <summary>Every frame the add-in has sent, in order.</summary>
-    public IReadOnlyList<string> Received
-    {
-        get { lock (_lock) return _received.ToList(); }
-    }
 
     /// <summary>Every auth the add-in made, accepted or refused.</summary>
     public IReadOnlyList<Authentication> Authentications

@@ -55,6 +55,24 @@ namespace Dralelor.RevitPlugin.Tests
             return result;
         });
 
+        /// <summary>The lowest level of <paramref name="doc"/> (Level 1).</summary>
+        internal static ElementId Level1(Document doc) =>
+            new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).First().Id;
+
+        /// <summary><paramref name="count"/> 10 ft walls of the default type on Level 1, 5 ft apart along Y.</summary>
+        internal List<Wall> Walls(Document doc, int count) => Build(doc, () =>
+        {
+            var typeId = doc.GetDefaultElementTypeId(ElementTypeGroup.WallType);
+            var level = Level1(doc);
+            return Enumerable.Range(0, count)
+                .Select(i => Wall.Create(doc, Line.CreateBound(new XYZ(0, i * 5, 0), new XYZ(10, i * 5, 0)), typeId, level, 10, 0, false, false))
+                .ToList();
+        });
+
+        /// <summary>The write result of a reply; fails the test when there is none.</summary>
+        internal static JsonNode Result(JsonObject reply) =>
+            reply["writeResult"] ?? throw new Xunit.Sdk.XunitException("no writeResult: " + reply.ToJsonString());
+
         /// <summary>Sends one request line and parses the reply line.</summary>
         public async Task<JsonObject> SendAsync(string action, object? args = null)
         {

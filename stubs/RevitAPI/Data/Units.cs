@@ -76,15 +76,12 @@ namespace Autodesk.Revit.DB
 
     public static class UnitTypeId
     {
-        public static ForgeTypeId Centimeters => new ForgeTypeId("autodesk.unit.unit:centimeters-1.0.1");
         public static ForgeTypeId CubicFeet => new ForgeTypeId("autodesk.unit.unit:cubicFeet-1.0.1");
         public static ForgeTypeId Feet => new ForgeTypeId("autodesk.unit.unit:feet-1.0.1");
         public static ForgeTypeId FeetFractionalInches => new ForgeTypeId("autodesk.unit.unit:feetFractionalInches-1.0.0");
         public static ForgeTypeId FractionalInches => new ForgeTypeId("autodesk.unit.unit:fractionalInches-1.0.0");
         public static ForgeTypeId Inches => new ForgeTypeId("autodesk.unit.unit:inches-1.0.1");
         public static ForgeTypeId Megapascals => new ForgeTypeId("autodesk.unit.unit:megapascals-1.0.1");
-        public static ForgeTypeId Meters => new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
-        public static ForgeTypeId Millimeters => new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
         public static ForgeTypeId SquareFeet => new ForgeTypeId("autodesk.unit.unit:squareFeet-1.0.1");
         public static ForgeTypeId UsSurveyFeet => new ForgeTypeId("autodesk.unit.unit:usSurveyFeet-1.0.0");
     }
@@ -153,10 +150,6 @@ namespace Autodesk.Revit.DB
                 _formatOptions[specTypeId] = options = new FormatOptions(UnitUtils.DefaultUnitFor(specTypeId));
             return options;
         }
-
-        /// <summary>Sets the display unit of a spec (the stand-in's way to give a document metric units).</summary>
-        internal void SetDisplayUnit(ForgeTypeId specTypeId, ForgeTypeId unitTypeId) =>
-            _formatOptions[specTypeId] = new FormatOptions(unitTypeId);
     }
 
     public static class UnitUtils

@@ -151,12 +151,24 @@ namespace Autodesk.Revit.DB
                 SetStoredValue("bip:" + (int)parameterId, (double)v);
             });
 
-        internal virtual (double width, double height) Section() => (DefaultDiameter, DefaultDiameter);
+        /// <summary>The diameter and system type parameters of a round run (pipes, flex pipes, flex ducts, conduits), or INVALID.</summary>
+        internal virtual BuiltInParameter DiameterParameterId => BuiltInParameter.INVALID;
+        internal virtual BuiltInParameter SystemTypeParameterId => BuiltInParameter.INVALID;
+
+        internal virtual (double width, double height) Section()
+        {
+            double d = DiameterParameterId == BuiltInParameter.INVALID ? DefaultDiameter : Size(DiameterParameterId, DefaultDiameter);
+            return (d, d);
+        }
 
         internal override Parameter GetBuiltInParameter(BuiltInParameter parameterId)
         {
             if (parameterId == BuiltInParameter.CURVE_ELEM_LENGTH)
                 return LiveParameter(parameterId, "Length", StorageType.Double, () => (Location as LocationCurve)?.Curve?.Length ?? 0, null);
+            if (parameterId != BuiltInParameter.INVALID && parameterId == DiameterParameterId)
+                return SizeParameter(parameterId, "Diameter", DefaultDiameter);
+            if (parameterId != BuiltInParameter.INVALID && parameterId == SystemTypeParameterId)
+                return SystemTypeParameter(parameterId);
             return base.GetBuiltInParameter(parameterId);
         }
 
@@ -467,12 +479,7 @@ namespace Autodesk.Revit.DB.Electrical
 
         internal override Domain ConnectorDomain => Domain.DomainCableTrayConduit;
         internal override double DefaultDiameter => 1.0 / 12;
-
-        internal override (double width, double height) Section()
-        {
-            double d = Size(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM, DefaultDiameter);
-            return (d, d);
-        }
+        internal override BuiltInParameter DiameterParameterId => BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM;
 
         internal override Parameter GetBuiltInParameter(BuiltInParameter parameterId) =>
             parameterId == BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM ? SizeParameter(parameterId, "Diameter(Trade Size)", DefaultDiameter) : base.GetBuiltInParameter(parameterId);
@@ -586,20 +593,8 @@ namespace Autodesk.Revit.DB.Mechanical
         internal FlexDuct() { }
 
         internal override Domain ConnectorDomain => Domain.DomainHvac;
-        internal override double DefaultDiameter => 0.5;
-
-        internal override (double width, double height) Section()
-        {
-            double d = Size(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM, DefaultDiameter);
-            return (d, d);
-        }
-
-        internal override Parameter GetBuiltInParameter(BuiltInParameter parameterId) => parameterId switch
-        {
-            BuiltInParameter.RBS_CURVE_DIAMETER_PARAM => SizeParameter(parameterId, "Diameter", DefaultDiameter),
-            BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM => SystemTypeParameter(parameterId),
-            _ => base.GetBuiltInParameter(parameterId),
-        };
+        internal override BuiltInParameter DiameterParameterId => BuiltInParameter.RBS_CURVE_DIAMETER_PARAM;
+        internal override BuiltInParameter SystemTypeParameterId => BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM;
 
         public static FlexDuct Create(Document document, ElementId systemTypeId, ElementId ductTypeId, ElementId levelId, IList<XYZ> points) =>
             Created(new FlexDuct(), document, systemTypeId, ductTypeId, levelId, points);
@@ -634,20 +629,8 @@ namespace Autodesk.Revit.DB.Plumbing
         internal Pipe() { }
 
         internal override Domain ConnectorDomain => Domain.DomainPiping;
-        internal override double DefaultDiameter => 0.5;
-
-        internal override (double width, double height) Section()
-        {
-            double d = Size(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, DefaultDiameter);
-            return (d, d);
-        }
-
-        internal override Parameter GetBuiltInParameter(BuiltInParameter parameterId) => parameterId switch
-        {
-            BuiltInParameter.RBS_PIPE_DIAMETER_PARAM => SizeParameter(parameterId, "Diameter", DefaultDiameter),
-            BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM => SystemTypeParameter(parameterId),
-            _ => base.GetBuiltInParameter(parameterId),
-        };
+        internal override BuiltInParameter DiameterParameterId => BuiltInParameter.RBS_PIPE_DIAMETER_PARAM;
+        internal override BuiltInParameter SystemTypeParameterId => BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM;
 
         public static Pipe Create(Document document, ElementId systemTypeId, ElementId pipeTypeId, ElementId levelId, XYZ startPoint, XYZ endPoint) =>
             Created(new Pipe(), document, systemTypeId, pipeTypeId, levelId, new[] { startPoint, endPoint });
@@ -665,20 +648,8 @@ namespace Autodesk.Revit.DB.Plumbing
         internal FlexPipe() { }
 
         internal override Domain ConnectorDomain => Domain.DomainPiping;
-        internal override double DefaultDiameter => 0.5;
-
-        internal override (double width, double height) Section()
-        {
-            double d = Size(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, DefaultDiameter);
-            return (d, d);
-        }
-
-        internal override Parameter GetBuiltInParameter(BuiltInParameter parameterId) => parameterId switch
-        {
-            BuiltInParameter.RBS_PIPE_DIAMETER_PARAM => SizeParameter(parameterId, "Diameter", DefaultDiameter),
-            BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM => SystemTypeParameter(parameterId),
-            _ => base.GetBuiltInParameter(parameterId),
-        };
+        internal override BuiltInParameter DiameterParameterId => BuiltInParameter.RBS_PIPE_DIAMETER_PARAM;
+        internal override BuiltInParameter SystemTypeParameterId => BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM;
 
         public static FlexPipe Create(Document document, ElementId systemTypeId, ElementId pipeTypeId, ElementId levelId, IList<XYZ> points) =>
             Created(new FlexPipe(), document, systemTypeId, pipeTypeId, levelId, points);

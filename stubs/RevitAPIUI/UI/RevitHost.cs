@@ -21,7 +21,7 @@ namespace Autodesk.Revit.UI
     /// the application (Application, ControlledApplication, UIControlledApplication, UIApplication),
     /// creates, opens, saves and closes documents in the stand-in's file form, makes one active,
     /// raises the document and UI events (DocumentOpened/Closing/Closed/Saved/SavedAs/SavingAs,
-    /// SynchronizedWithCentral, ReloadedLatest, ViewActivated, ThemeChanged, Idling) and runs the
+    /// SynchronizedWithCentral, ViewActivated, Idling) and runs the
     /// ONE API thread on which Revit.Async's RevitTask work and every event runs. Calls from other
     /// threads are carried to the API thread and waited for.
     /// </summary>
@@ -48,10 +48,6 @@ namespace Autodesk.Revit.UI
         {
             get { lock (_dialogs) return _dialogs.ToList(); }
         }
-
-        /// <summary>The ribbon tabs and panels ("tab/panel") the add-in created.</summary>
-        public static IReadOnlyList<string> RibbonTabs => UIControlledApplication?.Tabs ?? new List<string>();
-        public static IReadOnlyDictionary<string, RibbonPanel> RibbonPanels => UIControlledApplication?.Panels ?? new Dictionary<string, RibbonPanel>();
 
         /// <summary>The project template Application.DefaultProjectTemplate names (a document file of the stand-in's form).</summary>
         public static string DefaultProjectTemplate
@@ -189,10 +185,6 @@ namespace Autodesk.Revit.UI
         public static void SynchronizeWithCentral(Document document) =>
             Invoke(_ => ControlledApplication.Raise(Application, new DocumentSynchronizedWithCentralEventArgs { Document = document }));
 
-        /// <summary>Raises DocumentReloadedLatest for a workshared document.</summary>
-        public static void ReloadLatest(Document document) =>
-            Invoke(_ => ControlledApplication.Raise(Application, new DocumentReloadedLatestEventArgs { Document = document }));
-
         /// <summary>Loads a fabrication configuration into a document, as the user does from the MEP settings: one service holding one palette of the named buttons.</summary>
         public static void LoadFabricationService(Document document, string service, params string[] buttons) => Invoke(_ =>
         {
@@ -202,46 +194,11 @@ namespace Autodesk.Revit.UI
             FabricationConfiguration.LoadFor(document).Services.Add(loaded);
         });
 
-        /// <summary>Switches the UI theme (ThemeChanged).</summary>
-        public static void SetTheme(UITheme theme) => Invoke(_ =>
-        {
-            UIThemeManager.CurrentTheme = theme;
-            UIControlledApplication.RaiseThemeChanged(UIApplication);
-        });
-
-        /// <summary>Shows one of Revit's own dialogs (a task dialog with this id and message) through DialogBoxShowing;
-        /// returns the result a subscriber gave, or null when none answered.</summary>
-        public static int? ShowRevitDialog(string dialogId, string message) => Invoke(_ =>
-        {
-            var args = new TaskDialogShowingEventArgs(dialogId, message);
-            ControlledApplication.InvokeEach(Application.DialogBoxShowingHandlers, UIApplication, args);
-            return args.Result;
-        });
-
-        /// <summary>Clicks a ribbon push button by its name: when its availability class allows it, creates its command
-        /// class and runs Execute on the API thread. Returns Cancelled when the button is unavailable.</summary>
-        public static Result ClickButton(string buttonName) => Invoke(uiApplication =>
-        {
-            var button = RibbonPanels.Values.SelectMany(p => p.GetItems()).OfType<PushButton>().FirstOrDefault(b => b.Name == buttonName)
-                ?? throw new ArgumentException($"No ribbon push button is named '{buttonName}'.");
-            if (!string.IsNullOrEmpty(button.AvailabilityClassName)
-                && CreateAddInObject(button.AvailabilityClassName) is IExternalCommandAvailability availability
-                && !availability.IsCommandAvailable(uiApplication, new CategorySet()))
-                return Result.Cancelled;
-            var command = CreateAddInObject(button.ClassName) as IExternalCommand
-                ?? throw new InvalidOperationException($"'{button.ClassName}' is not an external command.");
-            string message = string.Empty;
-            return command.Execute(new ExternalCommandData { Application = uiApplication }, ref message, new ElementSet());
-        });
-
         /// <summary>Raises Idling <paramref name="times"/> times on the API thread, after the work already queued.</summary>
         public static void PumpIdling(int times = 1) => Invoke(_ =>
         {
             for (int i = 0; i < times; i++) UIControlledApplication.RaiseIdling(UIApplication);
         });
-
-        /// <summary>Waits until the API thread has run everything queued before this call.</summary>
-        public static void WaitUntilIdle() => Invoke(_ => { });
 
         /// <summary>Runs work on the API thread with the UIApplication and waits for it (inline when already there).</summary>
         public static void Invoke(Action<UIApplication> work) => Invoke<object>(app =>
@@ -279,14 +236,6 @@ namespace Autodesk.Revit.UI
             lock (_dialogs) _dialogs.Add(dialog);
             Trace.TraceInformation($"[Revit stand-in] TaskDialog '{dialog.Title}': {dialog.MainInstruction} {dialog.MainContent}");
             return TaskDialogAnswer;
-        }
-
-        /// <summary>Creates an add-in class named in the ribbon, from the assemblies loaded in this process.</summary>
-        private static object CreateAddInObject(string className)
-        {
-            var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(className)).FirstOrDefault(t => t != null)
-                ?? throw new InvalidOperationException($"The class '{className}' is not in any loaded assembly.");
-            return Activator.CreateInstance(type);
         }
 
         private static Autodesk.Revit.ApplicationServices.Application RequireApplication() =>

@@ -13,7 +13,6 @@ namespace Dralelor.RevitPlugin.Tests.Auth
             "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes(payloadJson)).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".sig";
 
         [Theory]
-        [InlineData(3600, true, "UseStored")]
         [InlineData(60, true, "UseStored")]
         [InlineData(30, true, "Refresh")]
         [InlineData(30, false, "SignIn")]

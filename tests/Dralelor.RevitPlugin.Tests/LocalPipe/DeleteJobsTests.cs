@@ -27,13 +27,13 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task WriteDelete_DeletesTheOneElement()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 3);
+            var walls = host.Walls(doc, 3);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
             var reply = await host.SendAsync("write_delete", new { elementId = walls[1].Id.Value });
 
-            JobModel.Result(reply);
+            PipeHost.Result(reply);
             Assert.Equal(new[] { walls[0].Id, walls[2].Id }, WallIds(doc));
         }
 
@@ -41,13 +41,13 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task WriteDeleteSet_DeletesEveryListedElement()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 3);
+            var walls = host.Walls(doc, 3);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
             var reply = await host.SendAsync("write_delete_set", new { revitIds = new[] { walls[0].Id.Value, walls[2].Id.Value } });
 
-            JobModel.Result(reply);
+            PipeHost.Result(reply);
             Assert.Equal(new[] { walls[1].Id }, WallIds(doc));
         }
 
@@ -55,13 +55,13 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task WriteDeleteSet_ReportsMissingIdsAndDeletesNothing()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 2);
+            var walls = host.Walls(doc, 2);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
             var reply = await host.SendAsync("write_delete_set", new { revitIds = new[] { walls[0].Id.Value, 987654321L } });
 
-            Assert.Contains("987654321", JobModel.Result(reply).ToJsonString());
+            Assert.Contains("987654321", PipeHost.Result(reply).ToJsonString());
             Assert.Equal(walls.Select(w => w.Id), WallIds(doc));
         }
 
@@ -72,17 +72,17 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             var userSheet = host.Build(doc, () => ViewSheet.Create(doc, ElementId.InvalidElementId));
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
-            JobModel.Result(await host.SendAsync("create_sheet", new { name = "Agent A", number = "AG-1" }));
-            JobModel.Result(await host.SendAsync("create_sheet", new { name = "Agent B", number = "AG-2" }));
+            PipeHost.Result(await host.SendAsync("create_sheet", new { name = "Agent A", number = "AG-1" }));
+            PipeHost.Result(await host.SendAsync("create_sheet", new { name = "Agent B", number = "AG-2" }));
 
-            var dry = JobModel.Result(await host.SendAsync("cleanup_agent_artifacts", new { dryRun = true }));
+            var dry = PipeHost.Result(await host.SendAsync("cleanup_agent_artifacts", new { dryRun = true }));
             var live = await host.SendAsync("cleanup_agent_artifacts", new
             {
                 dryRun = false, expectedTotal = (int)dry["total"]!, expectedDigest = (string)dry["listingDigest"]!,
             });
 
             Assert.Equal(2, (int)dry["wouldDelete"]!);
-            JobModel.Result(live);
+            PipeHost.Result(live);
             var sheets = host.Read(() => new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).ToElementIds().ToList());
             Assert.Equal(new[] { userSheet.Id }, sheets);
         }
@@ -104,7 +104,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             {
                 var planType = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
                     .First(t => t.ViewFamily == ViewFamily.FloorPlan).Id;
-                var level = JobModel.Level1(doc);
+                var level = PipeHost.Level1(doc);
                 var a = ViewPlan.Create(doc, planType, level);
                 var b = ViewPlan.Create(doc, planType, level);
                 var c = ViewPlan.Create(doc, planType, level);
@@ -115,14 +115,14 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
-            var dry = JobModel.Result(await host.SendAsync("purge_unused_docs", new { dryRun = true }));
+            var dry = PipeHost.Result(await host.SendAsync("purge_unused_docs", new { dryRun = true }));
             var reply = await host.SendAsync("purge_unused_docs", new { dryRun = false });
 
             var listed = dry["views"]!.AsArray().Select(v => (long)v!["viewId"]!).ToList();
             Assert.Contains(unplaced[0].Value, listed);
             Assert.Contains(unplaced[1].Value, listed);
             Assert.DoesNotContain(placed.Value, listed);
-            JobModel.Result(reply);
+            PipeHost.Result(reply);
             var (activeView, left) = host.Read(() => (doc.ActiveView?.Id, new FilteredElementCollector(doc).OfClass(typeof(View)).ToElementIds().ToList()));
             Assert.DoesNotContain(unplaced[0], left);
             Assert.DoesNotContain(unplaced[1], left);
@@ -134,7 +134,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task WriteDelete_RefusesAnUnknownId()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 2);
+            var walls = host.Walls(doc, 2);
 
             var reply = await host.SendAsync("write_delete", new { elementId = 987654321L });
 
@@ -148,13 +148,13 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         {
             var doc = host.NewDocument();
             var views = host.Read(() => new FilteredElementCollector(doc).OfClass(typeof(View)).ToElementIds().OrderBy(i => i.Value).ToList());
-            Assert.Equal(0, (int)JobModel.Result(await host.SendAsync("purge_unused_docs", new { dryRun = true }))["wouldDelete"]!);
+            Assert.Equal(0, (int)PipeHost.Result(await host.SendAsync("purge_unused_docs", new { dryRun = true }))["wouldDelete"]!);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
             var reply = await host.SendAsync("purge_unused_docs", new { dryRun = false });
 
-            var result = JobModel.Result(reply);
+            var result = PipeHost.Result(reply);
             Assert.False((bool)result["confirmed"]!);
             Assert.Equal(0, (int)result["changed"]!);
             Assert.Equal(views, host.Read(() => new FilteredElementCollector(doc).OfClass(typeof(View)).ToElementIds().OrderBy(i => i.Value).ToList()));

@@ -36,13 +36,13 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task WriteSetParam_SetsTheParameterOnEveryTarget()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 3);
+            var walls = host.Walls(doc, 3);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
             var reply = await host.SendAsync("write_set_param", new { elementIds = new[] { walls[0].Id.Value, walls[1].Id.Value }, parameter = "Comments", value = "edited" });
 
-            JobModel.Result(reply);
+            PipeHost.Result(reply);
             Assert.Equal(new[] { "edited", "edited", null }, host.Read(() => walls.Select(Comment).ToArray()));
         }
 
@@ -50,7 +50,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task WriteSetParams_SetsSeveralParametersOnOneElement()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 2);
+            var walls = host.Walls(doc, 2);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
@@ -60,7 +60,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
                 @params = new[] { new { parameter = "Comments", value = "two" }, new { parameter = "Mark", value = "W-2" } },
             });
 
-            JobModel.Result(reply);
+            PipeHost.Result(reply);
             var (comments, mark, other) = host.Read(() => (Comment(walls[1]),
                 walls[1].get_Parameter(BuiltInParameter.ALL_MODEL_MARK).AsString(), Comment(walls[0])));
             Assert.Equal("two", comments);
@@ -72,7 +72,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task WriteSetParams_DeclinesAnUnknownElement()
         {
             var doc = host.NewDocument();
-            JobModel.Walls(host, doc, 2);
+            host.Walls(doc, 2);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
@@ -86,14 +86,14 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task WriteChangeType_RetypesTheTargets()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 3);
+            var walls = host.Walls(doc, 3);
             var other = host.Build(doc, () => ((WallType)doc.GetElement(walls[0].GetTypeId())).Duplicate("Other wall"));
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
             var reply = await host.SendAsync("write_change_type", new { typeId = other.Id.Value, elementIds = new[] { walls[0].Id.Value, walls[2].Id.Value } });
 
-            JobModel.Result(reply);
+            PipeHost.Result(reply);
             var types = host.Read(() => walls.Select(w => w.GetTypeId()).ToList());
             Assert.Equal(other.Id, types[0]);
             Assert.NotEqual(other.Id, types[1]);
@@ -104,13 +104,13 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task WriteMove_MovesTheTargetsByTheDistance()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 3);
+            var walls = host.Walls(doc, 3);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
             var reply = await host.SendAsync("write_move", new { elementIds = new[] { walls[0].Id.Value, walls[1].Id.Value }, dx = 3, units = "ft" });
 
-            JobModel.Result(reply);
+            PipeHost.Result(reply);
             var starts = host.Read(() => walls.Select(w => Ends(w).Start).ToList());
             Assert.True(Near(starts[0], 3, 0), $"{starts[0]}");
             Assert.True(Near(starts[1], 3, 5), $"{starts[1]}");
@@ -121,7 +121,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task RotateElement_TurnsTheTargetsAboutTheCentre()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 2);
+            var walls = host.Walls(doc, 2);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
@@ -130,7 +130,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
                 elementIds = walls.Select(w => w.Id.Value).ToArray(), center = new { x = 0, y = 0 }, angleDeg = 90, units = "ft",
             });
 
-            JobModel.Result(reply);
+            PipeHost.Result(reply);
             var ends = host.Read(() => walls.Select(Ends).ToList());
             Assert.True(Near(ends[0].End, 0, 10), $"{ends[0].End}");
             Assert.True(Near(ends[1].Start, -5, 0), $"{ends[1].Start}");
@@ -141,7 +141,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task CopyElements_CopiesTheTargetsByTheOffset()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 2);
+            var walls = host.Walls(doc, 2);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
@@ -150,7 +150,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
                 elementIds = walls.Select(w => w.Id.Value).ToArray(), offset = new { x = 0, y = 20, z = 0 }, units = "ft",
             });
 
-            JobModel.Result(reply);
+            PipeHost.Result(reply);
             var all = AllWalls(doc);
             Assert.Equal(4, all.Count);
             var starts = host.Read(() => all.Select(w => Ends(w).Start).ToList());
@@ -163,7 +163,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task MirrorElements_MirrorsCopiesAcrossTheAxis()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 2);
+            var walls = host.Walls(doc, 2);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
@@ -174,7 +174,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
                 units = "ft",
             });
 
-            JobModel.Result(reply);
+            PipeHost.Result(reply);
             var all = AllWalls(doc);
             Assert.Equal(4, all.Count);
             var ys = host.Read(() => all.Select(w => Math.Round(Ends(w).Start.Y, 6)).OrderBy(y => y).ToList());
@@ -185,13 +185,13 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task FlipWall_FlipsEveryNamedWall()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 3);
+            var walls = host.Walls(doc, 3);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
             var reply = await host.SendAsync("flip_wall", new { elementIds = new[] { walls[0].Id.Value, walls[2].Id.Value } });
 
-            JobModel.Result(reply);
+            PipeHost.Result(reply);
             Assert.Equal(new[] { true, false, true }, host.Read(() => walls.Select(w => w.Flipped).ToArray()));
         }
 
@@ -199,13 +199,13 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task CreateGroup_GroupsTheElementsUnderTheName()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 3);
+            var walls = host.Walls(doc, 3);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
             var reply = await host.SendAsync("create_group", new { elementIds = new[] { walls[0].Id.Value, walls[1].Id.Value }, name = "Pair" });
 
-            JobModel.Result(reply);
+            PipeHost.Result(reply);
             var group = host.Read(() => new FilteredElementCollector(doc).OfClass(typeof(Group)).Cast<Group>().Single());
             Assert.Equal(new[] { walls[0].Id, walls[1].Id }, host.Read(() => group.GetMemberIds().OrderBy(i => i.Value).ToList()));
             Assert.Equal("Pair", host.Read(() => group.GroupType.Name));
@@ -215,15 +215,15 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task SplitWall_SplitsTheWallAgainstTheCrossingWall()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 1);
+            var walls = host.Walls(doc, 1);
             var through = host.Build(doc, () => Wall.Create(doc, Line.CreateBound(new XYZ(4, -5, 0), new XYZ(4, 5, 0)),
-                walls[0].GetTypeId(), JobModel.Level1(doc), 10, 0, false, false));
+                walls[0].GetTypeId(), PipeHost.Level1(doc), 10, 0, false, false));
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
             var reply = await host.SendAsync("split_wall", new { wallId = walls[0].Id.Value, throughWallId = through.Id.Value, splitUFt = 4.0 });
 
-            JobModel.Result(reply);
+            PipeHost.Result(reply);
             var all = AllWalls(doc);
             Assert.Equal(3, all.Count);
             var along = host.Read(() => all.Where(w => w.Id != through.Id).Select(w => Ends(w)).OrderBy(e => e.Start.X).ToList());
@@ -235,14 +235,14 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task DuplicateType_AddsTheTypeWithItsValues()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 2);
+            var walls = host.Walls(doc, 2);
             var baseTypeId = walls[0].GetTypeId();
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
             var reply = await host.SendAsync("duplicate_type", new { typeId = baseTypeId.Value, newName = "Copied wall", set = new Dictionary<string, string> { ["Type Comments"] = "copied" } });
 
-            JobModel.Result(reply);
+            PipeHost.Result(reply);
             var types = host.Read(() => new FilteredElementCollector(doc).OfClass(typeof(WallType)).Cast<WallType>().ToList());
             var copy = Assert.Single(types, t => t.Name == "Copied wall");
             Assert.Contains(types, t => t.Id == baseTypeId);
@@ -260,7 +260,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
 
             var reply = await host.SendAsync("duplicate_material", new { sourceMaterialName = source.Name, newName = "Copied material", materialClass = "Concrete" });
 
-            JobModel.Result(reply);
+            PipeHost.Result(reply);
             var materials = host.Read(() => new FilteredElementCollector(doc).OfClass(typeof(Material)).Cast<Material>().ToList());
             Assert.Equal(before + 1, materials.Count);
             var copy = Assert.Single(materials, m => m.Name == "Copied material");
@@ -277,7 +277,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         /// <summary>The write was declined with the code and changed nothing.</summary>
         private static void AssertDeclined(System.Text.Json.Nodes.JsonObject reply, string code)
         {
-            var result = JobModel.Result(reply);
+            var result = PipeHost.Result(reply);
             Assert.Equal(code, (string?)result["rejected"]);
             Assert.Equal(0, (int)result["changed"]!);
         }
@@ -286,7 +286,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task WriteSetParam_DeclinesAParameterTheTargetsLack()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 2);
+            var walls = host.Walls(doc, 2);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
@@ -300,7 +300,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task WriteChangeType_DeclinesTargetsAlreadyOfThatType()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 2);
+            var walls = host.Walls(doc, 2);
             var typeId = walls[0].GetTypeId();
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
@@ -315,7 +315,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task WriteMove_RefusesUnknownUnits()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 2);
+            var walls = host.Walls(doc, 2);
 
             var reply = await host.SendAsync("write_move", new { elementIds = walls.Select(w => w.Id.Value).ToArray(), dx = 1, units = "furlong" });
 
@@ -327,7 +327,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task RotateElement_RefusesAZeroAngle()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 2);
+            var walls = host.Walls(doc, 2);
 
             var reply = await host.SendAsync("rotate_element", new { elementIds = walls.Select(w => w.Id.Value).ToArray(), center = new { x = 0, y = 0 }, angleDeg = 0 });
 
@@ -339,7 +339,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task CopyElements_DeclinesWhenNoTargetResolves()
         {
             var doc = host.NewDocument();
-            JobModel.Walls(host, doc, 2);
+            host.Walls(doc, 2);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
@@ -353,7 +353,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task MirrorElements_RefusesAMissingAxis()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 2);
+            var walls = host.Walls(doc, 2);
 
             var reply = await host.SendAsync("mirror_elements", new { elementIds = walls.Select(w => w.Id.Value).ToArray() });
 
@@ -365,7 +365,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task FlipWall_RefusesAnUnknownId()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 2);
+            var walls = host.Walls(doc, 2);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
@@ -379,7 +379,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task CreateGroup_RefusesAnUnknownId()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 2);
+            var walls = host.Walls(doc, 2);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
@@ -393,7 +393,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task SplitWall_RefusesAThroughWallThatDoesNotCross()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 2);
+            var walls = host.Walls(doc, 2);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
@@ -408,7 +408,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task DuplicateType_RefusesANameTheFamilyHas()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 2);
+            var walls = host.Walls(doc, 2);
             var typeId = walls[0].GetTypeId();
             string name = host.Read(() => doc.GetElement(typeId).Name);
             int before = host.Read(() => new FilteredElementCollector(doc).OfClass(typeof(WallType)).GetElementCount());
@@ -451,7 +451,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task WriteSetParam_RollsBackWhenRevitReportsAnErrorAtCommit()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 2);
+            var walls = host.Walls(doc, 2);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
             var updater = new WallFaultUpdater();
@@ -471,7 +471,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
                 host.Read(() => { UpdaterRegistry.UnregisterUpdater(updater.GetUpdaterId()); return 0; });
             }
 
-            var result = JobModel.Result(reply);
+            var result = PipeHost.Result(reply);
             Assert.True((bool)result["rolledBack"]!);
             Assert.Equal(0, (int)result["changed"]!);
             Assert.Contains("Test fault: wall edits are refused", (string?)result["reason"]);

@@ -43,13 +43,13 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         public async Task CreateProjectParameter_BindsItToEveryNamedCategory()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 2);
+            var walls = host.Walls(doc, 2);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
 
             var reply = await host.SendAsync("create_project_parameter", new { name = "Fire Zone", type = "text", categories = new[] { "Walls", "Floors" } });
 
-            JobModel.Result(reply);
+            PipeHost.Result(reply);
             Assert.Equal(new[] { "Floors", "Walls" }, host.Read(() => BoundCategories(doc, "Fire Zone")));
             Assert.All(host.Read(() => walls.Select(w => w.LookupParameter("Fire Zone")).ToList()), Assert.NotNull);
         }
@@ -73,8 +73,8 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             var first = await host.SendAsync("create_global_parameter", new { name = "Grid Spacing", type = "length", value = 1200, units = "mm" });
             var second = await host.SendAsync("create_global_parameter", new { name = "Phase Label", type = "text", value = "North" });
 
-            JobModel.Result(first);
-            JobModel.Result(second);
+            PipeHost.Result(first);
+            PipeHost.Result(second);
             var (spacing, label) = host.Read(() =>
             {
                 var s = (GlobalParameter)doc.GetElement(GlobalParametersManager.FindByName(doc, "Grid Spacing"));
@@ -95,7 +95,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
 
             var reply = await host.SendAsync("ensure_dralelor_parameters");
 
-            JobModel.Result(reply);
+            PipeHost.Result(reply);
             Assert.True(host.Read(() => BindingCount(doc)) > before);
             Assert.Equal(0, host.Read(() => SharedParameterHelper.ReadBindingReport(doc).ParametersToWrite));
         }

@@ -8,7 +8,8 @@ using Xunit;
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
     /// <summary>P4 through the pipe: query and inspect the model.</summary>
-    public class QueryJobsTests : IClassFixture<RelayFixture>
+    [Collection("Relay")]
+    public class QueryJobsTests
     {
         private readonly PipeHost host = PipeHost.Instance;
         private readonly RelayFixture relay;

@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Dralelor.RevitPlugin.LocalPipe;
@@ -15,7 +14,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         private (Document doc, List<long> ids) ThreeWalls()
         {
             var doc = host.NewDocument();
-            var walls = JobModel.Walls(host, doc, 3);
+            var walls = host.Walls(doc, 3);
             host.Build(doc, () =>
             {
                 foreach (var w in walls.Take(2)) w.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).Set("keep");
@@ -159,25 +158,5 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             Assert.Contains("Unknown category 'unicorns'", (string?)reply["message"]);
             Assert.Empty(host.Read(() => ElementSetStore.List(doc)));
         }
-    }
-
-    /// <summary>Model setup shared by the pipe job tests.</summary>
-    internal static class JobModel
-    {
-        internal static ElementId Level1(Document doc) =>
-            new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).First().Id;
-
-        /// <summary><paramref name="count"/> 10 ft walls of the default type on Level 1, 5 ft apart along Y.</summary>
-        internal static List<Wall> Walls(PipeHost host, Document doc, int count) => host.Build(doc, () =>
-        {
-            var typeId = doc.GetDefaultElementTypeId(ElementTypeGroup.WallType);
-            var level = Level1(doc);
-            return Enumerable.Range(0, count)
-                .Select(i => Wall.Create(doc, Line.CreateBound(new XYZ(0, i * 5, 0), new XYZ(10, i * 5, 0)), typeId, level, 10, 0, false, false))
-                .ToList();
-        });
-
-        internal static JsonNode Result(JsonObject reply) =>
-            reply["writeResult"] ?? throw new Xunit.Sdk.XunitException("no writeResult: " + reply.ToJsonString());
     }
 }

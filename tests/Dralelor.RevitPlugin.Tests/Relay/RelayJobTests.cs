@@ -12,7 +12,8 @@ namespace Dralelor.RevitPlugin.Tests.Relay
     /// The relay jobs: frames the relay stand-in sends reach MessageHandler through the add-in's own
     /// client, joined as the start joins it, against the stand-in host serving an open document.
     /// </summary>
-    public class RelayJobTests : IClassFixture<RelayFixture>
+    [Collection("Relay")]
+    public class RelayJobTests
     {
         private readonly RelayFixture _fixture;
         private readonly PipeHost _host = PipeHost.Instance;

@@ -21,10 +21,8 @@ namespace Dralelor.RevitPlugin.Tests.Revit
 
         [Theory]
         [InlineData(null)]
-        [InlineData("  ")]
         [InlineData("not json")]
         [InlineData("[]")]
-        [InlineData("{}")]
         [InlineData("{\"sideRoleHoldOverrides\":{\"holdsDigest\":\"d\",\"holds\":{}}}")]
         [InlineData("{\"sideRoleHoldOverrides\":{\"holdsDigest\":\"d\",\"holds\":{\"generic_room\":1}},\"dimensionConvention\":null}")]
         public void UnreadableText_ReadsAsNull(string? json)

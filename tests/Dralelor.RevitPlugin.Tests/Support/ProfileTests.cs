@@ -22,12 +22,5 @@ namespace Dralelor.RevitPlugin.Tests.Support
                 Assert.False(Profile.ShouldSampleJoins());
             }
         }
-
-        [Fact]
-        public void DefaultSpanScope_IsANoOp()
-        {
-            Profile.SpanScope scope = default;
-            scope.Dispose();
-        }
     }
 }

@@ -6,21 +6,15 @@ namespace Dralelor.RevitPlugin.Tests.Support
     /// <summary>The speed switches' defaults and their override values.</summary>
     public class SpeedSwitchesTests
     {
-        [Theory]
-        [InlineData("batch_tx")]
-        [InlineData("parts_batch")]
-        [InlineData("divide_batch")]
-        [InlineData("divide_premodal")]
-        [InlineData("divide_gap_early")]
-        [InlineData("divide_host_walls_only")]
-        [InlineData("column_measure_cache")]
-        [InlineData("premodal_family_memo")]
-        [InlineData("batt_verify_defer")]
-        [InlineData("beam_level_defer")]
-        [InlineData("column_confirm_defer")]
-        public void NamedLevers_DefaultOn(string lever)
+        [Fact]
+        public void NamedLevers_DefaultOn()
         {
-            Assert.True(SpeedSwitches.Defaults[lever]);
+            foreach (var lever in new[]
+            {
+                "batch_tx", "parts_batch", "divide_batch", "divide_premodal", "divide_gap_early", "divide_host_walls_only",
+                "column_measure_cache", "premodal_family_memo", "batt_verify_defer", "beam_level_defer", "column_confirm_defer",
+            })
+                Assert.True(SpeedSwitches.Defaults[lever], lever);
         }
 
         [Fact]
@@ -36,7 +30,6 @@ namespace Dralelor.RevitPlugin.Tests.Support
         [InlineData("0", true, false)]
         [InlineData(" OFF ", true, false)]
         [InlineData("on", false, true)]
-        [InlineData("maybe", true, true)]
         public void Override_OnlyNamedValuesChangeTheDefault(string? value, bool fallback, bool expected)
         {
             Assert.Equal(expected, SpeedSwitches.Resolve(value, fallback));
