@@ -7,14 +7,27 @@ namespace Dralelor.RevitPlugin.Revit;
 
 /// <summary>
 /// Places doors into host walls and swaps their type. Each call runs in its own transaction and
-/// throws if Revit rolls that transaction back.
+/// throws if Revit rolls that transaction back. <see cref="WindowPlacer"/> places windows the same way.
 /// </summary>
 public static class DoorPlacer
 {
-    public static FamilyInstance Place(Document doc, ElementCommand cmd, Wall hostWall)
+    /// <summary>What differs between the wall openings placed here: the noun in messages and the undo
+    /// name, the placer named in the log, the category, the default type, and a step run on the
+    /// instance inside the transaction with its log detail.</summary>
+    internal sealed record Opening(
+        string Noun, string Title, string Placer, BuiltInCategory Category, string DefaultType,
+        Action<FamilyInstance, ElementCommand>? Finish = null, Func<ElementCommand, string>? Detail = null);
+
+    private static readonly Opening Door =
+        new("door", "Door", nameof(DoorPlacer), BuiltInCategory.OST_Doors, "Single-Flush : 36\" x 80\"");
+
+    public static FamilyInstance Place(Document doc, ElementCommand cmd, Wall hostWall) =>
+        Place(doc, cmd, hostWall, Door);
+
+    internal static FamilyInstance Place(Document doc, ElementCommand cmd, Wall hostWall, Opening kind)
     {
         if (cmd.Position is null)
-            throw new ArgumentException("Door command missing position");
+            throw new ArgumentException($"{kind.Title} command missing position");
 
         XYZ rawPoint = new(cmd.Position.X, cmd.Position.Y, cmd.Position.Z);
 
@@ -25,7 +38,7 @@ public static class DoorPlacer
         if (projection.Distance > 3.0)
         {
             throw new InvalidOperationException(
-                $"Door position is {projection.Distance:F2}ft from host wall " +
+                $"{kind.Title} position is {projection.Distance:F2}ft from host wall " +
                 $"(max {3.0}ft). " +
                 $"Wall ID={hostWall.Id}, Position=({rawPoint.X:F2}, {rawPoint.Y:F2}, {rawPoint.Z:F2})");
         }
@@ -34,7 +47,7 @@ public static class DoorPlacer
         if (projection.Distance > 0.1)
         {
             Trace.TraceWarning(
-                $"[{nameof(DoorPlacer)}] Adjusted position by {projection.Distance:F3}ft " +
+                $"[{kind.Placer}] Adjusted position by {projection.Distance:F3}ft " +
                 $"to project onto wall {hostWall.Id}");
         }
 
@@ -54,12 +67,12 @@ public static class DoorPlacer
         XYZ geometricPosition = new(point.X, point.Y, doorZ);
 
         // Resolve family symbol
-        string familyType = cmd.FamilyType ?? "Single-Flush : 36\" x 80\"";
+        string familyType = cmd.FamilyType ?? kind.DefaultType;
         FamilySymbol symbol = FamilyResolver.FindFamilySymbol(
-            doc, familyType, BuiltInCategory.OST_Doors)
-            ?? throw new InvalidOperationException($"No door family found for '{familyType}'");
+            doc, familyType, kind.Category)
+            ?? throw new InvalidOperationException($"No {kind.Noun} family found for '{familyType}'");
 
-        using Transaction tx = new(doc, "Dralelor: Place Door");
+        using Transaction tx = new(doc, $"Dralelor: Place {kind.Title}");
         // The preprocessor must be attached before Start so it sees the failures raised at Commit.
         // Its captured errors become the rollback message.
         FailureHandlingOptions fho = tx.GetFailureHandlingOptions();
@@ -78,6 +91,7 @@ public static class DoorPlacer
 
         // Write bim_element_id and origin_object_id for onward sync
         SharedParameterHelper.WriteOriginAndSyncId(instance, cmd.BimElementId);
+        kind.Finish?.Invoke(instance, cmd);
 
         TransactionStatus status = tx.Commit();
         if (status != TransactionStatus.Committed)
@@ -88,15 +102,15 @@ public static class DoorPlacer
                 : $"transaction status {status}";
             // Throw a distinct exception so a rollback by Revit can be told apart from other failures.
             throw new TransactionRolledBackException(
-                $"Door placement rolled back by Revit for '{cmd.BimElementId ?? "door"}': {diag}",
+                $"{kind.Title} placement rolled back by Revit for '{cmd.BimElementId ?? kind.Noun}': {diag}",
                 status,
                 cmd.BimElementId);
         }
 
         Trace.TraceInformation(
-            $"[{nameof(DoorPlacer)}] Placed door: ElementId={instance.Id}, " +
+            $"[{kind.Placer}] Placed {kind.Noun}: ElementId={instance.Id}, " +
             $"type='{symbol.FamilyName} : {symbol.Name}', " +
-            $"hostWall={hostWall.Id}, projectionDist={projection.Distance:F3}ft");
+            $"hostWall={hostWall.Id}, {kind.Detail?.Invoke(cmd)}projectionDist={projection.Distance:F3}ft");
 
         return instance;
     }
@@ -105,9 +119,12 @@ public static class DoorPlacer
     /// Only the type and the sync ids change here; the door's position and host are left as they
     /// are.
     /// </summary>
-    public static void Update(Document doc, FamilyInstance instance, ElementCommand cmd)
+    public static void Update(Document doc, FamilyInstance instance, ElementCommand cmd) =>
+        Update(doc, instance, cmd, Door);
+
+    internal static void Update(Document doc, FamilyInstance instance, ElementCommand cmd, Opening kind)
     {
-        using Transaction tx = new(doc, "Dralelor: Update Door");
+        using Transaction tx = new(doc, $"Dralelor: Update {kind.Title}");
         FailureHandlingOptions fho = tx.GetFailureHandlingOptions();
         BatchFailureHandler handler = new();
         fho.SetFailuresPreprocessor(handler);
@@ -119,7 +136,7 @@ public static class DoorPlacer
         if (cmd.FamilyType is not null)
         {
             FamilySymbol? newSymbol = FamilyResolver.FindFamilySymbol(
-                doc, cmd.FamilyType, BuiltInCategory.OST_Doors);
+                doc, cmd.FamilyType, kind.Category);
             // A family type that does not resolve is skipped without an error, and so is the type
             // the door already has. The sync ids are still written.
             if (newSymbol is not null && newSymbol.Id != instance.GetTypeId())
@@ -127,13 +144,14 @@ public static class DoorPlacer
                 if (!newSymbol.IsActive) newSymbol.Activate();
                 instance.ChangeTypeId(newSymbol.Id);
                 Trace.TraceInformation(
-                    $"[{nameof(DoorPlacer)}] Updated door type: {instance.Id} → " +
+                    $"[{kind.Placer}] Updated {kind.Noun} type: {instance.Id} → " +
                     $"'{newSymbol.FamilyName} : {newSymbol.Name}'");
             }
         }
 
         // Write bim_element_id and origin_object_id for onward sync
         SharedParameterHelper.WriteOriginAndSyncId(instance, cmd.BimElementId);
+        kind.Finish?.Invoke(instance, cmd);
 
         TransactionStatus status = tx.Commit();
         if (status != TransactionStatus.Committed)
@@ -143,7 +161,7 @@ public static class DoorPlacer
                 : $"transaction status {status}";
             // Distinct type so a rollback by Revit can be told apart from other failures.
             throw new TransactionRolledBackException(
-                $"Door update rolled back by Revit for '{cmd.BimElementId ?? "door"}': {diag}",
+                $"{kind.Title} update rolled back by Revit for '{cmd.BimElementId ?? kind.Noun}': {diag}",
                 status,
                 cmd.BimElementId);
         }
