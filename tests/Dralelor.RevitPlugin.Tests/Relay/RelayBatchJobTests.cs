@@ -39,18 +39,10 @@ namespace Dralelor.RevitPlugin.Tests.Relay
         private async Task<JsonObject> BatchAsync(string requestId, JsonArray elements)
         {
             await _fixture.ConnectJoinedAsync();
-            var target = ArmTarget.WaitingForNextAgent("the next relayed agent");
-            var token = Relay.IssueAccessToken();
-            try
+            JsonObject reply = null!;
+            await _fixture.UnderAutonomousAsync(_doc, async () =>
             {
-                Relay.SetEntitlement(true);
-                await AutonomyEntitlement.RefreshCoreAsync(credentialsOverride: (token, Relay.BaseUrl));
-                WriteGate.SetMode(WriteMode.Autonomous, target.ConnId, WriteGate.DefaultTtlMinutes,
-                    _doc.CreationGUID.ToString(), _doc.Title, target.Label, target.GrantIdentity,
-                    awaitFirstRelayClaim: target.IsUnboundGrant, relayOnlyWait: target.RelayOnlyWait,
-                    documentKey: DocumentKey.For(_doc.PathName));
-                Assert.Equal(WriteMode.Autonomous, WriteGate.Current());
-                var reply = await Relay.RequestAsync(new JsonObject
+                reply = await Relay.RequestAsync(new JsonObject
                 {
                     ["action"] = "agent_dispatch",
                     ["requestId"] = requestId,
@@ -60,14 +52,8 @@ namespace Dralelor.RevitPlugin.Tests.Relay
                     ["payload"] = new JsonObject { ["action"] = "create_batch", ["requestId"] = "inner-" + requestId, ["elements"] = elements },
                 });
                 _out.WriteLine(reply.ToJsonString());
-                return reply;
-            }
-            finally
-            {
-                WriteGate.SetMode(WriteMode.Confirm);
-                Relay.SetEntitlement(false, null);
-                AutonomyEntitlement.SeedForTests(false, null, null);
-            }
+            });
+            return reply;
         }
 
         private static JsonObject P(double x, double y, double z = 0) => new() { ["x"] = x, ["y"] = y, ["z"] = z };

@@ -1,5 +1,8 @@
+using Autodesk.Revit.DB;
 using Dralelor.Relay;
+using Dralelor.RevitPlugin.LocalPipe;
 using Dralelor.RevitPlugin.Models;
+using Dralelor.RevitPlugin.Support;
 using Dralelor.RevitPlugin.WebSocket;
 using Xunit;
 
@@ -54,6 +57,41 @@ namespace Dralelor.RevitPlugin.Tests.Relay
             if (!client.IsConnected)
                 await client.ConnectAsync(Relay.ServerUrl, Relay.IssueAccessToken(), "websocket");
             return client;
+        }
+
+        /// <summary>
+        /// Runs <paramref name="body"/> under Autonomous as a person gets it: the account stand-in
+        /// answers paid because this call says so, and the grant is armed for the next relayed agent
+        /// on <paramref name="doc"/> as the ribbon's picker does; the agent's first frame with a
+        /// pairing claims it.
+        /// </summary>
+        internal async Task UnderAutonomousAsync(Document doc, Func<Task> body)
+        {
+            var target = ArmTarget.WaitingForNextAgent("the next relayed agent");
+            void Arm() => WriteGate.SetMode(WriteMode.Autonomous, target.ConnId, WriteGate.DefaultTtlMinutes,
+                doc.CreationGUID.ToString(), doc.Title, target.Label, target.GrantIdentity,
+                awaitFirstRelayClaim: target.IsUnboundGrant, relayOnlyWait: target.RelayOnlyWait,
+                documentKey: DocumentKey.For(doc.PathName));
+            var token = Relay.IssueAccessToken();
+            try
+            {
+                // The account endpoint answers no entitlement: arming does not hold.
+                await AutonomyEntitlement.RefreshCoreAsync(credentialsOverride: (token, Relay.BaseUrl));
+                Arm();
+                Assert.Equal(WriteMode.Confirm, WriteGate.Current());
+
+                Relay.SetEntitlement(true);
+                await AutonomyEntitlement.RefreshCoreAsync(credentialsOverride: (token, Relay.BaseUrl));
+                Arm();
+                Assert.Equal(WriteMode.Autonomous, WriteGate.Current());
+                await body();
+            }
+            finally
+            {
+                WriteGate.SetMode(WriteMode.Confirm);
+                Relay.SetEntitlement(false, null);
+                AutonomyEntitlement.SeedForTests(false, null, null);
+            }
         }
     }
 

@@ -123,39 +123,10 @@ namespace Dralelor.RevitPlugin.Tests.Relay
             Assert.Equal("unknown_request", Str(cancel["outcome"]));
         }
 
-        /// <summary>
-        /// Runs <paramref name="body"/> under Autonomous as a person gets it: the account stand-in
-        /// answers paid because this call says so, and the grant is armed for the next relayed agent
-        /// as the ribbon's picker does; the agent's first frame with a pairing claims it.
-        /// </summary>
         private async Task UnderAutonomousAsync(Func<Task> body)
         {
             await _fixture.ConnectJoinedAsync();
-            var target = ArmTarget.WaitingForNextAgent("the next relayed agent");
-            void Arm() => WriteGate.SetMode(WriteMode.Autonomous, target.ConnId, WriteGate.DefaultTtlMinutes,
-                _doc.CreationGUID.ToString(), _doc.Title, target.Label, target.GrantIdentity,
-                awaitFirstRelayClaim: target.IsUnboundGrant, relayOnlyWait: target.RelayOnlyWait,
-                documentKey: DocumentKey.For(_doc.PathName));
-            var token = Relay.IssueAccessToken();
-            try
-            {
-                // The account endpoint answers no entitlement: arming does not hold.
-                await AutonomyEntitlement.RefreshCoreAsync(credentialsOverride: (token, Relay.BaseUrl));
-                Arm();
-                Assert.Equal(WriteMode.Confirm, WriteGate.Current());
-
-                Relay.SetEntitlement(true);
-                await AutonomyEntitlement.RefreshCoreAsync(credentialsOverride: (token, Relay.BaseUrl));
-                Arm();
-                Assert.Equal(WriteMode.Autonomous, WriteGate.Current());
-                await body();
-            }
-            finally
-            {
-                WriteGate.SetMode(WriteMode.Confirm);
-                Relay.SetEntitlement(false, null);
-                AutonomyEntitlement.SeedForTests(false, null, null);
-            }
+            await _fixture.UnderAutonomousAsync(_doc, body);
         }
 
         [Fact]
@@ -212,52 +183,6 @@ namespace Dralelor.RevitPlugin.Tests.Relay
             var grids = await Ask("{\"action\":\"create_grids\",\"requestId\":\"w5-grids\",\"grids\":[{\"label\":\"R1\",\"p1\":{\"x\":0,\"y\":0},\"p2\":{\"x\":0,\"y\":30}}]}");
             Assert.Equal("create_grids_response", Str(grids["type"]));
             Assert.Contains(grids["created"]!.AsArray(), g => Str(g!["label"]) == "R1");
-        }
-
-        [Fact]
-        public async Task CxrColumnHost_FromTheWebApp_PlacesTheColumn()
-        {
-            await PairAsync(await _fixture.ConnectJoinedAsync());
-            var square = new JsonArray();
-            var corners = new[] { (0.0, 0.0), (0.4, 0.0), (0.4, 0.4), (0.0, 0.4) };
-            for (var i = 0; i < 4; i++)
-            {
-                var (x0, y0) = corners[i];
-                var (x1, y1) = corners[(i + 1) % 4];
-                square.Add(new JsonObject
-                {
-                    ["kind"] = "line",
-                    ["points"] = new JsonArray(
-                        new JsonObject { ["x"] = x0, ["y"] = y0, ["z"] = 0 },
-                        new JsonObject { ["x"] = x1, ["y"] = y1, ["z"] = 0 }),
-                });
-            }
-
-            var reply = await Relay.RequestAsync(new JsonObject
-            {
-                ["action"] = "create_cxr_column_host",
-                ["requestId"] = "w7-column",
-                ["columnId"] = "C-relay",
-                ["position"] = new JsonObject { ["x"] = 5, ["y"] = 5, ["z"] = 0 },
-                ["levelName"] = "Level 1",
-                ["bundle"] = new JsonObject
-                {
-                    ["host_concrete_element_id"] = "C-relay",
-                    ["concrete_solids"] = new JsonArray(new JsonObject
-                    {
-                        ["solid_id"] = "s1",
-                        ["host_concrete_element_id"] = "C-relay",
-                        ["outer_loop"] = square,
-                        ["base_elevation_m"] = 0,
-                        ["height_m"] = 3,
-                    }),
-                },
-            });
-
-            Assert.Equal("create_cxr_column_host_response", Str(reply["type"]));
-            Assert.Equal("C-relay", Str(reply["columnId"]));
-            var hostId = (long)reply["hostElementId"]!;
-            Assert.True(_host.Read(() => _doc.GetElement(new ElementId(hostId)) != null));
         }
 
         [Fact]

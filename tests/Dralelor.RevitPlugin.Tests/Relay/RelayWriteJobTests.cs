@@ -66,31 +66,10 @@ namespace Dralelor.RevitPlugin.Tests.Relay
             Assert.Equal(1, Level("Level 1", l => l.Elevation), 6);
         }
 
-        /// <summary>
-        /// Runs <paramref name="body"/> under Autonomous as a person arms it for the next relayed
-        /// agent (the account stand-in answers paid because this call says so).
-        /// </summary>
         private async Task UnderAutonomousAsync(Func<Task> body)
         {
             await PairedAsync();
-            var target = ArmTarget.WaitingForNextAgent("the next relayed agent");
-            Relay.SetEntitlement(true);
-            try
-            {
-                await AutonomyEntitlement.RefreshCoreAsync(credentialsOverride: (Relay.IssueAccessToken(), Relay.BaseUrl));
-                WriteGate.SetMode(WriteMode.Autonomous, target.ConnId, WriteGate.DefaultTtlMinutes,
-                    _doc.CreationGUID.ToString(), _doc.Title, target.Label, target.GrantIdentity,
-                    awaitFirstRelayClaim: target.IsUnboundGrant, relayOnlyWait: target.RelayOnlyWait,
-                    documentKey: DocumentKey.For(_doc.PathName));
-                Assert.Equal(WriteMode.Autonomous, WriteGate.Current());
-                await body();
-            }
-            finally
-            {
-                WriteGate.SetMode(WriteMode.Confirm);
-                Relay.SetEntitlement(false, null);
-                AutonomyEntitlement.SeedForTests(false, null, null);
-            }
+            await _fixture.UnderAutonomousAsync(_doc, body);
         }
 
         private string Dispatch(string requestId, string payload) =>
@@ -196,7 +175,7 @@ namespace Dralelor.RevitPlugin.Tests.Relay
         }
 
         [Fact]
-        public async Task BakeCxrReinforcement_FromTheWebApp_PutsBarsInTheHost()
+        public async Task CxrColumnHostThenBake_FromTheWebApp_PlacesTheColumnAndPutsBarsInIt()
         {
             await PairedAsync();
             var square = new JsonArray();
@@ -233,7 +212,10 @@ namespace Dralelor.RevitPlugin.Tests.Relay
                     }),
                 },
             });
+            Assert.Equal("create_cxr_column_host_response", Str(host["type"]));
+            Assert.Equal("C-bake", Str(host["columnId"]));
             var hostId = (long)host["hostElementId"]!;
+            Assert.True(_host.Read(() => _doc.GetElement(new ElementId(hostId)) != null));
 
             JsonObject Bar(string id, double x, double y) => new()
             {
