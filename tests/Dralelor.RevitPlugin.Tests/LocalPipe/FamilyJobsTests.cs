@@ -127,7 +127,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
                 var flexed = (await host.SendAsync("flex_family_param", new
                 {
                     family = Pile,
-                    steps = new[] { new { param = "Diameter", values = new[] { 600.0, 900.0 } } },
+                    steps = new[] { new { param = "Diameter", values = new[] { 600.0, 900.0 } }, new { param = "Length", values = new[] { 9000.0 } } },
                 }))["flex"]!;
 
                 Assert.Contains(inspected["parameters"]!.AsArray(), p => (string?)p!["name"] == "Diameter");
@@ -135,6 +135,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
                 Assert.All(parameterIds, id => Assert.True(id > 0, $"parameter id {id}"));
                 Assert.Equal(parameterIds.Count, parameterIds.Distinct().Count());
                 Assert.All(flexed["steps"]![0]!["values"]!.AsArray(), v => Assert.True((bool)v!["ok"]!));
+                Assert.Empty(flexed["steps"]![1]!["values"]![0]!["changed"]!.AsObject());
                 Assert.Equal(before, TypeValue(doc, Pile, "Diameter"));
 
                 edited = await host.SendAsync("edit_family", new
@@ -162,11 +163,17 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             host.Build(template, () => Level.Create(template, 0).Name = "Ref. Level");
             RevitHost.SaveAs(template, Path.Combine(templates, "English", "Generic Model.rft"));
             RevitHost.Close(template);
-            var profile = RevitHost.NewFamilyDocument("Profile-Square");
-            host.Build(profile, () => profile.FamilyManager.NewType("100 x 100"));
-            var profilePath = Path.Combine(dir, "Profile-Square.rfa");
-            RevitHost.SaveAs(profile, profilePath);
-            RevitHost.Close(profile);
+            string FamilyFile(string name, params string[] types)
+            {
+                var family = RevitHost.NewFamilyDocument(name);
+                host.Build(family, () => types.Select(family.FamilyManager.NewType).ToList());
+                var path = Path.Combine(dir, name + ".rfa");
+                RevitHost.SaveAs(family, path);
+                RevitHost.Close(family);
+                return path;
+            }
+            var profilePath = FamilyFile("Profile-Square", "100 x 100");
+            var knobPath = FamilyFile("Knob", "Small", "Large");
             var made = Path.Combine(dir, "Made.rfa");
             JsonObject? created = null, authored = null, swept = null, missingProfile = null;
 
@@ -185,6 +192,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
                             new { op = "add_extrusion", profile = new { rectangle = new { width = 100, depth = 100 } }, height = 50 },
                             new { op = "add_nested_family", file = PilePath, nested = Pile + " : 450 Dia", location = new { x = 10 }, rotationDeg = 90 },
                             new { op = "add_nested_family", file = profilePath, place = false },
+                            new { op = "add_nested_family", file = knobPath, nested = "Knob : Large", location = new { x = 20 } },
                         },
                     });
                     var path = new { curves = new[] { new { type = "line", start = new { x = 0, y = 0, z = 0 }, end = new { x = 1000, y = 0, z = 0 } } } };
@@ -199,8 +207,9 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
 
             Assert.True((bool)created!["writeResult"]!["created"]!);
             var applied = authored!["writeResult"]!["applied"]!.AsArray();
-            Assert.Equal(new[] { "add_extrusion", "add_nested_family", "add_nested_family" }, applied.Select(a => (string?)a!["op"]));
+            Assert.Equal(new[] { "add_extrusion", "add_nested_family", "add_nested_family", "add_nested_family" }, applied.Select(a => (string?)a!["op"]));
             Assert.Equal(Pile + " : 450 Dia", (string?)applied[1]!["type"]);
+            Assert.Equal("Knob : Large", (string?)applied[3]!["type"]);
             Assert.Equal("create_sweep", (string?)swept!["writeResult"]!["applied"]![0]!["op"]);
             Assert.Equal("family_unreadable", (string?)missingProfile!["code"]);
             var saved = RevitHost.OpenDocument(made, activate: false);
@@ -209,6 +218,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
                 Assert.Equal(1, host.Read(() => new FilteredElementCollector(saved).OfClass(typeof(Extrusion)).GetElementCount()));
                 Assert.Equal(1, host.Read(() => new FilteredElementCollector(saved).OfClass(typeof(Sweep)).GetElementCount()));
                 Assert.NotNull(Loaded(saved, Pile));
+                Assert.Equal("Large", host.Read(() => new FilteredElementCollector(saved).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Single(i => i.Symbol.FamilyName == "Knob").Symbol.Name));
             }
             finally
             {
