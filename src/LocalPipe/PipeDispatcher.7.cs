@@ -225,6 +225,8 @@ internal static partial class PipeDispatcher
         if (resolveFail is not null)
             return resolveFail;
 
+        // Read before marshalling: the caller is not set on the Revit thread.
+        var relayed = PipeConnections.CurrentRelayCaller.Value is not null;
         var loadResult = await Marshal(app =>
         {
             var doc = DocTargeting.ResolveDoc(app, node);
@@ -233,7 +235,7 @@ internal static partial class PipeDispatcher
             // Applies only to paths the caller supplied. It runs inside Marshal because it needs
             // the resolved document to know whether the family is already loaded.
             if (libraryFull is null && bundledFull is null && FamilyDoorPlan.RootedFreshLoadRefused(
-                    PipeConnections.CurrentRelayCaller.Value is not null, pathRaw!,
+                    relayed, pathRaw!,
                     FamilyService.IsFamilyLoaded(doc, pathRaw!)))
                 return RefusalJson(FamilyDoorPlan.PathNotManagedRooted(requestId, pathRaw!, verb: "load_family"));
 

@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
 using Dralelor.Relay;
 using Dralelor.RevitPlugin.LocalPipe;
+using Dralelor.RevitPlugin.Revit;
 using Dralelor.RevitPlugin.Support;
 using Dralelor.RevitPlugin.WebSocket;
 using Xunit;
@@ -169,6 +170,19 @@ namespace Dralelor.RevitPlugin.Tests.Relay
             Assert.True((bool)reply["payload"]!["writeResult"]!["autoApplied"]!);
             Assert.True(_host.Read(() => new FilteredElementCollector(_doc).OfClass(typeof(WallType))
                 .Cast<WallType>().Any(t => t.Name == "Relayed copy")));
+        });
+
+        [Fact]
+        public Task LoadFamily_CarriedByAgentDispatch_RefusesARootedPath() => UnderAutonomousAsync(async () =>
+        {
+            var path = Path.Combine(FamilyEnsurer.BundleFamiliesDir()!, "DRALELOR_Pile-Round.rfa");
+            var payload = new JsonObject { ["action"] = "load_family", ["requestId"] = "inner-load", ["path"] = path };
+
+            var reply = await Ask(Dispatch("w7-load", payload.ToJsonString(), pairingId: "pair-relay"));
+
+            Assert.Equal("refused", Str(reply["status"]));
+            Assert.Equal("path_not_managed", Str(reply["error"]));
+            Assert.False(_host.Read(() => new FilteredElementCollector(_doc).OfClass(typeof(Family)).Any()));
         });
 
         [Fact]
