@@ -23,6 +23,8 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
 
             Assert.Equal("capabilities_response", (string?)reply["type"]);
             Assert.Equal("pipe", (string?)reply["door"]);
+            var plugin = reply["plugin"]!;
+            Assert.EndsWith("+" + (string?)plugin["commitHash"], (string?)plugin["version"]); // the source revision, not "local"
             var actions = reply["actions"]!.AsArray().Select(a => (string)a!["action"]!).ToList();
             Assert.Equal(PipeActionCatalogue.All.Count, actions.Count);
             Assert.Contains("read_walls", actions);
