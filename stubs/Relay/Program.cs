@@ -1,4 +1,4 @@
-// Stands in for the relay/app server and the sign-in and account endpoints so that the add-in can be run and tested without them.
+// Stands in for the relay/app server and the account endpoint so that the add-in can be run and tested without them.
 using Dralelor.Relay;
 
 // dotnet run --project stubs/Relay [-- --port N | --urls http://127.0.0.1:N]

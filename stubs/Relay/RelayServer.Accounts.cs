@@ -1,4 +1,4 @@
-// Stands in for the relay/app server and the sign-in and account endpoints so that the add-in can be run and tested without them.
+// Stands in for the relay/app server and the account endpoint so that the add-in can be run and tested without them.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -10,15 +10,11 @@ namespace Dralelor.Relay;
 public sealed partial class RelayServer
 {
     private readonly ConcurrentDictionary<string, DateTime> _accessTokens = new();
-    private readonly ConcurrentDictionary<string, byte> _refreshTokens = new();
-    private readonly ConcurrentDictionary<string, IssuedCode> _codes = new();
     private readonly ConcurrentQueue<ArtifactUpload> _artifacts = new();
     private volatile JsonObject _me = new() { ["entitlements"] = new JsonObject { ["autonomy"] = false } };
     private int _artifactCount;
 
     private enum TokenCheck { Ok, Missing, Invalid, Expired }
-
-    private sealed record IssuedCode(string RedirectUri, string? CodeChallenge);
 
     /// <summary>One image the add-in uploaded to /relay/artifacts.</summary>
     public sealed record ArtifactUpload(string ArtifactId, string? RequestId, string? ContentType, byte[] Bytes);
@@ -47,17 +43,6 @@ public sealed partial class RelayServer
         });
         _accessTokens[token] = exp.UtcDateTime;
         return token;
-    }
-
-    /// <summary>
-    /// Issues an authorization code, as /oauth/authorize does, that /oauth/token exchanges once for
-    /// <paramref name="redirectUri"/> (and the verifier of <paramref name="codeChallenge"/> when given).
-    /// </summary>
-    public string IssueAuthorizationCode(string redirectUri, string? codeChallenge = null)
-    {
-        var code = RandomToken(24);
-        _codes[code] = new IssuedCode(redirectUri, codeChallenge);
-        return code;
     }
 
     /// <summary>
@@ -136,81 +121,10 @@ public sealed partial class RelayServer
         }).ConfigureAwait(false);
     }
 
-    /// <summary>GET /oauth/authorize: issues a code and redirects to redirect_uri with code and state.</summary>
-    private async Task AuthorizeAsync(HttpContext context)
-    {
-        var query = context.Request.Query;
-        var redirectUri = query["redirect_uri"].ToString();
-        if (query["response_type"] != "code" || string.IsNullOrEmpty(redirectUri))
-        {
-            await WriteJsonAsync(context, 400, new JsonObject { ["error"] = "invalid_request" }).ConfigureAwait(false);
-            return;
-        }
-
-        var code = IssueAuthorizationCode(redirectUri, query["code_challenge"].FirstOrDefault());
-        context.Response.Redirect(redirectUri + "?code=" + Uri.EscapeDataString(code) + "&state=" + Uri.EscapeDataString(query["state"].ToString()));
-    }
-
-    /// <summary>
-    /// POST /oauth/token: authorization_code exchanges a code issued here (once, same redirect_uri,
-    /// PKCE verifier when a challenge was given); refresh_token rotates a live refresh token. Else 400
-    /// with the OAuth error code.
-    /// </summary>
-    private async Task TokenAsync(HttpContext context)
-    {
-        var form = await context.Request.ReadFormAsync().ConfigureAwait(false);
-        string? error;
-        switch (form["grant_type"].ToString())
-        {
-            case "authorization_code":
-                error = !_codes.TryRemove(form["code"].ToString(), out var issued) || issued.RedirectUri != form["redirect_uri"].ToString()
-                    || (issued.CodeChallenge != null && issued.CodeChallenge != Challenge(form["code_verifier"].ToString()))
-                    ? "invalid_grant"
-                    : null;
-                break;
-            case "refresh_token":
-                error = _refreshTokens.TryRemove(form["refresh_token"].ToString(), out _) ? null : "invalid_grant";
-                break;
-            case "":
-                error = "invalid_request";
-                break;
-            default:
-                error = "unsupported_grant_type";
-                break;
-        }
-
-        if (error != null)
-        {
-            await WriteJsonAsync(context, 400, new JsonObject { ["error"] = error }).ConfigureAwait(false);
-            return;
-        }
-
-        var refresh = RandomToken(32);
-        _refreshTokens[refresh] = 0;
-        await WriteJsonAsync(context, 200, new JsonObject
-        {
-            ["access_token"] = IssueAccessToken(),
-            ["token_type"] = "Bearer",
-            ["expires_in"] = (int)AccessTokenLifetime.TotalSeconds,
-            ["refresh_token"] = refresh,
-            ["id_token"] = Jwt(new JsonObject { ["sub"] = UserId, ["email"] = Email }),
-        }).ConfigureAwait(false);
-    }
-
-    /// <summary>POST /oauth/token/revoke: the refresh token named by token ends; 200 whatever it was (RFC 7009).</summary>
-    private async Task RevokeAsync(HttpContext context)
-    {
-        var form = await context.Request.ReadFormAsync().ConfigureAwait(false);
-        _refreshTokens.TryRemove(form["token"].ToString(), out _);
-        await WriteJsonAsync(context, 200, new JsonObject()).ConfigureAwait(false);
-    }
-
     /// <summary>An unsigned JWT (three base64url parts) with <paramref name="claims"/>; the third part makes each one unique.</summary>
     private static string Jwt(JsonObject claims) =>
         Base64Url(Encoding.UTF8.GetBytes("{\"alg\":\"none\",\"typ\":\"JWT\"}")) + "." +
         Base64Url(Encoding.UTF8.GetBytes(claims.ToJsonString())) + "." + RandomToken(16);
-
-    private static string Challenge(string verifier) => Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
 
     private static string RandomToken(int bytes) => Base64Url(RandomNumberGenerator.GetBytes(bytes));
 

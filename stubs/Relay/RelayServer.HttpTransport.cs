@@ -1,4 +1,4 @@
-// Stands in for the relay/app server and the sign-in and account endpoints so that the add-in can be run and tested without them.
+// Stands in for the relay/app server and the account endpoint so that the add-in can be run and tested without them.
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Http;
 

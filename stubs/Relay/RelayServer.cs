@@ -1,4 +1,4 @@
-// Stands in for the relay/app server and the sign-in and account endpoints so that the add-in can be run and tested without them.
+// Stands in for the relay/app server and the account endpoint so that the add-in can be run and tested without them.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
@@ -17,7 +17,7 @@ namespace Dralelor.Relay;
 
 /// <summary>
 /// The relay on 127.0.0.1 at a port chosen at start: the WebSocket session and the HTTP long-poll
-/// quartet, /api/health, /relay/artifacts, /v1/me and the OAuth token and revoke endpoints
+/// quartet, /api/health, /relay/artifacts and /v1/me
 /// (shared/hosts.md). Frames given to <see cref="SendToPluginAsync(string)"/> go to the connected
 /// add-in; every frame the add-in sends is kept (<see cref="WaitForFrameAsync"/> finds it).
 /// </summary>
@@ -210,15 +210,6 @@ public sealed partial class RelayServer : IAsyncDisposable
                 return;
             case ("GET", "/v1/me"):
                 await MeAsync(context).ConfigureAwait(false);
-                return;
-            case ("GET", "/oauth/authorize"):
-                await AuthorizeAsync(context).ConfigureAwait(false);
-                return;
-            case ("POST", "/oauth/token"):
-                await TokenAsync(context).ConfigureAwait(false);
-                return;
-            case ("POST", "/oauth/token/revoke"):
-                await RevokeAsync(context).ConfigureAwait(false);
                 return;
             default:
                 await WriteJsonAsync(context, 404, new JsonObject { ["error"] = "not_found" }).ConfigureAwait(false);

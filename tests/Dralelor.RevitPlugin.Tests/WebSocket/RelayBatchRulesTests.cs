@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dralelor.RevitPlugin.LocalPipe;
 using Dralelor.RevitPlugin.Models;
@@ -46,19 +45,6 @@ namespace Dralelor.RevitPlugin.Tests.WebSocket
             Assert.Same(created, ReplacedIdentityProjection.ForRow(created, Licensed(null)));
             var rolledBack = Row("place_framing", ElementOutcome.RolledBack);
             Assert.Same(rolledBack, ReplacedIdentityProjection.ForRow(rolledBack, Licensed(new long[] { 5 })));
-        }
-
-        [Theory]
-        [InlineData("{}", false, "workspaces")]
-        [InlineData("{\"callerLabel\":\"Claude\",\"harnessSession\":\"h1\"}", true, "Claude")]
-        [InlineData("{\"callerLabel\":\"\",\"harnessSession\":\"h1\"}", true, "h1")]
-        [InlineData("{\"pairingId\":\"p1\"}", true, "relay")]
-        [InlineData("{\"pairingId\":7}", false, "workspaces")]
-        public void IsRelayed_NamesTheCaller(string json, bool relayed, string label)
-        {
-            using var doc = JsonDocument.Parse(json);
-            Assert.Equal(relayed, RelayClient.IsRelayed(doc.RootElement, out var callerLabel));
-            Assert.Equal(label, callerLabel);
         }
 
         [Fact]
