@@ -95,7 +95,7 @@ namespace Dralelor.Example
             }
             catch (Exception ex) when (NeedsWpf(ex))
             {
-                Console.WriteLine($"App.OnStartup needs WPF, which does not run on this machine: {ex}");
+                Console.WriteLine($"App.OnStartup does not run at all: it refers to WPF types, which do not load on this machine: {ex}");
                 return false;
             }
             catch (Exception ex)
