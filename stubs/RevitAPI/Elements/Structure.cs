@@ -385,7 +385,7 @@ namespace Autodesk.Revit.DB.Structure
         {
             if (host == null) return null;
             var category = host.Category?.BuiltInCategory ?? BuiltInCategory.INVALID;
-            bool kind = host is Wall || host is Floor || (host is FamilyInstance && category is BuiltInCategory.OST_StructuralColumns
+            bool kind = host is Wall || host is Floor || (host is FamilyInstance or DirectShape && category is BuiltInCategory.OST_StructuralColumns
                 or BuiltInCategory.OST_StructuralFraming or BuiltInCategory.OST_StructuralFoundation);
             return kind ? new RebarHostData { Host = host } : null;
         }

@@ -216,6 +216,9 @@ namespace Autodesk.Revit.DB
                 case Grid grid when grid.Curve != null:
                     grid.SetCurve(grid.Curve.Transformed(Transform.CreateTranslation(new XYZ(0, 0, -translation.Z)).Multiply(transform)));
                     break;
+                case DirectShape shape:
+                    shape.SetShape(SolidBuilder.Transformed(new GeometryElement(shape.Shape), transform).ToList());
+                    break;
                 case Opening opening:
                     opening.BoundaryRect = opening.BoundaryRect.Select(transform.OfPoint).ToList();
                     var curves = new CurveArray();

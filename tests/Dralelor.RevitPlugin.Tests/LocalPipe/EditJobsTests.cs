@@ -30,6 +30,21 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
 
         private static bool Near(XYZ a, double x, double y) => Math.Abs(a.X - x) < 1e-6 && Math.Abs(a.Y - y) < 1e-6;
 
+        /// <summary>A 2 x 2 x 3 ft direct shape from the origin, made through create_direct_shape.</summary>
+        private async Task<DirectShape> Shape(Document doc)
+        {
+            var square = new[] { new { x = 0.0, y = 0.0, z = 0.0 }, new { x = 2.0, y = 0.0, z = 0.0 }, new { x = 2.0, y = 2.0, z = 0.0 }, new { x = 0.0, y = 2.0, z = 0.0 } };
+            var reply = await host.SendAsync("create_direct_shape", new { kind = "fill", generationId = "g1", planFingerprint = "p1", items = new[] { new
+            {
+                bimElementId = "a", fillId = "f-a", materialName = "Concrete, Cast-in-Place gray", ownerRef = "owner-1", profile = square, extrusion = new { x = 0.0, y = 0.0, z = 3.0 },
+            } } });
+            return (DirectShape)host.Read(() => doc.GetElement(new ElementId((long)PipeHost.Result(reply)["shapes"]!["a"]!)));
+        }
+
+        /// <summary>The low corner of every direct shape's box.</summary>
+        private List<XYZ> Mins(Document doc) => host.Read(() => new FilteredElementCollector(doc).OfClass(typeof(DirectShape))
+            .Select(e => e.get_BoundingBox(null).Min).ToList());
+
         private List<Wall> AllWalls(Document doc) => host.Read(() => new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>().ToList());
 
         [Fact]
@@ -107,14 +122,16 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             var walls = host.Walls(doc, 3);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
+            var shape = await Shape(doc);
 
-            var reply = await host.SendAsync("write_move", new { elementIds = new[] { walls[0].Id.Value, walls[1].Id.Value }, dx = 3, units = "ft" });
+            var reply = await host.SendAsync("write_move", new { elementIds = new[] { walls[0].Id.Value, walls[1].Id.Value, shape.Id.Value }, dx = 3, units = "ft" });
 
             PipeHost.Result(reply);
             var starts = host.Read(() => walls.Select(w => Ends(w).Start).ToList());
             Assert.True(Near(starts[0], 3, 0), $"{starts[0]}");
             Assert.True(Near(starts[1], 3, 5), $"{starts[1]}");
             Assert.True(Near(starts[2], 0, 10), $"{starts[2]}");
+            Assert.True(Near(Assert.Single(Mins(doc)), 3, 0), $"{Mins(doc)[0]}");
         }
 
         [Fact]
@@ -124,10 +141,11 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             var walls = host.Walls(doc, 2);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
+            var shape = await Shape(doc);
 
             var reply = await host.SendAsync("rotate_element", new
             {
-                elementIds = walls.Select(w => w.Id.Value).ToArray(), center = new { x = 0, y = 0 }, angleDeg = 90, units = "ft",
+                elementIds = walls.Select(w => w.Id.Value).Append(shape.Id.Value).ToArray(), center = new { x = 0, y = 0 }, angleDeg = 90, units = "ft",
             });
 
             PipeHost.Result(reply);
@@ -135,6 +153,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             Assert.True(Near(ends[0].End, 0, 10), $"{ends[0].End}");
             Assert.True(Near(ends[1].Start, -5, 0), $"{ends[1].Start}");
             Assert.True(Near(ends[1].End, -5, 10), $"{ends[1].End}");
+            Assert.True(Near(Assert.Single(Mins(doc)), -2, 0), $"{Mins(doc)[0]}");
         }
 
         [Fact]
@@ -144,10 +163,11 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             var walls = host.Walls(doc, 2);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
+            var shape = await Shape(doc);
 
             var reply = await host.SendAsync("copy_elements", new
             {
-                elementIds = walls.Select(w => w.Id.Value).ToArray(), offset = new { x = 0, y = 20, z = 0 }, units = "ft",
+                elementIds = walls.Select(w => w.Id.Value).Append(shape.Id.Value).ToArray(), offset = new { x = 0, y = 20, z = 0 }, units = "ft",
             });
 
             PipeHost.Result(reply);
@@ -157,6 +177,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             Assert.Contains(starts, s => Near(s, 0, 20));
             Assert.Contains(starts, s => Near(s, 0, 25));
             Assert.True(Near(host.Read(() => Ends(walls[0]).Start), 0, 0));
+            Assert.Equal(new[] { (0.0, 0.0), (0.0, 20.0) }, Mins(doc).Select(m => (Math.Round(m.X, 6), Math.Round(m.Y, 6))));
         }
 
         [Fact]
@@ -166,10 +187,11 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             var walls = host.Walls(doc, 2);
             var conn = Connect();
             await using var account = await host.ArmAutonomousAsync(conn);
+            var shape = await Shape(doc);
 
             var reply = await host.SendAsync("mirror_elements", new
             {
-                elementIds = walls.Select(w => w.Id.Value).ToArray(),
+                elementIds = walls.Select(w => w.Id.Value).Append(shape.Id.Value).ToArray(),
                 axis = new { start = new { x = 0, y = -10 }, end = new { x = 10, y = -10 } },
                 units = "ft",
             });
@@ -179,6 +201,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             Assert.Equal(4, all.Count);
             var ys = host.Read(() => all.Select(w => Math.Round(Ends(w).Start.Y, 6)).OrderBy(y => y).ToList());
             Assert.Equal(new[] { -25.0, -20.0, 0.0, 5.0 }, ys);
+            Assert.Equal(new[] { (0.0, 0.0), (0.0, -22.0) }, Mins(doc).Select(m => (Math.Round(m.X, 6), Math.Round(m.Y, 6))));
         }
 
         [Fact]

@@ -25,15 +25,20 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         private static object Line(double x0, double y0, double x1, double y1) =>
             new { kind = "line", points = new[] { new { x = x0, y = y0, z = 0.0 }, new { x = x1, y = y1, z = 0.0 } } };
 
-        /// <summary>A 400 x 400 mm column, 3 m tall, on Level 1: rectangular, so the bundled column family hosts it.</summary>
-        private static object Column(string columnId) => new
+        /// <summary>A 400 x 400 mm column, 3 m tall, on Level 1: rectangular, so the bundled column family hosts it
+        /// unless the bundle asks for a DirectShape; with bars, they are baked inline.</summary>
+        private static object Column(string columnId, string? strategy = null, double? rotationDeg = null, params object[] rebar) => new
         {
             columnId,
             levelName = "Level 1",
             position = new { x = 0.0, y = 0.0, z = 0.0 },
+            rotationDeg,
+            includeReinforcement = rebar.Length > 0,
             bundle = new
             {
                 host_concrete_element_id = columnId,
+                host_strategy = strategy,
+                rebar,
                 concrete_solids = new[]
                 {
                     new
@@ -62,14 +67,17 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             await using var account = await _host.ArmAutonomousAsync(_host.Connect());
 
             var a = await Send("create_cxr_column_host", Column("C1"));
-            var b = await Send("create_cxr_column_host", Column("C2"));
+            var b = await Send("create_cxr_column_host", Column("C2", "directshape", 45, Bar("b1", -0.15, -0.15), Bar("b2", 0.15, 0.15)));
 
             Assert.Equal("bench_result", (string?)a["type"]);
             long hostA = (long)a["writeResult"]!["doorA"]!["hostElementId"]!;
             long hostB = (long)b["writeResult"]!["doorA"]!["hostElementId"]!;
             Assert.NotEqual(hostA, hostB);
             Assert.NotNull(_host.Read(() => doc.GetElement(new ElementId(hostA))));
-            Assert.NotNull(_host.Read(() => doc.GetElement(new ElementId(hostB))));
+            // The DirectShape host holds its bars and is turned 45 degrees: its box is the square's diagonal wide.
+            var shape = Assert.IsType<DirectShape>(_host.Read(() => doc.GetElement(new ElementId(hostB))));
+            Assert.Equal(new[] { hostB, hostB }, Rebars(doc).Select(r => _host.Read(() => r.GetHostId().Value)));
+            Assert.Equal(0.2 * Math.Sqrt(2) / 0.3048, _host.Read(() => shape.get_BoundingBox(null).Max.X), 6);
         }
 
         [Fact]
@@ -84,12 +92,14 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             Assert.Contains("columnId", (string?)reply["message"]);
         }
 
-        [Fact]
-        public async Task BakeCxrReinforcement_PlacesEachBarInTheHost()
+        [Theory]
+        [InlineData("family")]
+        [InlineData("directshape")]
+        public async Task BakeCxrReinforcement_PlacesEachBarInTheHost(string strategy)
         {
             var doc = _host.NewDocument();
             await using var account = await _host.ArmAutonomousAsync(_host.Connect());
-            await Send("create_cxr_column_host", Column("C1"));
+            await Send("create_cxr_column_host", Column("C1", strategy));
 
             var reply = await Send("bake_cxr_reinforcement", new { columnId = "C1", rebar = new[] { Bar("b1", -0.15, -0.15), Bar("b2", 0.15, -0.15), Bar("b3", 0.15, 0.15) } });
 
