@@ -253,10 +253,12 @@ namespace Autodesk.Revit.DB
                 TopLevelId = above?.Id ?? LevelId;
                 TopOffset = above == null ? Dimension(10.0, "Height", "Length") : 0;
             }
-            if (Host is Wall { Location: LocationCurve { Curve: Curve wallLine } } && Location is LocationPoint { Point: XYZ onWall } placed
+            // Hosted by the wall itself (not placed on its face): on the location line, facing the exterior.
+            bool inWall = Symbol?.Family?.FamilyPlacementType != FamilyPlacementType.WorkPlaneBased;
+            if (inWall && Host is Wall { Location: LocationCurve { Curve: Curve wallLine } } && Location is LocationPoint { Point: XYZ onWall } placed
                 && wallLine.Project(onWall)?.XYZPoint is XYZ snapped)
                 placed.Point = new XYZ(snapped.X, snapped.Y, onWall.Z);
-            if (Host is Wall wall && wall.Orientation is XYZ facing && !facing.IsZeroLength())
+            if (inWall && Host is Wall wall && wall.Orientation is XYZ facing && !facing.IsZeroLength())
             {
                 _facing = facing;
                 _hand = facing.CrossProduct(XYZ.BasisZ);
@@ -297,7 +299,7 @@ namespace Autodesk.Revit.DB
             {
                 if (IsHosted && Host is HostObject host && host.get_BoundingBox(null) is BoundingBoxXYZ hostBox)
                     return Math.Max(0.1, Math.Min(hostBox.Max.X - hostBox.Min.X, hostBox.Max.Y - hostBox.Min.Y));
-                return Dimension(IsFraming ? 1.0 : Width, IsFraming ? new[] { "d", "h", "Depth", "Height" } : new[] { "Depth", "Length", "h", "d", "l", "D", "Diameter", "Pile Diameter" });
+                return Dimension(IsFraming ? 1.0 : Width, IsFraming ? new[] { "d", "h", "Depth", "Height" } : new[] { "Depth", "Diameter", "Pile Diameter", "Length", "h", "d", "l", "D" });
             }
         }
 

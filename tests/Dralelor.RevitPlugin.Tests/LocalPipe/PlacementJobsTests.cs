@@ -23,7 +23,9 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         }
 
         /// <summary>Loads a family file of the category with the given types, as the user loads one from the library.</summary>
-        private void LoadFamily(Document doc, string name, BuiltInCategory category, params string[] types)
+        private void LoadFamily(Document doc, string name, BuiltInCategory category, params string[] types) => LoadFamily(doc, name, category, null, types);
+
+        private void LoadFamily(Document doc, string name, BuiltInCategory category, string? placement, string[] types)
         {
             var path = Path.Combine(Path.GetTempPath(), "dralelor-t-" + Guid.NewGuid().ToString("N")[..8], name + ".rfa");
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -32,7 +34,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
                 ["format"] = "revit-stand-in-document", ["version"] = 1, ["title"] = name, ["isFamily"] = true, ["elements"] = new JsonArray(),
                 ["family"] = new JsonObject
                 {
-                    ["name"] = name, ["category"] = category.ToString(),
+                    ["name"] = name, ["category"] = category.ToString(), ["placement"] = placement,
                     ["types"] = new JsonArray(types.Select(t => (JsonNode)new JsonObject { ["name"] = t }).ToArray()),
                 },
             }.ToJsonString());
@@ -89,6 +91,22 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             var doors = Instances(doc);
             Assert.Equal(2, doors.Count);
             Assert.All(doors, d => Assert.Equal(wall, _host.Read(() => d.Host.Id.Value)));
+        }
+
+        [Fact]
+        public async Task PlaceFamilyInstance_OnAWallFace_SitsOnTheFace()
+        {
+            var doc = _host.NewDocument();
+            LoadFamily(doc, "Sign", BuiltInCategory.OST_GenericModel, "WorkPlaneBased", new[] { "600 x 400" });
+            var wall = _host.Walls(doc, 1)[0];
+            await using var account = await _host.ArmAutonomousAsync(_host.Connect());
+
+            var reply = await Send("place_family_instance", new { type = "Sign : 600 x 400", host = new { hostId = wall.Id.Value, face = "exterior" }, point = new { x = 1500, y = 0, z = 1200 } });
+
+            Assert.True((bool?)PipeHost.Result(reply)["placedMatchesRequest"]);
+            var sign = Instances(doc).Single();
+            var (point, face) = _host.Read(() => (((LocationPoint)sign.Location).Point, wall.Orientation * (wall.Width / 2)));
+            Assert.True(point.IsAlmostEqualTo(new XYZ(1500 / 304.8 + face.X, face.Y, 1200 / 304.8), 1e-6), point.ToString());
         }
 
         [Fact]

@@ -120,7 +120,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
                 {
                     new { action = "create_footing", structuralRole = "pad", bimElementId = "F1", levelName = "Level 1", position = new { x = 0.0, y = 0.0, z = 0.0 }, widthFt = 4.0, lengthFt = 4.0, thicknessFt = 1.5 },
                     new { action = "create_footing", structuralRole = "pad", bimElementId = "F2", levelName = "Level 1", position = new { x = 20.0, y = 0.0, z = 0.0 }, widthFt = 5.0, lengthFt = 5.0, thicknessFt = 1.5 },
-                    new { action = "create_pile", bimElementId = "P1", levelName = "Level 1", position = new { x = 0.0, y = 20.0, z = 0.0 }, diameterFt = 1.5, lengthFt = 30.0 },
+                    new { action = "create_pile", bimElementId = "P1", levelName = "Level 1", position = new { x = 0.0, y = 20.0, z = 0.0 }, diameterFt = 1.5, depthFt = 30.0 },
                     new { action = "create_footing", structuralRole = "pad", bimElementId = "F3", levelName = "No Such Level", position = new { x = 40.0, y = 0.0, z = 0.0 }, widthFt = 4.0, lengthFt = 4.0, thicknessFt = 1.5 },
                 },
             });
@@ -131,6 +131,12 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             Assert.Equal(3, placed.Count);
             Assert.Equal(3, placed.Count(c => c == BuiltInCategory.OST_StructuralFoundation));
             Assert.Contains("F3", reply.ToJsonString());
+            // The pile's plan box is its 1.5 ft diameter; its 30 ft length runs down.
+            var pile = _host.Read(() => new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
+                .Single(i => ((LocationPoint)i.Location).Point.Y > 10).get_BoundingBox(null));
+            Assert.Equal(1.5, pile.Max.X - pile.Min.X, 6);
+            Assert.Equal(1.5, pile.Max.Y - pile.Min.Y, 6);
+            Assert.Equal(30.0, pile.Max.Z - pile.Min.Z, 6);
         }
     }
 }
