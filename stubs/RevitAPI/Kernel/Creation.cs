@@ -143,11 +143,13 @@ namespace Autodesk.Revit.Creation
 
         public SpaceTag NewSpaceTag(Space space, UV point, View view) => Tag(new SpaceTag { Space = space }, space, view?.Id, point);
 
-        /// <summary>One curtain system of the type over the faces.</summary>
+        /// <summary>One curtain system of the type over the faces: a grid per face, each one panel (the stand-in's types
+        /// carry no grid spacing, so no grid lines).</summary>
         public ICollection<ElementId> NewCurtainSystem2(ReferenceArray faces, CurtainSystemType curtainSystemType)
         {
             var system = new CurtainSystem { Document = Owner };
             if (curtainSystemType != null) system.ChangeTypeId(curtainSystemType.Id);
+            foreach (Reference face in faces ?? new ReferenceArray()) system.CurtainGrids.Items.Add(new CurtainGrid { NumPanels = 1 });
             return new List<ElementId> { system.Id };
         }
 
@@ -156,7 +158,17 @@ namespace Autodesk.Revit.Creation
         public FamilyInstance NewCrossFitting(Connector connector1, Connector connector2, Connector connector3, Connector connector4) => Fitting(connector1, connector2, connector3, connector4);
         public FamilyInstance NewTransitionFitting(Connector connector1, Connector connector2) => Fitting(connector1, connector2);
         public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2) => Fitting(connector1, connector2);
-        public FamilyInstance NewTakeoffFitting(Connector connector, MEPCurve curve) => Fitting(connector);
+
+        /// <summary>A takeoff joining the connector and a tap on the curve at its point nearest the connector.</summary>
+        public FamilyInstance NewTakeoffFitting(Connector connector, MEPCurve curve)
+        {
+            if (connector == null || curve?.Location is not LocationCurve trunk)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("A takeoff needs a connector and a placed trunk curve.");
+            var at = trunk.Curve.Project(connector.Origin).XYZPoint;
+            var tap = new Connector { Owner = curve, Domain = curve.ConnectorDomain };
+            tap.Place(at, connector.Origin - at);
+            return Fitting(connector, tap);
+        }
 
         private T Spatial<T>(T element, Level level, UV point, string name) where T : SpatialElement
         {

@@ -266,6 +266,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             Assert.Equal("bench_result", (string?)reply["type"]);
             var system = Assert.Single(All<CurtainSystem>(doc));
             Assert.Equal("5' x 10'", _host.Read(() => doc.GetElement(system.GetTypeId()).Name));
+            Assert.Equal(2, (int?)reply["writeResult"]!["systems"]![0]!["panelCount"]);
         }
     }
 }

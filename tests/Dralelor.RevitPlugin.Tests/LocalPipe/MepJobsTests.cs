@@ -63,7 +63,7 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
         }
 
         [Fact]
-        public async Task ConnectMepFitting_JoinsTwoPipesWithAnElbow()
+        public async Task ConnectMepFitting_JoinsTwoPipesWithAnElbow_AndABranchWithATakeoff()
         {
             var doc = _host.NewDocument();
             await using var account = await _host.ArmAutonomousAsync(_host.Connect());
@@ -79,6 +79,15 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             Assert.Equal("bench_result", (string?)reply["type"]);
             var fitting = Assert.Single(_host.Read(() => new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().ToList()));
             Assert.True(_host.Read(() => fitting.MEPModel.ConnectorManager.Connectors.Cast<Connector>().All(c => c.IsConnected)));
+
+            var branch = await Run("pipe", 1500, 1500, 1500, 300);
+            var takeoff = (await Send("connect_mep_fitting", new
+            {
+                fitting = "takeoff", connectors = new[] { new { elementId = branch, connectorIndex = 1 } }, trunk = new { elementId = a },
+            }))["writeResult"]!;
+
+            Assert.Null(takeoff["deviation"]);
+            Assert.Equal(new[] { branch, a }, takeoff["connectedElementIds"]!.AsArray().Select(n => (long)n!));
         }
 
         [Fact]
