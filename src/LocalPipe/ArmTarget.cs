@@ -32,7 +32,7 @@ internal sealed record ArmTarget(long ConnId, string? GrantIdentity, string Labe
     internal static ArmTarget WaitingForNextAgent(string label) => new(0, null, label, true, RelayOnlyWait: true);
 
     /// <summary>The id a picker's <c>armTarget.id</c> should carry for this target.</summary>
-    internal string PickerId => GrantIdentity ?? ConnId.ToString();
+    internal string PickerId => GrantIdentity ?? (IsUnboundGrant ? WaitRowId : ConnId.ToString());
 
     /// <summary>Resolves the chosen picker id back to its CURRENT target: <c>wait</c> gives the
     /// waiting target; a <c>relay:&lt;pairingId&gt;</c> id looks up <paramref name="seen"/>; any
