@@ -63,7 +63,11 @@ namespace Dralelor.RevitPlugin.LocalPipe
             var known = AutonomousBudgets.All.Select(s => s.Name).ToHashSet(StringComparer.Ordinal);
             JsonDocument document;
             try { document = JsonDocument.Parse(json); }
-            catch (JsonException) { return values; }
+            catch (JsonException ex)
+            {
+                Trace.TraceWarning($"[AutonomousBudgets] budget file is not valid JSON ({ex.Message}); every default applies.");
+                return values;
+            }
 
             using (document)
             {
