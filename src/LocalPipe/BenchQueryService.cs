@@ -1161,7 +1161,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
                     {
                         foreach (Parameter p in type.Parameters)
                         {
-                            Collect(el, p, true, seen);
+                            Collect(type, p, true, seen);
                         }
                     }
                 }
