@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
@@ -181,9 +182,9 @@ namespace Dralelor.RevitPlugin.LocalPipe
                     {
                         return MatchMeasure(el, pred, op, m);
                     }
-                    // Without a {value, unit} threshold, the bare Value is parsed with the current
+                    // Without a {value, unit} threshold, the bare Value is parsed with the invariant
                     // culture. Unparseable text is a non-match, not a refusal.
-                    if (!double.TryParse(pred.Value, out var threshold))
+                    if (!double.TryParse(pred.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var threshold))
                     {
                         return false;
                     }

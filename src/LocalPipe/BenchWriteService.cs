@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
@@ -44,9 +45,9 @@ internal static class BenchWriteService
                 UnitUtils.ConvertToInternalUnits(u.Number, forge), displayUnit);
         }
 
-        // double.TryParse without a provider uses the current culture's number format. A null
-        // result makes EchoValue throw and makes SetParamValue return false.
-        if (!double.TryParse(value, out var display))
+        // The number is read with the invariant culture, so a point is always the decimal
+        // separator. A null result makes EchoValue throw and makes SetParamValue return false.
+        if (!double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var display))
             return null;
         ForgeTypeId? unit = null;
         // A throw or null here is treated as "no unit", so the number is stored as given with the
@@ -518,12 +519,16 @@ internal static class BenchWriteService
         // Acceptance is tested with a real Set on each candidate in turn, and exactly one
         // candidate must be accepted. A name that several acceptable elements share is refused, so
         // the caller has to pass an id.
+        var original = p.AsElementId();
         var accepted = candidates.Where(id => p.Set(id)).ToList();
         if (accepted.Count == 1)
             return true;
         if (accepted.Count > 1)
+        {
+            p.Set(original);
             Trace.TraceWarning($"[Dralelor.Write] '{value}' matches {accepted.Count} elements this parameter accepts " +
                                "— refusing rather than choosing one. Pass an element id.");
+        }
         return false;
     }
 
