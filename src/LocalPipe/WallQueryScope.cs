@@ -18,7 +18,7 @@ internal static class WallQueryScope
     /// <summary>
     /// The numeric WallType.Kind code treated as a stacked wall.
     /// </summary>
-    internal const int StackedKindCode = 2;
+    internal const int StackedKindCode = (int)WallKind.Stacked;
 
     /// <summary>
     /// Instances of one category; see <see cref="InstancesWithDropped"/>.
