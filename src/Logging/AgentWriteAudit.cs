@@ -33,6 +33,9 @@ public static class AgentWriteAudit
     /// sequence and hash, so two writes never get the same seq or prevHash.
     /// </summary>
     private static readonly object Lock = new();
+    // Named per-session mutex shared by every process that appends to the audit file. Created
+    // lazily under Lock so a failure to open it stays inside Record's catch.
+    private static System.Threading.Mutex? _fileMutex;
     /// <summary>
     /// Compact output keeps each record on a single line, which Verify, Find and seeding all rely
     /// on.
@@ -75,10 +78,14 @@ public static class AgentWriteAudit
         string summary,
         int changed)
     {
+        bool held = false;
         try
         {
             lock (Lock)
             {
+                held = AcquireFileMutex();
+                // Re-read the tail on every write so rows appended by another process are chained.
+                _seeded = false;
                 EnsureSeeded();
                 // The timestamp string is hashed exactly as formatted. Stored rows carry their own
                 // Ts, so verifying an old row never depends on this format.
@@ -107,6 +114,25 @@ public static class AgentWriteAudit
             System.Diagnostics.Trace.TraceWarning(
                 "[AgentWriteAudit] Failed to record write '" + undo + "': " + ex.Message);
             return null;
+        }
+        finally
+        {
+            if (held) _fileMutex!.ReleaseMutex();
+        }
+    }
+
+    // Must be called under Lock. Returns true once this thread owns the file mutex.
+    private static bool AcquireFileMutex()
+    {
+        _fileMutex ??= new System.Threading.Mutex(false, "Local\\Dralelor.RevitPlugin.AgentWriteAudit");
+        try
+        {
+            return _fileMutex.WaitOne();
+        }
+        catch (System.Threading.AbandonedMutexException)
+        {
+            // The previous owner exited without releasing; ownership passes to this thread.
+            return true;
         }
     }
 
@@ -235,8 +261,7 @@ public static class AgentWriteAudit
                 }
             }
         }
-        // This is set even when the tail was unreadable, so the file is read at most once per
-        // process.
+        // This is set even when the tail was unreadable.
         _seeded = true;
     }
 
