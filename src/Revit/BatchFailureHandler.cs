@@ -140,11 +140,13 @@ public class BatchFailureHandler : IFailuresPreprocessor
         // Deletion phase: sacrificial elements only.
         if (permittedDeletions.Count > 0)
         {
+            var deletedIds = new HashSet<long>();
             foreach (var (failure, ids) in permittedDeletions)
             {
                 // One entry per failure goes into ResolvedDeletions, but ResolvedByDeletion keeps
                 // each text only once.
-                failuresAccessor.DeleteElements(ids);
+                var toDelete = ids.Where(id => deletedIds.Add(id.Value)).ToList();
+                if (toDelete.Count > 0) failuresAccessor.DeleteElements(toDelete);
                 Profile.Count("failures.resolved_deletion", 1L);
                 var deletedText = failure.GetDescriptionText();
                 if (!ResolvedByDeletion.Contains(deletedText))
