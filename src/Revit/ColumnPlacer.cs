@@ -107,7 +107,7 @@ public static partial class ColumnPlacer
 
         // ── Optional rotation ─────────────────────────────────────────────────
         // Only a rect cross-section has anything to rotate.
-        if (cmd.RotationDeg is double rotDeg && rotDeg > 0
+        if (cmd.RotationDeg is double rotDeg && rotDeg != 0
             && string.Equals(cmd.Shape, "rect", StringComparison.OrdinalIgnoreCase))
         {
             // Safety: never rotate a round section.
