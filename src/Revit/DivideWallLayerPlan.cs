@@ -699,7 +699,7 @@ internal static class DivideWallLayerPlan {
         var foreignRemoved = replaceForeign ? foreignJointCount : 0;
         // With no diff, every planned joint counts as added and no stored joint as removed.
         if (diff is null) {
-            return new Counts(0, planned.Count, 0, 0, 0, piecesToStamp);
+            return new Counts(0, planned.Count, 0, foreignRemoved, recreate ? 1 : 0, piecesToStamp);
         }
 
         // Recreating drops every stored joint and adds every planned one, so moves are zero and
