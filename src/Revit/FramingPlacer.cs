@@ -176,6 +176,8 @@ public static class FramingPlacer
                     ?.Set(lower.Z - level.Elevation);
                 instance.get_Parameter(BuiltInParameter.FAMILY_BASE_LEVEL_PARAM)
                     ?.Set(level.Id);
+                instance.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM)
+                    ?.Set(level.Id);
                 instance.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM)
                     ?.Set(upper.Z - level.Elevation);
 
