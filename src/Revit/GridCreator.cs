@@ -199,6 +199,10 @@ public static class GridCreator
 
                                 // Unpin the old grid before deleting it.
                                 ElementId oldIdValue = new ElementId(oldId);
+                                // Unpin, delete and replace as one unit: an exception before Commit
+                                // disposes the sub-transaction, which rolls it back and keeps the old grid.
+                                using SubTransaction swap = new SubTransaction(doc);
+                                swap.Start();
                                 Element? oldElement = doc.GetElement(oldIdValue);
                                 if (oldElement is Autodesk.Revit.DB.Grid oldGrid && oldElement.Pinned)
                                 {
@@ -215,6 +219,7 @@ public static class GridCreator
                                     doc.Delete(replacement.Id);
                                     throw;
                                 }
+                                swap.Commit();
 
                                 double overwriteDx = grid.P2.X - grid.P1.X;
                                 double overwriteDy = grid.P2.Y - grid.P1.Y;
