@@ -66,11 +66,11 @@ internal static class HostFingerprint {
   /// <summary>
   /// Structure token: one record per layer in the structure's own order
   /// (quantized width, function, material id, structural flag), followed by
-  /// the core boundary indices and the shell layer counts. "none" when the
-  /// wall type has no compound structure.
+  /// the core boundary indices and the shell layer counts, each interior then exterior.
+  /// "none" when the wall type has no compound structure.
   /// </summary>
   internal static string StructureDigest(IReadOnlyList<StructureLayer>? layers,
-      int coreExterior, int coreInterior, int shellExterior, int shellInterior) {
+      int coreInterior, int coreExterior, int shellInterior, int shellExterior) {
     // A null layer list gives "none". An empty list gives a token that starts with "|core", so the
     // two never collide.
     if (layers == null)
@@ -80,7 +80,7 @@ internal static class HostFingerprint {
     var records = layers.Select(l => string.Create(CultureInfo.InvariantCulture,
         $"w{Quantize(l.WidthFt)}.f{l.Function}.m{l.MaterialId}.s{(l.Structural ? 1 : 0)}"));
     return string.Create(CultureInfo.InvariantCulture,
-        $"{string.Join(";", records)}|core{coreExterior},{coreInterior}|shell{shellExterior},{shellInterior}");
+        $"{string.Join(";", records)}|core{coreInterior},{coreExterior}|shell{shellInterior},{shellExterior}");
   }
 
   /// <summary>
