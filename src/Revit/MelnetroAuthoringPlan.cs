@@ -293,7 +293,7 @@ public static class MelnetroAuthoringPlan
 
                 // Only the first run naming this room is tried. If that run lacks a usable
                 // centerline, later runs are not consulted.
-                if (TryDeriveRoomPoint(detections.Runs.FirstOrDefault(rr => string.Equals(rr.RoomId, room.Id, StringComparison.Ordinal)), out var px, out var py))
+                if (TryDeriveRoomPoint(detections.Runs.FirstOrDefault(rr => !string.IsNullOrWhiteSpace(room.Id) && string.Equals(rr.RoomId, room.Id, StringComparison.Ordinal)), out var px, out var py))
                 {
                     pointX = px;
                     pointY = py;
