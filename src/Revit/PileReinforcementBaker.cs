@@ -227,12 +227,12 @@ public static class PileReinforcementBaker
             if (levelName is not null)
             {
                 // A missing offset counts as zero. For example, level 100.00 ft and offset −2.00
-                // ft infer 98.00 ft. A measured top of 98.03 ft is within 0.05 and passes; 98.10
+                // ft infer 98.00 ft. A measured bottom of 98.03 ft is within 0.05 and passes; 98.10
                 // ft warns.
                 var inferredOriginZ = levelName.Elevation + (cmd.ZOffsetFt ?? 0.0);
-                if (System.Math.Abs(bboxTopFt - inferredOriginZ) > HeadCheckTolFt)
+                if (System.Math.Abs(bbox.Min.Z - inferredOriginZ) > HeadCheckTolFt)
                     warnings.Add(
-                        $"pile top measured at {bboxTopFt:F3} ft but level " +
+                        $"pile origin (bottom) measured at {bbox.Min.Z:F3} ft but level " +
                         $"'{levelName.Name}' + offset puts it at " +
                         $"{inferredOriginZ:F3} ft — the cage followed the MEASURED " +
                         $"top, which is correct, but the gap usually means this pile " +
