@@ -140,8 +140,11 @@ public static class TypeDuplicator
                 param.Set(value.GetValue<double>());
                 break;
             case StorageType.Integer:
-                // Yes/no parameters use Integer storage, so they take 0 or 1.
-                param.Set(value.GetValue<int>());
+                // Yes/no parameters use Integer storage, so they take 0 or 1, or a JSON boolean.
+                if (value is JsonValue boolValue && boolValue.TryGetValue<bool>(out var flag))
+                    param.Set(flag ? 1 : 0);
+                else
+                    param.Set(value.GetValue<int>());
                 break;
             case StorageType.String:
                 param.Set(value.GetValue<string>());
