@@ -197,7 +197,7 @@ internal static class WallAssemblyReader
             // The section starts at the base level's elevation plus the base offset. For example,
             // a level at 10 ft and an offset of 2 ft start the section at 12 ft. `u` runs along
             // the curve's planar direction from its start point.
-            cut = WallCutView.For(wall, ends.Start, baseLevel.Elevation + bop.AsDouble(), ux, uy, pass);
+            cut = WallCutView.For(wall, ends.Start, baseLevel.ProjectElevation + bop.AsDouble(), ux, uy, pass);
             (double, double)? body = cut.Body;
             if (body is null) o.Unread("bodyExtentWFt", "not_measured");
             else o.Set("bodyExtentWFt", WallAssemblyWire.Extent(body.Value.Item1, body.Value.Item2));
@@ -275,7 +275,7 @@ internal static class WallAssemblyReader
         try
         {
             double? baseElevation = WallMeasurement
-                .BaseElevation(baseLevel?.Elevation, baseOffset?.AsDouble()).Item1;
+                .BaseElevation(baseLevel?.ProjectElevation, baseOffset?.AsDouble()).Item1;
             double? height = WallMeasurement.Height(
                 wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM)?.AsDouble()).Item1;
             var rows = new List<WallAssemblyWire.OpeningRead>();
