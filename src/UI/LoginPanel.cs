@@ -30,6 +30,7 @@ public partial class LoginPanel : BrandedWindow
     /// </summary>
     private CancellationTokenSource? _oauthCts;
     private bool _suppressTransportSave;
+    private bool _cancelled;
 
     public LoginPanel()
     {
@@ -102,6 +103,9 @@ public partial class LoginPanel : BrandedWindow
             ConnectBtn.Content = "Connecting...";
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
             var fresh = await AccessTokenSource.GetFreshAsync(cts.Token);
+            // The dialog was cancelled while the token was being fetched.
+            if (_cancelled)
+                return;
 
             if (fresh.Token != null)
             {
@@ -280,6 +284,7 @@ public partial class LoginPanel : BrandedWindow
 
     private void CancelBtn_Click(object sender, RoutedEventArgs e)
     {
+        _cancelled = true;
         _oauthCts?.Cancel();
         // Disconnects only when an attempt is in progress.
         if (_isConnecting)
