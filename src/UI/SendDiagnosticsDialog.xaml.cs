@@ -18,12 +18,14 @@ public partial class SendDiagnosticsDialog : BrandedWindow
     private const int DescriptionMaxBytes = 4096;
     private readonly DiagnosticsMetadata _metadata;
     private bool _sendInProgress;
+    private bool _closed;
     private string? _redactedTempPath;
 
     public SendDiagnosticsDialog(DiagnosticsMetadata metadata)
     {
         InitializeComponent();
         _metadata = metadata;
+        Closed += (_, _) => _closed = true;
 
         MetadataText.Text = metadata.ToDisplayString();
 
@@ -171,8 +173,11 @@ public partial class SendDiagnosticsDialog : BrandedWindow
                 MessageDialog.Info(OwnerHandle, "Diagnostics sent",
                     "Thank you — our support team has your log. Quote this reference if you reply by email:",
                     result.TicketId, "Close", "Send diagnostics");
-                DialogResult = true;
-                Close();
+                if (!_closed)
+                {
+                    DialogResult = true;
+                    Close();
+                }
                 return;
             }
 
@@ -249,6 +254,7 @@ public partial class SendDiagnosticsDialog : BrandedWindow
                 null, "Close", "Send diagnostics");
             OpenFolderValidated(PluginLogger.LogFolder, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
         }
+        if (_closed) return;
         DialogResult = false;
         Close();
     }
