@@ -630,6 +630,7 @@ namespace Dralelor.RevitPlugin.WebSocket
                         ("classification", ConnectDiagnostics.Slug(_lastFailureClass)) });
                     _activePreference = fallback;
                 }
+                if (!ReferenceEquals(transport, _transport)) transport?.Dispose();
                 OnStatusChanged?.Invoke("Connection failed");
                 OnError?.Invoke(failSlug);
                 await TryReconnectAsync().ConfigureAwait(false);
