@@ -191,6 +191,9 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
             Assert.True((bool)length["readOnly"]!);
             var comments = Rows(info["parameters"]).Single(p => (string?)p!["name"] == "Comments")!;
             Assert.Equal(3, (int)comments["writableCount"]!);
+            // A type parameter's writability is read on the type that carries it.
+            var typeComments = Rows(info["parameters"]).Single(p => (string?)p!["name"] == "Type Comments")!;
+            Assert.Equal(3, (int)typeComments["writableCount"]!);
         }
 
         [Fact]

@@ -167,6 +167,28 @@ namespace Dralelor.RevitPlugin.Tests.Relay
         }
 
         [Fact]
+        public async Task CreateBatch_VerticalStudAndTurnedColumn_LandAsAsked()
+        {
+            var reply = await BatchAsync("b-upright", new JsonArray
+            {
+                new JsonObject
+                {
+                    ["action"] = "place_framing", ["bimElementId"] = "V1", ["familyType"] = "DRALELOR_Timber-Stud : 2x4",
+                    ["startPoint"] = P(5, 5, 0), ["endPoint"] = P(5, 5, 8), ["levelName"] = "Level 1",
+                },
+                new JsonObject { ["action"] = "place_column", ["bimElementId"] = "C2", ["position"] = P(10, 7), ["shape"] = "rect", ["widthFt"] = 1, ["depthFt"] = 2, ["heightFt"] = 10, ["levelName"] = "Level 1", ["rotationDeg"] = -30 },
+            });
+
+            Assert.Equal("done", Str(reply["status"]));
+            // The stud's top stays on its own level even with Level 2 above it.
+            var stud = Get<FamilyInstance>(reply, 0);
+            Assert.Equal(8, _host.Read(() => stud.get_BoundingBox(null).Max.Z), 6);
+            // A negative angle turns the column clockwise.
+            var column = Get<FamilyInstance>(reply, 1);
+            Assert.Equal(-Math.PI / 6, _host.Read(() => ((LocationPoint)column.Location).Rotation), 6);
+        }
+
+        [Fact]
         public async Task CreateBatch_WallPartsThenDivideWallLayer_DividesTheLayersParts()
         {
             var made = await BatchAsync("b-wall", new JsonArray { Wall("PW", P(0, 0), P(20, 0), "Interior - 4 7/8\" Partition (1-hr)") });
