@@ -55,7 +55,7 @@ public partial class MessageHandler
         {
             affectedCount = scope.affectedCount;
             // Rows the apply left without an outcome are classified here.
-            createdElements = scope.createdElements.Select(scope.cvv).ToList();
+            createdElements = scope.createdElements.Select(scope.ClassifyUnsetOutcome).ToList();
             footprintPreRead = scope.footprintPreRead;
             footprintCreatedCount = scope.footprintCreatedCount;
             footprintJudged = scope.footprintJudged;
@@ -127,35 +127,33 @@ public partial class MessageHandler
         public long apiTurnEndTimestamp;
         public bool gateSkippedAllDeclined;
         public AnsweredFrom? answeredFrom;
-        public Func<object, Task>? cvc;
-        public Func<KeyValuePair<int, string>, bool>? cvd;
 
-        internal (string, string) cvh(int k)
+        internal (string, string) ActionAndOwnerRef(int k)
         {
             return (batch.Elements[k].Action, batch.Elements[k].OwnerRef);
         }
 
-        internal bool cvi(int partsIndex)
+        internal bool IsLiveWallParts(int partsIndex)
         {
             return batch.Elements[partsIndex].Action == "create_wall_parts" && !preModalDeclines.ContainsKey(partsIndex);
         }
 
-        internal ElementCommand cvj(int partsIndex)
+        internal ElementCommand RowAt(int partsIndex)
         {
             return batch.Elements[partsIndex];
         }
 
-        internal bool cvk(int divideIndex)
+        internal bool IsLiveDivide(int divideIndex)
         {
             return batch.Elements[divideIndex].Action == "divide_wall_layer" && !preModalDeclines.ContainsKey(divideIndex);
         }
 
-        internal (int, ElementCommand) cvl(int divideIndex)
+        internal (int, ElementCommand) DivideRowAt(int divideIndex)
         {
             return (divideIndex, batch.Elements[divideIndex]);
         }
 
-        internal bool cvm(int late)
+        internal bool IsLiveLateDivide(int late)
         {
             return batch.Elements[late].Action == "divide_wall_layer" && !preModalDeclines.ContainsKey(late);
         }
@@ -173,7 +171,7 @@ public partial class MessageHandler
             return false;
         }
 
-        internal bool cvo(int row, ref TxPlanState plan)
+        internal bool IsDeclinedOrBatchable(int row, ref TxPlanState plan)
         {
             // A row is skipped by batching if it was declined before the modal or if
             // ShouldOpenChunk batches it.
@@ -248,7 +246,7 @@ public partial class MessageHandler
             // keeps the last row from reading past the end.
             if (chunk.openChunk == null
                 || !BatchTxPlan.CloseAfter(row, chunk.openChunk.Rows, plan.batchTxSize, batch.Elements.Count,
-                    row + 1 < batch.Elements.Count && cvo(row + 1, ref plan)))
+                    row + 1 < batch.Elements.Count && IsDeclinedOrBatchable(row + 1, ref plan)))
             {
                 return null;
             }
@@ -264,9 +262,8 @@ public partial class MessageHandler
             using (Profile.Bind(profile))
             {
                 WriteGate.MainWindowHandle = app.MainWindowHandle;
-                // The cached delegate is created once and reused on later turns.
                 IDisposable binding = ConfirmAnnouncement.Bind(relayed
-                    ? new ConfirmAnnouncementSink(batch.RequestId, cvc ??= SendFrame)
+                    ? new ConfirmAnnouncementSink(batch.RequestId, SendFrame)
                     : null);
                 try
                 {
@@ -378,7 +375,7 @@ public partial class MessageHandler
                     // Filtered again here because the drift and location-line checks can decline
                     // rows that already recorded a type to create.
                     var planBundleFamilies = new SortedSet<string>(
-                        planCreatesTypes.Where(cvd ??= NotDeclined).Select(kv => kv.Value),
+                        planCreatesTypes.Where(NotDeclined).Select(kv => kv.Value),
                         StringComparer.Ordinal);
                     for (int i = 0; i < batch.Elements.Count; i++)
                     {
@@ -532,7 +529,7 @@ public partial class MessageHandler
             return !preModalDeclines.ContainsKey(kv.Key);
         }
 
-        internal CreatedElement cvv(CreatedElement row)
+        internal CreatedElement ClassifyUnsetOutcome(CreatedElement row)
         {
             // An existing Outcome is kept. ElementAtOrDefault gives null for an out-of-range
             // index, so the replacement lookup then gets a null id.
@@ -547,63 +544,63 @@ public partial class MessageHandler
             return row;
         }
 
-        internal CreatedElement cvw(CreatedElement r)
+        internal CreatedElement ToBatchIndex(CreatedElement r)
         {
             // Turns a chunk-local index into a batch index: chunkFrom 20 and index 3 give 23.
             return r with { Index = r.Index + chunkFrom };
         }
 
-        internal FailureDetail cvx(FailureDetail f)
+        internal FailureDetail ToBatchIndex(FailureDetail f)
         {
             return f with { Index = f.Index + chunkFrom };
         }
     }
 
-    private sealed class bv
+    private sealed class ChunkHostsScope
     {
         public List<(int OwnMember, int Host)> outsideHosts;
         public List<string> priorIds;
 
-        internal Dictionary<int, long> cvy(UIApplication app)
+        internal Dictionary<int, long> ResolveHosts(UIApplication app)
         {
             return ResolveChunkHosts(app.ActiveUIDocument.Document, priorIds, outsideHosts, ApplyMapStore.Default);
         }
     }
 
-    private sealed class ca
+    private sealed class OutOfOrderFilter
     {
         public HashSet<string> outOfOrder;
 
-        internal bool cvz(ElementCommand row)
+        internal bool IsInOrder(ElementCommand row)
         {
             // Rows without an OwnerRef always pass.
             return row.OwnerRef is null || !outOfOrder.Contains(row.OwnerRef);
         }
     }
 
-    private sealed class cc
+    private sealed class RowStampTargets
     {
         public int i;
 
-        internal System.ValueTuple<int, long, string> cwc(long id)
+        internal (int, long, string) DivisionPieceTarget(long id)
         {
-            return new System.ValueTuple<int, long, string>(i, id, "division_piece");
+            return (i, id, "division_piece");
         }
 
-        internal System.ValueTuple<int, long, string> cwd(long id)
+        internal (int, long, string) DivisionMakerTarget(long id)
         {
-            return new System.ValueTuple<int, long, string>(i, id, "division_maker");
+            return (i, id, "division_maker");
         }
 
-        internal System.ValueTuple<int, long, string> cwe(long id)
+        internal (int, long, string) PartTarget(long id)
         {
-            return new System.ValueTuple<int, long, string>(i, id, "part");
+            return (i, id, "part");
         }
 
         /// <summary>
         /// Matches only framing_type stamp targets that belong to row i.
         /// </summary>
-        internal bool cwf(System.ValueTuple<int, long, string> target)
+        internal bool IsFramingTypeTarget((int, long, string) target)
         {
             return target.Item1 == i && target.Item3 == "framing_type";
         }
@@ -643,25 +640,25 @@ public partial class MessageHandler
         }
     }
 
-    private sealed class cf
+    private sealed class LandedMapSave
     {
         public Dictionary<int, long> landed;
-        public BatchApplyScope cwj;
+        public BatchApplyScope turn;
 
-        internal bool cwk(UIApplication app)
+        internal bool Save(UIApplication app)
         {
             // The landed map is saved under this turn's apply id and the active document's
             // identity.
-            return ApplyMapStore.Default.Save(cwj.applyId, ChunkDocIdentity(app.ActiveUIDocument.Document), landed);
+            return ApplyMapStore.Default.Save(turn.applyId, ChunkDocIdentity(app.ActiveUIDocument.Document), landed);
         }
     }
 
-    private sealed class ci
+    private sealed class PlanFingerprints
     {
         public BatchCommand batch;
         public Document doc;
 
-        internal string cwn(int index)
+        internal string FingerprintAt(int index)
         {
             // An out-of-range index yields null instead of throwing.
             if (index < 0 || index >= batch.Elements.Count)
@@ -671,9 +668,9 @@ public partial class MessageHandler
             return batch.Elements[index].PlanFingerprint;
         }
 
-        internal bool cwp(CreatedElement ce)
+        internal bool HasFingerprint(CreatedElement ce)
         {
-            return !string.IsNullOrEmpty(this.cwn(ce.Index));
+            return !string.IsNullOrEmpty(this.FingerprintAt(ce.Index));
         }
     }
 }
