@@ -29,16 +29,16 @@ internal static partial class PipeDispatcher
             // Both flags are computed on the Revit thread just before validation, so they reflect
             // the disk and the open documents at that moment.
             bool saveAsExists = saveAs != null && File.Exists(saveAs);
-            // Whether the target file is already open as a document (paths compared case-insensitively).
-            bool saveAsDocOpen = false;
+            // Whether the file at 'path' is already open as a document (paths compared case-insensitively).
+            bool pathDocOpen = false;
             if (path != null)
             {
                 foreach (Document o in app.Application.Documents)
-                    if (o != null && o.IsValidObject && string.Equals(o.PathName, path, StringComparison.OrdinalIgnoreCase)) { saveAsDocOpen = true; break; }
+                    if (o != null && o.IsValidObject && string.Equals(o.PathName, path, StringComparison.OrdinalIgnoreCase)) { pathDocOpen = true; break; }
             }
             // An invalid save/saveAs combination is refused before the gate names anything.
             var (persistOk, persistMsg, persistCode, savedTo) = FamilyEditService.ValidatePersist(
-                path, family, save, saveAs, saveAsExists, saveAsDocOpen);
+                path, family, save, saveAs, saveAsExists, pathDocOpen);
             if (!persistOk) return Error(requestId, persistMsg, persistCode);
 
             // A shared parameter the bundled shared-parameter file cannot supply is refused before the preview.
@@ -59,7 +59,7 @@ internal static partial class PipeDispatcher
                     return Error(requestId, $"'{pathShown}' is not an .rfa file.");
                 // A document already open at 'path' counts as present even when no file is on
                 // disk, because the open check above compares against 'path'.
-                if (!saveAsDocOpen && !File.Exists(path))
+                if (!pathDocOpen && !File.Exists(path))
                     return Error(requestId, $"No file exists at '{pathShown}'.");
                 dest = $"file '{FamilyService.FileName(path)}'";
                 scope = FamilyService.FileName(path) + "  —  " + pathShown + " (family file)";
