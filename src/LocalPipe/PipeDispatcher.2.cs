@@ -229,9 +229,9 @@ internal static partial class PipeDispatcher
         string? saveAs = FlexString(node["saveAs"]);
         // File.Exists runs only for a non-blank path. Validation comes before the path bound, and
         // both run before Marshal.
-        var sanction7 = DocumentLifecyclePolicy.ValidateNewDocument(saveAs, !string.IsNullOrWhiteSpace(saveAs) && File.Exists(saveAs));
-        if (sanction7 != DocumentLifecyclePolicy.SaveAsRefusal.None)
-            return Error(requestId, DocumentLifecyclePolicy.SaveAsRefusalMessage(sanction7, saveAs, "new_document", "saveAs"), DocumentLifecyclePolicy.SaveAsRefusalCode(sanction7));
+        var saveAsRefusal = DocumentLifecyclePolicy.ValidateNewDocument(saveAs, !string.IsNullOrWhiteSpace(saveAs) && File.Exists(saveAs));
+        if (saveAsRefusal != DocumentLifecyclePolicy.SaveAsRefusal.None)
+            return Error(requestId, DocumentLifecyclePolicy.SaveAsRefusalMessage(saveAsRefusal, saveAs, "new_document", "saveAs"), DocumentLifecyclePolicy.SaveAsRefusalCode(saveAsRefusal));
         if (RefuseModelPath(requestId, "new_document", saveAs) is { } offLimits) return offLimits;
         return await Marshal(app =>
         {
@@ -251,9 +251,9 @@ internal static partial class PipeDispatcher
     {
         // PROJECT targeting, deliberately: .rfa files go through edit_family's saveAs.
         string? path = FlexString(node["path"]);
-        var sanction7 = DocumentLifecyclePolicy.ValidateSaveAs(path, !string.IsNullOrWhiteSpace(path) && File.Exists(path));
-        if (sanction7 != DocumentLifecyclePolicy.SaveAsRefusal.None)
-            return Error(requestId, DocumentLifecyclePolicy.SaveAsRefusalMessage(sanction7, path, "save_as", "path"), DocumentLifecyclePolicy.SaveAsRefusalCode(sanction7));
+        var saveAsRefusal = DocumentLifecyclePolicy.ValidateSaveAs(path, !string.IsNullOrWhiteSpace(path) && File.Exists(path));
+        if (saveAsRefusal != DocumentLifecyclePolicy.SaveAsRefusal.None)
+            return Error(requestId, DocumentLifecyclePolicy.SaveAsRefusalMessage(saveAsRefusal, path, "save_as", "path"), DocumentLifecyclePolicy.SaveAsRefusalCode(saveAsRefusal));
         if (RefuseModelPath(requestId, "save_as", path) is { } offLimits) return offLimits;
         return await Marshal(app =>
         {

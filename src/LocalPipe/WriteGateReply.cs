@@ -73,7 +73,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
             string Parameter, PresentText SpecTypeId, string Unit, List<string> ValidUnits,
             int? CandidateCount = null);
 
-        internal readonly record struct V52Detail(
+        internal readonly record struct ScopeRadiusDetail(
             string Scope, List<long> MismatchedIds, bool? MismatchedTruncated,
             string Reason, double? MaxRadiusFt);
 
@@ -190,7 +190,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
         }
 
         // scope_mismatch carries the scope and the mismatched ids; radius_invalid the reason and the upper bound.
-        internal static WriteGateReply.V52Detail PipeV52Detail(string json, string code)
+        internal static WriteGateReply.ScopeRadiusDetail PipeScopeRadiusDetail(string json, string code)
         {
             if (code != "scope_mismatch" && code != "radius_invalid") return default;
             try
@@ -208,7 +208,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
                     double? maxRadius = root.TryGetProperty("maxRadiusFt", out var m)
                                         && m.ValueKind == JsonValueKind.Number
                         ? m.GetDouble() : null;
-                    return new V52Detail(null, null, truncated, reason, maxRadius);
+                    return new ScopeRadiusDetail(null, null, truncated, reason, maxRadius);
                 }
 
                 string scope = Text(root, "scope");
@@ -219,7 +219,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
                     root.TryGetProperty("mismatchedTruncated", out var tr)
                     && tr.ValueKind == JsonValueKind.True
                         ? true : null;
-                return new V52Detail(scope, ids, t, null, null);
+                return new ScopeRadiusDetail(scope, ids, t, null, null);
             }
             catch (JsonException) { return default; }
         }

@@ -159,7 +159,7 @@ public partial class MessageHandler
                 var unreadable = LocalPipe.WriteGateReply.PipeUnreadableDetail(replyJson, refusalCode);
                 var artifact = LocalPipe.WriteGateReply.PipeArtifactDetail(replyJson, refusalCode);
                 var stale = LocalPipe.WriteGateReply.PipeStaleDetail(replyJson, refusalCode);
-                var v52 = LocalPipe.WriteGateReply.PipeV52Detail(replyJson, refusalCode);
+                var scopeRadius = LocalPipe.WriteGateReply.PipeScopeRadiusDetail(replyJson, refusalCode);
 
                 // Each of these is sent only with its matching refusal code and is null otherwise,
                 // so unrelated refusals carry no stale detail.
@@ -169,7 +169,7 @@ public partial class MessageHandler
                 string why = refusalCode == "autonomous_needs_person" ? reply.Why : null;
 
                 // The arguments are positional and must follow the RefusedResponse parameter order
-                // exactly. Reason takes the first non-null of shape, family, unreadable and v52,
+                // exactly. Reason takes the first non-null of shape, family, unreadable and scopeRadius,
                 // and the path falls back from family to unreadable.
                 await client.SendJsonAsync(new RefusedResponse(
                     requestId, refusalCode, "result", "refused",
@@ -179,7 +179,7 @@ public partial class MessageHandler
                     unit.Parameter, unit.SpecTypeId, unit.Unit, unit.ValidUnits,
                     type.TypeToken, type.ValidTypes,
                     owned.OwnedCount, owned.ForeignCount, owned.DuplicateCount, unit.CandidateCount,
-                    shape.Reason ?? family.Reason ?? unreadable.Reason ?? v52.Reason,
+                    shape.Reason ?? family.Reason ?? unreadable.Reason ?? scopeRadius.Reason,
                     owned.Hosts, null, null, owned.ConfirmedNotOwned, null, null,
                     parameter.Name, parameter.ExistingKind, parameter.ExistingId, parameter.Guid, parameter.Mismatch,
                     family.Arg, family.Available, family.Path ?? unreadable.Path, parameter.DefinitionName,
@@ -187,7 +187,7 @@ public partial class MessageHandler
                     unreadable.Family, unreadable.Message, familyLoadable,
                     artifact.RelayStatus, artifact.RelayError,
                     stale.ExpectedTotal, stale.ActualTotal, stale.DigestMatches,
-                    v52.Scope, v52.MismatchedIds, v52.MismatchedTruncated, v52.MaxRadiusFt,
+                    scopeRadius.Scope, scopeRadius.MismatchedIds, scopeRadius.MismatchedTruncated, scopeRadius.MaxRadiusFt,
                     category.Category, category.ValidCategories, category.AcceptsBuiltInCategory,
                     family.RootIndex,
                     null, null, null, null, null, null, null, null, null, null, null,
