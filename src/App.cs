@@ -31,17 +31,17 @@ namespace Dralelor.RevitPlugin
         private UIControlledApplication _uiApp = null!;
         private AgentEditMarker? _editMarker;
 
-        // FER-315: registration handle of the loss-cause updater; released in OnShutdown.
+        // Registration handle of the loss-cause updater; released in OnShutdown.
         private LossCauseCapture.PartMakerDeletionAnchor? _lossCauseAnchor;
 
         // The document waiting for a project pairing when the project list arrives.
         private static Document? _unpairedDocument = null;
 
-        // FER-195: Dispatcher captured on the Revit API thread in OnStartup. Used
+        // Dispatcher captured on the Revit API thread in OnStartup. Used
         // by event handlers that fire on background threads (WebSocket receive loop).
         private static Dispatcher? _uiDispatcher;
 
-        // FER-129: dedup state for the last reported pairing / active document.
+        // Dedup state for the last reported pairing / active document.
         private static volatile string? _lastReportedProjectId;
         /// <summary>
         /// Written from socket callbacks and read on the API thread, hence volatile. Together with
@@ -115,7 +115,7 @@ namespace Dralelor.RevitPlugin
         public Result OnStartup(UIControlledApplication application)
         {
             PluginLogger.Initialize();
-            // FER-89: create-or-load the persisted one-token-per-INSTALL identity
+            // Create-or-load the persisted one-token-per-INSTALL identity
             // BEFORE anything can emit telemetry, so the very first event already
             // carries the real install_id. A failure falls back to an EPHEMERAL id
             // and is recorded — never silently dropped and never an empty token.
@@ -141,14 +141,13 @@ namespace Dralelor.RevitPlugin
                 global::Revit.Async.RevitTask.Initialize(application);
 
                 // Inject the plugin's token refresh into TokenRefresh.Provider.
-                // (FER-883)
                 TokenRefresh.Provider = TokenRefresh.FromAccessTokenSourceAsync;
 
-                // FER-662: an AHEAD refresh on the same ladder — still a refresh, only
+                // An AHEAD refresh on the same ladder — still a refresh, only
                 // minted while the access token still has a useful lifetime.
                 TokenRefresh.AheadProvider = TokenRefresh.AheadFromAccessTokenSourceAsync;
 
-                // FER-662: load the durable write budget BEFORE any delegate can fire —
+                // Load the durable write budget BEFORE any delegate can fire —
                 // OnStartup subscribes Application.Idling just below.
                 AutonomousBudgetStore.Load();
 
@@ -156,7 +155,7 @@ namespace Dralelor.RevitPlugin
                 // the dial fires only from an Idling event.
                 application.Idling += OnRevitIdling;
 
-                // FER-622: the environment snapshot + telemetry base are Revit-version
+                // The environment snapshot + telemetry base are Revit-version
                 // facts known here and constant for the session.
                 try
                 {
@@ -166,9 +165,9 @@ namespace Dralelor.RevitPlugin
                         .RuntimeInformation.OSDescription +
                         "; uiCulture=" + System.Globalization.CultureInfo.CurrentUICulture.Name;
 
-                    // FER-186 telemetry base. This adds a startup sync read on the UI thread.
+                    // Telemetry base. This adds a startup sync read on the UI thread.
                     var telemetrySettings = ConnectionSettings.Load();
-                    // FER-662: BEFORE the client initializes, so the first handshake
+                    // BEFORE the client initializes, so the first handshake
                     // already uses the provisioned policy.
                     DatumAutonomy.Set(telemetrySettings.DatumAutonomousOrDefault);
                     // The autonomy policy is set just above so the client's first handshake uses
@@ -177,7 +176,7 @@ namespace Dralelor.RevitPlugin
                         telemetrySettings.HttpBaseUrl,
                         telemetrySettings.TelemetryEnabled);
 
-                    // FER-186: one env_snapshot per session.
+                    // One env_snapshot per session.
                     var snapshotFields = EnvironmentSnapshot.Capture(
                         ca.VersionNumber, ca.VersionBuild, ca.Language.ToString());
                     PluginLogger.LogEvent("env_snapshot", snapshotFields,
@@ -189,7 +188,7 @@ namespace Dralelor.RevitPlugin
                         "[Dralelor] env_snapshot/telemetry init failed: " + ex.Message);
                 }
 
-                // FER-272: load the icon library BEFORE any PushButtonData is
+                // Load the icon library BEFORE any PushButtonData is
                 // created, so every button picks up its glyph.
                 IconLibrary.Initialize();
 
@@ -199,7 +198,7 @@ namespace Dralelor.RevitPlugin
                 // capture returns false.
                 var handles = RibbonBuilder.Build(application, assemblyLocation);
 
-                // FER-273: attach the Connect/Disconnect button and apply the
+                // Attach the Connect/Disconnect button and apply the
                 // initial "Disconnected" state.
                 RibbonStatus.Attach(handles.Connect);
 
@@ -209,18 +208,18 @@ namespace Dralelor.RevitPlugin
                 // Set initial state to Disconnected
                 RibbonStatus.SetState(RibbonState.Disconnected, null, null);
 
-                // FER-683: subscribe to the theme change once, so icon-bearing
+                // Subscribe to the theme change once, so icon-bearing
                 // controls re-resolve their icons when the user flips the theme.
                 IconLibrary.SubscribeThemeChanged(application);
                 IconLibrary.ThemeChanged += RibbonStatus.RefreshIconsForTheme;
 
-                // FER-885: attach the live Activity Mode buttons and start
+                // Attach the live Activity Mode buttons and start
                 // tracking WriteGate changes.
                 AgentModeStatus.Attach(handles.AgentMode);
                 IconLibrary.ThemeChanged += AgentModeStatus.RefreshIconsForTheme;
                 WriteGate.ModeChanged += AgentModeStatus.SetMode;
 
-                // FER-877: one seam turns a mode change into a wire message; leaving
+                // One seam turns a mode change into a wire message; leaving
                 // OFF re-reports the active project.
                 ModeSignal.Wire(
                     PluginWebSocketClient.Instance,
@@ -228,7 +227,7 @@ namespace Dralelor.RevitPlugin
 
                 WireDocumentEvents(application);
 
-                // FER-111 + FER-117: subscribe to all incoming WebSocket message
+                // Subscribe to all incoming WebSocket message
                 // callbacks here, so the Ribbon connect button can go straight
                 // to ConnectAsync.
                 var ws = PluginWebSocketClient.Instance;
@@ -242,19 +241,19 @@ namespace Dralelor.RevitPlugin
                 ws.OnAuthRefused += OnAuthRefusedRibbon;
                 ws.OnReconnectExhausted += OnReconnectExhaustedRibbon;
 
-                // FER-285 + FER-661 and FER-662: one boundary decides the
+                // One boundary decides the
                 // Revit-startup writability policy.
                 WriteGate.InitFromEnvironment();
                 AutonomyEntitlement.HydrateFromSettings();
                 AutonomyEntitlement.RefreshInBackground();
                 AgentModeStatus.SetMode(WriteGate.Current());
 
-                // FER-297: the local agent pipe, when the environment asks for it.
+                // The local agent pipe, when the environment asks for it.
                 if (PipeListenerPolicy.ShouldStartFromEnvironment())
                 {
                     try
                     {
-                        // FER-738: pipe security problems must surface to the USER.
+                        // Pipe security problems must surface to the USER.
                         PipeServer.SecurityAlert += OnPipeSecurityAlert;
                         // SecurityAlert is subscribed before the server is built, so an alert
                         // raised by the constructor or Start is still shown. If startup fails, the
@@ -272,7 +271,7 @@ namespace Dralelor.RevitPlugin
                     }
                 }
 
-                // FER-894: the headless dial is armed here and fires on the first Idling.
+                // The headless dial is armed here and fires on the first Idling.
                 TryHeadlessConnect();
 
                 Trace.TraceInformation("[Dralelor] Plugin loaded successfully");
@@ -285,8 +284,8 @@ namespace Dralelor.RevitPlugin
             }
         }
 
-        // V6 perf audit P0 Task 0.2: headless dial guarded behind DRALELOR_HEADLESS_CONNECT
-        // env var; default = no-dial (decision Q-4). Empty/unset → NoDial.
+        // Headless dial guarded behind DRALELOR_HEADLESS_CONNECT
+        // env var; default = no-dial. Empty/unset → NoDial.
         private static void TryHeadlessConnect()
         {
             try
@@ -326,7 +325,7 @@ namespace Dralelor.RevitPlugin
                 _headlessDial.Arm(trigger =>
                     DialHeadless(settings, trigger, sinceStartup, startupContext));
 
-                // FER-894: the dial waits for the first Idling event. If Revit never
+                // The dial waits for the first Idling event. If Revit never
                 // idles within the cap, the pending dial is cancelled.
                 _headlessDialFallback = new System.Threading.Timer(
                     _ => HeadlessIdlingCapTick(sinceStartup),
@@ -340,7 +339,7 @@ namespace Dralelor.RevitPlugin
             }
         }
 
-        // FER-898: runs on a ThreadPool thread when the idling cap elapses. Cancels a
+        // Runs on a ThreadPool thread when the idling cap elapses. Cancels a
         // dial that is still waiting and logs that Revit never idled; every failure is
         // caught here, since nothing observes exceptions on this thread.
         private static void HeadlessIdlingCapTick(
@@ -362,14 +361,14 @@ namespace Dralelor.RevitPlugin
             }
         }
 
-        // FER-897: the synchronization context in force where this runs; logged at
+        // The synchronization context in force where this runs; logged at
         // arm time and at dial time.
         private static string SyncContextName()
         {
             return System.Threading.SynchronizationContext.Current?.GetType().Name ?? "none";
         }
 
-        // Dispatched to Revit idling, NOT opened from the load boundary (FER-894).
+        // Dispatched to Revit idling, NOT opened from the load boundary.
         private static void DialHeadless(
             ConnectionSettings settings,
             string trigger,
@@ -426,7 +425,7 @@ namespace Dralelor.RevitPlugin
             }
         }
 
-        // V8 perf audit Lane C Task C1: release every subscription and singleton
+        // Release every subscription and singleton
         // resource the plugin holds, so nothing keeps plugin types alive after shutdown.
         public Result OnShutdown(UIControlledApplication application)
         {
@@ -447,7 +446,7 @@ namespace Dralelor.RevitPlugin
                 application.ControlledApplication.DocumentChanged -= OnDocumentChanged;
                 application.ControlledApplication.FailuresProcessing -= LossCauseCapture.OnFailuresProcessing;
 
-                // FER-315: unregister the loss-cause Updater after the
+                // Unregister the loss-cause Updater after the
                 // unsubscribes above.
                 try
                 {
@@ -460,7 +459,7 @@ namespace Dralelor.RevitPlugin
                 }
                 _lossCauseAnchor = null;
 
-                // FER-700: release the agent edit marker.
+                // Release the agent edit marker.
                 try
                 {
                     AgentEditMarker.Unregister(_editMarker);
@@ -483,19 +482,19 @@ namespace Dralelor.RevitPlugin
                 PluginWebSocketClient.Instance.OnUpdateAvailable -= OnUpdateAvailableRibbon;
                 PluginWebSocketClient.Instance.OnAuthRefused -= OnAuthRefusedRibbon;
                 PluginWebSocketClient.Instance.OnReconnectExhausted -= OnReconnectExhaustedRibbon;
-                // FER-738: drop the pipe security alert subscription and the pipe.
+                // Drop the pipe security alert subscription and the pipe.
                 PipeServer.SecurityAlert -= OnPipeSecurityAlert;
                 // The alert handler is removed just above, before the pipe is disposed, so
                 // teardown of the pipe cannot raise a dialog.
                 _pipeServer?.Dispose();
                 _pipeServer = null;
-                // FER-889 F-1: bounded client close.
+                // Bounded client close.
                 ShutdownDisconnect.Run(PluginWebSocketClient.Instance.DisconnectAsync, ShutdownDisconnect.Bound);
                 // Dispose follows the bounded disconnect, so the close gets its bounded chance to
                 // finish first.
                 PluginWebSocketClient.Instance.Dispose();
 
-                // FER-622: bounded final flush on host exit.
+                // Bounded final flush on host exit.
                 Support.TelemetryClient.Instance.Shutdown();
 
                 Trace.TraceInformation("[Dralelor] Plugin shutdown complete");
@@ -514,15 +513,15 @@ namespace Dralelor.RevitPlugin
         /// </summary>
         internal void WireDocumentEvents(UIControlledApplication application)
         {
-            // FER-128 Pillar A: subscribe to DocumentOpened to detect paired documents.
+            // Subscribe to DocumentOpened to detect paired documents.
             application.ControlledApplication.DocumentOpened += OnDocumentOpened;
 
-            // FER-129: View-based active-project tracking. Revit raises ViewActivated
+            // View-based active-project tracking. Revit raises ViewActivated
             // whenever the active document/view changes, so this is the reliable
             // per-document activation signal.
             application.ViewActivated += OnViewActivated;
 
-            // FER-647: hook from document activation paths into DocumentLifecycleService.
+            // Hook from document activation paths into DocumentLifecycleService.
             DocumentLifecycleService.ActivatedDocumentReporter = doc =>
             {
                 ReportActiveDocument(doc);
@@ -542,11 +541,11 @@ namespace Dralelor.RevitPlugin
             // Record committed changes into the change journal and the synced-element tracker.
             application.ControlledApplication.DocumentChanged += OnDocumentChanged;
 
-            // FER-315: loss-cause capture at failures processing.
+            // Loss-cause capture at failures processing.
             application.ControlledApplication.FailuresProcessing +=
                 LossCauseCapture.OnFailuresProcessing;
 
-            // FER-315: register the loss-cause Updater. A registration failure
+            // Register the loss-cause Updater. A registration failure
             // does not block the rest of plugin startup; the trace line
             // surfaces the gap.
             try
@@ -569,7 +568,7 @@ namespace Dralelor.RevitPlugin
                     "failed, the event half still records: " + ex.Message);
             }
 
-            // FER-700: mark every element an agent commits as an agent edit.
+            // Mark every element an agent commits as an agent edit.
             try
             {
                 _editMarker = AgentEditMarker.Register(application.ActiveAddInId);
@@ -589,17 +588,17 @@ namespace Dralelor.RevitPlugin
 
             application.ControlledApplication.DocumentClosing += OnDocumentClosing;
 
-            // FER-620: these write no Dralelor property — the document KEEPS its
+            // These write no Dralelor property — the document KEEPS its
             // guid, so the tracker (keyed on that guid) stays live.
             application.ControlledApplication.DocumentReloadedLatest += OnDocumentReplacedUnderUs;
             application.ControlledApplication.DocumentSynchronizedWithCentral += OnDocumentReplacedUnderUs;
 
-            // FER-728: Save As changes the document key; drop its framing scan first.
+            // Save As changes the document key; drop its framing scan first.
             application.ControlledApplication.DocumentSavingAs += OnDocumentSavingAs;
         }
 
         // ====================================================================
-        // FER-296: Revit IdlingEvent handler
+        // Revit IdlingEvent handler
         // ====================================================================
 
         // Stamps the API-thread pulse and fires the pending headless dial on the
@@ -617,7 +616,7 @@ namespace Dralelor.RevitPlugin
 
         }
 
-        // FER-684: the pipe security alert is shown inside Revit as a TaskDialog
+        // The pipe security alert is shown inside Revit as a TaskDialog
         // rather than a modal Win32 MessageBox.
         private static void OnPipeSecurityAlert(string message)
         {
@@ -625,7 +624,7 @@ namespace Dralelor.RevitPlugin
             // the dialog.
             try
             {
-                // FER-855b: the alert can be raised on a background thread, so it is
+                // The alert can be raised on a background thread, so it is
                 // marshalled via OnUiThread, which logs when no dispatcher exists.
                 OnUiThread("pipe security alert", () =>
                 {
@@ -653,12 +652,12 @@ namespace Dralelor.RevitPlugin
         }
 
         // ====================================================================
-        // FER-128 Pillar A: DocumentOpened handler
+        // DocumentOpened handler
         // ====================================================================
 
         private void OnDocumentOpened(object? sender, DocumentOpenedEventArgs e)
         {
-            // FER-728: drop any stale framing scan for the opened document.
+            // Drop any stale framing scan for the opened document.
             try { DropHostFramingScan(e.Document); }
             catch (System.Exception ex)
             {
@@ -683,7 +682,7 @@ namespace Dralelor.RevitPlugin
         }
 
         // ====================================================================
-        // FER-129: ViewActivated handler (active-project tracking)
+        // ViewActivated handler (active-project tracking)
         // ====================================================================
 
         private void OnViewActivated(object? sender, ViewActivatedEventArgs e)
@@ -708,7 +707,7 @@ namespace Dralelor.RevitPlugin
         }
 
         /// <summary>
-        /// FER-700: keep the agent-edit mark on the document's current key.
+        /// Keep the agent-edit mark on the document's current key.
         /// The mark is carried only when the save succeeded; failing to carry it
         /// understates "agent edit", it does not block the save.
         /// </summary>
@@ -729,7 +728,7 @@ namespace Dralelor.RevitPlugin
 
         private void OnDocumentSaved(object? sender, DocumentSavedEventArgs e)
         {
-            // FER-700: carry the mark before anything below can throw.
+            // Carry the mark before anything below can throw.
             try { LogRekey("save", e); }
             catch (System.Exception ex)
             {
@@ -749,12 +748,12 @@ namespace Dralelor.RevitPlugin
         }
 
         // ====================================================================
-        // FER-129: DocumentClosed handler (clear active project on doc switch)
+        // DocumentClosed handler (clear active project on doc switch)
         // ====================================================================
 
         private void OnDocumentClosed(object? sender, DocumentClosedEventArgs e)
         {
-            // FER-700: the mark is by document id, and ids can be recycled, so a
+            // The mark is by document id, and ids can be recycled, so a
             // completed close removes it; a close that did not succeed keeps it.
             try
             {
@@ -811,7 +810,7 @@ namespace Dralelor.RevitPlugin
                 return;
             }
             _lastSentActiveDocument = identity;
-            // FER-891: the settings promotion (FER-131) rides the SAME envelope as
+            // The settings promotion rides the SAME envelope as
             // this signal: one message, one socket write.
             JsonObject promotion = ProjectSettingsSignal.Message(
                 identity,
@@ -821,7 +820,7 @@ namespace Dralelor.RevitPlugin
         }
 
         /// <summary>
-        /// FER-742: push a settings change NOW, with no document edge.
+        /// Push a settings change NOW, with no document edge.
         ///
         /// It deliberately does NOT coalesce the way
         /// <see cref="ReportActiveDocument"/> does: this one fires on a user edit,
@@ -842,16 +841,16 @@ namespace Dralelor.RevitPlugin
         }
 
         // ====================================================================
-        // FER-626: document replaced under us (reload latest / sync with central)
+        // Document replaced under us (reload latest / sync with central)
         // ====================================================================
 
         private void OnDocumentReplacedUnderUs(object? sender, RevitAPIPostDocEventArgs e)
         {
-            // FER-728: a wholesale replace changes the model's version, so every
+            // A wholesale replace changes the model's version, so every
             // scan keyed on the old one is dead; drop the cached scan too.
             DropHostFramingScan(e.Document);
 
-            // FER-727 Phase 0: mark the synced version boundary in the change journal.
+            // Mark the synced version boundary in the change journal.
             try
             {
                 var doc = e.Document;
@@ -866,13 +865,13 @@ namespace Dralelor.RevitPlugin
             }
         }
 
-        // FER-728: Save As changes the document key; drop its framing scan first.
+        // Save As changes the document key; drop its framing scan first.
         private void OnDocumentSavingAs(object? sender, DocumentSavingAsEventArgs e)
         {
             DropHostFramingScan(e.Document);
         }
 
-        /// <summary>FER-728: drop one document's framing scan, or all of them.</summary>
+        /// <summary>Drop one document's framing scan, or all of them.</summary>
         private static void DropHostFramingScan(Document? doc)
         {
             try
@@ -882,7 +881,7 @@ namespace Dralelor.RevitPlugin
                 if (doc == null)
                 {
                     HostFramingScanCache.Shared.Clear();
-                    // FER-951: cached per-document resolution facts go with the scans.
+                    // Cached per-document resolution facts go with the scans.
                     ResolutionMemo.Shared.Clear();
                     return;
                 }
@@ -890,14 +889,14 @@ namespace Dralelor.RevitPlugin
                 // The scan cache and the resolution memo are invalidated with the same key, one
                 // after the other.
                 var key = HostFramingReader.CacheKey(doc);
-                // FER-951: invalidate the cached resolution facts for this
+                // Invalidate the cached resolution facts for this
                 // document's key right beside the framing-scan invalidation.
                 HostFramingScanCache.Shared.Invalidate(key);
                 ResolutionMemo.Shared.Invalidate(key);
             }
             catch (Autodesk.Revit.Exceptions.ApplicationException ex)
             {
-                // FER-861: the document key may not be readable here. Clear ALL
+                // The document key may not be readable here. Clear ALL
                 // scans and all resolution memos; a stale result is worse than a rescan.
                 HostFramingScanCache.Shared.Clear();
                 ResolutionMemo.Shared.Clear();
@@ -906,19 +905,19 @@ namespace Dralelor.RevitPlugin
         }
 
         // ====================================================================
-        // P1: DocumentClosing handler (fires BEFORE Revit closes the document)
+        // DocumentClosing handler (fires BEFORE Revit closes the document)
         // ====================================================================
 
         private void OnDocumentClosing(object? sender, DocumentClosingEventArgs e)
         {
-            // FER-728: drop the document's framing scan while its key still exists.
+            // Drop the document's framing scan while its key still exists.
             try { DropHostFramingScan(e.Document); }
             catch (System.Exception ex)
             {
                 Trace.TraceWarning("[Dralelor] host framing scan drop on close: " + ex.Message);
             }
 
-            // FER-727 Phase 0: the document's journal dies with it.
+            // The document's journal dies with it.
             try
             {
                 var doc = e.Document;
@@ -929,7 +928,7 @@ namespace Dralelor.RevitPlugin
                 Trace.TraceWarning("[Dralelor] change journal drop on close: " + ex.Message);
             }
 
-            // FER-651: drop the surrogate token for an unsaved document on close.
+            // Drop the surrogate token for an unsaved document on close.
             try
             {
                 var doc = e.Document;
@@ -941,7 +940,7 @@ namespace Dralelor.RevitPlugin
                 Trace.TraceWarning("[Dralelor] unsaved document token drop on close: " + ex.Message);
             }
 
-            // FER-700: NoteClosing only ARMS the drop. Whether the close
+            // NoteClosing only ARMS the drop. Whether the close
             // completes is not decided until DocumentClosed, and a cancelled
             // close must keep the mark.
             try
@@ -970,7 +969,7 @@ namespace Dralelor.RevitPlugin
                     LossCauseCapture.Drop(doc);
                 }
 
-                // FER-218: end any live change-authoring grant bound to the closing
+                // End any live change-authoring grant bound to the closing
                 // document; it must not survive the document.
                 var docClosing = e.Document;
                 // The grant is matched by creation GUID and path key, the same pair the
@@ -992,7 +991,7 @@ namespace Dralelor.RevitPlugin
 
         private void OnDocumentSavedAs(object? sender, DocumentSavedAsEventArgs e)
         {
-            // FER-700: Save As gives the document a NEW key; carry the mark to it.
+            // Save As gives the document a NEW key; carry the mark to it.
             try { LogRekey("save-as", e); }
             catch (System.Exception ex)
             {
@@ -1012,11 +1011,11 @@ namespace Dralelor.RevitPlugin
         }
 
         // ====================================================================
-        // FER-647 R5: document events must not report every doc as active
+        // Document events must not report every doc as active
         // ====================================================================
 
         /// <summary>
-        /// FER-647 R5: the pairing is reported only for the document Revit currently
+        /// The pairing is reported only for the document Revit currently
         /// shows — DocumentSaved/DocumentSavedAs/DocumentOpened fire for other
         /// documents as well, which must not become the session's active project.
         /// </summary>
@@ -1027,7 +1026,7 @@ namespace Dralelor.RevitPlugin
             // is reported.
             bool isActive = revitApp != null
                 && DocumentLifecycleService.IsActiveDoc(new UIApplication(revitApp), doc);
-            // FER-634: one named rule — see PairingReportPolicy.
+            // One named rule — see PairingReportPolicy.
             if (!Dralelor.RevitPlugin.WebSocket.PairingReportPolicy.ShouldReportFromDocumentEvent(
                     doc.IsFamilyDocument, isActive))
             {
@@ -1046,11 +1045,11 @@ namespace Dralelor.RevitPlugin
 
         private void OnDocumentChanged(object? sender, DocumentChangedEventArgs e)
         {
-            // FER-630: a commit finished; the agent's own writes count too.
+            // A commit finished; the agent's own writes count too.
             ModelChange.OnCommitted();
             using (Profile.Span("handler.document_changed"))
             {
-                // FER-727 Phase 0: record every commit into the document's change
+                // Record every commit into the document's change
                 // journal. A journal failure must not take the tracker down.
                 try
                 {
@@ -1075,7 +1074,7 @@ namespace Dralelor.RevitPlugin
                     }
                     catch (System.Exception ex)
                     {
-                        // F-13: a tracker failure is logged rather than silently swallowed.
+                        // A tracker failure is logged rather than silently swallowed.
                         Trace.TraceWarning("[Dralelor] OnDocumentChanged error: " + ex.Message);
                     }
                 }
@@ -1086,7 +1085,7 @@ namespace Dralelor.RevitPlugin
         /// Called when the WebSocket successfully connects. Re-reports the active
         /// document and, for a paired project document, <c>set_active_project</c>,
         /// so the server sees the current pairing state (idempotent; safe to call
-        /// on every reconnect). No modal dialog is shown (Epic 2B Story 6).
+        /// on every reconnect). No modal dialog is shown.
         /// </summary>
         private static void OnWebSocketConnected()
         {
@@ -1095,7 +1094,7 @@ namespace Dralelor.RevitPlugin
                 Trace.TraceInformation(
                     "[Dralelor] Connected — re-reporting the active project's pairing");
 
-                // FER-127/FER-131: ReportActiveProject READS the current ProjectPairing
+                // ReportActiveProject READS the current ProjectPairing
                 // and sends set_active_project for a paired document; running it here
                 // reconciles the server with reality after a reconnect.
                 global::Revit.Async.RevitTask.RunAsync((Autodesk.Revit.UI.UIApplication uiApp) =>
@@ -1129,7 +1128,7 @@ namespace Dralelor.RevitPlugin
         }
 
         /// <summary>
-        /// FER-885: the plugin just left an OFF window. The dedupe caches are
+        /// The plugin just left an OFF window. The dedupe caches are
         /// cleared, then the active document is re-resolved on the Revit API
         /// thread: a paired project document re-reports its project, and the
         /// active document is re-reported in every case.
@@ -1173,7 +1172,7 @@ namespace Dralelor.RevitPlugin
             var orgName = ws.CurrentProjectId != null
                 ? ws.LookupProjectName(ws.CurrentProjectId) ?? ws.CurrentProjectId
                 : null;
-            // FER-734: the token expiry and whether a refresh token exists are
+            // The token expiry and whether a refresh token exists are
             // known on disk, so the ribbon seeds its expiry treatment at connect.
             var settings = ConnectionSettings.Load();
             // The settings are read from disk on the connect callback's thread. Whether a refresh
@@ -1197,7 +1196,7 @@ namespace Dralelor.RevitPlugin
 
         private static void OnDisconnectedRibbon(string _reason)
         {
-            // FER-128 Pillar A: clear dedup state on disconnect so the next successful
+            // Clear dedup state on disconnect so the next successful
             // reconnect re-reports the active project even though pairing hasn't changed.
             _lastReportedProjectId = null;
             _lastReportedDocumentTitle = null;
@@ -1208,7 +1207,7 @@ namespace Dralelor.RevitPlugin
             RibbonStatus.SetState(RibbonState.Disconnected, null, null);
         }
 
-        // FER-738: the disconnect cause decides how the ribbon is classed.
+        // The disconnect cause decides how the ribbon is classed.
         private static void OnAuthRefusedRibbon(DisconnectCause cause)
         {
             RibbonStatus.SetDisconnectCause(cause);
@@ -1219,7 +1218,7 @@ namespace Dralelor.RevitPlugin
             RibbonStatus.SetDisconnectCause(PluginWebSocketClient.Instance.ExhaustedCause);
         }
 
-        // FER-682: the server reports a newer shipped build. The ribbon always shows
+        // The server reports a newer shipped build. The ribbon always shows
         // availability; the modal shows once per session for a recommended release
         // (snooze honoured) and once per process for a mandatory one.
         private static void OnUpdateAvailableRibbon(UpdateInfo info)
@@ -1271,7 +1270,7 @@ namespace Dralelor.RevitPlugin
             }
         }
 
-        // Epic 2B Story 6 helper: classify the active document as paired or unpaired
+        // Helper: classify the active document as paired or unpaired
         // and report the paired project id to the server when paired. Unpaired docs
         // assert nothing and show no picker; the reason is logged.
         private static void ReportActiveProject(Document doc)
@@ -1306,7 +1305,7 @@ namespace Dralelor.RevitPlugin
                 }
             }
 
-            // FER-129: dedup repeated reports of the same pairing for the same document
+            // Dedup repeated reports of the same pairing for the same document
             // (DocumentOpened/ViewActivated fire in bursts). Timestamp intentionally
             // excluded so a deliberate re-pair (new ProjectId) is never swallowed.
             string docTitle = doc.Title;
@@ -1346,13 +1345,13 @@ namespace Dralelor.RevitPlugin
         }
 
         // ====================================================================
-        // Epic 2B Story 6: project pairing
+        // Project pairing
         // ====================================================================
 
         private static readonly Dralelor.RevitPlugin.Support.OneShot _headlessDial = new();
 
         /// <summary>
-        /// FER-117: when the project list arrives and a document is waiting for a
+        /// When the project list arrives and a document is waiting for a
         /// pairing, shows the project picker and writes and reports the chosen pairing.
         /// </summary>
         private static void OnProjectsReceived(List<ProjectListItem> projects)
@@ -1374,7 +1373,7 @@ namespace Dralelor.RevitPlugin
                 return;
             }
 
-            // FER-840: the early returns above stay OUTSIDE this marshal. Blocking:
+            // The early returns above stay OUTSIDE this marshal. Blocking:
             // ShowDialog is a modal message pump that must own the UI thread until
             // the user answers.
             OnUiThread("project picker", () =>
@@ -1439,7 +1438,7 @@ namespace Dralelor.RevitPlugin
         }
 
         /// <summary>
-        /// FER-117: once the project list is cached, refresh the ribbon label with
+        /// Once the project list is cached, refresh the ribbon label with
         /// the current project's name when it can now be resolved.
         /// </summary>
         private static void OnProjectsCachePopulated(List<ProjectListItem> _projects)
