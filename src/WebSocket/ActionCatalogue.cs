@@ -9,28 +9,28 @@ namespace Dralelor.RevitPlugin.WebSocket;
 
 /// <summary>
 /// The 'get_capabilities' DESCRIPTION — every action the plugin decodes, its
-/// surface, parameters, reply and PROVENANCE (ADR-058; ADR-085).
+/// surface, parameters, reply and PROVENANCE.
 ///
 /// Provenance rides the catalogue capability, never a second per-caller
-/// encoding (UAT-080-3):
+/// encoding:
 ///   version      — an MSBuild package version (Directory.Build.props), so NuGet
 ///                  ordering matches the build version.
 ///   commitHash   — the source revision (embedded via SourceRevisionId) or null.
 ///   configuration / debugDefined — the build CONFIGURATION (Release/Debug).
 ///   bundledFamilies — source + byte-exact SHA-256 of every family the build
-///                  ships (Articulated Melnetro, ADR-081).
+///                  ships (Articulated Melnetro).
 /// What the plugin authors graduates into the catalogue per-action as a
-/// vertical action lands (Tier 3).
+/// vertical action lands.
 ///
 /// Entries are (action, surface) PAIRS — surfaces are independent routing
-/// namespaces (ADR-069). Plain action names at the ids identify the ENVELOPE
+/// namespaces. Plain action names at the ids identify the ENVELOPE
 /// surface (`get_capabilities`); namespaced identifiers (`batch_element:*`)
 /// identify other surfaces. A capability list is addressed by `id`, so the
 /// same action name may appear under two surfaces with independent parameter
 /// and reply contracts.
 ///
-/// `replyType` / `replyFields` declare the wire shape both sides conform to
-/// (ADR-072; ADR-076): click's cross-language contract tests assert its frozen
+/// `replyType` / `replyFields` declare the wire shape both sides conform to:
+/// click's cross-language contract tests assert its frozen
 /// wire-field tuple per action equals the reply's WIRE NAMES (the serialized
 /// property name — the wire name is the property name unless a
 /// `JsonPropertyName` attribute overrides it; see `WireFields`), and its
@@ -55,12 +55,12 @@ public static class ActionCatalogue
         IReadOnlyList<string> Parameters,
         Type ReplyType,
         string? PlacementKind = null,
-        // ADR-077 sub-seam 4 — served ONLY to principals holding this
+        // Served ONLY to principals holding this
         // entitlement (like placeKinds). Null = unentitled, served to all.
         string? Entitlement = null);
 
-    // Surfaces (ADR-069: independent id namespaces). Values are FROZEN on
-    // the v1 wire (ADR-080), hence `surface` and `sessionOpen`.
+    // Surfaces (independent id namespaces). Values are FROZEN on
+    // the v1 wire, hence `surface` and `sessionOpen`.
 
     public const string SurfaceEnvelope = "envelope";
     /// <summary>
@@ -85,7 +85,7 @@ public static class ActionCatalogue
     /// </summary>
     public const string MelnetroEntitlement = "melnetro";
 
-    // The entry surface needs its OWN entry (ADR-080 diagnosis): left absent,
+    // The entry surface needs its OWN entry: left absent,
     // an agent's own-surface call falsely FRAMES a clean supersession (404)
     // as ambiguity — the IDs read as one action on two surfaces.
     public const string Door = "websocket";
@@ -186,7 +186,7 @@ public static class ActionCatalogue
             Mutates: true,
             Parameters: new[] { "requestId", "grids" },
             ReplyType: typeof(CreateGridsResponse)),
-        // ADR-115 — the CxR (precast + cast-in-place concrete) authoring
+        // The CxR (precast + cast-in-place concrete) authoring
         // path. CxR is geometry-first: these three actions author Revit
         // Columns / structural Rebar from a CxR element's own plan tokens;
         // the high-performance artifacts are application OUTPUTS, never
@@ -204,7 +204,7 @@ public static class ActionCatalogue
             },
             ReplyType: typeof(CreateCxrColumnHostResponse),
             PlacementKind: PlacementKindCxrColumnHost),
-        // ADR-117 — bakes reinforcement into a host the geometry pass did
+        // Bakes reinforcement into a host the geometry pass did
         // not generate. Failures report as a failed RESPONSE, not a decode
         // error.
         new(
@@ -216,8 +216,8 @@ public static class ActionCatalogue
                 "requestId", "columnId", "rebar", "barTypes", "rotationDeg",
             },
             ReplyType: typeof(BakeCxrReinforcementResponse)),
-        // ADR-117 — wall CLADDING: replaces a wall type's compound layer
-        // list, creating a per-wall UNIQUE type (copy semantics, owner E10)
+        // Wall CLADDING: replaces a wall type's compound layer
+        // list, creating a per-wall UNIQUE type (copy semantics)
         // where the live layers disagree with the requested ones. Failures
         // report as a failed RESPONSE, not a decode error.
         new(
@@ -231,7 +231,7 @@ public static class ActionCatalogue
                 "structuralMaterialIndex",
             },
             ReplyType: typeof(SetCompoundStructureResponse)),
-        // ADR-085 §6.4 gate 2 / HANDOVER §5c — the local layer-authoring
+        // The local layer-authoring
         // primitives.
         new(
             Action: "duplicate_type",
@@ -329,9 +329,9 @@ public static class ActionCatalogue
             Mutates: false,
             Parameters: new[] { "requestId", "selectedWallIds", "radiusFt" },
             ReplyType: typeof(WallsNearResponse)),
-        // ADR-081 — Articulated Melnetro v0.2.
-        // Only served to a principal holding the melnetro entitlement
-        // (ADR-077 sub-seam 4), exactly like placeKinds.
+        // Articulated Melnetro v0.2.
+        // Only served to a principal holding the melnetro entitlement,
+        // exactly like placeKinds.
         new(
             Action: "author_melnetro",
             Surface: SurfacePayload,
@@ -351,9 +351,9 @@ public static class ActionCatalogue
             Parameters: new[] { "requestId", "documentPath" },
             ReplyType: typeof(ReadBackMelnetroResponse),
             Entitlement: MelnetroEntitlement),
-        // create_wall + the Slice 4 structural wave (ADR-074): --p1/--p2 stay
+        // create_wall + the structural wave: --p1/--p2 stay
         // internal feet. wallType/levelName are the first-class location
-        // surface (UAT-1EX-F09).
+        // surface.
         new(
             Action: "create_wall",
             Surface: SurfaceBatchElement,
@@ -424,7 +424,7 @@ public static class ActionCatalogue
             },
             ReplyType: typeof(CreatedElement),
             PlacementKind: "wall_layer"),
-        // Slice 2b (ADR-108 Decisions 2 & 3): a closed-polygon wall-width layer
+        // A closed-polygon wall-width layer
         // slab for the named wall; plan-axis `holes` cut a swept-through void,
         // and the material comes from `materialName` or, absent that, the
         // family type. v0 carve scope.
@@ -441,7 +441,7 @@ public static class ActionCatalogue
             },
             ReplyType: typeof(CreatedElement),
             PlacementKind: "wall_layer"),
-        // ADR-108 Slice 2b callee: transform an authored plan-only wall-layer
+        // Callee: transform an authored plan-only wall-layer
         // slab into per-piece slabs with per-joint gap cuts.
         new(
             Action: "divide_wall_layer",
@@ -455,7 +455,7 @@ public static class ActionCatalogue
             },
             // The callee contract's reply wire type is the placement envelope.
             ReplyType: typeof(CreatedElement)),
-        // ADR-109 D9: the metadata-bearing ANCHOR stage of the
+        // The metadata-bearing ANCHOR stage of the
         // metadata-preserving division path. No payload knobs ride the wire
         // beyond the element and its owner.
         new(
@@ -490,7 +490,7 @@ public static class ActionCatalogue
             Parameters: new[] { "bimElementId", "planFingerprint", "position", "familyName", "typeName", "shape", "widthFt", "depthFt", "diameterFt", "rotationDeg", "heightFt", "levelName", "baseOffsetFt", "topConstraintLevel", "topOffsetFt", "label", "typeId", "fcMpa", "concreteKind" },
             ReplyType: typeof(CreatedElement),
             PlacementKind: PlacementKindColumn),
-        // `footingRebar` / `footingSoffitM` / `footingCoverMm` (ADR-115) — the
+        // `footingRebar` / `footingSoffitM` / `footingCoverMm` — the
         // bottom-mat reinforcement the deployer optionally authors in the
         // SAME step; absent or default = the footing exactly as before.
         new(
@@ -500,7 +500,7 @@ public static class ActionCatalogue
             Parameters: new[] { "bimElementId", "planFingerprint", "position", "structuralRole", "familyName", "typeName", "widthFt", "lengthFt", "thicknessFt", "levelName", "zOffsetFt", "contours", "label", "typeId", "fcMpa", "concreteKind", "footingRebar", "footingSoffitM", "footingCoverMm" },
             ReplyType: typeof(CreatedElement),
             PlacementKind: PlacementKindFooting),
-        // `pileRebar` (ADR-115) — the pile cage the deployer derives from the
+        // `pileRebar` — the pile cage the deployer derives from the
         // pile's OWN token values. Absent or default = the pile exactly as
         // before.
         new(
@@ -611,7 +611,7 @@ public static class ActionCatalogue
 
     // Payload-surface vertical actions the dispatcher routes through QueryAction
     // — everything except the bespoke create_batch, set_compound_structure,
-    // and the ADR-085 instrument dispatch.
+    // and the instrument dispatch.
     public static HashSet<string> PayloadQueryActions { get; } = All
         .Where(a => a.Surface == SurfacePayload
             && a.Action != "create_batch"
@@ -620,7 +620,7 @@ public static class ActionCatalogue
         .Select(a => a.Action)
         .ToHashSet(StringComparer.Ordinal);
 
-    // ADR-069: the per-surface provenance diagnostics key, so a mutating action
+    // The per-surface provenance diagnostics key, so a mutating action
     // reported on an id the inbound envelope never was provably REFUSES.
     public static HashSet<string> MutatingActions { get; } = All
         .Where(a => a.Surface == SurfacePayload && a.Mutates)
@@ -628,7 +628,7 @@ public static class ActionCatalogue
         .ToHashSet(StringComparer.Ordinal);
 
     // Mutating payload-surface actions that edit an EXISTING DEFINITION — the
-    // authorized mutation surface of a definition target (ADR-120 step 3).
+    // authorized mutation surface of a definition target.
     // Kept beside MutatingActions — every member must be mutating AND
     // payload-surface.
     public static IReadOnlySet<string> EditsDefinition { get; } = new HashSet<string>(StringComparer.Ordinal)
@@ -663,7 +663,7 @@ public static class ActionCatalogue
     // Snapshot for the envelope-surface `get_capabilities` action.
     // bundledFamilies is EXPLICIT about provenance: label, RFA source path,
     // byte-exact SHA-256 and the CTAI→family mapping — so the router can prove
-    // which family BYTES shipped and a drift (ADR-081) reads as a stale SHA.
+    // which family BYTES shipped and a drift reads as a stale SHA.
     public static Dictionary<string, object?> Snapshot(
         string version,
         string? commitHash,
@@ -682,7 +682,7 @@ public static class ActionCatalogue
             ["configuration"] = configuration,
             ["debugDefined"] = debugDefined,
         },
-        // ADR-114 Layer 2: the catalogue advertises one capability record per
+        // The catalogue advertises one capability record per
         // authorized entry. `entitlements` is the principal's grant set; an
         // entry with no entitlement requirement is served to everyone.
         ["actions"] = All
@@ -701,7 +701,7 @@ public static class ActionCatalogue
 
     /// <summary>
     /// One authored entry, described by ITS OWN wire contract — surface included,
-    /// because ids are namespaced (ADR-069).
+    /// because ids are namespaced.
     /// </summary>
     public static Dictionary<string, object?> Describe(ActionSpec spec) => new()
     {
@@ -732,7 +732,7 @@ public static class ActionCatalogue
 
     /// <summary>
     /// The frozen reply `type` value — the ConstDiscriminator default of the
-    /// wire record (ADR-072), recovered by reflection so the catalogue can
+    /// wire record, recovered by reflection so the catalogue can
     /// never drift from the model.
     /// </summary>
     public static string? ReplyDiscriminator(Type replyType) =>

@@ -1,13 +1,13 @@
 namespace Dralelor.RevitPlugin.WebSocket;
 
 /// <summary>
-/// Wire-and-decision half of FER-1210: announcing to the server which model is focused.
+/// Wire-and-decision half of announcing to the server which model is focused.
 /// Pure — no WebSocket, no Revit, no threads — so the message shape and the send decision
 /// can be tested on their own.
 /// </summary>
 internal static class ActiveDocumentSignal
 {
-    /// <summary>The message type the server's proxy (FER-1209) reads off the socket.</summary>
+    /// <summary>The message type the server's proxy reads off the socket.</summary>
     internal const string MessageType = "active_document_changed";
 
     /// <summary>

@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace Dralelor.RevitPlugin.WebSocket;
 
 /// <summary>
-/// FER-1240: the subscriptions that connect the client's events to the background
+/// The subscriptions that connect the client's events to the background
 /// <see cref="MessageHandler"/>, lifted out so they can be exercised without an Engine or a socket.
 /// </summary>
 internal static class ClientWiring

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace Dralelor.RevitPlugin.WebSocket;
 
 /// <summary>
-/// FER-845: <c>auth_error.error</c> (the server's closed vocabulary) → <see cref="DisconnectCause"/>,
+/// <c>auth_error.error</c> (the server's closed vocabulary) → <see cref="DisconnectCause"/>,
 /// and whether a cause earns one more attempt.
 /// </summary>
 internal static class ConnectFailure

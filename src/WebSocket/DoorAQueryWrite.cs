@@ -5,10 +5,10 @@ using Dralelor.RevitPlugin.Revit;
 namespace Dralelor.RevitPlugin.WebSocket;
 
 /// <summary>
-/// FER-1240 W4: which modal to show for a door-A query write — the DECISION, lifted out as a
+/// Which modal to show for a door-A query write — the DECISION, lifted out as a
 /// seam, so a human confirms a write before it runs.
 ///
-/// <para>The post-write error frame is this module's second half (FER-1246). A declined write
+/// <para>The post-write error frame is this module's second half. A declined write
 /// is reported with an <c>error</c> that begins "not applied" and says WHY, shaped like the
 /// action's own result frame so its field names keep their meaning.</para>
 /// </summary>

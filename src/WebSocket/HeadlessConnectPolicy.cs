@@ -1,7 +1,7 @@
 namespace Dralelor.RevitPlugin.WebSocket;
 
 /// <summary>
-/// FER-901: the headless-CI test seam. When <c>DRALELOR_HEADLESS_CONNECT=1</c>, the plugin connects
+/// The headless-CI test seam. When <c>DRALELOR_HEADLESS_CONNECT=1</c>, the plugin connects
 /// without a ribbon click, at Revit's first Idling, and logs each step of that connect on its
 /// own line.
 /// </summary>
@@ -117,7 +117,7 @@ internal static class HeadlessConnectPolicy
         $"({Seconds(sinceDial)} s); the client's reconnect budget decides what follows";
 
     /// <summary>
-    /// FER-827: the one line the plugin writes when it declines to show the project picker,
+    /// The one line the plugin writes when it declines to show the project picker,
     /// because nobody can answer it in a headless session.
     /// </summary>
     internal static string PickerSuppressedLine(string documentTitle) =>

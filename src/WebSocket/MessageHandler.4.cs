@@ -14,7 +14,7 @@ namespace Dralelor.RevitPlugin.WebSocket;
 
 public partial class MessageHandler
 {
-    // ---- Q.11c: qa-inbox-wire/03-document-identity-guard --------------------
+    // ---- Document identity guard --------------------------------------------
 
     /// <summary>
     /// Compare a pinned-document command's <c>open_document</c> key against the document the
@@ -28,7 +28,7 @@ public partial class MessageHandler
     }
 
     /// <summary>
-    /// The Q.11c.1 refusal from a target-check mismatch: both document keys and both titles.
+    /// The refusal from a target-check mismatch: both document keys and both titles.
     /// </summary>
     internal static RefusedResponse DocumentChangedRefusal(string requestId, DocumentTargetPlan.Mismatch m)
         => new(requestId, "document_changed", "result", "refused",
@@ -96,7 +96,7 @@ public partial class MessageHandler
                     $"Host {stampedId} is gone or already stamped; its Sync ID was not written.");
             SharedParameterHelper.WriteSyncId(host, stamp.ElementRef);
         }
-        // Q.10.2 replace_element: the incumbent dies in the SAME transaction
+        // replace_element: the incumbent dies in the SAME transaction
         // as the stamps — one failure takes the stamps and the deletes back together.
         if (replaced.Count > 0)
         {

@@ -16,7 +16,7 @@ namespace Dralelor.RevitPlugin.WebSocket
         public event Action<int, int, string>? OnProgress;
 
         /// <summary>
-        /// Sprint 1944: clear the cross-frame deduplicator and the cancel registry. Wire this to
+        /// Clear the cross-frame deduplicator and the cancel registry. Wire this to
         /// <c>PluginWebSocketClient.OnReconnected</c> in the app bootstrap so
         /// every fresh logical session (first connect, and each app re-pair) starts with a
         /// clean slate. The dedup guard is defense-in-depth against the fan-out
@@ -38,7 +38,7 @@ namespace Dralelor.RevitPlugin.WebSocket
         internal const string AgentDispatchAction = "agent_dispatch";
 
         /// <summary>
-        /// The relay's per-frame arrival stamp context (Sprint 1054, batch timing plumbing). A frame's
+        /// The relay's per-frame arrival stamp context (batch timing plumbing). A frame's
         /// durable record — <c>dispatched_at</c> in the metrics and the <c>timings</c> event — must carry
         /// when THIS frame reached the host, not command completion. Held only while
         /// <see cref="HandleMessage"/> processes a frame; <c>null</c> for callers that enter
@@ -66,7 +66,7 @@ namespace Dralelor.RevitPlugin.WebSocket
             // (null, null) and still queues on the gate, to be logged and dropped there.
             var (peekedAction, envelopeRequestId) = PeekEnvelope(json);
 
-            // agent_cancel (Sprint 785.1 · G17 §4.10) is answered OVER THIS SAME HANDLER but does
+            // agent_cancel is answered OVER THIS SAME HANDLER but does
             // none of the command frames' work. Three reasons it bypasses the gate and every
             // payload guard (the update gate, the unpaired policy, the write-gate refusal branch):
             //   1. Liveness. A cancel from the MCP server must get through a host that
@@ -86,8 +86,8 @@ namespace Dralelor.RevitPlugin.WebSocket
                 return;
             }
 
-            // Register the in-flight command BEFORE queueing on the gate (Sprint 785.1 · G17
-            // §4.10): the cancel must be able to find a frame that sits in the gate
+            // Register the in-flight command BEFORE queueing on the gate:
+            // the cancel must be able to find a frame that sits in the gate
             // queue, otherwise a cancel racing its own command resolves not_found while the
             // command commits.
             _cancels.Received(envelopeRequestId ?? "");
@@ -124,7 +124,7 @@ namespace Dralelor.RevitPlugin.WebSocket
 
         /// <summary>
         /// Lean routing peek: the envelope's action and request id — nothing else. Fan-out
-        /// contract (Sprint 789): the host never interprets a relayed
+        /// contract: the host never interprets a relayed
         /// command envelope to decide what it means or where it goes; it executes and
         /// answers. Missing fields or invalid JSON yield nulls.
         /// </summary>
@@ -157,7 +157,7 @@ namespace Dralelor.RevitPlugin.WebSocket
         }
 
         /// <summary>
-        /// Answers an inbound <c>agent_cancel</c> (Sprint 785.1 · G17 §4.10) with a snake_case
+        /// Answers an inbound <c>agent_cancel</c> with a snake_case
         /// <c>cancel_result</c> echoing the TARGET request's id at the envelope. The verdict
         /// is the host's alone — the MCP server mirrors it without guessing. Reached only
         /// through the bypass in <see cref="HandleMessage"/>, which keeps this off the command
@@ -220,7 +220,7 @@ namespace Dralelor.RevitPlugin.WebSocket
                 return;
             }
 
-            // Sprint 1038: capability handshake — pure metadata, no Revit state, no pipe work. Answered
+            // Capability handshake — pure metadata, no Revit state, no pipe work. Answered
             // BEFORE the mandatory-update refusal below: the answer tells the app whether to offer
             // payload work, i.e. the refusal decision's own input, so it cannot itself be refused.
             if (action == "get_capabilities")
@@ -232,7 +232,7 @@ namespace Dralelor.RevitPlugin.WebSocket
 
             var plugin = PluginWebSocketClient.Instance;
 
-            // Mandatory plugin-update gate (Sprint 849): refuse every payload command while a
+            // Mandatory plugin-update gate: refuse every payload command while a
             // mandatory update awaits install — runs BEFORE the write-mode branch so it takes
             // precedence.
             var isPayloadAction = IsPayloadAction(action);
@@ -263,8 +263,8 @@ namespace Dralelor.RevitPlugin.WebSocket
                 return;
             }
 
-            // Write-mode gate (step 2), evaluated per command at dispatch — a mode change
-            // shows on the very next frame (Sprint 682).
+            // Write-mode gate, evaluated per command at dispatch — a mode change
+            // shows on the very next frame.
             var writeMode = LocalPipe.WriteGate.Current();
             // agent_dispatch is exempt from this refusal even if MutatingActions lists it. The
             // mode is read once above and used for both the check and the log line, so the two
@@ -299,7 +299,7 @@ namespace Dralelor.RevitPlugin.WebSocket
                 return;
             }
 
-            // Unpaired dispatch policy (Sprint 1950): an unpaired host accepts a payload command only
+            // Unpaired dispatch policy: an unpaired host accepts a payload command only
             // when the policy allows that action. Non-payload actions are not refused here.
             if (isPayloadAction
                 && string.IsNullOrEmpty(plugin.CurrentProjectId)
@@ -328,7 +328,7 @@ namespace Dralelor.RevitPlugin.WebSocket
                 return;
             }
 
-            // Melnetro module gate (Sprint 1192): melnetro actions run only when the app's grant
+            // Melnetro module gate: melnetro actions run only when the app's grant
             // (MelnetroEnabled, carried on the authenticated session) allows them.
             if (MelnetroGate.IsMelnetroAction(action)
                 && !MelnetroGate.ShouldExecute(plugin.MelnetroEnabled))
@@ -353,7 +353,7 @@ namespace Dralelor.RevitPlugin.WebSocket
                 return;
             }
 
-            // Agent dispatch guards (Sprint 1200): the relayed principal must name the very user
+            // Agent dispatch guards: the relayed principal must name the very user
             // this host authenticated. Checked BEFORE the dedup below: a duplicate from a
             // re-authenticated socket must not be swallowed and answered by a stale claim.
             if (action == AgentDispatchAction)
@@ -386,7 +386,7 @@ namespace Dralelor.RevitPlugin.WebSocket
                 }
             }
 
-            // Sprint 789 fan-out guard, kept local: a relay-side double send must not execute twice.
+            // Fan-out guard, kept local: a relay-side double send must not execute twice.
             if (!_deduplicator.TryBeginFrame(action, json, requestId))
             {
                 // Only frames that cleared every refusal above reach TryBeginFrame. A refused
@@ -457,7 +457,7 @@ namespace Dralelor.RevitPlugin.WebSocket
                 }
                 else if (action == AgentDispatchAction)
                 {
-                    // Agent toolkit v1 dispatch door (Sprint 1200).
+                    // Agent toolkit v1 dispatch door.
                     await ProcessAgentDispatchAsync(json, requestId ?? "");
                 }
                 else
