@@ -4,14 +4,14 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 namespace Dralelor.RevitPlugin.LocalPipe;
 
 /// <summary>
-/// The provenance layer (WCF-0219, v89 §"Provenance").
+/// The provenance layer.
 ///
 /// Classifies whether an IFC-origin element is still agent-managed or has been
 /// hijacked by a human editing its container. This DECIDES nothing downstream —
 /// Policy's AMBIGUOUS arms consume the answer to choose fail-closed. It is
 /// machinery only, no fourth config value.
 ///
-/// AUTHORITY SPLIT (v89): usable COPY-SPECIFIC authority is the AGENT PROPERTY,
+/// AUTHORITY SPLIT: usable COPY-SPECIFIC authority is the AGENT PROPERTY,
 /// falling back to the type mark. This stamp is the Level-3 "Heal" record —
 /// durable metadata only, never a delete/parking protection. Its job is exactly
 /// the task's Consequences: the silently-edited element must land somewhere
@@ -22,22 +22,22 @@ namespace Dralelor.RevitPlugin.LocalPipe;
 /// to trip it and get unloaded. A stamp that cannot be read must therefore
 /// classify FAIL-CLOSED, and is reported Unreadable, never as "no stamp": these
 /// are different facts and Policy routes them differently. None, V1-unreadable
-/// and Unreadable each land INVESTIGATE (v89 §"Scenario 1").
+/// and Unreadable each land INVESTIGATE.
 ///
 /// The hash sample is TRUSTED ONLY WHILE THE MONITOR IS ALIVE. An unloaded or
 /// frozen monitor means a blind window that can cover ANY amount of later
 /// editing, so a hash captured while it could not observe Modified is itself
-/// unverified and provides no edit proof (v89 §Scenario 4 O3). Policy (WCF-0220)
+/// unverified and provides no edit proof. Policy
 /// owns that roll-up: the hash this rule compares against is parked the moment
 /// a plugin-identity record changes, and an unreadable VERSION discards the
 /// sample exactly like an unattributed version change does.
 ///
-/// THE HASH COMPARISON IS A SUPPORTING LAYER, NOT THE AUTHORITY (WCF-0282).
+/// THE HASH COMPARISON IS A SUPPORTING LAYER, NOT THE AUTHORITY.
 ///
 /// A byte match is confirmation the element is unchanged, and never attestation
 /// that it is NOT hand-edited: restoring an earlier, exporter-identical content
-/// reproduces the SAME normalized hash and classifies agent-origin (v89
-/// §Scenario 7 T4-T6). Because a person can operate a record editor while any
+/// reproduces the SAME normalized hash and classifies agent-origin.
+/// Because a person can operate a record editor while any
 /// sidecar process stays frozen and invisible, THE ABSENCE OF EVIDENCE IS NOT
 /// EVIDENCE OF ABSENCE, and no rule in this project concludes AGENT from the
 /// lack of an observation. Removing the comparison would strand its sound
@@ -45,10 +45,10 @@ namespace Dralelor.RevitPlugin.LocalPipe;
 /// re-exporting, so a later reimport carries no record-of-change — and its
 /// claim (corroboration that a provenance mark has not changed) raises no
 /// incompatibility. What the verdict WOULD wrongly claim is "this IFC is
-/// unchanged", and that claim is still produced ONLY by WCF-0221's
+/// unchanged", and that claim is still produced ONLY by the
 /// matched-digest byte proof, which nothing here feeds. Distrust is the one
 /// unilateral direction: NoStamp, V1Stamp (no hash to match), HashDiffers, or a
-/// newly changed plugin-identity record over a known baseline. T8-T10 remain
+/// newly changed plugin-identity record over a known baseline. These remain
 /// INVESTIGATE with no byte comparison present at all.
 /// </summary>
 internal static class AgentProvenance
@@ -70,8 +70,7 @@ internal static class AgentProvenance
     private const string FieldLastAgentWriteUtc = "lastAgentWriteUtc";
     private const string FieldLastAgentHash = "lastAgentHash";
     /// <summary>Non-empty once a person has edited the element. Sticky: this is
-    /// what makes a false positive recordable rather than just retried (v89
-    /// "Idempotency and false positives").</summary>
+    /// what makes a false positive recordable rather than just retried.</summary>
     private const string FieldUserEditedUtc = "userEditedUtc";
 
     internal enum Verdict
@@ -116,7 +115,7 @@ internal static class AgentProvenance
         Unreadable
     }
 
-    /// <summary>Why-code per WCF-0219 contract, for deterministic log
+    /// <summary>Why-code per contract, for deterministic log
     /// comparison.</summary>
     internal static string Code(Why why) => why switch
     {
@@ -141,7 +140,7 @@ internal static class AgentProvenance
 
     /// <summary>
     /// Classify an element from ALREADY-READ stamp fields and a hash the caller
-    /// computed exactly once (⑩). This overload takes no <see cref="Element"/>
+    /// computed exactly once. This overload takes no <see cref="Element"/>
     /// and never hashes — it is the seam the golden matrix drives with owned
     /// stamp values, and it is the fail-closed contract in one place.
     /// </summary>
@@ -226,10 +225,10 @@ internal static class AgentProvenance
     ///
     /// <paramref name="stateHash"/> is the hash of the content that was
     /// CREATED, captured at creation — which is when it is known to be exactly
-    /// the agent-authored state (v89 "Capture the hash at creation"), not
+    /// the agent-authored state, not
     /// observed later off the live element. When it is supplied,
     /// lastAgentWriteUtc carries the capturing timestamp. When it is absent the
-    /// element falls to HashUnknown = INVESTIGATE, which WCF-0444's audit decides.
+    /// element falls to HashUnknown = INVESTIGATE, which the audit decides.
     /// </summary>
     internal static void Stamp(Element element, string kind, string origin, string stateHash = null)
     {
@@ -311,7 +310,7 @@ internal static class AgentProvenance
     }
 
     /// <summary>
-    /// Whether the rule should mark this element hand-edited (WCF-0222). Pure on
+    /// Whether the rule should mark this element hand-edited. Pure on
     /// purpose: the marking DECISION is testable offline even though
     /// <see cref="MarkUserEdited"/> (which writes) is not.
     ///
@@ -333,10 +332,10 @@ internal static class AgentProvenance
     /// <summary>
     /// Mark a stamped element hand-edited (userEditedUtc). One-way: a user edit
     /// on an agent-managed element shifts it to user ownership permanently
-    /// (v89 Scenario 5 — agent -> user never returns without a re-export).
+    /// (agent -> user never returns without a re-export).
     ///
     /// Does NOT touch lastAgentWriteUtc: that is the CREATION timestamp and is
-    /// never overwritten (⑩).
+    /// never overwritten.
     /// </summary>
     internal static bool MarkUserEdited(Element element)
     {
@@ -365,19 +364,19 @@ internal static class AgentProvenance
             element.SetEntity(entity);
             return true;
         }
-        catch (Autodesk.Revit.Exceptions.ApplicationException) // WCF-0477
+        catch (Autodesk.Revit.Exceptions.ApplicationException)
         {
             return false;
         }
-        catch (System.InvalidOperationException) // WCF-0477
+        catch (System.InvalidOperationException)
         {
             return false;
         }
     }
 
     /// <summary>
-    /// Refresh the stored content hash (WCF-0223). The ONLY way it is updated —
-    /// never from Copy-Monitoring's DocumentChanged, per v89: reacting to a user
+    /// Refresh the stored content hash. The ONLY way it is updated —
+    /// never from Copy-Monitoring's DocumentChanged: reacting to a user
     /// edit by refreshing the hash would launder it into "agent owns this". The
     /// caller must own the agent-write guard; the hash is derived from
     /// attribution, never from what the probe observed.
@@ -411,11 +410,11 @@ internal static class AgentProvenance
             element.SetEntity(entity);
             return true;
         }
-        catch (Autodesk.Revit.Exceptions.ApplicationException) // WCF-0477
+        catch (Autodesk.Revit.Exceptions.ApplicationException)
         {
             return false;
         }
-        catch (System.InvalidOperationException) // WCF-0477
+        catch (System.InvalidOperationException)
         {
             return false;
         }

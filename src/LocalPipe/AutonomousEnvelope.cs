@@ -7,12 +7,12 @@ namespace Dralelor.RevitPlugin.LocalPipe
     /// <summary>
     /// Automatic-write limits: a per-write ceiling, a delete-specific ceiling,
     /// a session
-    /// element/write budget, and a rate window (per Q16: temporary but enough
+    /// element/write budget, and a rate window (temporary but enough
     /// to not have permanent issues; then the operator can re-assess or
     /// increase). State is in-process and resets when yields are rearmed or the server restarts.
     /// </summary>
     /// <remarks>
-    /// Audit 137.6: the ceilings, windows, and the session budgets are now the
+    /// The ceilings, windows, and the session budgets are now the
     /// effective <see cref="AutonomousBudgets"/> for this session, each missing
     /// value keeping its default. Read the limits from <see cref="AutonomousBudgets.Current"/>
     /// (already in <see cref="TryAutoApply"/> / <see cref="Snapshot"/>). The
@@ -60,7 +60,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
             WriteKind kind, int affectedCount, long nowTicks, int deleteCount = 0, bool engineApply = false)
             => TryAutoApply(kind, affectedCount, nowTicks, AutonomousBudgets.Current, deleteCount, engineApply);
 
-        /// <summary>A refusal the operator can act on, naming where it comes from and what lifts it (114/A.3).</summary>
+        /// <summary>A refusal the operator can act on, naming where it comes from and what lifts it.</summary>
         private static EnvelopeDecision Refuse(string limit, string what) => new(
             false,
             $"limit reached: {what}; {RaiseOrSwitchOff}",
@@ -75,7 +75,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
             // the limits (sized for a single agent write set) must not cap it —
             // doing so would refuse legitimately large toolbox operations that the
             // operator already previewed and confirmed. It is neither checked nor
-            // counted against the session. (108.15c audit F6-A)
+            // counted against the session.
             if (engineApply)
                 return new EnvelopeDecision(true, "engine apply (never limited)");
 
@@ -114,12 +114,12 @@ namespace Dralelor.RevitPlugin.LocalPipe
         /// The number a limit is enforced at right now, but only while it is switched
         /// on, and nothing while it is off: "Disabled must mean absent, not
         /// default-but-inert", and a number still being displayed is what makes an
-        /// operator believe it is still being obeyed (finding 114.6).
+        /// operator believe it is still being obeyed.
         /// </summary>
         private static object? OnOrNull(AutonomousBudgets.Effective budgets, string name, object? value) =>
             budgets.On(name) ? value : null;
 
-        /// <summary>The effective limits and current usage, for the brokered `write.budgets` op (keeps pipe verbs in pipe files, revit-api §8).</summary>
+        /// <summary>The effective limits and current usage, for the brokered `write.budgets` op (keeps pipe verbs in pipe files).</summary>
         internal static Dictionary<string, object?> Snapshot() => Snapshot(AutonomousBudgets.Current);
 
         /// <summary>
@@ -127,7 +127,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
         /// now, and its usage so far. A switch the operator has turned off stands at
         /// null rather than at the number it would switch back on to: a limit that is
         /// not being applied is not one, and a client that renders "maximum write
-        /// volume" from a null is rendering the truth (114/A.1).
+        /// volume" from a null is rendering the truth.
         /// </summary>
         internal static Dictionary<string, object?> Snapshot(AutonomousBudgets.Effective budgets)
         {

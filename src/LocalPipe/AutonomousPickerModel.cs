@@ -1,7 +1,7 @@
 namespace Dralelor.RevitPlugin.LocalPipe;
 
 /// <summary>
-/// Static, pure model behind <c>AutonomousPickerWindow</c>'s client table (issue #453). It
+/// Static, pure model behind <c>AutonomousPickerWindow</c>'s client table. It
 /// aggregates the raw per-approaching-CLI connection view
 /// (<see cref="CodexCatalog.ReadLiveConnections"/>) into one row per <b>agent session</b> — so a
 /// multi-process CLI that fans out over several named-pipe connection ids (the same logical
@@ -10,7 +10,7 @@ namespace Dralelor.RevitPlugin.LocalPipe;
 /// Revit dependency, exactly like <see cref="CallerRouting"/> / <see cref="CodexCatalog"/>.
 ///
 /// <para><b>Why key by agent session, not by raw connection id / pid.</b> No single process
-/// identity is reliable: an npm launcher exits immediately (pid recycled — #442), a pooled CLI
+/// identity is reliable: an npm launcher exits immediately (pid recycled), a pooled CLI
 /// reports a *different* then-current pid per burst, and one session opens several pipe
 /// connections (so a connection-id key splits it). The one signal that holds across all of
 /// those is the agent session itself — its transcript (<c>~/.{codex,claude}/sessions/…<i>uuid</i>.jsonl</c>)
@@ -23,8 +23,8 @@ namespace Dralelor.RevitPlugin.LocalPipe;
 ///
 /// <para>Related, not duplicate: this collapses CLIENTS (many connections ⇒ one per session),
 /// not CONSTRUCTS. The model-side dedupe for a single CLIENT that opens overlapping
-/// construct-opening requests is <c>SystemWatcher.ShouldSuppressOverlappingRequest</c> /
-/// #443 — different layer of this same agents-as-second-class family.</para>
+/// construct-opening requests is <c>SystemWatcher.ShouldSuppressOverlappingRequest</c>
+/// — different layer of this same agents-as-second-class family.</para>
 /// </summary>
 internal static class AutonomousPickerModel
 {
@@ -35,7 +35,7 @@ internal static class AutonomousPickerModel
     /// <param name="FirstConnectedAtUtc">Connection time of the row's oldest connection; the list is sorted by this date ascending.</param>
     /// <param name="Workspace">Workspace folder of the representative's declared session, if any.</param>
     /// <param name="ProcessCount">Number of distinct client pids behind this row (at least 1) — the "×N" badge.</param>
-    /// <param name="DeclaredName">Declared session name (<see cref="LocalPipeClientSummary.Declared"/>.Name), when a cooperating launcher/MCP client declared one. Two rows can BOTH show the same <see cref="Title"/> here (a cross-surface name collision) — this is the distinguisher the picker surfaces alongside it (issue #466).</param>
+    /// <param name="DeclaredName">Declared session name (<see cref="LocalPipeClientSummary.Declared"/>.Name), when a cooperating launcher/MCP client declared one. Two rows can BOTH show the same <see cref="Title"/> here (a cross-surface name collision) — this is the distinguisher the picker surfaces alongside it.</param>
     internal sealed record ClientRow(
         long ArmConnId,
         string Title,
@@ -44,7 +44,7 @@ internal static class AutonomousPickerModel
         string? Workspace = null,
         int ProcessCount = 1,
         string? DeclaredName = null,
-        IReadOnlyList<uint>? Pids = null);   // the distinct OS pids behind this agent session — dev/diagnostics-ONLY, never a row's identity (#442)
+        IReadOnlyList<uint>? Pids = null);   // the distinct OS pids behind this agent session — dev/diagnostics-ONLY, never a row's identity
 
     /// <summary>
     /// Fold <paramref name="live"/> into one <see cref="ClientRow"/> per agent session, oldest
@@ -67,7 +67,7 @@ internal static class AutonomousPickerModel
         // Group bucket per distinct agent SESSION, in first-seen order. The key is the resolved
         // session rather than the pid: multiple connections fanning out for ONE logical surface,
         // and one session reconnecting under a fresh pid per burst, both resolve to the SAME key
-        // and so collapse into one row (#452). Null/empty (no session) falls back to the pid, so
+        // and so collapse into one row. Null/empty (no session) falls back to the pid, so
         // distinct pipe connections under one pid never split. A CLOSED connection (pid 0 — its
         // peer already exited) offers no pid to key on, so we group those by their own connection id.
         var order = new List<string>();
@@ -121,7 +121,7 @@ internal static class AutonomousPickerModel
                 if (connection.Declared != null) { representative = connection; break; }
             }
 
-            // "5×claude" must mean five DISTINCT CLIENTS (#442) — never one client reconnecting.
+            // "5×claude" must mean five DISTINCT CLIENTS — never one client reconnecting.
             // Count DISTINCT live pids behind this session; closed connections (pid 0) don't count.
             var distinctPids = new HashSet<uint>();
             // Repeated pids are counted once. For pids {7, 7, 9, 0} the count is 2.

@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace Dralelor.RevitPlugin.LocalPipe;
 
 /// <summary>
-/// Per-connection memory of recent "Autonomous require request" button clicks (issue #452).
+/// Per-connection memory of recent "Autonomous require request" button clicks.
 ///
 /// <para><b>The bug.</b> The picker's button previously flipped session-level regime ON and
 /// marked every period/row/selection item autonomous, while ACTUALLY saving an autonomous grant
@@ -13,7 +13,7 @@ namespace Dralelor.RevitPlugin.LocalPipe;
 ///
 /// <para><b>The remedy: request evidence, not regime truth.</b> The button now ALSO records the
 /// connection id of every alive client the inventory box displayed at click time. When that
-/// client's very next active-doc #431 preview starts, a model-side pending request for that
+/// client's very next active-doc preview starts, a model-side pending request for that
 /// connection counts like a held grant for auto-save. The pending records are consumed
 /// (<see cref="TakePending"/>) so one click yields at most one auto-save per client.</para>
 ///
@@ -39,7 +39,7 @@ internal static class AutonomousRequests
     /// click-then-preview gap is seconds, not minutes; a click whose client never previews ages out quietly.</summary>
     internal static readonly TimeSpan Ttl = TimeSpan.FromMinutes(2);
 
-    /// <summary>The Autonomous picker's click-time decision (issue #458): the request BECOMES pending ONLY
+    /// <summary>The Autonomous picker's click-time decision: the request BECOMES pending ONLY
     /// if nothing is already in place — an already-<b>held</b> grant no-ops rather than overwriting a
     /// live/Assisted credential; an alive, not-already-pending client records the request as pending;
     /// a <c>0</c> connection id (no live client to request for) or an already-pending one is a duplicate.

@@ -20,7 +20,7 @@ internal static class CurtainSystemPlan
 
     /// <summary>The permit arm the tool needs — one
     /// <c>existing_element_model_graph</c> / <c>mep_route_space_router</c>
-    /// permit covers the whole batch (T5).</summary>
+    /// permit covers the whole batch.</summary>
     internal const string Arm = "curtain";
 
     /// <summary>
@@ -30,7 +30,7 @@ internal static class CurtainSystemPlan
         => categoryName is not null && Array.IndexOf(AcceptedCategories, categoryName) >= 0;
 
     /// <summary>
-    /// Parse the S3 params shape: <c>curtainSystemType</c> (id or name), and
+    /// Parse the params shape: <c>curtainSystemType</c> (id or name), and
     /// the v3 <c>faces</c> array of homogeneous <c>{hostId, face, near?}</c>
     /// items scaled by <paramref name="factor"/>.
     /// </summary>

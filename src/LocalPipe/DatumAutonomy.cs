@@ -28,8 +28,8 @@ internal static class DatumAutonomy
     /// <summary>Flip the setting and persist it immediately (the tray menu's
     /// switch is live, not a settings-dialog thing). Returns false — switch
     /// NOT flipped — when the settings file exists but could not be read
-    /// (locked/corrupt): persisting would wipe the OTHER settings (#55,
-    /// mirrors <see cref="Models.ConnectionSettings.LoadFailed"/>).</summary>
+    /// (locked/corrupt): persisting would wipe the OTHER settings
+    /// (mirrors <see cref="Models.ConnectionSettings.LoadFailed"/>).</summary>
     public static bool Persist(bool enabled)
     {
         // Reloaded from disk so the other settings are written back as stored, not from a stale

@@ -3,8 +3,8 @@ using System.Linq;
 namespace Dralelor.RevitPlugin.LocalPipe;
 
 /// <summary>
-/// One element id removed from a document, with its category and class
-/// (the auditor's plumbing asks, 2026-07-04): the ids-only line forced a
+/// One element id removed from a document, with its category and class:
+/// the ids-only line forced a
 /// coordinate re-scan for any id without a ledger record.
 /// <c>Class</c> is the canonicalized class from acceptance / persisted
 /// ledger evidence, or "unknown" when no evidence carried it.
@@ -16,9 +16,9 @@ internal readonly record struct DeletedIdFact(
     string Provenance);
 
 /// <summary>
-/// The deletion-visibility wire grammar — PURE so the auditor's # Decision
-/// sites 1-4 evidence signature (multi/dirty/skipped sites) is pinned by
-/// Module 12 fixtures. One <c>evt=deleted_ids</c> line per deletion site:
+/// The deletion-visibility wire grammar — PURE so the auditor's
+/// evidence signature (multi/dirty/skipped sites) is pinned by
+/// fixtures. One <c>evt=deleted_ids</c> line per deletion site:
 /// the ids PLUS their category/class provenance, so a future operator reads
 /// "what a processed step deleted, and which records are STALE" straight off
 /// the rec without re-scanning coordinates.

@@ -4,7 +4,7 @@ using FamilyEditPlan = Dralelor.RevitPlugin.LocalPipe.FamilyEditPlan;
 namespace Dralelor.RevitPlugin.LocalPipe;
 
 /// <summary>
-/// Pure plan behind <c>insert_instance.host.face</c> (acceptance criteria 19.6–19.9). It reads the
+/// Pure plan behind <c>insert_instance.host.face</c>. It reads the
 /// host argument, which is <c>host.hostId</c> plus a face spec. Given the host's planar faces, it
 /// resolves that face.
 /// <para>
@@ -12,12 +12,12 @@ namespace Dralelor.RevitPlugin.LocalPipe;
 /// planar face that carries that role.
 /// </para>
 /// <para>
-/// <b>Normal form (19.6)</b> matches the faces whose unit normal is within 1° of the requested one.
+/// <b>Normal form</b> matches the faces whose unit normal is within 1° of the requested one.
 /// When several match and a point is given, the face whose plane lies nearest the point wins. If no
 /// face matches, the result carries the host's available normals, or its roles under the role form.
 /// </para>
 /// <para>
-/// The class also holds the pure geometry of 19.6. The face-hosted <c>point</c> is projected onto
+/// The class also holds the pure geometry. The face-hosted <c>point</c> is projected onto
 /// the chosen plane. An in-plane <c>direction</c> is derived from the requested one, or else from
 /// the host's along, then +X, then +Y.
 /// </para>
@@ -29,10 +29,10 @@ namespace Dralelor.RevitPlugin.LocalPipe;
 /// </summary>
 internal static class FaceHostPlan
 {
-    /// <summary>Off-plane distance limit for the face-hosted point, feet (19.6).</summary>
+    /// <summary>Off-plane distance limit for the face-hosted point, feet.</summary>
     internal const double MaxOffPlaneFt = 1.0;
 
-    /// <summary>Face-normal tolerance for a normal-form match, degrees (19.6).</summary>
+    /// <summary>Face-normal tolerance for a normal-form match, degrees.</summary>
     internal const double NormalToleranceDeg = 1.0;
 
     /// <summary>
@@ -46,7 +46,7 @@ internal static class FaceHostPlan
     /// <list type="bullet">
     ///   <item><c>host.hostId</c> — required, a whole element id.</item>
     ///   <item><c>host.face</c> — required; either a role word (<c>"exterior"|"interior"|"top"|"bottom"</c>,
-    ///   case-insensitive) or <c>{normal:{x,y,z}}</c> (19.6).</item>
+    ///   case-insensitive) or <c>{normal:{x,y,z}}</c>.</item>
     ///   <item><c>point</c> — required <c>{x,y,z}</c>, scaled by <paramref name="factor"/>.</item>
     ///   <item><c>direction</c> — optional <c>{x,y,z}</c>, normalized.</item>
     /// </list>
@@ -117,7 +117,7 @@ internal static class FaceHostPlan
                 // Requested keeps the untrimmed original text, so the error payload echoes what
                 // was sent.
                 return new FaceSpec(roleText.Trim().ToLowerInvariant(), null, roleText, null);
-            // {normal: {x, y, z}} (19.6)
+            // {normal: {x, y, z}}
             case JsonObject faceObj:
                 if (faceObj["normal"] is not JsonObject nObj)
                     return Bad(field + ".normal", "missing", field + " as an object needs 'normal': {x, y, z}.");
@@ -218,7 +218,7 @@ internal static class FaceHostPlan
     internal static double OffPlane(Vec point, Candidate c) => Math.Abs(point.Minus(c.Origin).Dot(c.Normal.Unit()));
 
     /// <summary>
-    /// The point projected onto the candidate's plane along its normal (19.6).
+    /// The point projected onto the candidate's plane along its normal.
     /// </summary>
     internal static Vec Project(Vec point, Candidate c)
     {

@@ -2,8 +2,8 @@ namespace Dralelor.RevitPlugin.LocalPipe;
 
 using Dralelor.RevitPlugin.Models;
 
-/// <summary>One row of the edit-loop's audit, as the actor's MCP process measured it
-/// (plan §4 owner decision 2). HostFingerprintChanged reports the HOST's finished
+/// <summary>One row of the edit-loop's audit, as the actor's MCP process measured it.
+/// HostFingerprintChanged reports the HOST's finished
 /// measurement: a CONVERT row whose host fingerprint changed reclassifies to MODIFY
 /// for judging.</summary>
 internal sealed record FootprintRowInput(int Index, string Action, long? ElementId,
@@ -11,7 +11,7 @@ internal sealed record FootprintRowInput(int Index, string Action, long? Element
 {
 }
 
-/// <summary>The gate's settled judgement of one band (plan §3): every judged row plus
+/// <summary>The gate's settled judgement of one band: every judged row plus
 /// the count of distinct elements the user's rows modify.</summary>
 internal sealed record FootprintJudgement(
     IReadOnlyList<FootprintRow> Rows,
@@ -20,11 +20,11 @@ internal sealed record FootprintJudgement(
     /// <summary>The number of rows judged outside the footprint.</summary>
     public int OutsideCount => Rows.Count(r => r.Verdict == "outside");
 
-    /// <summary>The rows the audit sees (plan §6): null when nothing was judged.</summary>
+    /// <summary>The rows the audit sees: null when nothing was judged.</summary>
     public List<FootprintRow>? RowsForAudit => Rows.Count == 0 ? null : Rows.ToList();
 }
 
-/// <summary>The Footprint Gate (plan §3): a PURE function from a batch's declared rows
+/// <summary>The Footprint Gate: a PURE function from a batch's declared rows
 /// plus the live targets read far-side to a verdict per row. No session mutation, no
 /// Revit API.</summary>
 internal static class FootprintGate
@@ -140,7 +140,7 @@ internal static class FootprintGate
             _ => "MODIFY",
         };
 
-    /// <summary>CONVERT &lt; MODIFY &lt; DELETE (plan §3).</summary>
+    /// <summary>CONVERT &lt; MODIFY &lt; DELETE.</summary>
     private static int Strictness(string role) =>
         role switch
         {

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Text;
 using Dralelor.RevitPlugin.Models;
 
-/// <summary>The footprint_judged log line's text (plan §4 + §7). judged= serializes every
+/// <summary>The footprint_judged log line's text. judged= serializes every
 /// row with its INDEX SHIFTED BY chunkFrom back to the full-batch numbering, so the audit
 /// maps a row to its evidence; rows= is the count of judged rows.</summary>
 internal static class FootprintJudgedLine

@@ -3,7 +3,7 @@ namespace Dralelor.RevitPlugin.LocalPipe;
 using Dralelor.RevitPlugin.Models;
 
 /// <summary>The two small predicates the Footprint Gate reads on a row's own actor-supplied
-/// arguments (plan §3): "names nothing" - the declared-target set and the row-completed coda
+/// arguments: "names nothing" - the declared-target set and the row-completed coda
 /// both need it, so they share the one definition here rather than each restating the
 /// component spelling.</summary>
 internal static class FootprintRowNaming

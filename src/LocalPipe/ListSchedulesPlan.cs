@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 namespace Dralelor.RevitPlugin.LocalPipe;
 
 /// <summary>
-/// The `list_schedules` verb (`PLUGIN_BACKLOG` #1): the schedule read half
+/// The `list_schedules` verb: the schedule read half
 /// `build_schedule` needed. `build_schedule` accepts an existing schedule as a
 /// `specs[]` entry's `name` but nothing could ENUMERATE which schedules a model already
 /// has; with the enumeration, the agent picks real targets by listing instead of

@@ -366,7 +366,7 @@ namespace Dralelor.RevitPlugin.LocalPipe
         private static async Task<string> HandleSplitWallAsync(JsonNode node, string requestId)
         {
             // validate-before-Marshal, like every sibling; element resolution and
-            // the geometry pre-ship (§D17) run inside, where the live Document is.
+            // the geometry pre-ship run inside, where the live Document is.
             long wallId = (node["wallId"] ?? throw new ArgumentException("split_wall requires 'wallId'")).GetValue<long>();
             long throughId = (node["throughWallId"] ?? throw new ArgumentException("split_wall requires 'throughWallId'")).GetValue<long>();
             double splitU = (node["splitUFt"] ?? throw new ArgumentException("split_wall requires 'splitUFt' (feet from the wall's location-curve start)")).GetValue<double>();

@@ -361,7 +361,7 @@ internal static partial class PipeDispatcher
         });
     }
 
-    // ---- M3 writes: view + documentation + hygiene ---------------------------
+    // ---- Writes: view + documentation + hygiene ------------------------------
 
     private static async Task<string> HandleSetViewScaleAsync(JsonNode node, string requestId)
     {

@@ -83,7 +83,7 @@ internal static partial class PipeDispatcher
     }
 
     // ---------------------------------------------------------------------
-    // Families & family types (task 058).
+    // Families & family types.
 
     private static async Task<string> HandleListFamilyLibrariesAsync(string requestId)
     {
@@ -136,12 +136,12 @@ internal static partial class PipeDispatcher
                     "The file may be a newer Revit version, corrupt, or locked.");
             }
         });
-        // Relative inspect strips the resolved root from the response (task 113); absolute unchanged.
+        // Relative inspect strips the resolved root from the response; absolute unchanged.
         return root is null ? inspected : FamilyDoorPlan.ScrubRoot(inspected, root);
     }
 
     // ---------------------------------------------------------------------
-    // Load project families (task 062).
+    // Load project families.
 
     private static async Task<string> HandleLoadFamilyAsync(JsonNode node, string requestId)
     {
@@ -267,7 +267,7 @@ internal static partial class PipeDispatcher
     }
 
     // ---------------------------------------------------------------------
-    // List loaded project families (task 062).
+    // List loaded project families.
 
     private static async Task<string> HandleListLoadedFamiliesAsync(JsonNode node, string requestId)
     {
@@ -286,7 +286,7 @@ internal static partial class PipeDispatcher
     }
 
     // ---------------------------------------------------------------------
-    // Family types of a loaded family (task 062).
+    // Family types of a loaded family.
 
     private static async Task<string> HandleGetFamilyTypesAsync(JsonNode node, string requestId)
     {
@@ -304,7 +304,7 @@ internal static partial class PipeDispatcher
     }
 
     // ---------------------------------------------------------------------
-    // Load & edit families (task 069) – inspect / flex.
+    // Load & edit families – inspect / flex.
 
     private static async Task<string> HandleInspectFamilyAsync(JsonNode node, string requestId)
     {

@@ -5,8 +5,8 @@ using System.Text.Json.Nodes;
 namespace Dralelor.RevitPlugin.LocalPipe;
 
 /// <summary>
-/// Pure (Revit-free) contract for ws verb <c>write_set_params</c> — STEP 2 of
-/// <c>docs/BATCH_MODE_PLAN.md</c>: SEVERAL named parameters on ONE element in ONE atomic
+/// Pure (Revit-free) contract for ws verb <c>write_set_params</c>:
+/// SEVERAL named parameters on ONE element in ONE atomic
 /// transaction, looped in-process on the Revit thread. This removes the last per-parameter
 /// cost inside the element-parameter contract: after this, setting things directly is ~β
 /// per element (pick the element, prepare one op per field, one OpenAndActivate, one
