@@ -20,7 +20,7 @@ namespace Dralelor.RevitPlugin.Revit
     /// beam family (<c>BundledFamilies.BeamRect</c>) — NOT a steel family,
     /// which mis-classifies as steel.
     ///
-    /// Design (Slice F brief):
+    /// Design:
     ///   1. Resolve the requested framing FAMILY discipline-agnostically
     ///      (<c>FamilySymbol</c>s with category <c>OST_StructuralFraming</c>
     ///      whose type structural material classifies as CONCRETE via

@@ -7,7 +7,7 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 namespace Dralelor.RevitPlugin.Revit
 {
     /// <summary>
-    /// CXR-D4 — the cage identity layer: Revit's persistent ElementIds are unusable (they collide
+    /// The cage identity layer: Revit's persistent ElementIds are unusable (they collide
     /// on re-attach), so each emitted cage host carries an ExtensibleStorage entity with its own
     /// GUID and payload {schema_key:"columnId", owner_id:&lt;columnId&gt;}.
     /// </summary>

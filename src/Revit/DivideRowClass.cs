@@ -41,8 +41,8 @@ internal static class DivideRowClass
     /// One classified row, in the order the rows arrived.
     internal sealed record RowClass(int Index, string Action, WriteKind Kind, int? DeleteCount, string Why);
 
-    /// Classifies the whole batch up front so the grader can run BEFORE the Revit transaction
-    /// (plan 0013), with table-shaped calling so fixtures need no live Revit document to exercise.
+    /// Classifies the whole batch up front so the grader can run BEFORE the Revit transaction,
+    /// with table-shaped calling so fixtures need no live Revit document to exercise.
     internal static IReadOnlyList<RowClass> Classify(IReadOnlyList<Row> rows)
     {
         var classified = new List<RowClass>(rows.Count);
@@ -98,7 +98,7 @@ internal static class DivideRowClass
                 // row's OUTCOME, not this row's stale readback. It deletes what THIS divide
                 // creates: one plank per lane, or a single cut, in place of the parent band.
                 // Counting the readback's 0-plank parent here under-stated the grader's watermark
-                // for every duplicate (the §2 live preview's chain-of-two floor); the earlier
+                // for every duplicate (the live preview's chain-of-two floor); the earlier
                 // row's planned count is its FLOOR, but where a readback is visibly larger (a
                 // prior truncation) the larger observed count keeps the grader at least as
                 // strict as the apply gate.
@@ -116,7 +116,7 @@ internal static class DivideRowClass
 
             // No makers -> this is the layer's FIRST division and deletes nothing; otherwise the
             // pre-count is a RE-DIVISION of its own outputs and the pre-execution aggregate confirm
-            // runs BEFORE the transaction (plan 0013, divide.md §2.6.2(1)).
+            // runs BEFORE the transaction.
             classified.Add(state.MakerCount == 0
                 ? new(i, action, WriteKind.Benign, 0, WhyFirstDivision)
                 : new(i, action, WriteKind.Destructive, state.MakerCount + state.PieceCount, WhyRedivide));
@@ -130,31 +130,31 @@ internal static class DivideRowClass
     /// members) or the band's cascade size, whichever is larger. Counting only makers under-
     /// counted co-owned pieces, which undersized the watermark. The apply-time
     /// devisiona_band_cut_cascade_exceeds_pre_count gate still agrees on the actual cascade.
-    /// Pure arithmetic for fixtures (divide.md §2.6.3, 0012's 2026-05-21 addendum).
+    /// Pure arithmetic for fixtures.
     internal static int RedividePreCount(int makerCount, int leafCount, int ownedByMakers, int cascadeSize) =>
         System.Math.Max(makerCount + System.Math.Max(leafCount, ownedByMakers), cascadeSize);
 
     /// The size of the locked cascade selection: the deduplicated union of the division's
-    /// makers and the elements OUTSIDE it that depend on them (advanced at
-    /// devisiona_divide_wall_layer.md §2.3.3). This is the real total at stake and the
-    /// datum the cascade-exceeds-count watermark finding compares against (§2.6.5): a
+    /// makers and the elements OUTSIDE it that depend on them.
+    /// This is the real total at stake and the
+    /// datum the cascade-exceeds-count watermark finding compares against: a
     /// confirmed count below it means the Revit deletion confirm shows a larger number.
     internal static int CascadeSize(
         IEnumerable<long> makerIds, IEnumerable<long> dependentIds) =>
         makerIds.Concat(dependentIds).Distinct().Count();
 
-    /// Pure cut/measured comparison for the in-transaction recreate cut (plan 0014,
-    /// divide.md §2.2.3): a measured count MORE than the pre-count exceeds it; equal or
+    /// Pure cut/measured comparison for the in-transaction recreate cut:
+    /// a measured count MORE than the pre-count exceeds it; equal or
     /// fewer does not.
     internal static bool ExceedsPreCount(int preCount, int measured) => measured > preCount;
 
-    /// The structured evt for a verified shrinking half-outcome (divide.md §2.2 point 5,
-    /// advanced at devisiona_divide_wall_layer.md §2.6.5). Appended once for the layer, on
+    /// The structured evt for a verified shrinking half-outcome.
+    /// Appended once for the layer, on
     /// its first written piece, so the subprocess can rewrite actualPieces on that row.
     internal static string RecreateDeletesLine(long wallId, int layerIndex, int preCount, int measured) =>
         $"evt=divide_recreate_deletes wall={wallId} layer={layerIndex} preCount={preCount} measured={measured}";
 
-    /// The batch's OWN classification for the device grant proof (divide.md §2.2.1):
+    /// The batch's OWN classification for the device grant proof:
     /// destructive iff any row GRADED destructive, benign otherwise. Never Modeless "by
     /// default", so a destructive batch can never mint a kind=modeless receipt scoped to a
     /// regeneration-manifest command.
@@ -162,18 +162,18 @@ internal static class DivideRowClass
         rows.Select(r => r.Kind).DefaultIfEmpty(WriteKind.Benign).Max();
 
     /// The whole batch's pre-execution forecast: the sum of each row's grader-derived
-    /// delete count, the number the aggregate confirm shows (divide.md §2.6.3).
+    /// delete count, the number the aggregate confirm shows.
     internal static int BatchDeleteCount(IReadOnlyList<RowClass> rows) =>
         rows.Sum(r => r.DeleteCount ?? 0);
 
-    /// Whether any classified row could not be READ while its action is divide_wall_layer
-    /// (plan 0014 step 5, divide.md §2.2.3): its equal-check is not a verifiable no-op and
+    /// Whether any classified row could not be READ while its action is divide_wall_layer:
+    /// its equal-check is not a verifiable no-op and
     /// stages nothing. The banner wording for a regeneration with unreadable rows appends
-    /// the replacing-the-produced-banners clause (§2.6.4 item 3) exactly then.
+    /// the replacing-the-produced-banners clause exactly then.
     internal static bool AnyUnreadable(IReadOnlyList<RowClass> rows) =>
         rows != null && rows.Any(r => r.Why == WhyUnreadable);
 
-    /// The genuine divide rows only — the audit keeps still/solid wall_verb rows out (plan 0013).
+    /// The genuine divide rows only — the audit keeps still/solid wall_verb rows out.
     internal static List<Dictionary<string, object?>> AuditRows(IReadOnlyList<RowClass> rows) =>
         rows.Where(r => r.Why != WhyNotDivide)
             .Select(r =>

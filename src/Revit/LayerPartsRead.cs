@@ -4,7 +4,7 @@ using DB = Autodesk.Revit.DB;
 namespace Dralelor.RevitPlugin.Revit;
 
 /// <summary>
-/// Serializes a laid-out stack into the §7 `tool::read_layer_parts` result shape:
+/// Serializes a laid-out stack into the `tool::read_layer_parts` result shape:
 /// per layer its index, divided flag, shared joints (parent-frame (u,v)) and the
 /// leaves' perimeter-height (u,v) extents with their sum identities. Pure shape
 /// mapping, no RevitAPI. Joint dedupe is the caller's job (see <see cref="DistinctJoints"/>;
@@ -19,8 +19,8 @@ internal static class LayerPartsRead
     /// vertical-family end faces that sit fully on a divider in exactly one frame.</summary>
     internal sealed record EndFaceIn(int FaceNormalU, double UFt, double OffsetFt, bool Offsettable);
 
-    /// <summary>A member/sketch leaf. AreaSqFt is the §7 payload name;
-    /// EndFaces is the CP-DRALELOR.02 vertical-family per-end state — null for kinds it
+    /// <summary>A member/sketch leaf. AreaSqFt is the payload name;
+    /// EndFaces is the vertical-family per-end state — null for kinds it
     /// doesn't apply to, and omitted from the payload then (absent = "not determined").</summary>
     internal sealed record LeafIn(
         long ElementId,
@@ -52,7 +52,7 @@ internal static class LayerPartsRead
     /// from the payload when null or empty.</summary>
     private static Dictionary<string, object?> WithEndFaces(Dictionary<string, object?> leaf, LeafIn x)
     {
-        // CP-CEIL-GATE: for stamp-sourced leaves StampFreshness/StampTakenUtc pass through as protocol
+        // For stamp-sourced leaves StampFreshness/StampTakenUtc pass through as protocol
         // values; an absent stamp omits stampFreshness/stampTakenUtc so pre-amendment consumers keep
         // working unchanged.
         if (x.Source == "stamp" && x.StampFreshness is string f)
@@ -62,7 +62,7 @@ internal static class LayerPartsRead
             leaf["stampFreshness"] = f;
             if (x.StampTakenUtc is string t) leaf["stampTakenUtc"] = t;
         }
-        // CP-PRONG/CP-CEIL-GATE: end faces are serialized only when populated, including faces
+        // End faces are serialized only when populated, including faces
         // that are not offsettable.
         if (x.EndFaces is { Count: > 0 } faces)
         {
@@ -87,7 +87,7 @@ internal static class LayerPartsRead
     /// </summary>
     private static Dictionary<string, object?> WithDivisionDrift(Dictionary<string, object?> row, LayerIn l)
     {
-        // CP-DIVIDER-DRIFT: additive disclosure - serialized only for a finite non-negative drift on a
+        // Additive disclosure - serialized only for a finite non-negative drift on a
         // divided layer (null = never attempted). Suppressed wholesale when divisionLost is set.
         if (l.DivisionDriftMaxFt is double drift && double.IsFinite(drift) && drift >= 0 && l.Divided &&
             string.IsNullOrEmpty(l.DivisionLost))
@@ -100,7 +100,7 @@ internal static class LayerPartsRead
 
     private static Dictionary<string, object?> WithDivisionLost(Dictionary<string, object?> row, LayerIn l)
     {
-        // CP-ENUM-FAIL-LOUD: partial division loss is surfaced per layer. A divided=false beside a set
+        // Partial division loss is surfaced per layer. A divided=false beside a set
         // divisionLost is NOT the unsplit case; the unsplit case is divided:false AND divisionLost absent.
         if (l.DivisionLost is { Length: > 0 } lost) row["divisionLost"] = lost;
         return row;
@@ -134,7 +134,7 @@ internal static class LayerPartsRead
                 ["areaSqFt"] = x.AreaSqFt,
                 ["volumeCuFt"] = x.VolumeCuFt,
                 ["excluded"] = x.Excluded,
-                // CP-DRALELOR.05 layerSource tag: the leaf's source, published as producer metadata.
+                // layerSource tag: the leaf's source, published as producer metadata.
                 ["layerSource"] = x.Source,
             }, x)).ToList(),
         }, l), l)).ToList();

@@ -37,7 +37,7 @@ namespace Dralelor.RevitPlugin.Revit;
 /// collect and the parent remap compose to the exact world lines.
 /// </para>
 /// <para>
-/// <b>No offsets (builder corrections 5 and 7).</b> The cage along the pile
+/// <b>No offsets.</b> The cage along the pile
 /// axis is the plan's <c>cutoffZ</c> — the same instant the bored piles are
 /// poured against — so the cage needs no vertical coordination trim. The cap
 /// above lets the bars survive the vacuum and the rebar guard against the pile
@@ -140,12 +140,12 @@ public static class PileReinforcementBaker
             return Refuse("no bimElementId to key the cage on");
         }
 
-        // Is the pile the kind of host a rebar can nest under? PIL-02's load
+        // Is the pile the kind of host a rebar can nest under? The load
         // stance is that this geometry is ADOPTED, not re-proven — so refuse
         // rather than add pile geometry, and say why. On modern Revit the host
         // is the element: `IsValidHost` checks that it is a structural element
         // with real solid geometry (`length` truthy && ResultSolids non-null),
-        // which is what the PIL-04 evidence changes — the bundled pile has the
+        // which is what the evidence changes — the bundled pile has the
         // family MESH and this path's predecessor returned `LengthResult 0`.
         // No new property is consumed: this is the method `Rebar.CheckHostConstraints`
         // uses internally.
@@ -182,7 +182,7 @@ public static class PileReinforcementBaker
         // BOTTOM is its origin height: flooring from `bbox.Min.Z` anchored every
         // well-formed cage to the pile's origin rather than its cut-off, sinking
         // the whole cage by the toe cover and pulling every cap lap out of the
-        // cap (PIL-13). A family anchored at its bottom would have passed that
+        // cap. A family anchored at its bottom would have passed that
         // test and baked a correct cage, which is exactly why this could regress
         // silently. Its top z is `origin + depth*rot`, measured in global space,
         // and the ordering is load-bearing: the rebar host-data fetch a few lines
@@ -191,7 +191,7 @@ public static class PileReinforcementBaker
         //
         // Null only when the element genuinely has no geometry. The head TOP has
         // no fallback: its bottom is the pile's origin height, and flooring from
-        // that is the bug being fixed (CR-2026-044).
+        // that is the bug being fixed.
         var bbox = pile.get_BoundingBox(null);
         // Stays null on both fallback branches. Null tells the shared bake to align the lowest bar
         // to the pile bottom, which the warnings describe.

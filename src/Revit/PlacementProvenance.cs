@@ -12,12 +12,12 @@ namespace Dralelor.RevitPlugin.Revit;
 /// </summary>
 /// <remarks>
 /// <para>
-/// <b>CR-2026-015.</b> A fallback that lands in the right slot is a silent
+/// A fallback that lands in the right slot is a silent
 /// success: the symbol placed, the mark filled, and the client's own framing
 /// family never appeared — a fabricated detail the contract pins as
 /// prohibited. After this, no landing is quiet. A bundle landing adopted a
 /// CLIENT FAMILY name that exists NOWHERE — requested "X : Y", the bundle's
-/// type is named Y, a client type Y exists in no file (tie-break 1c) — and
+/// type is named Y, a client type Y exists in no file — and
 /// declined; a genuinely absent family declines with the requested name
 /// rather than landing an unrelated same-slot symbol. The named stub's own
 /// rename applies everywhere (it was the sill only).
@@ -25,7 +25,7 @@ namespace Dralelor.RevitPlugin.Revit;
 /// </remarks>
 public static class PlacementProvenance
 {
-    /// <summary>The client's own document — the only acceptable source for framing members (Round 12 finding 3).</summary>
+    /// <summary>The client's own document — the only acceptable source for framing members.</summary>
     public const string Document = "document";
 
     /// <summary>The plugin's shipped bundle (the manifest), which is a DOCUMENTED third source — never an unattributed one.</summary>
@@ -47,7 +47,7 @@ public static class PlacementProvenance
     /// and by FamilyRegistry.Classify's wire fallback (classify time).
     /// </summary>
     public const string KindWall = "wall";
-    /// <summary>Task 3 (P1): the WHOLE curtain-family system placed as ONE element — one ledger line for the system, never per member.</summary>
+    /// <summary>The WHOLE curtain-family system placed as ONE element — one ledger line for the system, never per member.</summary>
     public const string KindCurtainSystem = "curtain_system";
     /// <summary>
     /// These tokens are wire values shared by receipts, the emitted element.type and downstream
@@ -62,7 +62,7 @@ public static class PlacementProvenance
     /// <c>footings[]</c> array.</summary>
     public const string KindFooting = "footing";
     public const string KindInsulationBatt = "insulation_batt";
-    /// <summary>One placed layer slab of a multi-layer wall occurrence (C/M3/Task 2) —
+    /// <summary>One placed layer slab of a multi-layer wall occurrence —
     /// its OWN demand line (<c>ElementKey.WallLayer</c>), distinct from its
     /// occurrence's whole-wall line.</summary>
     public const string KindWallLayer = "wall_layer";
@@ -112,7 +112,7 @@ public static class PlacementProvenance
     /// The provenance enum for a LANDED symbol (the receipt's
     /// <c>source_family</c>): <c>bundle</c> for the plugin's own manifest,
     /// otherwise <c>document</c> — the v2 client .rfa library is the ONLY
-    /// other source that may land a framing member (tie-break 1a), so every
+    /// other source that may land a framing member, so every
     /// landing that reaches a receipt is one of exactly these two.
     /// </summary>
     public static string? ClassifySource(string? resolvedFamilyName)
@@ -128,7 +128,7 @@ public static class PlacementProvenance
     /// <summary>
     /// The operator-readable message carried by a DECLINE receipt: the
     /// requested name, what was actually there, and why nothing stood in. A
-    /// decline is a receipt, never a throw (contract §"Declines are receipts").
+    /// decline is a receipt, never a throw.
     /// </summary>
     public static string DeclineMessage(string? familyRequested, string kind, string why)
     {
@@ -147,10 +147,10 @@ public static class PlacementProvenance
 /// <summary>
 /// A decline that must UNWIND its branch's Revit transaction: thrown only
 /// where a member has already been placed and the decline has to REPLACE it
-/// (the Round 12 finding 3 exits, which must never place a member — a
+/// (the exits, which must never place a member — a
 /// surfaced member a decline erased would itself be the bug). Extends
 /// Exception, never InvalidOperationException, so the reinforcement baker's
-/// "honest empty cage" catches (Step 4) can never swallow it, and carries
+/// "honest empty cage" catches can never swallow it, and carries
 /// the decline reason so the branch worker can turn it into a receipt
 /// instead of a thrown HTTP 400.
 /// </summary>
@@ -172,7 +172,7 @@ internal class FamilyDeclinedException : Exception
 
     /// <summary>
     /// The classified near-miss evidence — when the why was already CLASSIFIED
-    /// (the catalog, step 2 of the near-miss catalog), the decline carries the
+    /// (the near-miss catalog), the decline carries the
     /// subtype so the manifest's <c>near_miss</c> slot records <c>subtype_present</c>
     /// instead of flattening to a generic <c>wrong_category</c> re-derived from
     /// the why's PROSE. Null for a decline whose why is uncataclogued — the

@@ -6,7 +6,7 @@ using Dralelor.RevitPlugin.Models;
 namespace Dralelor.RevitPlugin.Revit;
 
 /// <summary>
-/// SR002-TASK-003: everything a command keeps about the placement it made,
+/// Everything a command keeps about the placement it made,
 /// without changing a single placement.
 /// It stamps the plan fingerprint and audit entry onto the new element, and reads
 /// back the family name, the size, and the fingerprint for the reply.
@@ -112,7 +112,7 @@ public static class PlacementReport
     }
 
     /// <summary>
-    /// SR012-TASK-002: stamps the element's identity — its Sync ID and its Origin.
+    /// Stamps the element's identity — its Sync ID and its Origin.
     /// A stamp that does not take is logged rather than rethrown, and the reply
     /// then reports that nothing was stamped — the element stands either way.
     /// </summary>
@@ -143,7 +143,7 @@ public static class PlacementReport
     }
 
     /// <summary>
-    /// SR012-TASK-002: the element's Sync ID, or null when it has none or it
+    /// The element's Sync ID, or null when it has none or it
     /// cannot be read.
     /// </summary>
     public static string? ReadSyncId(Element element)

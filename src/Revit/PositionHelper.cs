@@ -4,7 +4,7 @@ using Autodesk.Revit.DB;
 namespace Dralelor.RevitPlugin.Revit;
 
 /// <summary>
-/// SF009 — Position helpers for host projection and bounds clamping.
+/// Position helpers for host projection and bounds clamping.
 ///
 /// Two public surfaces:
 ///   - <see cref="ProjectOntoWall"/> — project a 3D point onto the wall's LocationCurve

@@ -8,7 +8,7 @@ using Dralelor.RevitPlugin.Support;
 namespace Dralelor.RevitPlugin.Revit;
 
 /// <summary>
-/// SR022 TASK-003: the pre-modal family check.
+/// The pre-modal family check.
 ///
 /// Decides, before a batch's transaction stages its first write, whether the
 /// family a command names resolves on the open document. When it cannot be
@@ -104,7 +104,7 @@ internal static class PreModalFamilyCheck
 }
 
 /// <summary>
-/// DATA-010 TASK-005 — the memo of pre-modal family answers for one command.
+/// The memo of pre-modal family answers for one command.
 ///
 /// Keyed by document, category, the family name the caller asked for, and
 /// strictness. Installed on the current thread for one command, and only when

@@ -1,7 +1,7 @@
 namespace Dralelor.RevitPlugin.Revit;
 
 /// <summary>
-/// SR030: the batched preflight's verdict, as one value of a small vocabulary.
+/// The batched preflight's verdict, as one value of a small vocabulary.
 ///
 /// These are the literal "preflight" values a consumer branches on.
 /// </summary>

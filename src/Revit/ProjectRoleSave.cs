@@ -5,13 +5,13 @@ using Dralelor.RevitPlugin.UI;
 
 namespace Dralelor.RevitPlugin.Revit;
 
-/// SR032 TASK-002: saves the project role into the open model. This method's
+/// Saves the project role into the open model. This method's
 /// transaction owns its own start, commit, and rollback. The refusal strings
 /// live on ProjectRoleForm; they return as values and this method never
 /// raises a Revit exception to its caller.
 public static class ProjectRoleSave
 {
-    /// The one undo step the save makes in Revit's panel (FR-009).
+    /// The one undo step the save makes in Revit's panel.
     public const string UndoName = "Dralelor: Your role on this project";
 
     /// Writes the role into the open model, or returns why it could not —

@@ -6,7 +6,7 @@ using Dralelor.RevitPlugin.Settings;
 namespace Dralelor.RevitPlugin.Revit;
 
 /// <summary>
-/// SR032 TASK-001: the project role, as data in the model itself. The fact
+/// The project role, as data in the model itself. The fact
 /// rides on the one element every project document has — the project
 /// information element — as one JSON string behind one schema; the shape is
 /// Dralelor.RevitPlugin.Settings.ProjectRole's to own.
@@ -65,7 +65,7 @@ public static class ProjectRoleStore
     }
 
     /// <summary>
-    /// SR032 TASK-002: what GET /project/role answers. A missing document or a
+    /// What GET /project/role answers. A missing document or a
     /// family document gets no role and no error.
     /// </summary>
     public static ProjectRole.Read? ReadForWire(Document doc) =>

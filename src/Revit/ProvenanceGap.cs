@@ -3,7 +3,7 @@ using Dralelor.RevitPlugin.Models;
 namespace Dralelor.RevitPlugin.Revit;
 
 /// <summary>
-/// DATA-008: the warnings a reply carries when a provenance stamp did not land
+/// The warnings a reply carries when a provenance stamp did not land
 /// on a placed element. Each warning says what did not land.
 /// </summary>
 internal static class ProvenanceGap

@@ -3,7 +3,7 @@ using Autodesk.Revit.DB.Structure;
 namespace Dralelor.RevitPlugin.Revit;
 
 /// <summary>
-/// SR027 PHASE-006: the decisions of the rebar-cover actions that need no
+/// The decisions of the rebar-cover actions that need no
 /// Revit — whether a requested cover is in range, whether a cover already in
 /// place matches, and the type name for a new one.
 /// </summary>

@@ -3,7 +3,7 @@ using Dralelor.RevitPlugin.Support;
 namespace Dralelor.RevitPlugin.Revit;
 
 /// <summary>
-/// DATA-009 TASK-005 — an operation's document regeneration as a measured phase.
+/// An operation's document regeneration as a measured phase.
 /// </summary>
 internal static class Regen
 {

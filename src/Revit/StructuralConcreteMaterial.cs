@@ -4,7 +4,7 @@ using Autodesk.Revit.DB;
 namespace Dralelor.RevitPlugin.Revit;
 
 /// <summary>
-/// CAI-2165 — apply the Dralelor structural concrete compressive strength (f′c) by re-pointing a
+/// Apply the Dralelor structural concrete compressive strength (f′c) by re-pointing a
 /// Revit element at a concrete <see cref="Material"/> whose
 /// <see cref="StructuralAsset.ConcreteCompression"/> carries the f′c value.
 /// </summary>

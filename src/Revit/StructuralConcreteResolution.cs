@@ -1,7 +1,7 @@
 namespace Dralelor.RevitPlugin.Revit;
 
 /// <summary>
-/// CAI-2165 — pure (Revit-free) decision core for converting a resolved structural concrete
+/// Pure (Revit-free) decision core for converting a resolved structural concrete
 /// compressive strength (<c>f′c</c>, MPa) into the deterministic, name-encoded concrete Revit
 /// <c>Material</c> name it should drive (reuse-by-name, no new material while a matching one exists).
 /// </summary>

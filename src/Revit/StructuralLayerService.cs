@@ -1,7 +1,7 @@
 namespace Dralelor.RevitPlugin.Revit;
 
 /// <summary>
-/// CAI-2123 — the pure (Revit-free) structural-layer resolution for a placed wall: the summed
+/// The pure (Revit-free) structural-layer resolution for a placed wall: the summed
 /// thickness of the compound structure's Structural layers, the number of such layers, and the
 /// basis for the result.
 /// </summary>

@@ -6,7 +6,7 @@ using Dralelor.RevitPlugin.WebSocket;
 namespace Dralelor.RevitPlugin.Revit;
 
 /// <summary>
-/// CAI-1792 — observes Revit document changes and, when Dralelor-stamped elements are deleted,
+/// Observes Revit document changes and, when Dralelor-stamped elements are deleted,
 /// re-announces the active project so the server re-reconciles the exported elements.
 /// <list type="number">
 ///   <item><b>Seed</b> — record the live set of sync-stamped elements and the document GUID.</item>
@@ -188,7 +188,7 @@ public static class SyncedElementTracker
 }
 
 /// <summary>
-/// Pure, Revit-independent core of sync tracking (CAI-1792). The element-id → sync-id map and the
+/// Pure, Revit-independent core of sync tracking. The element-id → sync-id map and the
 /// change-decision live here with every Revit API dependency injected as IDs / sync-ids, so the
 /// logic is unit-testable without a Revit document.
 /// </summary>

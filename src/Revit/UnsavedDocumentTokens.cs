@@ -3,8 +3,7 @@ using System.Diagnostics;
 namespace Dralelor.RevitPlugin.Revit;
 
 /// <summary>
-/// Gives an unsaved document a session-unique identity for write guards (§76.A901
-/// item 18).
+/// Gives an unsaved document a session-unique identity for write guards.
 /// </summary>
 /// <remarks>
 /// <para>
