@@ -6,7 +6,7 @@ namespace Dralelor.RevitPlugin.Models
 {
     /// <summary>
     /// The `engineeredHeaderType` payload of a place-framing command — see
-    /// docs/placeframing-contract.md §5–§6. A typed wire model (not a raw
+    /// docs/placeframing-contract.md. A typed wire model (not a raw
     /// JsonElement) because, unlike the sizer `args`, the plugin *needs* these
     /// dimensions at execution time: DuplicateType inspection needs the hit
     /// type's own fields, and a first-hit create needs the values again to name

@@ -4,9 +4,9 @@ using System.Text.Json.Serialization;
 namespace Dralelor.RevitPlugin.Models
 {
     /// <summary>
-    /// Per-row audit block on a `placeRevitElements` result (QAQC §7.2 / §2.4).
+    /// Per-row audit block on a `placeRevitElements` result.
     /// Stamped by the BIM and footprint branches alike; `creator` is set only by
-    /// the footprint branch (§9).
+    /// the footprint branch.
     /// </summary>
     public sealed class FootprintAudit
     {
@@ -15,7 +15,7 @@ namespace Dralelor.RevitPlugin.Models
         /// it.
         /// </summary>
         [JsonPropertyName("footprintHash")]
-        public string FootprintHash { get; set; } = ""; // §7.4 — the normative RP hash
+        public string FootprintHash { get; set; } = ""; // The normative RP hash
         [JsonPropertyName("userModifies")]
         public int UserModifies { get; set; }
         [JsonPropertyName("userDeletes")]
@@ -39,13 +39,13 @@ namespace Dralelor.RevitPlugin.Models
         public int Measured { get; set; }
     }
 
-    /// <remarks>Carries everything an attestation needs with no Revit context
-    /// (§2.4): action + provenance to state who applied what, unresolvedRef to
+    /// <remarks>Carries everything an attestation needs with no Revit context:
+    /// action + provenance to state who applied what, unresolvedRef to
     /// read back the identity rebind, role for reverse-role verification.</remarks>
     public sealed class FootprintRow
     {
         [JsonPropertyName("index")]
-        public int Index { get; set; } // 1-based, = {index} in §7.2.1
+        public int Index { get; set; } // 1-based
 
         [JsonPropertyName("action")]
         public string Action { get; set; } = "";

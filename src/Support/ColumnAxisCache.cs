@@ -4,7 +4,7 @@ using static Dralelor.RevitPlugin.Revit.SectionRectangle;
 namespace Dralelor.RevitPlugin.Support;
 
 /// Builds a family's principal axis as measured once via an instance, so every later instance of
-/// that family type uses it instead of re-measuring its depth and width (words.md INV6).
+/// that family type uses it instead of re-measuring its depth and width.
 ///
 /// A column's depth and width come from its section property; its placement angle from the
 /// instance; the principal axis is oriented from those. The section's magnitude is a property of
@@ -55,7 +55,7 @@ internal sealed class ColumnAxisCache
 
     /// The cached rectangle for this family type, positioned for `instanceDeg` (non-null) — or null. For "Sec z" columns this is a
     /// first-instance heuristic that can be wrong for a later placement at another angle; the FALLBACK
-    /// verifier (words.md INV3) re-measures any prediction that gets the section wrong and recovers the
+    /// verifier re-measures any prediction that gets the section wrong and recovers the
     /// instance, so a wrong guess here costs a fallback, not a bad apply.
     internal Section? Predict(string document, long symbolId, double instanceDeg)
     {
@@ -110,7 +110,7 @@ internal sealed class ColumnAxisCache
 
     /// The principal axis an instance is really at, given the axis predicted for it and the
     /// section measured after applying. Instances of one family type rotated in their own
-    /// `Rotate()` calls carry arbitrarily different angles, so the verifier (words.md INV3)
+    /// `Rotate()` calls carry arbitrarily different angles, so the verifier
     /// must read each placement's own answer — comparing it to the predicted axis is what
     /// exposes a stale one, which no earlier placement can reveal.
     internal static double AxisBefore(double afterDeg, double appliedDeg) => Mod180(afterDeg - appliedDeg);
@@ -191,7 +191,7 @@ internal sealed class ColumnAxisCache
     /// proved is NOT a section value. 3.5.5 shipped one parameter under 3.5.4's publisher-dev,
     /// stamping it on its studs, then removed it — but studs already in the user's project kept
     /// their copy. Exempting the parameter from EVERY version would make a genuine section-driven
-    /// family look user-driven forever (the 13/09 trap, by another route); exempting it for one
+    /// family look user-driven forever; exempting it for one
     /// revision of one family proves what it exists to prove. A value change — the 3.5.5 alu
     /// boundary box was active from baked :A8 — disqualifies regardless: these are meta inputs
     /// only (dimensions/sectiondepth/sectionwidth never enter this list).

@@ -12,7 +12,7 @@ namespace Dralelor.RevitPlugin.UI
     /// <summary>
     /// Per-command, per-theme icon store for the ribbon. Loads explicit 16/32-DPI
     /// bitmaps per theme (no shared resource-dictionary swap):
-    /// software issue #6427 — on Windows under Revit 2024 a shared icons.xaml swap
+    /// on Windows under Revit 2024 a shared icons.xaml swap
     /// left ribbon buttons showing the previous theme's icons, since ribbon rows
     /// don't reliably refresh bindings. Per-button re-assignment is the documented
     /// Revit-button pattern.

@@ -109,7 +109,7 @@ public partial class SendDiagnosticsDialog : BrandedWindow
 
     private async void SendButton_Click(object sender, RoutedEventArgs e)
     {
-        // H5: guard against concurrent Send clicks (e.g. double-tap on slow networks).
+        // Guard against concurrent Send clicks (e.g. double-tap on slow networks).
         // Without this, two simultaneous Tasks each upload separate ticket JSONs.
         if (_sendInProgress) return;
 
@@ -125,7 +125,7 @@ public partial class SendDiagnosticsDialog : BrandedWindow
         // failing inside the uploader.
         var masterToken = settings.GetToken() ?? string.Empty;
 
-        // H3: hold the scoped token in a mutable byte buffer so we can ZeroMemory
+        // Hold the scoped token in a mutable byte buffer so we can ZeroMemory
         // it in `finally`.
         byte[]? scopedTokenBytes = null;
 
@@ -163,7 +163,7 @@ public partial class SendDiagnosticsDialog : BrandedWindow
             scopedTokenBytes = Encoding.UTF8.GetBytes(scopedToken);
 
             StatusText.Text = "Uploading...";
-            // SECURITY (H2): use the scoped token, NOT the master token.
+            // SECURITY: use the scoped token, NOT the master token.
             var result = await DiagnosticsUploader.UploadAsync(
                 settings.HttpBaseUrl, _redactedTempPath, _metadata, DescriptionText.Text, scopedToken);
             if (result.Success)
@@ -215,7 +215,7 @@ public partial class SendDiagnosticsDialog : BrandedWindow
     /// </summary>
     private async Task FallbackSaveAndInformAsync(string reason)
     {
-        // H7: the desktop save path is a one-click copy to the Desktop that needs no dialog.
+        // The desktop save path is a one-click copy to the Desktop that needs no dialog.
 
         string? desktopPath = null;
         try
