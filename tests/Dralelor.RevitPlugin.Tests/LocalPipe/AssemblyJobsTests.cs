@@ -6,7 +6,7 @@ using Xunit.Abstractions;
 
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
-    /// <summary>P11: assemblies and their shop drawings, sent through PipeDispatcher.DispatchAsync as Autonomous.</summary>
+    /// <summary>Assemblies and their shop drawings, sent through PipeDispatcher.DispatchAsync as Autonomous.</summary>
     public class AssemblyJobsTests
     {
         private readonly PipeHost _host = PipeHost.Instance;

@@ -9,8 +9,8 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
     /// <summary>
     /// The background jobs that run here, started by the document events the stand-in Revit raises:
-    /// the change journal (B3), the edit marker and the loss-cause record (B4), the cache drops (B5),
-    /// the grant's end when its document closes (B6) and the write audit chain (B11).
+    /// the change journal, the edit marker and the loss-cause record, the cache drops,
+    /// the grant's end when its document closes and the write audit chain.
     /// </summary>
     public class BackgroundJobsTests
     {

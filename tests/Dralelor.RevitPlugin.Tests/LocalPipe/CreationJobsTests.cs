@@ -6,7 +6,7 @@ using Xunit.Abstractions;
 
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
-    /// <summary>P16: walls, floors, ceilings, rooms, areas/spaces, separators, openings, shafts, direct shapes and
+    /// <summary>Walls, floors, ceilings, rooms, areas/spaces, separators, openings, shafts, direct shapes and
     /// curtain systems, sent through PipeDispatcher.DispatchAsync as Autonomous.</summary>
     public class CreationJobsTests
     {

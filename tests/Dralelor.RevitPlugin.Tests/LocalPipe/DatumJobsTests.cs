@@ -4,7 +4,7 @@ using Xunit.Abstractions;
 
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
-    /// <summary>P17: levels and grids, sent through PipeDispatcher.DispatchAsync as Autonomous.</summary>
+    /// <summary>Levels and grids, sent through PipeDispatcher.DispatchAsync as Autonomous.</summary>
     public class DatumJobsTests
     {
         private readonly PipeHost _host = PipeHost.Instance;

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
-    /// <summary>The delete and clean-up jobs (P9) through PipeDispatcher.DispatchAsync, armed Autonomous.</summary>
+    /// <summary>The delete and clean-up jobs through PipeDispatcher.DispatchAsync, armed Autonomous.</summary>
     public class DeleteJobsTests : IDisposable
     {
         private readonly PipeHost host = PipeHost.Instance;

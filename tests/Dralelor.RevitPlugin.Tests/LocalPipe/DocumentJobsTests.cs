@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
-    /// <summary>P6 through the pipe: list, open, activate, create, save-as and close documents.</summary>
+    /// <summary>Through the pipe: list, open, activate, create, save-as and close documents.</summary>
     public class DocumentJobsTests : IDisposable
     {
         private readonly PipeHost host = PipeHost.Instance;

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
-    /// <summary>The element edit jobs (P8) through PipeDispatcher.DispatchAsync, armed Autonomous.</summary>
+    /// <summary>The element edit jobs through PipeDispatcher.DispatchAsync, armed Autonomous.</summary>
     public class EditJobsTests : IDisposable
     {
         private readonly PipeHost host = PipeHost.Instance;

@@ -8,7 +8,7 @@ using Xunit;
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
     /// <summary>
-    /// P14 through the pipe: family libraries, catalog search, reading, loading, listing, inspecting,
+    /// Through the pipe: family libraries, catalog search, reading, loading, listing, inspecting,
     /// flexing and editing families, sweeps and new families; the bundled placeholder files serve as
     /// the library's content.
     /// </summary>

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
-    /// <summary>P1 and P2 through the pipe: handshake, liveness, mode, the client's declaration, the yes/no question.</summary>
+    /// <summary>Through the pipe: handshake, liveness, mode, the client's declaration, the yes/no question.</summary>
     public class HandshakeJobsTests
     {
         private readonly PipeHost host = PipeHost.Instance;

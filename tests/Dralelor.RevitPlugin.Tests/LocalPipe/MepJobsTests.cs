@@ -8,7 +8,7 @@ using Xunit.Abstractions;
 
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
-    /// <summary>P18: MEP runs, fittings and wires, sent through PipeDispatcher.DispatchAsync as Autonomous.</summary>
+    /// <summary>MEP runs, fittings and wires, sent through PipeDispatcher.DispatchAsync as Autonomous.</summary>
     public class MepJobsTests
     {
         private readonly PipeHost _host = PipeHost.Instance;

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
-    /// <summary>The parameter-definition jobs (P13) through PipeDispatcher.DispatchAsync, armed Autonomous.</summary>
+    /// <summary>The parameter-definition jobs through PipeDispatcher.DispatchAsync, armed Autonomous.</summary>
     public class ParameterJobsTests : IDisposable
     {
         private readonly PipeHost host = PipeHost.Instance;

@@ -6,7 +6,7 @@ using Xunit.Abstractions;
 
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
-    /// <summary>P15: placing family instances (free, hosted, on a curve), sent through PipeDispatcher.DispatchAsync
+    /// <summary>Placing family instances (free, hosted, on a curve), sent through PipeDispatcher.DispatchAsync
     /// as Autonomous.</summary>
     public class PlacementJobsTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
-    /// <summary>P4 through the pipe: query and inspect the model.</summary>
+    /// <summary>Through the pipe: query and inspect the model.</summary>
     [Collection("Relay")]
     public class QueryJobsTests
     {

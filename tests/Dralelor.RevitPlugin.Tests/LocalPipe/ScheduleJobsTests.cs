@@ -5,7 +5,7 @@ using Xunit.Abstractions;
 
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
-    /// <summary>P12: schedules — create, read, edit, export and place — sent through PipeDispatcher.DispatchAsync
+    /// <summary>Schedules — create, read, edit, export and place — sent through PipeDispatcher.DispatchAsync
     /// (writes as Autonomous).</summary>
     public class ScheduleJobsTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
-    /// <summary>The element-set jobs (P7) through PipeDispatcher.DispatchAsync.</summary>
+    /// <summary>The element-set jobs through PipeDispatcher.DispatchAsync.</summary>
     public class SetJobsTests
     {
         private readonly PipeHost host = PipeHost.Instance;

@@ -5,7 +5,7 @@ using Xunit.Abstractions;
 
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
-    /// <summary>P10: sheets, views, graphics, tags and annotation, sent through PipeDispatcher.DispatchAsync
+    /// <summary>Sheets, views, graphics, tags and annotation, sent through PipeDispatcher.DispatchAsync
     /// as Autonomous.</summary>
     public class SheetViewJobsTests
     {

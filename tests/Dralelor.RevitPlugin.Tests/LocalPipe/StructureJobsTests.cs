@@ -6,7 +6,7 @@ using Xunit.Abstractions;
 
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
-    /// <summary>P19: CXR column hosts, their reinforcement and the foundation batch, sent through
+    /// <summary>CXR column hosts, their reinforcement and the foundation batch, sent through
     /// PipeDispatcher.DispatchAsync as Autonomous.</summary>
     public class StructureJobsTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
-    /// <summary>P3 through the pipe: capture the view in front, a set, a named view; switch views.</summary>
+    /// <summary>Through the pipe: capture the view in front, a set, a named view; switch views.</summary>
     public class ViewCaptureJobsTests
     {
         private readonly PipeHost host = PipeHost.Instance;

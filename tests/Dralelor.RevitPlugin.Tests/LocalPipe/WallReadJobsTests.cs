@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Dralelor.RevitPlugin.Tests.LocalPipe
 {
-    /// <summary>P5 through the pipe: walls, wall assemblies, host framing, changes since a version.</summary>
+    /// <summary>Through the pipe: walls, wall assemblies, host framing, changes since a version.</summary>
     public class WallReadJobsTests
     {
         private readonly PipeHost host = PipeHost.Instance;

@@ -12,7 +12,7 @@ using Xunit.Abstractions;
 namespace Dralelor.RevitPlugin.Tests.Relay
 {
     /// <summary>
-    /// W4: `create_batch` carried by `agent_dispatch` to MessageHandler.ProcessBatchAsync through the
+    /// `create_batch` carried by `agent_dispatch` to MessageHandler.ProcessBatchAsync through the
     /// add-in's own client, under an armed, entitled Autonomous, against the stand-in host.
     /// </summary>
     [Collection("Relay")]
