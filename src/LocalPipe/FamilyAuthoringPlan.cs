@@ -251,7 +251,7 @@ internal static class FamilyAuthoringPlan
                 distinct.Add(p);
         // Distinct points are counted before repeats, so A,B,A,B reports fewer than 3 distinct
         // points rather than a repeat.
-        if (distinct.Count < 3)
+        if (distinct.Count < MinPolygonPoints)
             return "fewer than 3 distinct points";
         if (distinct.Count != pts.Count)
             return "a point is repeated";

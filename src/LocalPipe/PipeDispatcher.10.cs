@@ -55,7 +55,7 @@ internal static partial class PipeDispatcher
         {
             // The offset is always read in millimetres, whatever 'units' says. Revit stores
             // lengths in feet, so 1200 mm / 304.8 = 3.937 ft.
-            offsetAlongFt = offsetMm / 304.8;
+            offsetAlongFt = offsetMm / MmPerFoot;
             posDesc = $"at {Math.Round(offsetMm)} mm along the wall";
         }
         // Exactly one way of placing is allowed: a missing position and a doubled position are
@@ -72,7 +72,7 @@ internal static partial class PipeDispatcher
         {
             // The sill height is always millimetres and does not use 'units'. For example, 900 mm
             // / 304.8 = 2.953 ft.
-            sillFt = sillMm / 304.8;
+            sillFt = sillMm / MmPerFoot;
             sillClause = $", sill {Math.Round(sillMm)} mm";
         }
 
@@ -166,7 +166,7 @@ internal static partial class PipeDispatcher
         // Minimum segment length: 10 mm in feet.
         if (lengthFt < 0.03280839895013123)
             return Error(requestId, $"place_on_curve: 'start' and 'end' are " +
-                                    $"{Math.Round(lengthFt * 304.8, 3)} mm apart — the " +
+                                    $"{Math.Round(lengthFt * MmPerFoot, 3)} mm apart — the " +
                                     "minimum framing length is 10 mm.");
 
         // Validated before reaching Revit, with the inclination computed here.
@@ -206,7 +206,7 @@ internal static partial class PipeDispatcher
             string rot = rotationDeg != 0 ? $", rotated {rotationDeg:0.###}°" : "";
             string framingWord = structural == "none" ? "line-based family" : structural;
             string action =
-                $"Place a {Math.Round(lengthFt * 304.8)} mm “{symbol.FamilyName} : {symbol.Name}” " +
+                $"Place a {Math.Round(lengthFt * MmPerFoot)} mm “{symbol.FamilyName} : {symbol.Name}” " +
                 $"{framingWord} with requested level “{level.Name}”{rot} (the reply reports the level it reads back).";
             string undoName = "Dralelor: Place " + symbol.Name + " on curve";
 
@@ -284,8 +284,8 @@ internal static partial class PipeDispatcher
             Level level = PlacementService.ResolveLevel(doc, levelRef);
 
             string action =
-                $"Create a {Math.Round(lengthFt * 304.8)} mm “{wallType.Name}” wall on level " +
-                $"“{level.Name}” (height {Math.Round(heightFt * 304.8)} mm" +
+                $"Create a {Math.Round(lengthFt * MmPerFoot)} mm “{wallType.Name}” wall on level " +
+                $"“{level.Name}” (height {Math.Round(heightFt * MmPerFoot)} mm" +
                 $"{(structural ? ", structural" : "")}).";
             string undoName = "Dralelor: Create wall";
             using var undo = SingleUndo.Begin(doc, undoName);
@@ -307,7 +307,7 @@ internal static partial class PipeDispatcher
         string name = GeometryWritePlan.RequireName(node, "name", "create_level");
         // The elevation is always millimetres, with no 'units' key, and negative values pass. For
         // example, -3000 mm / 304.8 = -9.843 ft.
-        double elevationFt = elevationMm / 304.8;
+        double elevationFt = elevationMm / MmPerFoot;
 
         return await Marshal<string>(app =>
         {
@@ -342,7 +342,7 @@ internal static partial class PipeDispatcher
             GeometryWriteService.RequireNoGridNamed(doc, name);
 
             string action =
-                $"Create grid “{name}” ({Math.Round(lengthFt * 304.8)} mm long).";
+                $"Create grid “{name}” ({Math.Round(lengthFt * MmPerFoot)} mm long).";
             return WriteGate.CommitWrite(doc, requestId,
                 "Create grid", action, "Dralelor: Create grid", 1, WriteKind.Benign,
                 () => GeometryWriteService.ApplyCreateGrid(doc, start, end, name, lengthFt),

@@ -51,7 +51,7 @@ internal static partial class PipeDispatcher
             {
                 System.Diagnostics.Trace.TraceWarning(
                     $"[Dralelor.Pipe] {identity.Label ?? "client"} presented an unusable pairing key " +
-                    $"(needs {32}-{512} chars, untrimmed).");
+                    $"(needs {ClientPairing.MinKeyChars}-{ClientPairing.MaxKeyChars} chars, untrimmed).");
             }
         }
         // Optional autonomy request: recorded here (or refused while Off), never granted.

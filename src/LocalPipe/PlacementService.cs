@@ -66,7 +66,7 @@ internal static class PlacementService
         // (about 0.79 mm) and is refused.
         if (Math.Abs(dzFt) > LineFamilyFlatFt)
             return $"structural 'none' needs a horizontal line (a line-based family lies in its work plane), but "
-                 + $"start and end are {Math.Round(Math.Abs(dzFt) * 304.8, 2)} mm apart in z; the limit is 1/32 in.";
+                 + $"start and end are {Math.Round(Math.Abs(dzFt) * MmPerFoot, 2)} mm apart in z; the limit is 1/32 in.";
         return null;
     }
 
@@ -700,8 +700,8 @@ internal static class PlacementService
             var len = curve.Length;
             if (along < 0 || along > len)
                 throw new InvalidOperationException(
-                    $"place_in_host: hostOffsetMm {Math.Round(along * 304.8)} mm is off wall {wall.Id.Value} — "
-                    + $"the wall is {Math.Round(len * 304.8)} mm long, so the offset must "
+                    $"place_in_host: hostOffsetMm {Math.Round(along * MmPerFoot)} mm is off wall {wall.Id.Value} — "
+                    + $"the wall is {Math.Round(len * MmPerFoot)} mm long, so the offset must "
                     + "be between 0 and that length (fail-closed, not silently snapped to a wall end).");
             // Evaluate is 0..1 PARAMETERIZED, not feet — normalize by length.
             return (curve.Evaluate(len <= 1e-9 ? 0.0 : along / len, normalized: true), 0.0);
@@ -722,12 +722,12 @@ internal static class PlacementService
         // off the line is refused.
         if (projection.Distance > budgetFt)
             throw new InvalidOperationException(
-                $"place_in_host: the point is {Math.Round(projection.Distance * 304.8)} mm off wall {wall.Id.Value}'s "
-                + $"line — past the {Math.Round(budgetFt * 304.8)} mm limit (half the "
-                + $"{Math.Round(wall.Width * 304.8)} mm thickness + 150 mm; fail-closed). Give a "
+                $"place_in_host: the point is {Math.Round(projection.Distance * MmPerFoot)} mm off wall {wall.Id.Value}'s "
+                + $"line — past the {Math.Round(budgetFt * MmPerFoot)} mm limit (half the "
+                + $"{Math.Round(wall.Width * MmPerFoot)} mm thickness + 150 mm; fail-closed). Give a "
                 + "point on the wall, or use hostOffsetMm to place along it.");
         // The point stays in internal feet, while the distance is returned in mm rounded to 0.1.
-        return (projection.XYZPoint, Math.Round(projection.Distance * 304.8, 1));
+        return (projection.XYZPoint, Math.Round(projection.Distance * MmPerFoot, 1));
     }
 
     /// <summary>Place a hosted insert into a wall, apply the requested flips and
@@ -769,7 +769,7 @@ internal static class PlacementService
         // The sill is null when the family has no value or it is not stored as a double. Otherwise
         // it is converted to mm and rounded to 0.1.
         double? sillInEffectMm = sillActual is { HasValue: true, StorageType: StorageType.Double }
-            ? Math.Round(sillActual.AsDouble() * 304.8, 1) : null;
+            ? Math.Round(sillActual.AsDouble() * MmPerFoot, 1) : null;
         return new Dictionary<string, object?>
         {
             ["changed"] = 1,
@@ -882,7 +882,7 @@ internal static class PlacementService
             ["placedStart"] = InUnits(placedCurve?.GetEndPoint(0), unitFactor),
             ["placedEnd"] = InUnits(placedCurve?.GetEndPoint(1), unitFactor),
             ["placedUnits"] = units,
-            ["actualLengthMm"] = placedCurve == null ? null : Math.Round(placedCurve.Length * 304.8, 3),
+            ["actualLengthMm"] = placedCurve == null ? null : Math.Round(placedCurve.Length * MmPerFoot, 3),
             // The endpoint elevations and section orientation are READ BACK.
             ["end0ElevationMm"] = ReadDoubleMm(instance, BuiltInParameter.STRUCTURAL_BEAM_END0_ELEVATION),
             ["end1ElevationMm"] = ReadDoubleMm(instance, BuiltInParameter.STRUCTURAL_BEAM_END1_ELEVATION),
@@ -909,8 +909,8 @@ internal static class PlacementService
         if (lineBased)
         {
             // The level's two datums, in mm.
-            result["levelElevationMm"] = Math.Round(level.Elevation * 304.8, 3);
-            result["levelProjectElevationMm"] = Math.Round(level.ProjectElevation * 304.8, 3);
+            result["levelElevationMm"] = Math.Round(level.Elevation * MmPerFoot, 3);
+            result["levelProjectElevationMm"] = Math.Round(level.ProjectElevation * MmPerFoot, 3);
         }
         // The warnings key is present only when the level read-back produced one.
         if (levelWarning != null) result["warnings"] = new List<string> { levelWarning };
@@ -935,7 +935,7 @@ internal static class PlacementService
         // The value is converted from feet to mm and rounded to 0.1; it is null when absent or not
         // a double.
         return p is { HasValue: true, StorageType: StorageType.Double }
-            ? Math.Round(p.AsDouble() * 304.8, 1) : null;
+            ? Math.Round(p.AsDouble() * MmPerFoot, 1) : null;
     }
 
     /// <summary>

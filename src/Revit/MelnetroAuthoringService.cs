@@ -727,7 +727,7 @@ public static class MelnetroAuthoringService
                 RoomNumberOf(roomElement),
                 roomElement.Name,
                 sqFt > 1e-6,
-                Math.Round(sqFt * 304.8 * 304.8, 1)));
+                Math.Round(sqFt * MelnetroPlanMath.MmPerFoot * MelnetroPlanMath.MmPerFoot, 1)));
 
             XYZ? placed = (roomElement.Location as LocationPoint)?.Point;
             string phase;

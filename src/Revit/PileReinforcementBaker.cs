@@ -251,9 +251,9 @@ public static class PileReinforcementBaker
                 var pileZSpanFt = bbox.Max.Z - bbox.Min.Z;
                 if (cageZSpanFt - pileZSpanFt > SpanCheckTolFt)
                     warnings.Add(
-                        $"the cage spans {cageZSpanFt / 3.280839895013123:F2} m " +
+                        $"the cage spans {cageZSpanFt / CxrPlanMath.FtPerM:F2} m " +
                         $"from the cut-off but the placed pile is only " +
-                        $"{pileZSpanFt / 3.280839895013123:F2} m long — the " +
+                        $"{pileZSpanFt / CxrPlanMath.FtPerM:F2} m long — the " +
                         $"steel runs past the toe. The pile's depth and its cage come " +
                         $"from different sources; check the instance depth against the " +
                         $"pile schedule" +

@@ -1600,7 +1600,7 @@ public static class ReinforcementBaker
         out string? failure)
     {
         // Feet are converted to mm at 3.2808 ft per metre. For example, 0.0525 ft becomes 16.0 mm.
-        var targetMm = targetFt / 3.280839895013123 * 1000.0;
+        var targetMm = targetFt / CxrPlanMath.FtPerM * 1000.0;
         RebarBarType? minted = null;
         var applied = new List<string>();
         failure = null;
@@ -1651,7 +1651,7 @@ public static class ReinforcementBaker
                 if (heldFt is null || Math.Abs(heldFt.Value - targetFt) / targetFt > 0.001)
                 {
                     failure = heldFt is { } held
-                        ? $"the new type held {held / 3.280839895013123 * 1000.0:F1} mm after being set — its diameter is driven by something else"
+                        ? $"the new type held {held / CxrPlanMath.FtPerM * 1000.0:F1} mm after being set — its diameter is driven by something else"
                         : "the new type's diameter could not be read back";
                     doc.Delete(minted.Id);
                     minted = null;
@@ -1892,7 +1892,7 @@ public static class ReinforcementBaker
             return;
         }
 
-        var resolvedMm = BarDiameterFt(resolved) is { } ft ? ft / 3.280839895013123 * 1000.0 : (double?)null;
+        var resolvedMm = BarDiameterFt(resolved) is { } ft ? ft / CxrPlanMath.FtPerM * 1000.0 : (double?)null;
 
         string name;
         try
@@ -1992,7 +1992,7 @@ public static class ReinforcementBaker
                 // mm becomes a move of about -0.00656 ft.
                 ElementTransformUtils.MoveElement(
                     doc, d.Bar.Id,
-                    new XYZ(-d.DxMm / 1000.0 * 3.280839895013123, -d.DyMm / 1000.0 * 3.280839895013123, 0));
+                    new XYZ(-d.DxMm / 1000.0 * CxrPlanMath.FtPerM, -d.DyMm / 1000.0 * CxrPlanMath.FtPerM, 0));
             }
 
             // The model is regenerated after moving, so the next pass measures the settled
@@ -2042,8 +2042,8 @@ public static class ReinforcementBaker
 
             var planned = CxrGeometry.ToXyz(dto.Centerline[0], originXFt, originYFt, 0.0);
             // Feet are converted to mm, so 0.001 ft becomes 0.3048 mm. Only X and Y are compared.
-            var dxMm = (actual.X - planned.X) / 3.280839895013123 * 1000.0;
-            var dyMm = (actual.Y - planned.Y) / 3.280839895013123 * 1000.0;
+            var dxMm = (actual.X - planned.X) / CxrPlanMath.FtPerM * 1000.0;
+            var dyMm = (actual.Y - planned.Y) / CxrPlanMath.FtPerM * 1000.0;
             // A bar is moved only when the planar offset is strictly above SnapBackTolMm. For
             // example, dx 0.3 mm and dy 0.4 mm give 0.5 mm, which is not moved.
             deviations.Add(new Deviation(bar, dto, dxMm, dyMm, Math.Sqrt(dxMm * dxMm + dyMm * dyMm)));

@@ -39,7 +39,7 @@ internal static class WallAssemblyWire
     /// Revit's WallKind.Stacked discriminant. A stacked wall's defining
     /// surface is its members.
     /// </summary>
-    internal const int StackedKindCode = 2;
+    internal const int StackedKindCode = (int)Autodesk.Revit.DB.WallKind.Stacked;
 
     /// <summary>
     /// TypeOnly is deliberately absent. It is written directly as wallUnavailable by

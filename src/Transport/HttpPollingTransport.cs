@@ -62,7 +62,7 @@ namespace Dralelor.RevitPlugin.Transport
 		/// Zero means degraded short polling: the relay answers at once and ReceiveAsync paces the
 		/// requests itself.
 		/// </summary>
-		private int _holdMs = 25000;
+		private int _holdMs = DefaultHoldMs;
 
 		private int _consecutiveShortPolls;
 
@@ -106,7 +106,7 @@ namespace Dralelor.RevitPlugin.Transport
 			// frames queued by the previous session.
 			_highestSeenSeq = 0L;
 			_consumedSeq = 0L;
-			_holdMs = 25000;
+			_holdMs = DefaultHoldMs;
 			_consecutiveShortPolls = 0;
 			_degradedPolls = 0;
 			while (_inbox.TryDequeue(out var _))
@@ -213,7 +213,7 @@ namespace Dralelor.RevitPlugin.Transport
 				// loop. In held mode the server wait paces the loop.
 				if (freshFrames.Value == 0 && _holdMs == 0)
 				{
-					await Task.Delay(2000, ct);
+					await Task.Delay(DegradedIntervalMs, ct);
 				}
 			}
 			return null;
@@ -301,7 +301,7 @@ namespace Dralelor.RevitPlugin.Transport
 				}
 				// At most 3 retries, so 4 requests in all. Delays are 1000, 2000 and 4000 ms, each
 				// plus 0–249 ms of jitter.
-				if (!TransientStatuses.Contains((int)resp.StatusCode) || attempt >= 3)
+				if (!TransientStatuses.Contains((int)resp.StatusCode) || attempt >= TransientRetries)
 				{
 					break;
 				}
@@ -395,11 +395,11 @@ namespace Dralelor.RevitPlugin.Transport
 			{
 				int num = _degradedPolls + 1;
 				_degradedPolls = num;
-				if (num >= 30)
+				if (num >= RecheckHoldAfterPolls)
 				{
 					_degradedPolls = 0;
 					_consecutiveShortPolls = 0;
-					_holdMs = 25000;
+					_holdMs = DefaultHoldMs;
 					PluginLogger.LogEvent("poll_hold_recheck", null, null, ring: true, profileLog: false, telemetry: true);
 				}
 			}
@@ -411,7 +411,7 @@ namespace Dralelor.RevitPlugin.Transport
 			{
 				int num = _consecutiveShortPolls + 1;
 				_consecutiveShortPolls = num;
-				if (num >= 3)
+				if (num >= DegradeAfterShortPolls)
 				{
 					_holdMs = 0;
 					_degradedPolls = 0;
