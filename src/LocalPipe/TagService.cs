@@ -394,8 +394,8 @@ internal static class TagService
 			}
 			// If no probe could be measured, the scale-derived defaults halfW/halfH are used
 			// instead.
-			double avgHalfW = ((measured > 0) ? (sumHalfW / (double)measured) : halfW);
-			double avgHalfH = ((measured > 0) ? (sumHalfH / (double)measured) : halfH);
+			double avgHalfW = ((measured > 0) ? (sumHalfW / measured) : halfW);
+			double avgHalfH = ((measured > 0) ? (sumHalfH / measured) : halfH);
 			for (int index = 0; index < batch.Count; index++)
 			{
 				if (boxHalfW[index] < 0.0)
@@ -764,7 +764,7 @@ internal static class TagService
 		{
 			result["offsetted"] = offsetted;
 			result["maxLeaderFt"] = Math.Round(leaderMax, 2);
-			result["avgLeaderFt"] = ((leaderCount > 0) ? Math.Round(leaderTotal / (double)leaderCount, 2) : 0.0);
+			result["avgLeaderFt"] = ((leaderCount > 0) ? Math.Round(leaderTotal / leaderCount, 2) : 0.0);
 			result["leaderEndsPinned"] = leaderEndsPinned;
 			result["elbowWanted"] = elbowWanted;
 			result["elbowSet"] = elbowSet;
@@ -787,7 +787,7 @@ internal static class TagService
 			result["actualTagOverlaps"] = tagOverlaps;
 			result["tagsShifted"] = tagsShifted;
 			result["headShiftMaxFt"] = Math.Round(headShiftMax, 2);
-			result["headShiftAvgFt"] = ((heads.Count > 0) ? Math.Round(headShiftSum / (double)heads.Count, 2) : 0.0);
+			result["headShiftAvgFt"] = ((heads.Count > 0) ? Math.Round(headShiftSum / heads.Count, 2) : 0.0);
 			double minW = double.MaxValue;
 			double maxW = 0.0;
 			for (int index = 0; index < batch.Count; index++)

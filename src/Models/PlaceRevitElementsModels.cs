@@ -93,8 +93,7 @@ namespace Dralelor.RevitPlugin.Models
             var revitPart = elem.RevitElementId is long id ? $" revitElementId={id}" : "";
             // With all three given, the result is "label='Door 1' bimElementId=D1
             // revitElementId=42". With none given, it is an empty string.
-            var composed = (labelPart + interopPart + revitPart).Trim();
-            return composed;
+            return (labelPart + interopPart + revitPart).Trim();
         }
     }
 }

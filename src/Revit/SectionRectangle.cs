@@ -125,7 +125,7 @@ internal static class SectionRectangle
         }
         // The last point added is pts[0] again, the hull's first vertex.
         lower.RemoveAt(lower.Count - 1);
-        return [.. lower.Select(p => ((double)p.Item1, (double)p.Item2))];
+        return lower;
     }
 
     static double Cross((double, double) o, (double, double) a, (double, double) b)

@@ -403,7 +403,7 @@ namespace Dralelor.RevitPlugin.Transport
 					PluginLogger.LogEvent("poll_hold_recheck", null, null, ring: true, profileLog: false, telemetry: true);
 				}
 			}
-			else if (framesReceived > 0 || !(elapsedMs < (long)(_holdMs / 2)))
+			else if (framesReceived > 0 || !(elapsedMs < _holdMs / 2))
 			{
 				_consecutiveShortPolls = 0;
 			}

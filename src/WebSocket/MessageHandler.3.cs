@@ -342,7 +342,7 @@ public partial class MessageHandler
         BatchCommand batch,
         List<CreatedElement> created,
         bool agentCaller,
-        IReadOnlyList<System.ValueTuple<int /* index */, long /* id */, string /* kind */>>? extras = null
+        IReadOnlyList<(int /* index */, long /* id */, string /* kind */)>? extras = null
     )
     {
         try
@@ -472,7 +472,7 @@ public partial class MessageHandler
         Document doc,
         BatchCommand batch,
         List<CreatedElement> created,
-        IReadOnlyList<System.ValueTuple<int /* index */, long /* id */, string /* kind */>>? extras
+        IReadOnlyList<(int /* index */, long /* id */, string /* kind */)>? extras
     )
     {
         // Only extras carry division pieces and makers, so with none there is no row to annotate.
@@ -776,7 +776,7 @@ public partial class MessageHandler
     internal static Dictionary<int, long> ResolveChunkHosts(
         Document doc,
         IReadOnlyList<string> priorApplyIds,
-        IEnumerable<System.ValueTuple<int, int>> outside,
+        IEnumerable<(int, int)> outside,
         ApplyMapStore store
     )
     {
