@@ -36,6 +36,8 @@ public static class AgentWriteAudit
     // Named per-session mutex shared by every process that appends to the audit file. Created
     // lazily under Lock so a failure to open it stays inside Record's catch.
     private static System.Threading.Mutex? _fileMutex;
+    // The file's length just after this process's last append; -1 until then.
+    private static long _lengthAfterLastAppend = -1;
     /// <summary>
     /// Compact output keeps each record on a single line, which Verify, Find and seeding all rely
     /// on.
@@ -84,8 +86,10 @@ public static class AgentWriteAudit
             lock (Lock)
             {
                 held = AcquireFileMutex();
-                // Re-read the tail on every write so rows appended by another process are chained.
-                _seeded = false;
+                // Re-read the tail only when another process has appended since this one last did,
+                // so its rows are chained.
+                if (_seeded && new FileInfo(AuditFilePath) is var file && (!file.Exists || file.Length != _lengthAfterLastAppend))
+                    _seeded = false;
                 EnsureSeeded();
                 // The timestamp string is hashed exactly as formatted. Stored rows carry their own
                 // Ts, so verifying an old row never depends on this format.
@@ -98,6 +102,7 @@ public static class AgentWriteAudit
                 // Append first, then advance the state. If the append throws, _nextSeq and
                 // _lastHash stay unchanged, and the next attempt reuses the same seq and prevHash.
                 File.AppendAllText(AuditFilePath, line + "\n", new UTF8Encoding(false));
+                _lengthAfterLastAppend = new FileInfo(AuditFilePath).Length;
 
                 // Advance chain state
                 _lastHash = ExtractHash(line);
@@ -261,7 +266,8 @@ public static class AgentWriteAudit
                 }
             }
         }
-        // This is set even when the tail was unreadable.
+        // This is set even when the tail was unreadable, so the file is read again only after
+        // another process appends to it.
         _seeded = true;
     }
 
