@@ -364,11 +364,13 @@ internal static class WriteGate
     {
         lock (Lock)
         {
-            // The grant's deadline, identity and document fields are left as they were; CurrentAt
-            // only inspects them while the mode is Autonomous, and the next SetMode overwrites
-            // them.
+            // The grant's deadline and identity are left as they were; CurrentAt only inspects
+            // them while the mode is Autonomous, and the next SetMode overwrites them. The
+            // document binding is cleared, so closing that document cannot end an Off in Confirm.
             _mode = WriteMode.Off;
             _armedConnId = 0;
+            _grantDocumentGuid = null;
+            _grantDocumentKey = null;
         }
         AutonomousEnvelope.Reset();
         Trace.TraceInformation("[Dralelor.WriteGate] STOP -> Off");

@@ -123,6 +123,14 @@ namespace Dralelor.RevitPlugin.Tests.LocalPipe
 
                 Assert.Equal("autonomous", (string?)stillHeld["mode"]!["mode"]);
                 Assert.Equal("confirm", (string?)ended["mode"]!["mode"]);
+
+                // A grant stopped before its document closes stays Off.
+                var (stopped, _) = TwoWalls();
+                WriteGate.SetMode(WriteMode.Autonomous, conn.ConnId, 30,
+                    documentGuid: host.Read(() => stopped.CreationGUID.ToString()), documentTitle: stopped.Title);
+                WriteGate.Stop();
+                RevitHost.Close(stopped);
+                Assert.Equal("off", (string?)(await host.SendAsync("get_mode"))["mode"]!["mode"]);
             }
             finally
             {
